@@ -933,7 +933,7 @@ namespace Priritro.Core.Ftp
             }
         }
 
-        public async Task<(byte[] Bytes, SftpAttributes Attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
+        public async Task<(byte[] Content, SftpAttributes Attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
         {
             var normalized = Checked(path);
             // The stat comes first, so a directory or a known oversize fails before any bytes are

@@ -1,4 +1,3 @@
-using Priritro.Core.Profiles;
 using Priritro.Core.Ssh;
 
 namespace Priritro.Core.Policy;

@@ -621,7 +621,7 @@ public sealed partial class S3Client : IRemoteFileClient, IAsyncDisposable, ITre
 		}
 	}
 
-	public async Task DownloadAsync(string remote, string local, IProgress<(ulong Done, ulong? Total)>? progress = null, string? sourceUrl = null, CancellationToken token = default)
+	public async Task DownloadAsync(string remote, string local, IProgress<(ulong Transferred, ulong? Total)>? progress = null, string? sourceUrl = null, CancellationToken token = default)
 	{
 		var location = S3Path.Parse(remote);
 		var bucket = location.Bucket;
@@ -649,7 +649,7 @@ public sealed partial class S3Client : IRemoteFileClient, IAsyncDisposable, ITre
 		}
 	}
 
-	public async Task UploadAsync(string local, string remote, IProgress<(ulong Done, ulong? Total)>? progress = null, CancellationToken token = default)
+	public async Task UploadAsync(string local, string remote, IProgress<(ulong Transferred, ulong? Total)>? progress = null, CancellationToken token = default)
 	{
 		var target = S3Path.Parse(remote);
 		var bucket = target.Bucket;
@@ -784,7 +784,7 @@ public sealed partial class S3Client : IRemoteFileClient, IAsyncDisposable, ITre
 		}
 	}
 
-	public async Task<(byte[] Data, SftpAttributes Attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
+	public async Task<(byte[] Content, SftpAttributes Attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
 	{
 		// Directories and oversize objects are rejected before downloading. The root and bucket
 		// roots stat as directories, so Bucket is never null below.

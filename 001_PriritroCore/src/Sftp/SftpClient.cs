@@ -549,7 +549,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         finally { Return(); }
     }
 
-    public async Task DownloadAsync(string remote, string local, IProgress<(ulong done, ulong? total)>? progress = null,
+    public async Task DownloadAsync(string remote, string local, IProgress<(ulong Transferred, ulong? Total)>? progress = null,
                                     string? sourceUrl = null, CancellationToken token = default)
     {
         ulong? size = null;
@@ -678,7 +678,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(first).Throw();
     }
 
-    public async Task UploadAsync(string local, string remote, IProgress<(ulong done, ulong? total)>? progress = null, CancellationToken token = default)
+    public async Task UploadAsync(string local, string remote, IProgress<(ulong Transferred, ulong? Total)>? progress = null, CancellationToken token = default)
     {
         var info = new FileInfo(local);
         // The size is read once. A file that grows afterwards is cut at this length, and one that
@@ -876,7 +876,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
             try { await _readLoop.WaitAsync(TimeSpan.FromSeconds(3)); } catch (Exception error) when (error is IOException or ObjectDisposedException or TimeoutException) { }
     }
 
-    public async Task<(byte[] content, SftpAttributes attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
+    public async Task<(byte[] Content, SftpAttributes Attributes)> ReadFileAsync(string path, long limit, CancellationToken token = default)
     {
         var attributes = await StatAsync(path, true, token);
         // Directories are refused. When permissions are known, so is anything that is neither a

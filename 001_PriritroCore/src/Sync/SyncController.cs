@@ -1,9 +1,7 @@
 using System.Text;
 using System.Text.Json;
-using Priritro.Core.Event;
 using Priritro.Core.Localization;
 using Priritro.Core.Relay;
-using Priritro.Core.Session;
 
 namespace Priritro.Core.Sync;
 

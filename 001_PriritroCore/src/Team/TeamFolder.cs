@@ -1,5 +1,3 @@
-using Priritro.Core.Team.Internal;
-
 namespace Priritro.Core.Team;
 
 /// <summary>

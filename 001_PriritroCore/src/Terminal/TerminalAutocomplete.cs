@@ -1,5 +1,4 @@
 using System.Text;
-using Priritro.Core.Terminal.Emulation;
 
 namespace Priritro.Core.Terminal;
 

@@ -1,4 +1,3 @@
-using Priritro.Core.Terminal.Emulation;
 
 namespace Priritro.Core.Terminal;
 
