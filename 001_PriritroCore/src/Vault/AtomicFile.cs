@@ -13,7 +13,7 @@ public static class AtomicFile
     /// Remplace <paramref name="path"/> par <paramref name="bytes"/>. With
     /// <paramref name="replaceBackup"/>, the file it replaces is kept as <c>path.bak</c>.
     /// </summary>
-    public static void Write(string path, ReadOnlySpan<byte> bytes, bool replaceBackup = true)
+    public static void Write(string path, ReadOnlySpan<byte> bytes, bool replaceBackup = false)
     {
         var full = Path.GetFullPath(path);
         var temp = $"{full}.{Guid.NewGuid():N}.tmp";
