@@ -27,7 +27,7 @@ public sealed class VaultSession : IDisposable
     private readonly RememberedVaultKey _remembered = RememberedVaultKey.ForCurrentUser(AppPaths.RememberedKeyFile);
     private int _idleMinutes = (int)DefaultIdleTimeout.TotalMinutes;
     private DateTime _openedAt;
-    private VaultLockMode _lockMode = VaultLockMode.Idle;
+    private VaultLockMode _lockMode = VaultLockMode.IdleMinutes;
 
     public VaultSession()
     {

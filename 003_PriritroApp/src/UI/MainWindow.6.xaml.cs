@@ -256,7 +256,7 @@ public partial class MainWindow : Window
             // Work on a clone so the saved session keeps its Mosh type. Passing false keeps the
             // fallback from marking it used.
             var asSsh = session.Clone();
-            asSsh.Type = SessionType.ShellSsh;
+            asSsh.Type = SessionType.Ssh;
             return Open(asSsh, false);
         }
 
@@ -279,16 +279,16 @@ public partial class MainWindow : Window
         // The session's own username wins; the credential only fills an empty one.
         if (credential != null && effective.Username.Length == 0) effective.Username = credential.Username;
 
-        if (effective.Type is SessionType.Sftp or SessionType.Ftp)
+        if (effective.Type is SessionType.S3 or SessionType.Ftp)
         {
             OpenFileSession(effective, credential);
             return null;
         }
 
-        if (effective.Type == SessionType.LocalShell)
+        if (effective.Type == SessionType.Shell)
             return AddTab(effective.TabTitle, effective, SshLaunch.LocalShell, null);
 
-        if (effective.Type is SessionType.FileManager or SessionType.LocalDirectory)
+        if (effective.Type == SessionType.Telnet)
             return OpenDirect(effective, credential);
 
         // A serial port asks for no password.

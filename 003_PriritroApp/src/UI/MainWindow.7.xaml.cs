@@ -74,7 +74,7 @@ public partial class MainWindow : Window
     Session? session = tab.Session;
     // Only a local shell with an empty name lacks the duplicate entry; a named local shell and
     // every other session type get it.
-    if (session is not null and not ({ Type: SessionType.LocalShell, Name.Length: 0 }))
+    if (session is not null and not ({ Type: SessionType.Shell, Name.Length: 0 }))
     {
       Entry(L.T("Dupliquer l'onglet"), () => DuplicateTab(session), true);
     }

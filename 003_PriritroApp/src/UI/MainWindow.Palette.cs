@@ -90,7 +90,7 @@ public partial class MainWindow
                         SessionTypeInfo.Label(session.Type)],
             LastUsed = session.LastUsed,
             UsesTerminal = session.Type is SessionType.Ssh or SessionType.Telnet or SessionType.Serial
-                                        or SessionType.Mosh or SessionType.AppleTerminal,
+                                        or SessionType.Mosh or SessionType.Shell,
         };
     }
 
@@ -275,7 +275,7 @@ public partial class MainWindow
         // makes each Open run exactly once.
         var tabs = sessions
             .Where(s => s.Type is SessionType.Ssh or SessionType.Telnet or SessionType.Serial
-                                  or SessionType.Mosh or SessionType.AppleTerminal)
+                                  or SessionType.Mosh or SessionType.Shell)
             .Take(MosaicLayouts.Capacity(MosaicLayout.Quatre))
             .ToList()
             .Select(s => Open(s, focus: true))

@@ -210,7 +210,7 @@ public sealed class NodeView : INotifyPropertyChanged
             string tip = $"{SessionTypeInfo.Label(s.Type)} - "
                        + (s.Username.Length == 0 ? "" : s.Username + "@") + s.Host;
             if (s.Port != SessionTypeInfo.DefaultPort(s.Type)) tip += ":" + s.Port;
-            if (s.Type == SessionKind.SSH && s.Ssh.AgentForwarding) tip += L.T("\nAgent forwarding activé");
+            if (s.Type == SessionType.Ssh && s.Ssh.AgentForwarding) tip += L.T("\nAgent forwarding activé");
             return tip;
         }
     }

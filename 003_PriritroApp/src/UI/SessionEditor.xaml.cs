@@ -123,7 +123,7 @@ public partial class SessionEditor : SheetContent
     /// type. Une ligne pour les voir toutes et les harmoniser d'un coup d'œil.</summary>
     private static (double w, double h, double dy) TypeIconSize(SessionType type) => type switch
     {
-        SessionType.MacSsh => (24, 18, 0),
+        SessionType.Ssh => (24, 18, 0),
         SessionType.Telnet => (20, 20, 0),
         SessionType.Rdp => (23.5, 20, 0),
         SessionType.Vnc => (24.5, 20, 0),
@@ -131,7 +131,7 @@ public partial class SessionEditor : SheetContent
         SessionType.Ftp => (22, 18, 0),
         SessionType.S3 => (20.5, 21.5, 0),
         SessionType.Serial => (6.5, 22.5, 0),
-        SessionType.SshCommand => (23, 18, 0),
+        SessionType.UserCommand => (23, 18, 0),
         SessionType.Sftp => (21, 18.5, 0),
         SessionType.Browser => (20, 20, 0),
         _ => (22, 22, 0),
@@ -240,7 +240,7 @@ public partial class SessionEditor : SheetContent
         var credential = _credentials.Get(_session.CredentialId);
 
         _form.Section(L.T("Connexion"));
-        if (type == SessionType.SshCommand)
+        if (type == SessionType.UserCommand)
         {
             _form.Row(L.T("Commande"),
                 Text(_session.Ssh.RemoteCommand, v => _session.Ssh.RemoteCommand = v,
@@ -310,16 +310,16 @@ public partial class SessionEditor : SheetContent
         }
         // Agent forwarding, key and jump host apply to these three types. X11 and the advanced
         // block only apply to SSH.
-        if (type is SessionType.MacSsh or SessionType.Mosh or SessionType.Sftp)
+        if (type is SessionType.Ssh or SessionType.Mosh or SessionType.Sftp)
         {
             _form.Section(L.T("Options"));
             _form.Row(L.T("Transférer l'agent SSH (-A)"), Switch(_session.Ssh.AgentForwarding, v => _session.Ssh.AgentForwarding = v, "AgentBox"), 36);
-            if (type == SessionType.MacSsh)
+            if (type == SessionType.Ssh)
                 _form.Row(L.T("X11 forwarding (-Y)"), Switch(_session.Ssh.X11Forwarding, v => _session.Ssh.X11Forwarding = v, "X11Box"), 36);
             _form.Row(L.T("Clé privée"), KeyRow(), KeyRowHeight);
             _form.Row(L.T("Rebond (ProxyJump)"),
                 Text(_session.Ssh.JumpHost, v => _session.Ssh.JumpHost = v, "user@bastion:22", "JumpBox"), 36);
-            if (type == SessionType.MacSsh)
+            if (type == SessionType.Ssh)
             {
                 _form.Row(L.T("Commande à la connexion"),
                     Text(_session.Ssh.RemoteCommand, v => _session.Ssh.RemoteCommand = v, L.T("facultatif"), "CommandBox"), 36);
@@ -348,7 +348,7 @@ public partial class SessionEditor : SheetContent
         RefreshValidity();
         // Set only on the first build. Later rebuilds leave the initial focus alone, so editing a
         // field never sends the focus back to the host box.
-        InitialFocus ??= FindByName(type == SessionType.SshCommand ? "CommandBox" : "HostBox");
+        InitialFocus ??= FindByName(type == SessionType.UserCommand ? "CommandBox" : "HostBox");
     }
 
     /// <summary>La connexion S3 : fournisseur, point d'accès, chiffrement, région,
@@ -487,7 +487,7 @@ public partial class SessionEditor : SheetContent
     /// <summary>
     /// Every type but a remote command needs a non-blank host.
     /// </summary>
-    private bool IsValid => _session.Type == SessionType.SshCommand || _session.Host.Trim().Length > 0;
+    private bool IsValid => _session.Type == SessionType.UserCommand || _session.Host.Trim().Length > 0;
 
     private void RefreshValidity() => SaveButton.IsEnabled = IsValid;
 
@@ -1335,11 +1335,11 @@ public partial class SessionEditor : SheetContent
         // Serial keeps the line speed in Port, and a remote command has no port to check, so both
         // skip the range check. Everything else must be 0 to 65535. This also catches the -1 left
         // by an unparsable port box.
-        if (s.Type is not (SessionType.Serial or SessionType.SshCommand) && (s.Port < 0 || s.Port > 65535))
+        if (s.Type is not (SessionType.Serial or SessionType.UserCommand) && (s.Port < 0 || s.Port > 65535))
             return ShowError(L.T("Le port doit être un nombre entre 0 et 65535."));
         // Open without saving does not go through IsValid. So for SSH, this is the check that
         // refuses an empty host on both paths.
-        if (s.Type == SessionType.MacSsh && s.Host.Length == 0)
+        if (s.Type == SessionType.Ssh && s.Host.Length == 0)
             return ShowError(L.T("Aucun hôte n'est renseigné pour cette session."));
         try
         {

@@ -20,17 +20,17 @@ public static class SessionIcons
     /// </summary>
     public static string Symbol(SessionType type) => type switch
     {
-        SessionType.Local => "terminal",
+        SessionType.Shell => "terminal",
         SessionType.Telnet => "network",
-        SessionType.RemoteDesktop => "display",
-        SessionType.FreeRdp => "rectangle.on.rectangle",
-        SessionType.FileTransfer => "folder.badge.gearshape",
-        SessionType.SharedFolder => "folder",
-        SessionType.WindowsNetworkShare => "externaldrive.connected.to.line.below",
-        SessionType.SerialPort => "cable.connector",
-        SessionType.Xserver => "apple.terminal",
-        SessionType.RawPort => "antenna.radiowaves.left.and.right",
-        SessionType.Website => "globe",
+        SessionType.Rdp => "display",
+        SessionType.Vnc => "rectangle.on.rectangle",
+        SessionType.Sftp => "folder.badge.gearshape",
+        SessionType.Ftp => "folder",
+        SessionType.S3 => "externaldrive.connected.to.line.below",
+        SessionType.Serial => "cable.connector",
+        SessionType.UserCommand => "apple.terminal",
+        SessionType.Mosh => "antenna.radiowaves.left.and.right",
+        SessionType.Browser => "globe",
         _ => "terminal",
     };
 
@@ -52,16 +52,16 @@ public static class SessionIcons
     /// </summary>
     public static string TintKey(SessionType type) => type switch
     {
-        SessionType.Local => "Sys.Blue",
+        SessionType.Shell => "Sys.Blue",
         SessionType.Telnet => "Sys.Gray",
-        SessionType.RemoteDesktop => "Sys.Cyan",
-        SessionType.FreeRdp => "Sys.Purple",
-        SessionType.FileTransfer or SessionType.SharedFolder => "Sys.Orange",
-        SessionType.WindowsNetworkShare => "Sys.Yellow",
-        SessionType.SerialPort => "Sys.Brown",
-        SessionType.Xserver => "Sys.Green",
-        SessionType.RawPort => "Sys.Teal",
-        SessionType.Website => "Sys.Indigo",
+        SessionType.Rdp => "Sys.Cyan",
+        SessionType.Vnc => "Sys.Purple",
+        SessionType.Sftp or SessionType.Ftp => "Sys.Orange",
+        SessionType.S3 => "Sys.Yellow",
+        SessionType.Serial => "Sys.Brown",
+        SessionType.UserCommand => "Sys.Green",
+        SessionType.Mosh => "Sys.Teal",
+        SessionType.Browser => "Sys.Indigo",
         _ => "Sys.Gray",
     };
 
@@ -151,15 +151,15 @@ public static class SessionIcons
     /// </summary>
     public static string Glyph(SessionType type) => type switch
     {
-        SessionType.Local or SessionType.Xserver => "Console",
-        SessionType.Telnet or SessionType.Website => "Globe",
-        SessionType.RemoteDesktop => "Desktop",
-        SessionType.FreeRdp => "ScreenShare",
-        SessionType.FileTransfer => "FolderSync",
-        SessionType.SharedFolder => "FolderOutline",
-        SessionType.WindowsNetworkShare => "Cloud",
-        SessionType.SerialPort => "Plug",
-        SessionType.RawPort => "Cellular",
+        SessionType.Shell or SessionType.UserCommand => "Console",
+        SessionType.Telnet or SessionType.Browser => "Globe",
+        SessionType.Rdp => "Desktop",
+        SessionType.Vnc => "ScreenShare",
+        SessionType.Sftp => "FolderSync",
+        SessionType.Ftp => "FolderOutline",
+        SessionType.S3 => "Cloud",
+        SessionType.Serial => "Plug",
+        SessionType.Mosh => "Cellular",
         _ => "Console",
     };
 

@@ -305,11 +305,11 @@ namespace Priritro.App.UI
                     case SidebarSelectionAction.Open:
                         OpenSelection(sessions);
                         break;
-                    case SidebarSelectionAction.MoveToFolder:
+                    case SidebarSelectionAction.MoveTo:
                         // A move entry without a folder moves the sessions to the top level.
                         _store!.MoveSessions(ids.Select(i => i.ToString()), entry.Folder ?? "");
                         break;
-                    case SidebarSelectionAction.ToggleFavorite:
+                    case SidebarSelectionAction.ToggleFavorites:
                         _favorites!.Set(ids, !allFavorites);
                         break;
                     case SidebarSelectionAction.Export:

@@ -132,7 +132,7 @@ public partial class SettingsWindow : Window
         // formatted with the invariant culture so it equals the item tags built the same way.
         // Otherwise it is the mode keyword, which matches one of the four keyword items.
         var idleBox = Picker("IdleBox",
-            _settings.VaultLockMode == VaultLockMode.AfterInactivity
+            _settings.VaultLockMode == VaultLockMode.IdleMinutes
                 ? _settings.VaultIdleLockMinutes.ToString(inv) : _settings.VaultLockModeValue,
             v => _settings.VaultLockModeValue = v,
             [.. lockChoices]);

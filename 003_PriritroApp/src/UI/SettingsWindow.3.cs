@@ -38,7 +38,7 @@ public partial class SettingsWindow : Window
             case "user": _settings.DefaultUsername = value; break;
             case "idle":
                 // Setting idle minutes also switches the lock mode to inactivity.
-                _settings.VaultLockMode = VaultLockMode.InactivityMinutes;
+                _settings.VaultLockMode = VaultLockMode.IdleMinutes;
                 _settings.VaultIdleLockMinutes = int.Parse(value, number);
                 break;
             case "lock": _settings.VaultLockModeValue = value; break;

@@ -268,27 +268,27 @@ public partial class SettingsWindow
         // The chord label is reused by almost every message.
         var label = chord.Display;
 
-        // The message depends only on the refusal. For Duplicate, Assign must set Owner, because
+        // The message depends only on the refusal. For Conflict, Assign must set Owner, because
         // it is dereferenced without a check.
         _shortcutMessage = outcome.Refusal switch
         {
             ShortcutRefusal.None => null,
-            ShortcutRefusal.Unsupported =>
+            ShortcutRefusal.UnusableKey =>
                 L.T("Cette touche ne peut pas servir de raccourci."),
             ShortcutRefusal.NeedsModifier =>
                 action.Scope == ShortcutScope.Editor
                     ? L.T("Ajoutez Ctrl : une touche seule gênerait la saisie.")
                     : L.T("Ajoutez Ctrl et Maj : une touche seule gênerait la saisie."),
-            ShortcutRefusal.ReservedForText =>
+            ShortcutRefusal.ShellKey =>
                 L.F("Dans le terminal, %@ est envoyé au shell : utilisez Ctrl et Maj ensemble.", label),
-            ShortcutRefusal.LooksLikeAltGr =>
+            ShortcutRefusal.AltGr =>
                 L.F("%@ : Ctrl+Alt est la touche AltGr, qui tape @, # ou €. Utilisez Ctrl et Maj ensemble.", label),
             // Say what it is reserved for.
-            ShortcutRefusal.ReservedBySystem =>
+            ShortcutRefusal.Reserved =>
                 L.F("%@ est réservé par Windows ou par le texte (copier, coller, annuler…).", label),
-            ShortcutRefusal.ReservedByEditor =>
+            ShortcutRefusal.EditorFixed =>
                 L.F("%@ est un raccourci fixe de l'éditeur.", label),
-            ShortcutRefusal.Duplicate =>
+            ShortcutRefusal.Conflict =>
                 L.F("%@ est déjà utilisé par « %@ ». Retirez-le d'abord.",
                     label, outcome.Owner!.LocalizedLabel),
             _ => null,

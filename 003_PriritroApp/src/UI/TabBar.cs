@@ -158,7 +158,7 @@ public sealed class TabBar : Border
     // Falls back to the terminal symbol when the session's own has no glyph.
     private static string SymbolFor(Session? session)
     {
-        var symbol = session != null ? SessionIcons.Symbol(session) : SessionIcons.Symbol(SessionType.Terminal);
+        var symbol = session != null ? SessionIcons.Symbol(session) : SessionIcons.Symbol(SessionType.Shell);
         return SfSymbol.Exists(symbol) ? symbol : "terminal";
     }
 
@@ -173,7 +173,7 @@ public sealed class TabBar : Border
         var detached = terminal != null && IsDetachedTab(terminal);
         var tintKey = detached
             ? "Session.SecondaryText"
-            : session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Terminal);
+            : session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Shell);
         var content = new StackPanel
             { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         content.Children.Add(Res(new SfSymbol
@@ -267,7 +267,7 @@ public sealed class TabBar : Border
             if (!EndDrag(item)) select();
         };
         AttachDrag(item, key, terminal, label.Text, SymbolFor(session),
-                   session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Terminal));
+                   session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Shell));
         item.MouseUp += (_, e) => { if (e.ChangedButton == MouseButton.Middle) closeTab(); };
         var menu = new ContextMenu();
         // fillMenu runs again on every opening with the same menu, so it must cope with items it

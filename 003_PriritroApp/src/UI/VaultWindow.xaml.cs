@@ -492,7 +492,7 @@ public partial class VaultWindow : Window
         }
         catch (VaultUnlockException ex)
         {
-            if (ex.Failure == VaultUnlockFailure.WrongPassword)
+            if (ex.Failure == VaultUnlockFailure.WrongSecret)
             {
                 // Only a wrong password counts as a failed attempt. A vault modified on disk or an
                 // unreadable vault leaves the throttle untouched.
@@ -579,10 +579,10 @@ public partial class VaultWindow : Window
         {
             // Only a wrong key counts toward the throttle. A vault without a recovery key, or one
             // modified on disk, does not.
-            if (ex.Failure == VaultUnlockFailure.WrongPassword) _session.Throttle.RecordFailure();
+            if (ex.Failure == VaultUnlockFailure.WrongSecret) _session.Throttle.RecordFailure();
             ShowError(RecoverError, ex.Failure switch
             {
-                VaultUnlockFailure.WrongPassword => L.T("Cette clé de secours n'ouvre pas ce coffre."),
+                VaultUnlockFailure.WrongSecret => L.T("Cette clé de secours n'ouvre pas ce coffre."),
                 VaultUnlockFailure.NoRecoveryKey => L.T("Ce coffre n'a pas de clé de secours."),
                 _ => L.T("Le coffre a été modifié en dehors d'Priritro : ouverture refusée. Une copie de la version précédente est dans coffre.eukvault.bak."),
             });

@@ -19,17 +19,18 @@ public class VaultTests
     {
         using var folder = new TestVault();
         var id = Guid.NewGuid();
-        byte[] recovery;
+        char[] written;
         using (var vault = folder.Create(out var recoveryKey))
         {
-            recovery = recoveryKey.ReadOnlySpan.ToArray();
+            written = RecoveryKey.Encode(recoveryKey.ReadOnlySpan);
             recoveryKey.Dispose();
             PutNote(vault, id, "secret");
         }
 
         using (var vault = folder.Unlock())
             Assert.Equal("\"secret\"", NoteOf(vault, id));
-        using (var vault = Priritro.Core.Vault.Vault.UnlockWithRecoveryKey(folder.Path, recovery))
+        using var typed = RecoveryKey.Decode(new string(written).ToLowerInvariant().Replace('-', ' '))!;
+        using (var vault = Priritro.Core.Vault.Vault.UnlockWithRecoveryKey(folder.Path, typed.ReadOnlySpan))
             Assert.Equal("\"secret\"", NoteOf(vault, id));
         Assert.Equal(-1, File.ReadAllBytes(folder.Path).AsSpan().IndexOf("secret"u8));
     }
@@ -42,6 +43,9 @@ public class VaultTests
 
         var wrong = Assert.Throws<VaultUnlockException>(() => Priritro.Core.Vault.Vault.Unlock(folder.Path, "autre"u8));
         Assert.Equal(VaultUnlockFailure.WrongSecret, wrong.Failure);
+        var mistyped = RecoveryKey.Encode(new byte[32]);
+        mistyped[0] = mistyped[0] == '1' ? '2' : '1';
+        Assert.Null(RecoveryKey.Decode(mistyped));
         var wrongKey = Assert.Throws<VaultUnlockException>(() => Priritro.Core.Vault.Vault.UnlockWithRecoveryKey(folder.Path, new byte[32]));
         Assert.Equal(VaultUnlockFailure.WrongSecret, wrongKey.Failure);
     }
