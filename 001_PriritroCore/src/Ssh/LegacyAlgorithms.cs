@@ -160,11 +160,32 @@ public static partial class LegacyAlgorithms
         _ => SshClientSettings.LegacyServerHostKeyAlgorithms,
     };
 
+    /// <summary>
+    /// Options <c>-o</c> de ssh.exe qui ajoutent à son offre, catégorie par catégorie, les algorithmes
+    /// hérités retenus et les MAC réservés à ssh.exe (par exemple <c>-o KexAlgorithms=+diffie-hellman-group14-sha1</c>).
+    /// </summary>
+    public static List<string> SshExeOptions(IEnumerable<string> algorithms, IEnumerable<string> sshExeOnly)
+    {
+        var known = Sanitize(algorithms);
+        var macs = SanitizeSshExeOnly(sshExeOnly);
+        List<string> options = [];
+        foreach (var (label, names) in Categories)
+        {
+            List<string> chosen = [.. names.Where(known.Contains), .. label == "MACs" ? macs : []];
+            if (chosen.Count > 0)
+                options.AddRange(["-o", $"{label}=+{string.Join(",", chosen)}"]);
+        }
+        return options;
+    }
+
     /// <summary>Ligne récapitulative, communs à l'approbation Tmds et au prompt ssh.exe.</summary>
     public static string Line(System.Collections.Generic.IEnumerable<string> algorithms) =>
         L.F("Ce serveur n'accepte que d'anciens algorithmes (%@) : connexion faite avec eux.",
             string.Join(", ", Sanitize(algorithms)));
 }
+
+/// <summary>La catégorie d'algorithmes que ssh.exe refuse au serveur.</summary>
+public enum SshExeCategory { KeyExchange, HostKey, Cipher, Mac }
 
 /// <summary>
 /// Résultat interne du parseur ssh.exe : <see cref="Offered"/> (les jetons du message, filtrés) et
