@@ -7,6 +7,11 @@ namespace Priritro.Core.Plus;
 /// <summary>A failure that must be shown to the user.</summary>
 public sealed class PlusLicenseException : Exception
 {
+    public PlusLicenseException(PlusLicenseErrorKind kind) : base(Describe(kind))
+    {
+        Kind = kind;
+    }
+
     /// <summary>
     /// Lets a caller branch on the kind of failure without parsing the localized message.
     /// </summary>

@@ -10,6 +10,11 @@ namespace Priritro.Core.Updates;
 /// </summary>
 public sealed class UpdateException : Exception
 {
+	public UpdateException(UpdateErrorKind kind, string? reason = null) : base(Describe(kind, reason))
+	{
+		Kind = kind;
+	}
+
 	public UpdateErrorKind Kind { get; }
 
 	/// <summary>

@@ -181,6 +181,18 @@ public sealed class UpdateChecker
         return UpdateRules.Requirement(feed, CurrentVersion, stale, _highest?.Feed.ObsoleteUpTo).Required;
     }
 
+    /// The archive is taken only from the update server itself: a reply that came from another
+    /// scheme, host or port is refused before its body is read.
+    internal static void RequireUpdateServer(HttpResponseMessage response, Uri? apiBase)
+    {
+        var from = response.RequestMessage?.RequestUri;
+        if (apiBase is null || from is null || !UpdateConfig.IsAllowed(from)
+            || Uri.Compare(from, apiBase, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+        {
+            throw UpdateInstallException.Download(L.T("l'archive ne vient pas du serveur de mises à jour"));
+        }
+    }
+
     /// A reason, not only a code: "insecure connection" or "server unreachable"
     /// tells a user whether the problem lies with the network or the server.
     internal static string NetworkReason(HttpRequestException e)
