@@ -178,7 +178,7 @@ public sealed class UpdateChecker
     private RequiredUpdate? Decide(UpdateFeed feed)
     {
         var stale = _highest is { } h ? UpdateRules.Requirement(h.Feed, CurrentVersion) : null;
-        return UpdateRules.Requirement(feed, CurrentVersion, stale, _highest?.Feed.ObsoleteUpTo).Required;
+        return UpdateRules.Requirement(feed, CurrentVersion, stale, _highest?.Feed.ObsoleteUpTo).Requirement;
     }
 
     /// The archive is taken only from the update server itself: a reply that came from another
