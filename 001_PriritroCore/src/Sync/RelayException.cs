@@ -30,7 +30,7 @@ public sealed class RelayException(RelayErrorKind kind, RelayNetworkFailure? net
 		Priritro.Core.Relay.RelayFailure.Make(this, Priritro.Core.Relay.RelayContext.Sync).Message;
 
 	/// <summary>Problème du relais équivalent, quand l'erreur vient de là.</summary>
-	public (RelayProblem Problem, string Code)? RelayProblem => Kind switch
+	public (RelayProblem Problem, string DebugCode)? RelayProblem => Kind switch
 	{
 		RelayErrorKind.NotConfigured => (global::Priritro.Core.Relay.RelayProblem.NotConfigured, "not_configured"),
 		RelayErrorKind.Offline => (Network is { NoInternet: true } ? global::Priritro.Core.Relay.RelayProblem.NoNetwork : global::Priritro.Core.Relay.RelayProblem.Offline,

@@ -13,6 +13,12 @@ public sealed class SyncSetupException(
     SyncSetupErrorKind kind, RelayFailure failure, SyncKeyError? keyError = null)
     : Exception(kind is SyncSetupErrorKind.Rejected ? (failure.Message ?? "refus") : kind.ToString())
 {
+    public SyncSetupException(SyncSetupErrorKind kind, SyncKeyError? keyError = null, RelayFailure? Fault = null)
+        : this(kind, Fault ?? (kind is SyncSetupErrorKind.PlusRequired ? SyncController.PlusRequiredFailure
+            : RelayFailure.Plain(kind.ToString(), "setup:" + kind)), keyError)
+    {
+    }
+
     public SyncSetupErrorKind Kind { get; } = kind;
 
     public SyncKeyError? KeyError { get; } = keyError;

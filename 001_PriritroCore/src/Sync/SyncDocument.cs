@@ -34,14 +34,26 @@ public sealed record SyncDocument
 /// <summary>
 /// The fault when a sync file cannot be read.
 /// </summary>
-public sealed class SyncFileException : Exception
+public sealed class SyncFileException(SyncFileErrorKind kind, string detail = "", int version = 0)
+    : Exception(kind.ToString())
 {
     /// <summary>What was wrong with the file.</summary>
-    public SyncFileErrorKind Kind { get; }
+    public SyncFileErrorKind Kind { get; } = kind;
 
     /// <summary>Extra detail where the kind alone does not say enough.</summary>
-    public string Detail { get; }
+    public string Detail { get; } = detail;
 
     /// <summary>The file's version.</summary>
-    public int Version { get; }
+    public int Version { get; } = version;
+
+    /// <summary>The issue a pass reports for the file.</summary>
+    public SyncIssue.IssueKind Reason => Kind switch
+    {
+        SyncFileErrorKind.OtherKey => SyncIssue.IssueKind.OtherKey,
+        SyncFileErrorKind.Damaged => SyncIssue.IssueKind.Damaged,
+        SyncFileErrorKind.NewerFormat => SyncIssue.IssueKind.NewerFormat,
+        SyncFileErrorKind.TooLarge => SyncIssue.IssueKind.TooLarge,
+        SyncFileErrorKind.InvalidContent => SyncIssue.IssueKind.Invalid,
+        _ => SyncIssue.IssueKind.Unreadable,
+    };
 }

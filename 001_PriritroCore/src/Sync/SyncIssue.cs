@@ -26,6 +26,9 @@ public sealed record SyncIssue(
         /// <summary>Le dépôt ne liste plus de fichiers alors que cet appareil y avait
         /// publié dans cette boîte.</summary>
         BoxEmptied,
+
+        /// <summary>Le fichier dépasse la taille lue par un passage.</summary>
+        TooLarge,
     }
 
     /// <summary>

@@ -5,9 +5,9 @@ using System.Text;
 
 namespace Priritro.Core.Sync
 {
-    public sealed class SyncKeyFormatException : Exception
+    public sealed class SyncKeyFormatException(SyncKeyError error) : Exception(error.ToString())
     {
-        public SyncKeyError Error { get; }
+        public SyncKeyError Error { get; } = error;
     }
 
     /// <summary>Codage affichable de la clé de synchro : Crockford en base 32 avec 14 groupes de

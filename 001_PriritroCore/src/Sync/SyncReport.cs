@@ -15,6 +15,10 @@ public sealed class SyncReport
     public int Removed { get; set; }
     public int PendingDeletions { get; set; }
     public bool Published { get; set; }
+    /// <summary>Trop de suppressions à la fois : rien n'a été publié, elles attendent une confirmation.</summary>
+    public bool WithheldDeletions { get; set; }
+    /// <summary>La boîte a été vidée : rien n'a été publié, le contenu attend une confirmation.</summary>
+    public bool WithheldContent { get; set; }
     /// <summary>
     /// Conflicts and Devices can be replaced as a whole. Issues, Rejected and HostKeyMismatches are
     /// get-only, so callers add to the existing lists.

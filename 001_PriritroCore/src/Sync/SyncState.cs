@@ -200,9 +200,9 @@ public abstract class SyncPassAbortingException : Exception
 
 /// <summary>A storage fault seen while a sync pass worked on the sync folder;
 /// <see cref="Kind"/> tells which kind.</summary>
-public sealed class SyncStorageException : Exception
+public sealed class SyncStorageException(SyncStorageErrorKind kind) : Exception(kind.ToString())
 {
-    public SyncStorageErrorKind Kind { get; }
+    public SyncStorageErrorKind Kind { get; } = kind;
 }
 
 /// <summary>In-memory storage — for headless/test callers that don't want a vault.</summary>
