@@ -545,7 +545,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
             // is tried once, compared case-insensitively.
             var extraKeys = ExtraIdentityFiles
                 .Where(p => known.Add(p))
-                .Select(p => (Credential)new PrivateKeyCredential(p,
+                .Select(p => (Tmds.Ssh.Credential)new PrivateKeyCredential(p,
                     () => AskPassphrase(attempt, p), true, p))
                 .ToList();
             credentials.InsertRange(insertAt < 0 ? 0 : insertAt + 1, extraKeys);
