@@ -26,7 +26,7 @@ internal sealed class CappedFtpClient(string host, string user, string pass, int
     /// </summary>
     public async Task<List<FtpListItem>> CappedListingAsync(string path, int maximumEntries, CancellationToken token)
     {
-        var machine = HasFeature(FtpCapability.MLSD);
+        var machine = HasFeature(FtpCapability.MLST);
         var command = (machine ? "MLSD " : "LIST -a ") + path;
         await SetDataTypeNoLockAsync(Config.ListingDataType, token);
         var raw = new MemoryStream();

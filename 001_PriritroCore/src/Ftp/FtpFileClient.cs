@@ -175,6 +175,8 @@ namespace Priritro.Core.Ftp
         private sealed partial class EarlyRefusalException : Exception
         {
             public SftpException Translated { get; }
+
+            public EarlyRefusalException(SftpException translated) : base(translated.Message, translated) => Translated = translated;
         }
 
         /// <summary>
@@ -212,7 +214,7 @@ namespace Priritro.Core.Ftp
                 // Passive mode, PASV.
                 DataConnectionType = FtpDataConnectionType.PASV,
                 // Listing lines and names are taken as the server sends them.
-                SanitizeMode = FtpSanitize.None,
+                SanitizeMode = FtpSanitize.Disabled,
                 SanitizeUrlEncoding = false,
                 RetryAttempts = 1,
                 SocketKeepAlive = true,
@@ -420,7 +422,7 @@ namespace Priritro.Core.Ftp
         private async Task<T> Use<T>(Func<AsyncFtpClient, Task<T>> operation, string? path, CancellationToken token)
         {
             if (_closed)
-                throw new SftpClosedException("", external: false);
+                throw new SftpClosedException("", sftp: false);
             // A slot is taken before renting and released in the finally. If the wait itself is
             // cancelled, no slot was taken and none is released.
             await _slots.WaitAsync(token);
@@ -536,7 +538,7 @@ namespace Priritro.Core.Ftp
             for (var x = e; x is not null; x = x.InnerException)
             {
                 if (x is FtpSecurityNotAvailableException or AuthenticationException)
-                    return new SftpClosedException(Localization.L.T("connexion chiffrée impossible (certificat ou protocole non accepté par le serveur)"), external: false);
+                    return new SftpClosedException(Localization.L.T("connexion chiffrée impossible (certificat ou protocole non accepté par le serveur)"), sftp: false);
                 switch (x)
                 {
                     // The server refuses the username/password: retrying with the same
@@ -731,7 +733,7 @@ namespace Priritro.Core.Ftp
                 : item.Type is FtpObjectType.Link ? 0xA000u : 0x8000u;
             // The fallbacks are 0x1ED (0755) for directories and 0x1A4 (0644) for everything else.
             uint permission = item.Chmod > 0 && OctalDigits(item.Chmod) is { } m ? m
-                : item.Type == FtpObjectType.Directory ? 0x1ED : 0x1A4;
+                : item.Type == FtpObjectType.Directory ? 0x1EDu : 0x1A4u;
             // Directories report no size, and a negative size means unknown.
             ulong? size = item.Type != FtpObjectType.Directory && item.Size >= 0 ? (ulong)item.Size : null;
             // The time is taken as UTC. Years up to 1970 and from 9999 give no time, and the

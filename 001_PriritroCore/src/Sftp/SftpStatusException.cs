@@ -7,7 +7,7 @@ namespace Priritro.Core.Sftp;
 /// dossier introuvable » plutôt que « no such file »).
 /// </summary>
 public sealed class SftpStatusException(
-    uint code, string message, string language, string? path) : SftpException(Describe(code, message, path))
+    uint code, string message, string? path) : SftpException(Describe(code, message, path))
 {
     /// <summary>Code d'erreur SFTP (<c>SSH_FX_*</c>).</summary>
     public uint Code { get; } = code;
