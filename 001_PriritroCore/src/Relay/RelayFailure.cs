@@ -91,7 +91,7 @@ public sealed record RelayFailure(
     /// problem without its own arm, Conflict included, gets the sentence about another device
     /// writing at the same time.
     /// </summary>
-    public static string MessageFor(RelayProblem problem, RelayContext context, TimeSpan? retryIn)
+    public static string MessageFor(RelayProblem problem, RelayContext context, TimeSpan? retryIn = null)
     {
         // Sync picks the sync wording. Every other context gets the team-vault wording for
         // PlusRequired, InvalidToken, TooLarge and QuotaExceeded.

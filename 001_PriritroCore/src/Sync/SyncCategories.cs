@@ -31,6 +31,11 @@ public sealed record SyncCategories
         _ => false,
     };
 
+    /// <summary>
+    /// A box with no file, or whose files hold no live item, is empty.
+    /// </summary>
+    public static bool BoxIsEmpty(IEnumerable<SyncItem> live, int files) => files == 0 || !live.Any();
+
     // Saved one category at a time, so every flag travels as its own
     // boolean rather than a list to reconcile.
     public SyncValue ToValue() => SyncValue.Object(

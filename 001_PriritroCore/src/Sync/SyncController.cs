@@ -99,7 +99,7 @@ public sealed class SyncController : IDisposable
 
     public static RelayFailure PlusRequiredFailure => new(RelayProblem.PlusRequired,
         RelayFailure.MessageFor(RelayProblem.PlusRequired, RelayContext.Sync),
-        RelayAction.OpenPlus, Retryable: false, Code: "plus_required");
+        RelayAction.OpenPlus, IsTransient: false, DebugCode: "plus_required");
 
     private void Raise() => Changed?.Invoke();
 
@@ -509,7 +509,7 @@ public sealed class SyncController : IDisposable
     private void ShowActionFailure(Exception error)
     {
         var fault = FailureFor(error);
-        RelayLog.Record(fault, RelayContext.Sync, occurrences: 1);
+        RelayLog.Record(fault, RelayContext.Sync, consecutive: 1);
         if (fault.IsTransient)
             SetStatus(LastSync is null ? SyncStatusKind.NeverSynced : SyncStatusKind.UpToDate);
         else

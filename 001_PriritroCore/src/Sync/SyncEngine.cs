@@ -157,7 +157,7 @@ public sealed class SyncEngine
             // Files over 64 MiB are reported but never downloaded.
             if (file.Size > 67108864L)
             {
-                report.Issues.Add(new SyncIssue(file.Name, "", SyncIssue.IssueKind.TooLarge, "", file.Size));
+                report.Issues.Add(new SyncIssue(file.Name, "", SyncIssue.IssueKind.TooLarge, "", (int)Math.Min(file.Size, int.MaxValue)));
                 continue;
             }
             // Files whose names do not map to a device id are skipped without an issue.
@@ -249,7 +249,36 @@ public sealed class SyncEngine
             decoded.Where(d => d.Header.DeviceHex == State.DeviceId).Select(d => d.Header.Counter).Append(0UL).Max());
 
         // This device's own file takes part in the merge like any peer's file.
-        SyncMerge.Result merged = SyncMerge.Merge(decoded.Select(d => d.Document));
+        List<SyncItem> candidates = decoded.SelectMany(d => d.Document.Items).ToList();
+        IReadOnlyDictionary<string, SyncItem> remote = SyncMerge.Merge(candidates).Winners;
+        // --- local changes since the ledger become this device's candidates ---------
+        ulong next = NextCounter(State.Counter);
+        IReadOnlyDictionary<string, SyncLocalEntry> locals = _data.Collect(Categories, Hasher);
+        foreach ((string id, SyncLocalEntry local) in locals)
+        {
+            SyncLedgerEntry? known = State.Ledger.GetValueOrDefault(id);
+            SyncItem? previous = remote.GetValueOrDefault(id);
+            // Held for approval, or unknown to the ledger but already in the box: the box's
+            // version is taken, as on a device that just joined.
+            if (State.Pending.ContainsKey(id) || (known == null && previous != null))
+                continue;
+            if (known is { Deleted: false } && known.Hash == local.Hash)
+            {
+                // Unchanged here: sent again as it was only when the box no longer holds it
+                // (a new key, or a box emptied and republished).
+                if (previous == null)
+                    candidates.Add(new SyncItem(id, local.Type, known.Modified, known.Counter, known.Device, false, local.Data));
+                continue;
+            }
+            long? before = Math.Max(known?.Modified ?? 0L, previous?.Modified ?? 0L);
+            candidates.Add(new SyncItem(id, local.Type, NextModified(nowMs, before), next, State.DeviceId, false,
+                PreservingUnknownFields(local.Data, local.Type, previous?.Data)));
+        }
+        // What the ledger holds as here and is gone from the local data was deleted here.
+        foreach ((string id, SyncLedgerEntry known) in State.Ledger)
+            if (!known.Deleted && known.Hash != null && !locals.ContainsKey(id) && Categories.Includes(known.Type))
+                candidates.Add(new SyncItem(id, known.Type, NextModified(nowMs, known.Modified), next, State.DeviceId, true));
+        SyncMerge.Result merged = SyncMerge.Merge(candidates);
 
         // Dismissals and pending repairs only live as long as the value they were recorded against.
         State.Declined = State.Declined
@@ -277,12 +306,15 @@ public sealed class SyncEngine
         if (!allowMassDeletion && ExceedsDeletionBudget(State.DeletionLog.Count, added, State.Ledger.Count))
         {
             report.WithheldDeletions = true;
+            report.PendingDeletions = added;
             SaveState();
             return report;
         }
-        if (!allowMassDeletion && HoldsBackWhenBoxEmptied
+        // Only a device that has published in this box can find it emptied.
+        if (!allowMassDeletion && HoldsBackWhenBoxEmptied && !_republishAllowed && State.Counter > 0
             && SyncCategories.BoxIsEmpty(merged.Winners.Values.Where(i => !i.Deleted), decoded.Count))
         {
+            report.Issues.Add(new SyncIssue("", null, SyncIssue.IssueKind.BoxEmptied));
             report.WithheldContent = true;
             SaveState();
             return report;
@@ -290,14 +322,34 @@ public sealed class SyncEngine
 
         // --- publish ----------------------------------------------------------------
         List<SyncItem> items = merged.Winners.Values
-            .Where(i => !i.Deleted || !(i.Modified < nowMs - TombstoneRetention)).ToList();
-        ulong counter = NextCounter(State.Counter);
-        byte[] written = SyncFileCodec.Encode(Key, State.DeviceId, State.DeviceName, _platform, _appLabel,
-            counter, nowMs, items);
-        // The write comes before any state change. If it throws, nothing is saved and the next
-        // pass reuses the same counter.
-        await _storage.WriteAsync(ownName, written, cancel);
-        State.Counter = counter;
+            .Where(i => !i.Deleted || !(i.Modified < nowMs - TombstoneRetention))
+            .OrderBy(i => i.Id, StringComparer.Ordinal).ToList();
+        ulong counter = next;
+        // The own file is rewritten when its content changed, or when it is older than the
+        // refresh interval.
+        string digest = Hasher.Digest(items);
+        Decoded? own = decoded.FirstOrDefault(d => d.Header.DeviceHex == State.DeviceId);
+        bool current = own != null && digest == State.LastWrittenDigest
+            && (RefreshInterval is not { } refresh || nowMs - own.Header.WrittenAt < refresh);
+        if (!current)
+        {
+            byte[] written = SyncFileCodec.Encode(new SyncDocument
+            {
+                Device = new SyncDeviceInfo(State.DeviceId, State.DeviceName, _platform, _appLabel),
+                Counter = counter,
+                Written = nowMs,
+                Seen = new Dictionary<string, ulong>(State.LastSeen),
+                Items = items,
+            }, Key);
+            // The write comes before any state change. If it throws, nothing is saved and the next
+            // pass reuses the same counter.
+            await _storage.WriteAsync(written, ownName, cancel);
+            State.Counter = counter;
+            State.LastWrittenDigest = digest;
+            report.Published = true;
+        }
+        _republishAllowed = false;
+        ApplyWinners(merged, locals, nowMs, report);
         State.DeletionLog.AddRange(Enumerable.Repeat(nowMs, added));
         // This device's own id never enters LastSeen, so its own older file is never rejected as a
         // rollback.
@@ -306,12 +358,13 @@ public sealed class SyncEngine
             State.LastSeen[d.Header.DeviceHex] = d.Header.Counter;
             State.LastSeenFileHash[d.Header.DeviceHex] = d.Hash;
         }
-        State.LastSyncAt = nowMs;
-        report.Published = true;
+        State.LastSyncAt = DateTimeOffset.FromUnixTimeMilliseconds(nowMs);
+        report.Conflicts = [.. merged.Conflicts];
         report.Devices = decoded
             .Select(d => new SyncDeviceSummary(d.Document.Device.Id, d.Document.Device.Name,
                 d.Document.Device.Platform, d.Document.Device.App, d.Header.Counter,
-                DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(d.Header.WrittenAt, 253402300799000L)), false))
+                DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(d.Header.WrittenAt, 253402300799000L)),
+                d.Header.DeviceHex == State.DeviceId))
             .OrderBy(d => d.IsThisDevice ? 0 : 1)
             .ThenBy(d => d.Name)
             .ToList();
@@ -330,7 +383,7 @@ public sealed class SyncEngine
         IReadOnlyDictionary<string, SyncLocalEntry> locals = _data.Collect(Categories, Hasher);
         foreach (SyncPendingApproval approval in approved)
         {
-            if (result.TryGetValue(approval.Id, out SyncApplyResult r) && r.Kind == SyncApplyResult.ResultKind.Applied)
+            if (result.TryGetValue(approval.Id, out SyncApplyResult r) && r.Kind == SyncApplyKind.Applied)
             {
                 State.Pending.Remove(approval.Id);
                 // The ledger takes the hash the local data now reports. If the item is absent
@@ -522,6 +575,69 @@ public sealed class SyncEngine
     };
 
     // --- merge and decode helpers -----------------------------------------------------
+
+    /// <summary>
+    /// Brings the local data to the merge winners, after a backup when sessions, folders,
+    /// credentials, macros or tunnels change, and records in the ledger what is now here.
+    /// </summary>
+    private void ApplyWinners(SyncMerge.Result merged, IReadOnlyDictionary<string, SyncLocalEntry> locals,
+        long nowMs, SyncReport report)
+    {
+        var changes = new List<SyncItem>();
+        var removals = new List<SyncItem>();
+        foreach (SyncItem winner in merged.Winners.Values)
+        {
+            SyncLocalEntry? local = locals.GetValueOrDefault(winner.Id);
+            // A dismissed value and one held for approval stay as they are here.
+            if (State.Declined.ContainsKey(winner.Id) || State.Pending.ContainsKey(winner.Id))
+                continue;
+            if (winner.Deleted)
+            {
+                if (local != null) removals.Add(winner);
+            }
+            else if (winner.Data is { } data && local?.Hash != Hasher.Hash(data))
+                changes.Add(winner);
+        }
+        IReadOnlyDictionary<string, SyncApplyResult> outcomes = new Dictionary<string, SyncApplyResult>();
+        if (changes.Count + removals.Count > 0)
+        {
+            if (changes.Concat(removals).Any(i => BackedUpTypes.Contains(i.Type)))
+            {
+                try { SyncBackup.Write(_data, BackupDirectory, DateTimeOffset.FromUnixTimeMilliseconds(nowMs), Hasher.KeyData); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { report.BackupFailed = true; }
+            }
+            // A credential deleted elsewhere keeps its secret here for SecretRetention.
+            outcomes = _data.Apply(changes, removals, Categories, null, retainSecrets: true);
+            locals = _data.Collect(Categories, Hasher);
+        }
+        foreach ((string id, SyncApplyResult result) in outcomes)
+        {
+            bool removal = removals.Any(r => r.Id == id);
+            switch (result.Kind)
+            {
+                case SyncApplyKind.Applied when removal:
+                    report.Removed++;
+                    if (merged.Winners[id].Type == "credential") State.RetainedSecrets[id] = nowMs;
+                    break;
+                case SyncApplyKind.Applied: report.Applied++; break;
+                case SyncApplyKind.Held when result.Approval is { } approval: State.Pending[id] = approval; break;
+                case SyncApplyKind.Proposed: report.ProposedHostKeys++; break;
+                case SyncApplyKind.HostKeyMismatch: report.HostKeyMismatches.Add(result.Text ?? id); break;
+            }
+        }
+        foreach ((string id, long at) in State.RetainedSecrets.ToList())
+            if (at < nowMs - SecretRetention && Guid.TryParse(id, out Guid credential))
+            {
+                _data.Credentials.PurgeSecret(credential);
+                State.RetainedSecrets.Remove(id);
+            }
+        // The ledger takes every winner with the hash of what is here now; a held value keeps
+        // its entry until it is approved.
+        foreach (SyncItem winner in merged.Winners.Values)
+            if (!State.Pending.ContainsKey(winner.Id))
+                State.Ledger[winner.Id] = new SyncLedgerEntry(winner.Type, winner.Modified, winner.Counter,
+                    winner.Device, winner.Deleted, locals.GetValueOrDefault(winner.Id)?.Hash);
+    }
 
     private sealed record Decoded(
         string Name, string Hash, SyncFileCodec.Header Header, SyncDocument Document);

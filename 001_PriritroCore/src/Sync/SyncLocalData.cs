@@ -335,7 +335,7 @@ public sealed class SyncLocalData(
                             var pending = new SyncPendingApproval(item.Id, item.Type, session.DisplayName, risks, item);
                             confirmed.LastUsed = existing?.LastUsed;
                             sessionUpserts.Add(confirmed);
-                            outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Pending: pending);
+                            outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Approval: pending);
                             break;
                         }
                     }
@@ -451,7 +451,7 @@ public sealed class SyncLocalData(
                         var pending = new SyncPendingApproval(item.Id, item.Type, tunnel.DisplayName, risks, item);
                         // While held, the hardened copy is stored, not the received tunnel.
                         Tunnels.Upsert(full);
-                        outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Pending: pending);
+                        outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Approval: pending);
                         break;
                     }
                     Tunnels.Upsert(tunnel);
@@ -531,7 +531,7 @@ public sealed class SyncLocalData(
                     // Macro liée à une session et modifiée (ADR 0037) : la version actuelle
                     // est gardée tant que l'utilisateur ne confirme pas.
                     string who = string.Join(", ", attached.Take(3).Select(s => s.DisplayName));
-                    outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Pending: new SyncPendingApproval(
+                    outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Approval: new SyncPendingApproval(
                         item.Id, item.Type, macro.Name, [
                             L.F("macro rejouée à l'ouverture de « %@ » : son contenu changerait (%@)", who, steps),
                         ], item));
@@ -541,7 +541,7 @@ public sealed class SyncLocalData(
                 if (!approved.Contains(item.Id) && existing is not null &&
                     !Equals(SyncValue.Parse(existing.ToJson())["steps"], SyncValue.Parse(macro.ToJson())["steps"]))
                 {
-                    outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Pending: new SyncPendingApproval(
+                    outcomes[item.Id] = new SyncApplyResult(SyncApplyKind.Held, Approval: new SyncPendingApproval(
                         item.Id, item.Type, macro.Name,
                         [L.F("le contenu de cette macro changerait et serait tapé dans votre terminal à son lancement (%@)", steps)], item));
                     continue;
@@ -614,7 +614,7 @@ public sealed class SyncLocalData(
                         sshProposals.Propose(Entry) ? SyncApplyResult.Proposed : SyncApplyResult.Skipped,
                     SyncKnownHosts.Outcome.Unchanged => SyncApplyResult.Skipped,
                     SyncKnownHosts.Outcome.Mismatch =>
-                        new SyncApplyResult(SyncApplyKind.HostKeyMismatch, Host: Entry.Host),
+                        new SyncApplyResult(SyncApplyKind.HostKeyMismatch, Text: Entry.Host),
                     _ => SyncApplyResult.Rejected("empreinte SSH refusée par les contrôles de sécurité"),
                 };
             }
@@ -742,7 +742,7 @@ public sealed class SyncLocalData(
         // left in place.
         if (s3Pins.All().TryGetValue(host, out string? known))
             return known == fingerprint ? SyncApplyResult.Skipped
-                : new SyncApplyResult(SyncApplyKind.HostKeyMismatch, Host: host);
+                : new SyncApplyResult(SyncApplyKind.HostKeyMismatch, Text: host);
         return s3Proposals.Propose(host, fingerprint) ? SyncApplyResult.Proposed : SyncApplyResult.Skipped;
     }
 }
