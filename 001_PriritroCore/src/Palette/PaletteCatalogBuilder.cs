@@ -79,15 +79,15 @@ public static class PaletteCatalogBuilder
             "list.bullet.rectangle.fill", "Sys.Gray", viewGroup, ["panneau", "sessions", "fichiers", "sidebar"], ShortcutAction.ToggleSidebar);
         // Home and LockVault carry their own families instead of viewGroup, even though they are
         // listed among the presentation rows.
-        Lin(PaletteAction.Home, L.T("Accueil"), "house.fill", "Sys.Gray", L.T("Onglets"), ["reprendre", "favoris", "home"], ShortcutAction.Home);
+        Lin(PaletteAction.ShowHome, L.T("Accueil"), "house.fill", "Sys.Gray", L.T("Onglets"), ["reprendre", "favoris", "home"], ShortcutAction.Home);
         Lin(PaletteAction.LockVault, L.T("Verrouiller le coffre"), "lock.fill", "Sys.Gray", L.T("Coffre"), ["cadenas", "mot de passe maître", "lock", "vault"], ShortcutAction.LockVault);
 
         var helpGroup = L.T("Aide");
         Lin(PaletteAction.ShortcutsHelp, L.T("Raccourcis clavier"), "keyboard", "Sys.Blue", helpGroup, ["aide", "touches", "help", "shortcuts"]);
         Lin(PaletteAction.Welcome, L.T("Bienvenue dans Priritro…"), "sparkles.fill", "Sys.Blue", helpGroup, ["bienvenue", "premier lancement", "welcome"]);
         Lin(PaletteAction.About, L.T("À propos d'Priritro"), "info.circle", "Sys.Blue", helpGroup, ["version", "crédits", "about"]);
-        Lin(PaletteAction.CheckUpdates, L.T("Rechercher les mises à jour…"), "arrow.down.circle.fill", "Sys.Blue", helpGroup, ["version", "mise à jour"]);
-        Lin(PaletteAction.Plus, "Priritro+", "leaf.fill", "AccentColor", helpGroup, ["licence", "soutien"]);
+        Lin(PaletteAction.CheckForUpdates, L.T("Rechercher les mises à jour…"), "arrow.down.circle.fill", "Sys.Blue", helpGroup, ["version", "mise à jour"]);
+        Lin(PaletteAction.PlusPage, "Priritro+", "leaf.fill", "AccentColor", helpGroup, ["licence", "soutien"]);
 
         // ToolItem below is a local function, so it can be declared after the return and still
         // capture state.
@@ -130,10 +130,10 @@ public static class PaletteCatalogBuilder
         PaletteAction.ExportSessions => "exportSessions",
         PaletteAction.ToggleSplit => "split",
         PaletteAction.ToggleSidebar => "toggleSidebar",
-        PaletteAction.Home => "home",
+        PaletteAction.ShowHome => "home",
         PaletteAction.ShortcutsHelp => "shortcutsHelp",
-        PaletteAction.CheckUpdates => "checkUpdates",
-        PaletteAction.Plus => "plus",
+        PaletteAction.CheckForUpdates => "checkUpdates",
+        PaletteAction.PlusPage => "plus",
         PaletteAction.LockVault => "lockVault",
         PaletteAction.Welcome => "welcome",
         _ => "about",

@@ -94,11 +94,11 @@ public sealed class SessionBanner
             case SshShellNotice.SilenceOver:
                 ClearIf(BannerKind.Silence);
                 break;
-            case SshShellNotice.AgentWait:
-                Set(BannerKind.AgentWait, BannerTone.Neutral, text);
+            case SshShellNotice.AgentWaiting:
+                Set(BannerKind.AgentWaiting, BannerTone.Neutral, text);
                 break;
             case SshShellNotice.AgentWaitDone:
-                ClearIf(BannerKind.AgentWait);
+                ClearIf(BannerKind.AgentWaiting);
                 break;
             case SshShellNotice.Info:
                 Set(BannerKind.Info, BannerTone.Neutral, text, expiresAt: _clock.GetUtcNow() + InfoDuration);

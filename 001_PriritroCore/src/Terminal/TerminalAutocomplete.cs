@@ -181,7 +181,7 @@ public sealed class TerminalAutocomplete
         {
             return;
         }
-        var text = screen.ScreenText(screen.CursorY, 0, width, skipWideSpacers: true);
+        var text = screen.ScreenText(screen.CursorY, 0, width, trimRight: true);
         if (!TerminalPrompts.LooksLikeCommandPrompt(text))
         {
             return;
@@ -302,7 +302,7 @@ public sealed class TerminalAutocomplete
         {
             // The match is exact over the captured width; a prompt redrawn any other way no longer
             // matches.
-            if (screen.ScreenText(row, 0, prompt.Width, skipWideSpacers: true) == prompt.Text)
+            if (screen.ScreenText(row, 0, prompt.Width, trimRight: true) == prompt.Text)
             {
                 start = row;
                 break;
@@ -323,7 +323,7 @@ public sealed class TerminalAutocomplete
             {
                 continue;
             }
-            line.Append(screen.ScreenText(row, from, to, skipWideSpacers: false));
+            line.Append(screen.ScreenText(row, from, to, trimRight: false));
         }
         var filledToEdge = screen.PendingWrap || screen.RestOfLineIsEmpty();
         return (line.ToString(), filledToEdge);

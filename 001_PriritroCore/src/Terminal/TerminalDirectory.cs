@@ -72,7 +72,7 @@ public static class TerminalDirectory
         {
             return false;
         }
-        var text = screen.ScreenText(screen.CursorY, 0, screen.CursorX, skipWideSpacers: true);
+        var text = screen.ScreenText(screen.CursorY, 0, screen.CursorX, trimRight: true);
         return screen.RestOfLineIsEmpty() && TerminalPrompts.LooksLikeCommandPrompt(text);
     }
 }

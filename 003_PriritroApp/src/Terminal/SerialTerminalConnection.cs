@@ -78,7 +78,7 @@ public sealed class SerialTerminalConnection : ISessionTerminal
         // WriteInput drops input until this assignment, so nothing typed before the port opens is
         // queued.
         lock (_lock) _port = port;
-        Notice?.Invoke(SshShellNotice.Connected,
+        Notice?.Invoke(SshShellNotice.Info,
             L.F("%@ à %@ bauds", _portName, _baudRate.ToString()));
 
         try
@@ -99,7 +99,7 @@ public sealed class SerialTerminalConnection : ISessionTerminal
     void Fail(string message)
     {
         Error = message;
-        Notice?.Invoke(SshShellNotice.Closed, message);
+        Notice?.Invoke(SshShellNotice.Lost, message);
         Exit(1);
     }
 
@@ -145,7 +145,7 @@ public sealed class SerialTerminalConnection : ISessionTerminal
             if (_stop.IsCancellationRequested) return 1;
         }
         // Reached on end of stream or on an I/O error that was not caused by our own cancellation.
-        Notice?.Invoke(SshShellNotice.Closed,
+        Notice?.Invoke(SshShellNotice.Lost,
             L.F("Le port série %@ a été fermé (appareil débranché ?).", _portName));
         return 1;
     }

@@ -143,19 +143,19 @@ public sealed class SessionBannerBar : Border
         _detail.Text = banner.Detail.Length > 0 ? " " + banner.Detail : "";
         _text.SetResourceReference(TextBlock.ForegroundProperty, banner.Tone switch
         {
-            BannerTone.Refused => "Sys.RedBrush",
+            BannerTone.Error => "Sys.RedBrush",
             _ => "Session.Text",
         });
         _icon.Symbol = banner.Tone switch
         {
             BannerTone.Warning => "exclamationmark.triangle.fill",
-            BannerTone.Refused => "exclamationmark.circle.fill",
+            BannerTone.Error => "exclamationmark.circle.fill",
             _ => "info.circle",
         };
         _icon.SetResourceReference(Shape.FillProperty, banner.Tone switch
         {
             BannerTone.Warning => "Sys.OrangeBrush",
-            BannerTone.Refused => "Sys.RedBrush",
+            BannerTone.Error => "Sys.RedBrush",
             _ => "Session.ToolIcon",
         });
 

@@ -47,7 +47,7 @@ public sealed class SshTerminalConnection : ISessionTerminal
             {
                 // The notice is raised only when at least one legacy algorithm was used.
                 if (ssh.LegacyAlgorithmsUsed is { Count: > 0 } legacy)
-                    Notice?.Invoke(SshShellNotice.OutdatedAlgorithms,
+                    Notice?.Invoke(SshShellNotice.Info,
                         Core.Ssh.LegacyAlgorithms.Line(legacy));
             });
         _shell.Output += OnShellOutput;
@@ -56,7 +56,7 @@ public sealed class SshTerminalConnection : ISessionTerminal
         _shell.Exited += code => Exited?.Invoke(code);
 
         void OnAgentWait(bool waiting, string comment) =>
-            Notice?.Invoke(waiting ? SshShellNotice.AgentWaiting : SshShellNotice.AgentDone,
+            Notice?.Invoke(waiting ? SshShellNotice.AgentWaiting : SshShellNotice.AgentWaitDone,
                 waiting ? AgentWaitText(comment) : "");
     }
 

@@ -116,7 +116,7 @@ public sealed class TelnetTerminalConnection : ISessionTerminal, ITerminalConnec
                 // nothing is announced.
                 if (progress != 0) return;
                 progress = 1;
-                Notice?.Invoke(SshShellNotice.Connecting, L.F("Connexion à %@…", $"{_host}:{_port}"));
+                Notice?.Invoke(SshShellNotice.Progress, L.F("Connexion à %@…", $"{_host}:{_port}"));
             }
         }, null, TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan);
 
@@ -128,7 +128,7 @@ public sealed class TelnetTerminalConnection : ISessionTerminal, ITerminalConnec
                 // afterwards stays silent.
                 var showed = progress == 1;
                 progress = 2;
-                if (showed) Notice?.Invoke(SshShellNotice.EndOfNotices, string.Empty);
+                if (showed) Notice?.Invoke(SshShellNotice.ProgressDone, string.Empty);
             }
         };
 

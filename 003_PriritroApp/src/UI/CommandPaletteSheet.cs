@@ -411,7 +411,7 @@ public sealed class CommandPaletteSheet : SheetContent {
     private void SetTrailing(TextBlock trailing, PaletteItem item, bool selected) {
         // Priority order is the open hint for a selected session row other than "quick", then the
         // bound shortcut's display text, then the item's own trailing text, then empty.
-        if (selected && item.Group == PaletteGroup.Session && item.Id != "quick") {
+        if (selected && item.Group == PaletteGroup.Sessions && item.Id != "quick") {
             trailing.Text = L.T("↩ ouvrir   Ctrl+↩ nouvel onglet");
             return;
         }

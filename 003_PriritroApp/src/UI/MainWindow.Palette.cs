@@ -177,7 +177,7 @@ public partial class MainWindow
                 ImportFlow.Fire(() => imports.RunAsync(ImportKind.Rdp));
                 break;
 
-            case PaletteAction.ImportEncrypted when imports is not null:
+            case PaletteAction.ImportArchive when imports is not null:
                 ImportFlow.Fire(imports.ImportArchiveAsync);
                 break;
 
@@ -185,7 +185,7 @@ public partial class MainWindow
                 ImportFlow.Fire(() => imports.ExportAsync(Store.Sessions, [.. Store.Folders]));
                 break;
 
-            case PaletteAction.ToggleMosaic:
+            case PaletteAction.ToggleSplit:
                 _split?.ToggleSplit();
                 break;
 
@@ -197,7 +197,7 @@ public partial class MainWindow
                 Select(null);
                 break;
 
-            case PaletteAction.Shortcuts:
+            case PaletteAction.ShortcutsHelp:
                 OpenSettingsPage(SettingsWindow.Section.Shortcuts);
                 break;
 
@@ -210,11 +210,11 @@ public partial class MainWindow
                 OpenPlus();
                 break;
 
-            case PaletteAction.LockNow:
+            case PaletteAction.LockVault:
                 OnLock(this, new RoutedEventArgs());
                 break;
 
-            case PaletteAction.ManageLicenses:
+            case PaletteAction.Welcome:
                 ShowWelcome();
                 break;
 
@@ -270,13 +270,13 @@ public partial class MainWindow
     /// </summary>
     public void OpenInMosaic(IReadOnlyList<Session> sessions)
     {
-        // Only terminal-capable types are kept, at most the capacity of the Quatre layout, in the
+        // Only terminal-capable types are kept, at most the capacity of the Grid layout, in the
         // order given. The first ToList fixes that list before any Open runs, and the final ToList
         // makes each Open run exactly once.
         var tabs = sessions
             .Where(s => s.Type is SessionType.Ssh or SessionType.Telnet or SessionType.Serial
                                   or SessionType.Mosh or SessionType.AppleTerminal)
-            .Take(MosaicLayouts.Capacity(MosaicLayout.Quatre))
+            .Take(MosaicLayouts.Capacity(MosaicLayout.Grid))
             .ToList()
             .Select(s => Open(s, focus: true))
             .OfType<TerminalTab>()
