@@ -1,0 +1,37 @@
+using Priritro.Core.Terminal;
+
+namespace Priritro.Core.Tests.Terminal;
+
+public class TerminalTextTests
+{
+    [Fact]
+    public void FindsLinksInOutputWithoutTrailingPunctuation()
+    {
+        var links = TerminalLinks.Find("docs at https://example.org/a?b=1. or www.example.net, done").ToList();
+
+        Assert.Equal(["https://example.org/a?b=1", "http://www.example.net"], links.Select(l => l.Url));
+        Assert.Equal("https://example.org/a?b=1", TerminalLinks.At("x https://example.org/a?b=1.", 5)?.Url);
+        Assert.True(TerminalLinks.OpensWithoutAsking("https://example.org"));
+        Assert.False(TerminalLinks.OpensWithoutAsking("file:///etc/passwd"));
+        Assert.False(TerminalLinks.IsOpenable("https://exa mple.org"));
+    }
+
+    [Theory]
+    [InlineData("[sudo] password for ann:", true)]
+    [InlineData("Contraseña: ", true)]
+    [InlineData("Enter PIN:", true)]
+    [InlineData("Verification code:", true)]
+    [InlineData("Postcode:", false)]
+    [InlineData("spinner:", false)]
+    [InlineData("Password saved.", false)]
+    public void DetectsPasswordPrompts(string line, bool secret)
+        => Assert.Equal(secret, TerminalPrompts.IsSecretPrompt(line));
+
+    [Fact]
+    public void TellsACommandPromptFromAQuestion()
+    {
+        Assert.True(TerminalPrompts.LooksLikeCommandPrompt("ann@host:~$ "));
+        Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Continue?"));
+        Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Password >"));
+    }
+}
