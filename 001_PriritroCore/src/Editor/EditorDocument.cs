@@ -12,6 +12,8 @@ public sealed class FileTooLargeException : IOException
     public long Size { get; }
     public long Limit { get; }
 
+    public FileTooLargeException(long size, long limit) : base(Describe(size)) => (Size, Limit) = (size, limit);
+
     /// <summary>
     /// Builds the user-facing text from the size alone, formatted in decimal units by ByteCount.
     /// </summary>
