@@ -1,3 +1,4 @@
+using Priritro.Core.Sessions;
 using Priritro.Core.Terminal;
 
 namespace Priritro.Core.Tests.Terminal;
@@ -33,5 +34,20 @@ public class TerminalTextTests
         Assert.True(TerminalPrompts.LooksLikeCommandPrompt("ann@host:~$ "));
         Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Continue?"));
         Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Password >"));
+    }
+
+    [Fact]
+    public void AnswersOnlyTheSessionsOwnPasswordPrompt()
+    {
+        var session = new Session { Host = " Web.example ", Username = "ann" };
+        session.Ssh.JumpHost = "bob@[::1]:2222, hop.example:22";
+        var rule = PasswordPromptRule.For(session);
+
+        Assert.Equal(["::1", "hop.example"], rule.JumpHosts);
+        Assert.True(rule.Matches("ann@web.example's password: "));
+        Assert.True(rule.Matches("(ann@WEB.example) Password:"));
+        Assert.False(rule.Matches("Ann@web.example's password:"));
+        Assert.False(rule.Matches("ann@hop.example's password:"));
+        Assert.False((rule with { Host = "hop.example" }).Matches("ann@hop.example's password:"));
     }
 }
