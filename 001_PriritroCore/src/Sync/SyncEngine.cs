@@ -588,8 +588,12 @@ public sealed class SyncEngine
         foreach (SyncItem winner in merged.Winners.Values)
         {
             SyncLocalEntry? local = locals.GetValueOrDefault(winner.Id);
-            // A dismissed value and one held for approval stay as they are here.
-            if (State.Declined.ContainsKey(winner.Id) || State.Pending.ContainsKey(winner.Id))
+            SyncLedgerEntry? known = State.Ledger.GetValueOrDefault(winner.Id);
+            // A dismissed value, one held for approval, and a version already dealt with here
+            // (applied, refused or skipped) stay as they are.
+            if (State.Declined.ContainsKey(winner.Id) || State.Pending.ContainsKey(winner.Id)
+                || (known != null && known.Modified == winner.Modified && known.Device == winner.Device
+                    && known.Deleted == winner.Deleted && known.Hash == local?.Hash))
                 continue;
             if (winner.Deleted)
             {
