@@ -11,7 +11,7 @@ namespace Priritro.Core.Sync;
 /// <summary>
 /// Sync storage on the relay: one opaque object per device under a shared box, addressed by the device id.
 /// </summary>
-public sealed class RelaySyncStorage : ISyncStorage
+public sealed class RelaySyncStorage : ISyncStorage, IDisposable
 {
     public string DisplayName
     {
