@@ -17,6 +17,14 @@ public sealed class TeamException : System.Exception
     /// <summary>Précision facultative sur l'erreur.</summary>
     public string? Detail { get; }
 
+    public TeamException(TeamError error, TeamInviteCodeError? code = null, string? detail = null)
+        : base(MessageOf(error, code))
+    {
+        Error = error;
+        Code = code;
+        Detail = detail;
+    }
+
     /// <summary>Message clair pour l'utilisateur, selon l'erreur et, pour une invitation, le défaut du code.</summary>
     public static string MessageOf(TeamError error, TeamInviteCodeError? code = null) => error switch
     {
@@ -50,4 +58,6 @@ public sealed class TeamException : System.Exception
 public sealed class TeamInviteCodeException : System.Exception
 {
     public TeamInviteCodeError Error { get; }
+
+    public TeamInviteCodeException(TeamInviteCodeError error) : base(error.ToString()) => Error = error;
 }

@@ -84,6 +84,10 @@ public static class TeamRights
 		_ => rights ?? Array.Empty<string>()
 	};
 
+	/// <summary>Les droits appliqués, en ensemble.</summary>
+	public static HashSet<string> Effective(TeamRole role, IReadOnlyList<string>? rights) =>
+		Of(role, rights).ToHashSet(StringComparer.Ordinal);
+
 	/// <summary>Ordre canonique, stable d'une clé à l'autre : le dossier doit signer pareil chez tout le monde.</summary>
 	public static List<string> Ordered(IEnumerable<string> rights)
 	{

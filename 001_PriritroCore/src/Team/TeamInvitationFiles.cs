@@ -47,6 +47,8 @@ public sealed class TeamJoinAnswerBody
 public sealed class TeamInvitationException : Exception
 {
     public TeamInvitationError Error { get; }
+
+    public TeamInvitationException(TeamInvitationError error) : base(error.ToString()) => Error = error;
 }
 
 /// <summary>

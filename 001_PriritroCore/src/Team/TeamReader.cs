@@ -98,7 +98,7 @@ public sealed partial class TeamReader
         // 1. Chain: walk version by version from the one every client
         //    starts from, and let authority move forward from there.
         // ---------------------------------------------------------------
-        var matrices = files.Where(f => f.File.Kind == TeamFileCodec.Kind.Members).ToList();
+        var matrices = files.Where(f => f.File.Kind == TeamFileKind.Members).ToList();
         // Returning null leaves the folder out of the result with no issue.
         if (matrices.Count == 0) return null;                   // no chain: incomplete sync
 
@@ -188,7 +188,7 @@ public sealed partial class TeamReader
                     continue;
                 }
                 var file = candidate.File;
-                var recipients = candidate.Ext.Envelopes.Select(entry => TeamHex.Encode(entry.Recip)).ToList();
+                var recipients = candidate.Ext.Envelopes.Select(entry => TeamHex.Encode(entry.Recipient)).ToList();
                 var previous = chain.Count > 0 ? chain[^1].Body : null;
                 // The pinned owner key is consulted only for version 1, where there is no previous
                 // body.
@@ -229,7 +229,7 @@ public sealed partial class TeamReader
                 var author = reader.Body.Member(candidate.File.AuthorHex);
                 if (author is null || !CanRemoveSomeone(author)) continue;
                 var proposedRecipients = candidate.Ext.Envelopes
-                    .Select(entry => TeamHex.Encode(entry.Recip)).ToList();
+                    .Select(entry => TeamHex.Encode(entry.Recipient)).ToList();
                 if (IsGenuineRemoval(candidate.File, proposedRecipients, observedMember, reader.Body))
                     return new TeamFolderOutcome.Revoked(folderId, reader.Body.Folder.Name);
                 // A next version that is signed but proves no removal is reported once as a
@@ -253,11 +253,11 @@ public sealed partial class TeamReader
         try
         {
             var ownEnvelope = TeamFileCodec.ParseMembersExtension(reader.File.Ext).Envelopes
-                .FirstOrDefault(e => TeamHex.Encode(e.Recip) == myId);
+                .FirstOrDefault(e => TeamHex.Encode(e.Recipient) == myId);
             // A default tuple with a null envelope means the head carries no envelope for the
             // reader.
-            if (ownEnvelope.Env != null)
-                keyring = TeamCrypto.Open(ownEnvelope.Env, reader.File.FolderId,
+            if (ownEnvelope.Envelope != null)
+                keyring = TeamCrypto.Open(ownEnvelope.Envelope, reader.File.FolderId,
                     reader.File.Epoch, identity.MemberId, identity.EncryptionSecret);
         }
         catch (Exception e) when (e is TeamFileException or TeamCryptoException) { }
@@ -712,7 +712,7 @@ public sealed partial class TeamReader
         (string, long)? result = null;
         foreach (var (name, file) in files)
         {
-            if (file.Kind != TeamFileCodec.Kind.Deletion) continue;
+            if (file.Kind != TeamFileKind.Deletion) continue;
             if (TeamFileCodec.ContentName(file.Raw) != name) { issues.Add(new(TeamIssueCode.Modified, name)); continue; }
             if (file.Ext.Length != 0) { issues.Add(new(TeamIssueCode.Malformed, name)); continue; }
             // A request under an older epoch is only listed as stale and raises no issue.
@@ -765,7 +765,7 @@ public sealed partial class TeamReader
         var segments = new Dictionary<string, List<Segment>>();
         foreach (var (name, file) in files)
         {
-            if (file.Kind != TeamFileCodec.Kind.Journal) continue;
+            if (file.Kind != TeamFileKind.Journal) continue;
             if (file.Ext.Length != 8) { issues.Add(new(TeamIssueCode.Malformed, name)); continue; }
             // The extension is two big-endian 32-bit values. Example: bytes 00 00 00 02 00 00 00
             // 05 give firstSeq 2 and count 5. firstSeq becomes the segment number, and a value

@@ -16,5 +16,10 @@ public enum TeamRole
 	Connect = 3,
 
 	/// <summary>Idem, sans mot de passe.</summary>
-	ConnectHidden = 4
+	ConnectHidden = 4,
+
+	/// <summary>Noms des mêmes profils fixes sous lesquels les règles de retrait les citent.</summary>
+	Viewer = Connect,
+	Reader = Connect,
+	Monitor = ConnectHidden
 }

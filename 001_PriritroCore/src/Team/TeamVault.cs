@@ -247,6 +247,11 @@ public sealed partial record TeamVault(ITeamStorage Storage, TeamIdentity Identi
             )
         );
 
+    // The rights a target holds once given these: in canonical order, keeping the rights this
+    // client does not know that the target already held.
+    private static List<string> RightsAfter(TeamMember target, IEnumerable<string> rights) =>
+        TeamRights.Ordered(rights.Concat((target.Rights ?? []).Where(r => !TeamRights.All.Contains(r))));
+
     // Sets the target's rights; the target becomes a member. Withdrawing a writing right
     // rotates the key.
     public async Task<TeamFolderState> SetRightsAsync(

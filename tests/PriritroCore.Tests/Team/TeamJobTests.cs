@@ -1,0 +1,115 @@
+using Priritro.Core.Team;
+
+namespace Priritro.Core.Tests.Team;
+
+/// <summary>
+/// The team jobs through TeamController, over the project's own in-memory relay. The licence gate
+/// stays in force: each controller is handed the test's own answer to it.
+/// </summary>
+public sealed class TeamJobTests
+{
+    private readonly MemoryTeamBoxes _relay = new();
+
+    private TeamController Person(string name)
+    {
+        var controller = new TeamController(new MemoryTeamSecrets(), new MemoryTeamPreferences(), () => true, _relay);
+        controller.EnsureIdentity(name);
+        return controller;
+    }
+
+    /// <summary>An owner with a team, and a second person who joined its folder with the invite code.</summary>
+    private async Task<(TeamController Owner, TeamController Bob, TeamSelection Mine, TeamSelection His)> TeamOfTwoAsync()
+    {
+        var owner = Person("Alice");
+        var mine = await owner.CreateTeamAsync("Ops", "Serveurs");
+        var invitation = owner.CreateInvitation(mine);
+        var bob = Person("Bob");
+        await bob.JoinTeamAsync(invitation.Display.ToLowerInvariant(), "Bob");
+        await owner.RefreshInvitationsAsync();
+        await bob.RefreshInvitationsAsync();
+        var team = Assert.Single(bob.Teams);
+        return (owner, bob, mine, new TeamSelection(team.Id, Assert.Single(team.Folders)));
+    }
+
+    [Fact]
+    public async Task CreateTeam_OwnsItsFirstFolder()
+    {
+        var owner = Person("Alice");
+        var selection = await owner.CreateTeamAsync("Ops", "Serveurs");
+
+        var folder = owner.Folder(selection);
+        Assert.Equal(("Serveurs", "Ops"), (folder.Meta.Name, folder.Meta.Team));
+        Assert.True(folder.IsOwner && folder.OwnerConfirmed);
+        Assert.Equal("folder-create", Assert.Single(folder.Journal).Payload.Action);
+    }
+
+    [Fact]
+    public async Task InviteAndJoin_WithTheCode()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+
+        Assert.Equal(mine.Folder, his.Folder);
+        var folder = bob.Folder(his);
+        Assert.Equal(("Bob", TeamRole.Member), (folder.Me.Name, folder.Role));
+        Assert.Equal([TeamRights.Connect], folder.Me.EffectiveRights);
+        Assert.True(folder.OwnerConfirmed);
+        Assert.Contains(owner.Arrivals, a => a.MemberName == "Bob");
+        Assert.True(owner.Invitations.Single().Used);
+    }
+
+    [Fact]
+    public async Task AddMemberAndChangeRights_ReachesTheMember()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+        var bobId = bob.Identity.MemberIdHex;
+
+        await owner.SetRightsAsync(bobId, [TeamRights.Connect, TeamRights.Create, TeamRights.Edit], mine);
+        await bob.RefreshAsync();
+        Assert.Equal([TeamRights.Connect, TeamRights.Create, TeamRights.Edit], bob.Folder(his).Me.Rights);
+
+        // Taking a writing right back turns the key and moves the folder to a new box.
+        var relay = owner.Folder(mine).Head.Relay;
+        await owner.SetRightsAsync(bobId, [TeamRights.Connect], mine);
+        await bob.RefreshAsync();
+        var folder = bob.Folder(his);
+        Assert.NotEqual(relay, folder.Head.Relay);
+        Assert.Equal(2, folder.Head.Epoch);
+        Assert.False(folder.Can(TeamRights.Edit));
+    }
+
+    [Fact]
+    public async Task LeaveFolder_DropsItHereAndTellsTheOwner()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+
+        await bob.LeaveFolderAsync(his);
+        await owner.RefreshAsync();
+
+        // The owner's refresh carries the exit out: Bob is removed and the key turned.
+        Assert.Empty(bob.Teams);
+        var folder = owner.Folder(mine);
+        Assert.Equal(["Alice"], folder.Members.Select(m => m.Name));
+        Assert.Equal(2, folder.Head.Epoch);
+        Assert.Equal(["leave/Bob", "member-remove/Alice", "rotate/Alice"],
+            folder.Journal.Skip(2).Select(e => e.Payload.Action + "/" + e.AuthorName));
+        Assert.Empty(folder.Issues);
+    }
+
+    [Fact]
+    public async Task ReadOnlyMember_WriteIsRefusedHereAndByTheReader()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+        await Assert.ThrowsAsync<TeamException>(() => bob.CreateSubfolderAsync("Prod", his));
+
+        // The same write forced past the client's own check is left out by every reader.
+        var state = bob.Folder(his);
+        state.Me = state.Me with { Rights = [.. TeamRights.All] };
+        var box = _relay.OpenBox(TeamHex.Decode(state.Head.Relay)!);
+        await new TeamVault(box, bob.Identity).CreateSubfolderAsync("Prod", state);
+        await owner.RefreshAsync();
+
+        var folder = owner.Folder(mine);
+        Assert.DoesNotContain("Prod", folder.FolderPaths);
+        Assert.Contains(folder.Issues, i => i.Code == TeamIssueCode.AuthorUnauthorized);
+    }
+}
