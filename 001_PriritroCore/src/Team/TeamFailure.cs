@@ -13,7 +13,7 @@ public static class TeamFailure
 	{
 		TeamException { Error: TeamError.NeedsLicense } =>
 			new(RelayProblem.PlusRequired,
-					RelayFailure.MessageFor(RelayProblem.PlusRequired, RelayContext.Team),
+					RelayFailure.MessageFor(RelayProblem.PlusRequired, RelayContext.Team, retryIn),
 					RelayAction.OpenPlus, false, "needs_license"),
 		TeamException te =>
 			RelayFailure.Plain(te.Message,
@@ -23,7 +23,7 @@ public static class TeamFailure
 		TeamFileNotFoundException =>
 			new(RelayProblem.NotFound,
 					RelayFailure.MessageFor(RelayProblem.NotFound, RelayContext.Team, retryIn),
-					IsTransient: true, Code: "not_found"),
+					Action: null, IsTransient: true, DebugCode: "not_found"),
 		_ => RelayFailure.Make(error, RelayContext.Team, retryIn)
 	};
 

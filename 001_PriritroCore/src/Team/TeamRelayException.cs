@@ -34,7 +34,7 @@ public sealed class TeamRelayException : Exception, IRelayProblemSource
     /// Any kind not listed falls to the last arm and is reported as a conflict with
     /// "etag_mismatch", so a new kind needs its own arm.
     /// </summary>
-    public (RelayProblem Kind, string? DebugCode)? RelayProblem => Kind switch
+    public (RelayProblem Problem, string DebugCode)? RelayProblem => Kind switch
     {
         TeamRelayErrorKind.NotConfigured => (Relay.RelayProblem.NotConfigured, "not_configured"),
         TeamRelayErrorKind.Offline => Network is { NoInternet: true }

@@ -1,3 +1,4 @@
+using Priritro.Core.Sessions;
 using Priritro.Core.Team;
 
 namespace Priritro.Core.Tests.Team;
@@ -111,5 +112,50 @@ public sealed class TeamJobTests
         var folder = owner.Folder(mine);
         Assert.DoesNotContain("Prod", folder.FolderPaths);
         Assert.Contains(folder.Issues, i => i.Code == TeamIssueCode.AuthorUnauthorized);
+    }
+
+    /// <summary>A session and its credential, shared by the owner; Bob is given the right to see passwords.</summary>
+    private static async Task<Session> ShareAsync(TeamController owner, TeamSelection mine, string bobId)
+    {
+        await owner.SetRightsAsync(bobId, [TeamRights.Connect, TeamRights.Passwords], mine);
+        var credential = new Credential { Name = "root", Username = "root" };
+        await owner.SaveCredentialAsync(credential, "s3cret", mine);
+        var session = new Session { Name = "web", Host = "web.example", CredentialId = credential.Id };
+        await owner.SaveSessionAsync(session, mine, "Prod");
+        return session;
+    }
+
+    [Fact]
+    public async Task SharedSessionAndCredential_AreReadBackByAnotherMember()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+        var session = await ShareAsync(owner, mine, bob.Identity.MemberIdHex);
+        await bob.RefreshAsync();
+
+        var item = Assert.Single(bob.Folder(his).Sessions);
+        Assert.Equal((session.Id, "web.example", "Prod"), (item.Id, item.Session.Host, item.Path));
+        var (credential, password) = bob.Login(item, his)!.Value;
+        Assert.Equal(("root", "s3cret"), (credential.Username, password));
+        Assert.Empty(credential.Extra ?? []);
+    }
+
+    [Fact]
+    public async Task TamperedFile_IsRejectedByTheReader()
+    {
+        var (owner, bob, mine, his) = await TeamOfTwoAsync();
+        var session = await ShareAsync(owner, mine, bob.Identity.MemberIdHex);
+        var box = _relay.Storage(TeamHex.Decode(owner.Folder(mine).Head.Relay)!);
+        var name = owner.Folder(mine).ItemFiles[session.Id.ToString("D")].Single();
+        // One byte of the ciphertext changed, the file stored under the name of its new content.
+        var data = box.Peek(name)!;
+        data[^(TeamFileCodec.SignatureLength + 1)] ^= 1;
+        await box.DeleteAsync(name);
+        await box.WriteAsync(data, TeamFileCodec.ContentName(data));
+
+        await bob.RefreshAsync();
+        var folder = bob.Folder(his);
+        Assert.Empty(folder.Sessions);
+        Assert.Single(folder.Credentials);
+        Assert.Contains(folder.Issues, i => i.Code == TeamIssueCode.Signature && i.File == TeamFileCodec.ContentName(data));
     }
 }
