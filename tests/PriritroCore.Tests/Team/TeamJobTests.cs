@@ -10,6 +10,7 @@ namespace Priritro.Core.Tests.Team;
 public sealed class TeamJobTests
 {
     private readonly MemoryTeamBoxes _relay = new();
+    private TeamInvitation _invitation = null!;
 
     private TeamController Person(string name)
     {
@@ -23,9 +24,9 @@ public sealed class TeamJobTests
     {
         var owner = Person("Alice");
         var mine = await owner.CreateTeamAsync("Ops", "Serveurs");
-        var invitation = owner.CreateInvitation(mine);
+        _invitation = owner.CreateInvitation(mine);
         var bob = Person("Bob");
-        await bob.JoinTeamAsync(invitation.Display.ToLowerInvariant(), "Bob");
+        await bob.JoinTeamAsync(_invitation.Display.ToLowerInvariant(), "Bob");
         await owner.RefreshInvitationsAsync();
         await bob.RefreshInvitationsAsync();
         var team = Assert.Single(bob.Teams);
@@ -157,5 +158,34 @@ public sealed class TeamJobTests
         Assert.Empty(folder.Sessions);
         Assert.Single(folder.Credentials);
         Assert.Contains(folder.Issues, i => i.Code == TeamIssueCode.Signature && i.File == TeamFileCodec.ContentName(data));
+    }
+
+    [Fact]
+    public async Task Invitation_ServesOnePersonOnly()
+    {
+        var (owner, _, mine, _) = await TeamOfTwoAsync();
+        var carol = Person("Carol");
+        await carol.JoinTeamAsync(_invitation.Code, "Carol");
+        await owner.RefreshInvitationsAsync();
+        await carol.RefreshInvitationsAsync();
+
+        Assert.Empty(carol.Teams);
+        Assert.True(Assert.Single(carol.PendingJoins).Refused);
+        Assert.Equal(["Alice", "Bob"], owner.Folder(mine).Members.Select(m => m.Name));
+    }
+
+    [Fact]
+    public async Task WrongCodesAndNoLicence_AreRefusedWithTheirReason()
+    {
+        var bob = Person("Bob");
+        var shortCode = await Assert.ThrowsAsync<TeamException>(() => bob.JoinTeamAsync("ABCD-EFG", "Bob"));
+        var badSymbol = await Assert.ThrowsAsync<TeamException>(() => bob.JoinTeamAsync("ABCD-EFGU", "Bob"));
+        Assert.Equal(TeamException.MessageOf(TeamError.InvitationCode, TeamInviteCodeError.NotEightCharacters), shortCode.Message);
+        Assert.NotEqual(shortCode.Message, badSymbol.Message);
+
+        var unlicensed = new TeamController(new MemoryTeamSecrets(), new MemoryTeamPreferences(), () => false, _relay);
+        var refused = await Assert.ThrowsAsync<TeamException>(() => unlicensed.CreateTeamAsync("Ops"));
+        Assert.Equal(TeamError.NeedsLicense, refused.Error);
+        Assert.Empty(_relay.BoxIds);
     }
 }
