@@ -37,7 +37,7 @@ public sealed class X11Server(IX11Process process, X11Authority authority, IX11S
 }
 
 /// <summary>
-/// The authority file of one display: a single MIT-MAGIC-COOKIE-1 entry for 127.0.0.1:N, with a
+/// The authority file of one display: a single MIT-MAGIC-COOKIE-1 entry for display N, with a
 /// fresh random cookie. Only the server and the clients Priritro starts are given its path.
 /// </summary>
 public sealed class X11Authority
@@ -68,10 +68,11 @@ public sealed class X11Authority
         using (var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             // Xauthority entry: family, address, display number, protocol name, data, each
-            // field but the family prefixed by its big-endian 16-bit length.
-            Span<byte> family = [0, 0];   // FamilyInternet
+            // field but the family prefixed by its big-endian 16-bit length. FamilyWild with no
+            // address: X clients map 127.0.0.1 to a local-host entry, which this one also matches.
+            Span<byte> family = [0xFF, 0xFF];
             file.Write(family);
-            Field(file, [127, 0, 0, 1]);
+            Field(file, []);
             Field(file, Encoding.ASCII.GetBytes(number.ToString(CultureInfo.InvariantCulture)));
             Field(file, Encoding.ASCII.GetBytes(CookieName));
             Field(file, cookie);
