@@ -33,6 +33,11 @@ public static class L
         return _english.TryGet(french, out var english) ? english : french;
     }
 
+    /// <summary>
+    /// One of two texts written in place, for those that hold a value and so cannot be table keys.
+    /// </summary>
+    public static string Pick(string french, string english) => IsFrench ? french : english;
+
     /// <summary>The text for <paramref name="french"/>, translated, then filled in with <paramref name="args"/>.</summary>
     public static string F(string french, params object[] args) => Format(T(french), args);
 

@@ -220,6 +220,10 @@ public sealed class AppSettings
     [JsonPropertyName("defaultUsername")]
     public string DefaultUsername { get; set; } = "";
 
+    /// <summary>Default user of cloud (S3) sessions; the settings window sets it with DefaultUsername.</summary>
+    [JsonPropertyName("defaultCloudUsername")]
+    public string DefaultCloudUsername { get; set; } = "";
+
     [JsonPropertyName("defaultAgentForwarding")]
     public bool DefaultAgentForwarding { get; set; } = true;
 

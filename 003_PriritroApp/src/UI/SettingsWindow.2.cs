@@ -80,9 +80,9 @@ public partial class SettingsWindow : Window
                    if (attempts is not null) attempts.Visibility = v ? Visibility.Visible : Visibility.Collapsed; },
             Priritro.Core.Localization.L.T("Seulement quand la connexion tombe (pas après « exit » ou Ctrl+D) : attente de 3, 5, 10 puis 15 s entre les essais, une touche annule."), name: "ReconnectSwitch"));
         attempts = connections.Add(Stepper(
-            () => Priritro.Core.Localization.L.Pick($"{_settings.ReconnectAttempts} tentatives", $"{_settings.ReconnectAttempts} attempts"),
-            () => _settings.ReconnectAttempts,
-            v => _settings.ReconnectAttempts = (int)v, 1, 20, "Attempts"));
+            () => Priritro.Core.Localization.L.Pick($"{_settings.AutoReconnectAttempts} tentatives", $"{_settings.AutoReconnectAttempts} attempts"),
+            () => _settings.AutoReconnectAttempts,
+            v => _settings.AutoReconnectAttempts = (int)v, 1, 20, "Attempts"));
         // Initial visibility of the attempts stepper mirrors the reconnect setting; afterwards
         // only the switch changes it.
         attempts.Visibility = _settings.AutoReconnect
