@@ -288,7 +288,7 @@ public partial class MainWindow : Window
         if (effective.Type == SessionType.Shell)
             return AddTab(effective.TabTitle, effective, SshLaunch.LocalShell, null);
 
-        if (effective.Type == SessionType.Telnet)
+        if (effective.Type is SessionType.Telnet or SessionType.Serial)
             return OpenDirect(effective, credential);
 
         // A serial port asks for no password.
