@@ -23,7 +23,7 @@ public static class QuickConnectSyntax
 
     /// <summary>
     /// Reads <c>[hôte]</c> or <c>[hôte]:port</c> (an IPv6 address with a port). False when the text
-    /// does not start with a bracket; a port that is not a number leaves <paramref name="port"/> null.
+    /// is not in that form, a port that is not a number included.
     /// </summary>
     public static bool TryBracketed(string text, out string host, out int? port)
     {
@@ -32,11 +32,14 @@ public static class QuickConnectSyntax
         var close = text.IndexOf(']');
         if (!text.StartsWith('[') || close < 0) return false;
         var rest = text[(close + 1)..];
-        if (rest.Length != 0 && rest[0] != ':') return false;
-        host = text[1..close];
-        if (rest.Length > 1 && int.TryParse(rest.AsSpan(1), System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out var p))
+        if (rest.Length > 0)
+        {
+            if (rest[0] != ':' || !int.TryParse(rest.AsSpan(1), System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out var p))
+                return false;
             port = p;
+        }
+        host = text[1..close];
         return true;
     }
 }
