@@ -5,9 +5,11 @@ using Priritro.Core.Vnc;
 
 namespace Priritro.Core.Tests.Import;
 
-public class SessionImportTests
+public sealed class SessionImportTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("priritro-import-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
 
     private string File(string name, string text)
     {

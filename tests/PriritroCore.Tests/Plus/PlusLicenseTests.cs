@@ -32,5 +32,6 @@ public class PlusLicenseTests
         Assert.False(File.Exists(Path.Combine(folder, LicenseManager.FileName)));
         File.WriteAllText(Path.Combine(folder, LicenseManager.FileName), token);
         Assert.False(new LicenseManager(folder, client: new LicenseClient(device: "other-device")).IsPlus);
+        Directory.Delete(folder, true);
     }
 }

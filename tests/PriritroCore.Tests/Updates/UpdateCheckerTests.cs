@@ -59,6 +59,7 @@ public class UpdateCheckerTests
 
         Assert.Equal(UpdateErrorKind.InvalidFeed, refused.Kind);
         Assert.Equal("9.0", Assert.IsType<UpdateOutcome.Available>(outcome).Release.Version);
+        Directory.Delete(Path.GetDirectoryName(cache)!, true);
     }
 
     /// <summary>Answers every request with the same body and signature header.</summary>

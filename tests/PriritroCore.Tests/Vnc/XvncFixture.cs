@@ -45,8 +45,9 @@ public sealed class XvncFixture : IDisposable
 
     public void Dispose()
     {
-        _server.Kill();
-        _server.WaitForExit();
+        // SIGTERM lets Xvnc remove its display lock and socket.
+        Process.Start("kill", $"-TERM {_server.Id}")!.WaitForExit();
+        if (!_server.WaitForExit(5000)) _server.Kill();
         _server.Dispose();
         Directory.Delete(_folder, true);
     }
