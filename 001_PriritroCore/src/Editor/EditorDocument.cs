@@ -164,6 +164,28 @@ public sealed class EditorFile
         }
     }
 
+    /// <summary>
+    /// Writes the text back in the encoding and line ending it was read with, then records the new
+    /// modification stamp. Text the encoding cannot hold is not written.
+    /// </summary>
+    public async Task<EditorSaveResult> SaveAsync(string text, CancellationToken token = default)
+    {
+        var data = EditorTextCodec.Encode(text, Encoding, HasBom, LineEnding);
+        if (data == null)
+            return new EditorSaveResult(false, L.F("Ce texte contient des caractères que l'encodage %@ ne peut pas enregistrer.", EncodingName));
+        try
+        {
+            KnownModified = await IO.WriteAsync(data, token);
+            LastSaved = DateTimeOffset.UtcNow;
+            return new EditorSaveResult(true, L.F("« %@ » enregistré.", FileName));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException
+                                    or Sftp.SftpException or InvalidOperationException)
+        {
+            return new EditorSaveResult(false, SystemMessage.For(e));
+        }
+    }
+
     /// <summary>Restores a held session state: encoding, stamp, language.</summary>
     public void RestoreHeld(HeldEdit held)
     {
