@@ -1,4 +1,5 @@
 using Priritro.Core.Terminal;
+using PriritroCore.Tests.Vault;
 
 namespace Priritro.Core.Tests.Terminal;
 
@@ -45,7 +46,15 @@ public class AutocompleteTests
         Assert.True(_auto.Cycle(1));
         Assert.Equal("atus", _auto.Accept(wordOnly: false));
 
-        var reloaded = CommandHistory.FromJson(_history.ToJson());
+        CommandHistory reloaded;
+
+        // The history lives in the vault, read back after a lock and unlock.
+        using (var folder = new TestVault())
+        {
+            using (var vault = folder.Create()) _history.Save(vault);
+            using var reopened = folder.Unlock();
+            reloaded = CommandHistory.Load(reopened);
+        }
         var status = reloaded.All.Single(e => e.Command == "git status");
         Assert.Equal((2, 2, 1), (status.Count, status.Hosts["web"], status.After["git stash"]));
     }
