@@ -61,10 +61,12 @@ public class TerminalScreenTests
     }
 
     [Fact]
-    public void OscAnnouncesTheDirectoryAndHyperlinks()
+    public void OscSetsTheTitleDirectoryAndHyperlinks()
     {
         var screen = new TerminalScreen(30, 3);
-        screen.Feed("\x1b]7;file://host/home/ann%20b\x07");
+        // A title is the window's business: it leaves nothing on the screen.
+        screen.Feed("\x1b]2;vim notes\x07\x1b]7;file://host/home/ann%20b\x07");
+        Assert.Equal("", screen.ScreenText(0, 0, 30, true));
         Assert.Equal("/home/ann b", screen.CurrentDirectory);
         // A relative path or a control character is refused, and the last good one stays.
         screen.Feed("\x1b]7;file://host/tmp%0a\x1b\\");
