@@ -12,6 +12,8 @@ public sealed class FileTooLargeException : IOException
     public long Size { get; }
     public long Limit { get; }
 
+    public FileTooLargeException(long size, long limit) : base(Describe(size)) => (Size, Limit) = (size, limit);
+
     /// <summary>
     /// Builds the user-facing text from the size alone, formatted in decimal units by ByteCount.
     /// </summary>
@@ -159,6 +161,28 @@ public sealed class EditorFile
         {
             // Other exceptions, including cancellation, propagate to the caller.
             return new EditorLoadResult(null, SystemMessage.For(e), false);
+        }
+    }
+
+    /// <summary>
+    /// Writes the text back in the encoding and line ending it was read with, then records the new
+    /// modification stamp. Text the encoding cannot hold is not written.
+    /// </summary>
+    public async Task<EditorSaveResult> SaveAsync(string text, CancellationToken token = default)
+    {
+        var data = EditorTextCodec.Encode(text, Encoding, HasBom, LineEnding);
+        if (data == null)
+            return new EditorSaveResult(false, L.F("Ce texte contient des caractères que l'encodage %@ ne peut pas enregistrer.", EncodingName));
+        try
+        {
+            KnownModified = await IO.WriteAsync(data, token);
+            LastSaved = DateTimeOffset.UtcNow;
+            return new EditorSaveResult(true, L.F("« %@ » enregistré.", FileName));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException
+                                    or Sftp.SftpException or InvalidOperationException)
+        {
+            return new EditorSaveResult(false, SystemMessage.For(e));
         }
     }
 
