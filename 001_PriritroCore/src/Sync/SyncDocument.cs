@@ -35,7 +35,7 @@ public sealed record SyncDocument
 /// The fault when a sync file cannot be read.
 /// </summary>
 public sealed class SyncFileException(SyncFileErrorKind kind, string detail = "", int version = 0)
-    : Exception(kind.ToString())
+    : Exception(new SyncIssue("", null, ReasonOf(kind)).Message)
 {
     /// <summary>What was wrong with the file.</summary>
     public SyncFileErrorKind Kind { get; } = kind;
@@ -46,8 +46,10 @@ public sealed class SyncFileException(SyncFileErrorKind kind, string detail = ""
     /// <summary>The file's version.</summary>
     public int Version { get; } = version;
 
-    /// <summary>The issue a pass reports for the file.</summary>
-    public SyncIssue.IssueKind Reason => Kind switch
+    /// <summary>The issue a pass reports for the file; its sentence is the message.</summary>
+    public SyncIssue.IssueKind Reason => ReasonOf(Kind);
+
+    private static SyncIssue.IssueKind ReasonOf(SyncFileErrorKind kind) => kind switch
     {
         SyncFileErrorKind.OtherKey => SyncIssue.IssueKind.OtherKey,
         SyncFileErrorKind.Damaged => SyncIssue.IssueKind.Damaged,
