@@ -36,7 +36,7 @@ public sealed partial class TeamReader
             if (!TeamCrypto.Verify(file.Signature, file.Signed, TeamCrypto.FileContext, key))
             { issues.Add(new(TeamIssueCode.Signature, name)); continue; }
             if (!state.Keys.TryGetValue(file.Epoch, out var itemKey)
-                || OpenItem(file, itemKey, out var decrypted) is not { } body)
+                || OpenItem(file, itemKey, out _) is not { } body)
             { issues.Add(new(TeamIssueCode.Modified, name)); continue; }
             var candidate = new ItemCandidate(name, file, body, author);
             if (file.Epoch < head.Epoch)

@@ -101,7 +101,8 @@ public sealed class TeamJobTests
     public async Task ReadOnlyMember_WriteIsRefusedHereAndByTheReader()
     {
         var (owner, bob, mine, his) = await TeamOfTwoAsync();
-        await Assert.ThrowsAsync<TeamException>(() => bob.CreateSubfolderAsync("Prod", his));
+        var refused = await Assert.ThrowsAsync<TeamException>(() => bob.CreateSubfolderAsync("Prod", his));
+        Assert.Equal(TeamError.ReadOnly, refused.Error);
 
         // The same write forced past the client's own check is left out by every reader.
         var state = bob.Folder(his);
