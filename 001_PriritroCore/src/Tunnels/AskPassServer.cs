@@ -57,19 +57,27 @@ public sealed class AskPassServer : IAsyncDisposable
 
     private async Task ServeAsync(CancellationToken stop)
     {
-        while (!stop.IsCancellationRequested)
+        // The next instance listens before the current one closes, so a helper that comes right
+        // after another never finds the pipe missing.
+        var next = NewPipe();
+        try
         {
-            try
+            while (true)
             {
-                await using var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                var pipe = next;
                 await pipe.WaitForConnectionAsync(stop).ConfigureAwait(false);
-                await AnswerAsync(pipe, stop).ConfigureAwait(false);
+                next = NewPipe();
+                await using (pipe)
+                    try { await AnswerAsync(pipe, stop).ConfigureAwait(false); }
+                    catch (IOException) { /* a helper that went away: wait for the next one */ }
             }
-            catch (OperationCanceledException) { return; }
-            catch (IOException) { /* a helper that went away: wait for the next one */ }
         }
+        catch (OperationCanceledException) { }
+        finally { await next.DisposeAsync().ConfigureAwait(false); }
     }
+
+    private NamedPipeServerStream NewPipe() => new(_pipeName, PipeDirection.InOut, 2,
+        PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private async Task AnswerAsync(NamedPipeServerStream pipe, CancellationToken stop)
     {
