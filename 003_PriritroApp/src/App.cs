@@ -120,7 +120,7 @@ public partial class App : Application
             L.Configure(strings != null ? StringsTable.Load(strings) : StringsTable.Empty, culture);
         AppTheme.Start(this);
         TextRendering.Start(this);
-        Accessibility.Start();
+        UI.Accessibility.Start();
         EssaiTitle.Start();
 
         // Queued here and opened only from the main window once the vault is unlocked.

@@ -18,7 +18,7 @@ public sealed class VaultSession : IDisposable
     /// <summary>Idle time after which the vault locks by default.</summary>
     public static readonly TimeSpan DefaultIdleTimeout = TimeSpan.FromMinutes(15);
 
-    private Vault.Vault? _vault;
+    private Vault? _vault;
     private AppSettings? _settings;
     /// <summary>
     /// The timer checks every 15 seconds, so an idle lock lands up to 15 seconds after the timeout.
@@ -83,14 +83,14 @@ public sealed class VaultSession : IDisposable
     }
 
     /// <summary>Whether a vault file exists.</summary>
-    public bool Exists => Vault.Vault.Exists(AppPaths.VaultFile);
+    public bool Exists => Vault.Exists(AppPaths.VaultFile);
     public bool IsUnlocked => _vault is not null;
-    public Vault.Vault Current => _vault ?? throw new InvalidOperationException("Coffre verrouillé.");
+    public Vault Current => _vault ?? throw new InvalidOperationException("Coffre verrouillé.");
 
     public event Action<LockReason>? Locked;
 
     /// <summary>Adopt a coffre opened elsewhere (create / unlock dialog).</summary>
-    public void Opened(Vault.Vault vault)
+    public void Opened(Vault vault)
     {
         // Any vault already open is disposed before it is replaced.
         _vault?.Dispose();
@@ -117,11 +117,11 @@ public sealed class VaultSession : IDisposable
         if (_remembered.Recall() is not var (key, rememberedMode)) return false;
         using (key)
         {
-            Vault.Vault opened;
+            Vault opened;
             VaultLockMode currentMode;
             try
             {
-                opened = Vault.Vault.UnlockWithDataKey(AppPaths.VaultFile, key.ReadOnlySpan);
+                opened = Vault.UnlockWithDataKey(AppPaths.VaultFile, key.ReadOnlySpan);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Priritro.Core.Profiles;
 using Priritro.Core.Sftp;
 using Microsoft.Win32;
 

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using Priritro.App.UI;
 using Priritro.App.UI.Sheets;
 using Priritro.Core.Editor;
-using Priritro.Core.Flow;
 using Priritro.Core.Localization;
 using Priritro.Core.Settings;
 using Priritro.Core.Sftp;

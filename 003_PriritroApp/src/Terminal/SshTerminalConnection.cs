@@ -1,4 +1,3 @@
-using Priritro.App.Sessions;
 using Priritro.App.UI;
 using Priritro.Core;
 using Priritro.Core.Localization;

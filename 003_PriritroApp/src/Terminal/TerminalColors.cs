@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Windows;
-using Priritro.Core.Transfer;
 using Priritro.App.UI;
 using Priritro.Core;
 using Priritro.Core.Localization;
-using Priritro.Core.Security;
 using Priritro.Core.Settings;
 using Priritro.Core.Terminal;
 using Microsoft.Terminal.Wpf;

@@ -4,11 +4,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Priritro.App.Main;
 using Priritro.App.UI.Sheets;
 using Priritro.Core.Localization;
 using Priritro.Core.Sessions;
-using Priritro.Core.Videotex;
 using Priritro.Core.Vault;
 
 namespace Priritro.App.UI;

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Interop;
 using Priritro.App.Editor;
@@ -151,42 +153,6 @@ public partial class MainWindow : Window
         break;
     }
     return menu;
-  }
-
-  private void FillRdpMenu(ContextMenu menu, IPageTab tab)
-  {
-    void Entry(string header, Action action, bool enabled = true)
-    {
-      var item = new MenuItem { Header = header, IsEnabled = enabled };
-      item.Click += (_, _) => action();
-      menu.Items.Add(item);
-    }
-    Entry(L.T("Relancer la connexion"), () => Open(tab.Session, reuse: false));
-
-    // Pinning / Detach / Split (shared with terminal tabs)
-    DetachTabMenu(tab, Entry);
-    // Split a tile off again (issue 500).
-    if (!IsDetached(tab))
-    {
-      SplitTabMenu(tab, Entry);
-    }
-
-    // The anti-idle option belongs to one RDP tab, so it sits in that tab's menu.
-    if (tab is RdpTab rdp)
-    {
-      var antiIdle = new MenuItem { Header = L.T("Empêcher la déconnexion automatique"), IsCheckable = true, IsChecked = rdp.AntiIdle };
-      // A checkable MenuItem toggles IsChecked before raising Click, so this reads the new state.
-      antiIdle.Click += (_, _) => rdp.AntiIdle = antiIdle.IsChecked;
-      menu.Items.Add(antiIdle);
-    }
-
-    menu.Items.Add(new Separator());
-    // The same tile-wide Split entries offered on a terminal and an editor
-    // tab too, so any tab can head a tile (issue 575).
-    SplitViewMenu(menu);
-    menu.Items.Add(new Separator());
-    Entry(L.T("Fermer"), () => CloseRdpTab(tab));
-    Entry(L.T("Fermer les autres onglets"), () => CloseOtherTabsAsync(tab), HasOtherTabs(tab));
   }
 
   internal Session NewSessionTemplate(string folder)

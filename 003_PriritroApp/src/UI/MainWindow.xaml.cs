@@ -55,29 +55,11 @@ public partial class MainWindow : Window
     /// </summary>
     const int SheetDontSave = 1;
 
-    TitleBar TitleBarView = null!;
-    RibbonBar Ribbon = null!;
-
-    /// <summary>The bottom status bar.</summary>
-    StatusBar Status = null!;
-
-    /// <summary>The left column.</summary>
-    ColumnDefinition SideColumn = null!;
-
-    /// <summary>The left panel itself.</summary>
-    Border SidePanel = null!;
-
-    SideSegments SideSwitch = null!;
-    SessionsPanel Sessions = null!;
-    MacrosPanel MacrosPanel = null!;
-    SftpPanel SftpPanel = null!;
-    GridSplitter SideSplitter = null!;
-    TabBar TabBarView = null!;
-    Grid ContentHost = null!;
+    // The title bar, ribbon, status bar, side panel, tab bar and content host are named in
+    // MainWindow.xaml.
 
     /// <summary>Whether the left panel is showing the SFTP browser.</summary>
     bool _sideSftp;
-    HomeView Home = null!;
 
     readonly VaultSession _vault;
     AppSettings _settings = null!;

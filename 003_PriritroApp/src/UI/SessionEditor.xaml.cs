@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Priritro.Core;
 using Priritro.Core.Rdp;
 using Priritro.Core.S3;
-using Priritro.Core.Schema;
 using Priritro.Core.Sessions;
 using Priritro.Core.Vnc;
 using Priritro.App.UI.Sheets;

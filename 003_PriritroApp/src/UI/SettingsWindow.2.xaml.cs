@@ -10,7 +10,6 @@ using Priritro.App.Services;
 using Priritro.App.Terminal;
 using Priritro.Core.Settings;
 using Priritro.Core.Ssh;
-using Priritro.Core.Services;
 using Priritro.Core.Terminal;
 using Priritro.Core.Localization;
 

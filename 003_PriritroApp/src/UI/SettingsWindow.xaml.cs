@@ -91,7 +91,7 @@ public partial class SettingsWindow
         var appearance = Group(L.T("Apparence"));
         // The preview reads font, size and syntax colouring once when it is built. Appearance
         // changes therefore call BuildForm to refresh it.
-        appearance.Add(EditorPreview(options));
+        appearance.Add(BuildEditorPreview(options));
 
         appearance.Add(Row(L.T("Thème"), Picker(
             "EditorThemeBox", options.Theme,
@@ -345,7 +345,7 @@ public partial class SettingsWindow
     /// A live preview of the editor settings on a short nginx configuration sample,
     /// repainted when the theme changes.
     /// </summary>
-    Border EditorPreview(EditorOptions options)
+    Border BuildEditorPreview(EditorOptions options)
     {
         var sample = L.T("# Exemple de configuration\nserver {\n    listen 443 ssl;\n    server_name exemple.fr;\n    location / { proxy_pass http://127.0.0.1:8080; }\n}");
         var text = new TextBlock
@@ -377,15 +377,12 @@ public partial class SettingsWindow
                 for (var i = token.Start; i < token.Start + token.Length; i++)
                     kinds[i] = token.Kind;
         }
-        void Refresh()
-        {
-            // The token kinds are computed once and reused on every repaint; only the colours
-            // depend on the theme.
-            EditorColoring.PaintText(text.Text, kinds, EditorSyntax.Language("nginx"));
-        }
-        Refresh();
+        // The token kinds are computed once and reused on every repaint; only the colours
+        // depend on the theme.
+        var preview = new EditorPreview(options, text, sample, kinds, border, stroke);
+        preview.Refresh();
         // A theme change repaints the preview.
-        AppTheme.Follow(border, Refresh);
+        AppTheme.Follow(border, preview.Refresh);
         return border;
     }
 

@@ -3,7 +3,6 @@ namespace Priritro.App.UI;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Priritro.App.UI.Fluent;
 using Priritro.Core.Localization;
 
 using L = Priritro.Core.Localization.L;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net.Http;
 using System.Windows;
-using Priritro.App.Sessions;
 using Priritro.App.UI.Sheets;
 using Priritro.Core.Localization;
 using Priritro.Core.Plus;

@@ -650,6 +650,73 @@ public partial class VaultWindow : Window
             ShowError(ChangeError, L.F("Trop d'essais : nouvel essai possible dans %lld s.", (int)Math.Ceiling(_session.Throttle.Remaining.TotalSeconds)));
     }
 
+    /// <summary>
+    /// Checks the current password, then changes it, or with the leak box also rotates the data
+    /// key, or only replaces the recovery key. A new recovery key goes through the same showing
+    /// and confirming steps as at creation.
+    /// </summary>
+    private async void OnChange(object sender, RoutedEventArgs e)
+    {
+        var remaining = _session.Throttle.Remaining;
+        if (remaining > TimeSpan.Zero)
+        {
+            ShowError(ChangeError, L.F("Trop d'essais : nouvel essai possible dans %lld s.", (int)Math.Ceiling(remaining.TotalSeconds)));
+            return;
+        }
+        bool newKey = _purpose == Purpose.NewRecoveryKey;
+        bool rotate = !newKey && LeakBox.IsChecked == true;
+        if (!newKey && CheckNewPassword(ChangeNewPassword, ChangeConfirm) is { } problem)
+        {
+            ShowError(ChangeError, problem);
+            return;
+        }
+
+        var current = SecureInput.PasswordBytes(CurrentPassword);
+        var next = newKey ? null : SecureInput.PasswordBytes(ChangeNewPassword);
+        CurrentPassword.Clear();
+        ChangeNewPassword.Clear();
+        ChangeConfirm.Clear();
+        SetBusy(L.T("Enregistrement du mot de passe…"));
+        try
+        {
+            var vault = _session.Current;
+            if (!await Task.Run(() => vault.VerifyPassword(current.ReadOnlySpan)))
+            {
+                _session.Throttle.RecordFailure();
+                ShowError(ChangeError, L.T("Mot de passe incorrect."));
+                return;
+            }
+            _session.Throttle.RecordSuccess();
+            SecretBuffer? recoveryKey = null;
+            if (newKey) recoveryKey = await Task.Run(vault.ReplaceRecoveryKey);
+            else if (rotate) recoveryKey = await Task.Run(() => vault.RotateKeys(next!.ReadOnlySpan, Argon2Settings.Default));
+            else await Task.Run(() => vault.ChangePassword(next!.ReadOnlySpan, Argon2Settings.Default));
+            Changed = true;
+            // A rotated data key no longer matches the remembered one.
+            if (rotate) _session.RememberKey();
+            WarnIfBackupStale(vault);
+            if (recoveryKey == null)
+            {
+                Finish();
+                return;
+            }
+            _recoveryKey = recoveryKey;
+            _recoveryText = RecoveryKey.Encode(recoveryKey.ReadOnlySpan);
+            RecoveryGroups.ItemsSource = Groups(_recoveryText);
+            ShowStep(Step.Recovery);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowError(ChangeError, L.F("Impossible d'enregistrer le coffre : %@", SystemMessage.For(ex)));
+        }
+        finally
+        {
+            current.Dispose();
+            next?.Dispose();
+            SetBusy(null);
+        }
+    }
+
     public bool Changed { get; private set; }
 
     /// <summary>

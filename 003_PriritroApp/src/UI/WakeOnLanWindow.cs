@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Priritro.App.UI.Chrome;
 using Priritro.App.UI.Sheets;
 using Priritro.Core.Localization;
 using Priritro.Core.Network;

@@ -1,5 +1,5 @@
+using System.Windows;
 using System.Windows.Controls;
-using Priritro.App.Update;
 using Priritro.Core.Localization;
 using Priritro.Core.Sync;
 

@@ -1,5 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
-using Priritro.App.UI.Components;
 using Priritro.Core.Localization;
 using Priritro.Core.Team;
 

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Automation;
 using Priritro.Core.Localization;
 using Priritro.Core.Team;

@@ -3,7 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using Priritro.Core.Localization;
 using Priritro.Core.Team;
-using Priritro.Views;
 
 namespace Priritro.App.UI.Sheets;
 
