@@ -162,6 +162,13 @@ public partial class SettingsWindow : Window
         // Aide
         var help = Group(Priritro.Core.Localization.L.T("Aide"));
         var helpButtons = new WrapPanel();
+        void AddHelpButton(string label, string name, Action open)
+        {
+            var button = PushButton(label, name);
+            button.Margin = new Thickness(0, 0, 8, 8);
+            button.Click += (_, _) => open();
+            helpButtons.Children.Add(button);
+        }
         AddHelpButton(Priritro.Core.Localization.L.T("Raccourcis clavier"), "HelpShortcutsButton", () => new ShortcutsWindow().ShowDialog());
         AddHelpButton(Priritro.Core.Localization.L.T("Bienvenue dans Priritro…"), "HelpWelcomeButton", () => new WelcomeWindow().ShowDialog());
         AddHelpButton(Priritro.Core.Localization.L.T("À propos d'Priritro"), "HelpAboutButton", () => new AboutWindow().ShowDialog());

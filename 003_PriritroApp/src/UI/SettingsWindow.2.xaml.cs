@@ -275,7 +275,7 @@ public partial class SettingsWindow : Window
             L.T("Transférer l'agent aux nouvelles sessions"),
             _settings.DefaultAgentForwarding,
             v => _settings.DefaultAgentForwarding = v,
-            switchName: "ForwardAgentSwitch"));
+            name: "ForwardAgentSwitch"));
         if (isCustom)
         {
             Footer(L.T("Cet agent est utilisé pour toutes les connexions, y compris quand l'agent est transféré."));
@@ -394,7 +394,7 @@ public partial class SettingsWindow : Window
         appearance.Add(Stepper(
             () => L.F("Taille : %lld pt", (int)_settings.FontSize),
             () => _settings.FontSize, v => _settings.FontSize = v,
-            8, 32, switchName: "FontSize"));
+            8, 32, name: "FontSize"));
 
         var copyPaste = Group(L.T("Copier / coller"));
         copyPaste.Add(ToggleRow(
@@ -420,7 +420,7 @@ public partial class SettingsWindow : Window
             L.T("Coller avec le clic du milieu"),
             _settings.MiddleClickPaste,
             v => _settings.MiddleClickPaste = v,
-            switchName: "MiddleClickSwitch"));
+            name: "MiddleClickSwitch"));
         copyPaste.Add(ToggleRow(
             L.T("Confirmer le collage de plusieurs lignes"),
             _settings.ConfirmMultilinePaste,
@@ -435,7 +435,7 @@ public partial class SettingsWindow : Window
             // Switched off for now: the control is shown but cannot be turned on.
             var autocomplete = ToggleRow(
                 L.T("Suggérer la suite de la commande (désactivé pour le moment)"),
-                false, _ => { }, switchName: "AutocompleteSwitch");
+                false, _ => { }, name: "AutocompleteSwitch");
             autocomplete.IsEnabled = false;
             suggestions.Add(autocomplete);
         }
@@ -445,13 +445,13 @@ public partial class SettingsWindow : Window
                 L.T("Suggérer la suite de la commande"),
                 _settings.AutocompleteEnabled,
                 v => _settings.AutocompleteEnabled = v,
-                switchName: "AutocompleteSwitch"));
+                name: "AutocompleteSwitch"));
         }
         suggestions.Add(ToggleRow(
             L.T("Mémoriser les commandes tapées"),
             _settings.RememberCommands,
             v => _settings.RememberCommands = v,
-            switchName: "RememberSwitch"));
+            name: "RememberSwitch"));
         var history = TerminalHistory.For(_vault);
         // With no history for this vault the count reads 0 and the clear button is disabled.
         int historyCount = history?.Count ?? 0;

@@ -133,5 +133,5 @@ public sealed class AlertSheet : SheetContent {
 
 	/// <summary>An OK-only attention card, resolving when dismissed.</summary>
 	public static Task ShowMessageAsync(Window owner, string title, string message)
-		=> new AlertSheet(owner, title, message, ["OK".T()], 0).AskAsync();
+		=> new AlertSheet(owner, title, message, [L.T("OK")], 0).AskAsync();
 }
