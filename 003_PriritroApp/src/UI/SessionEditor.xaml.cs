@@ -18,7 +18,7 @@ using Priritro.Core.Serial;
 using SheetParts = Priritro.App.UI.Sheets.SheetParts;
 using SheetInput = Priritro.App.UI.Sheets.SheetInput;
 using PlusSheet = Priritro.App.UI.Sheets.PlusSheet;
-using SheetSizing = Priritro.App.UI.Sheets.SheetSizing;
+using SheetSizing = Priritro.App.UI.Sheets.SheetSizes;
 using Priritro.Core.Macros;
 
 namespace Priritro.App.UI;
