@@ -31,7 +31,7 @@ public static partial class AgentProbe
         /// </summary>
         public string Summary => State switch
         {
-            State.Keys => L.F("Agent SSH%@ : %lld clé%@", Name.Length == 0 ? "" : " (" + Name + ")", Fingerprints.Count, Priritro.App.AppInfo.PluralS(Fingerprints.Count)),
+            State.Keys => L.F("Agent SSH%@ : %lld clé%@", Name.Length == 0 ? "" : " (" + Name + ")", Fingerprints.Count, AppInfo.PluralS(Fingerprints.Count)),
             State.Empty => L.F("Agent SSH%@ : aucune clé chargée", Name.Length == 0 ? "" : " (" + Name + ")"),
             State.NotRunning => L.T("Agent SSH : non démarré"),
             _ => L.F("Agent SSH%@ : injoignable", Name.Length == 0 ? "" : " (" + Name + ")"),

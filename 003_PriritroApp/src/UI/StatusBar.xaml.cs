@@ -16,6 +16,7 @@ using System.Windows.Threading;
 using Priritro.Core.Launch;
 using Priritro.Core.Localization;
 using Priritro.Core.News;
+using Priritro.Core.Tunnels;
 
 using Button = System.Windows.Controls.Button;
 using Cursors = System.Windows.Input.Cursors;

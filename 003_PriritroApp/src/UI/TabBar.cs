@@ -61,6 +61,48 @@ public sealed class TabBar : Border
 
     private List<Stop> _stops = [];
 
+    /// <summary>
+    /// The strip of tabs scrolls sideways, the new-tab button stays on its right, and the drop
+    /// marker floats over both, placed from the bar's left edge.
+    /// </summary>
+    public TabBar()
+    {
+        _strip = new StackPanel { Orientation = Orientation.Horizontal };
+        _strip.KeyDown += OnStripKeyDown;
+        _scroll = new ScrollViewer
+        {
+            Content = _strip, Focusable = false,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        };
+        _scroll.PreviewMouseWheel += OnStripWheel;
+        NewTabButton = new Button
+        {
+            Content = Res(new SfSymbol { Symbol = "plus", Width = 11, Height = 11, Stretch = Stretch.Fill },
+                Shape.FillProperty, "Session.Text"),
+            Width = 26, Height = 26, Margin = new Thickness(4, 0, 4, 0), Focusable = false,
+            Cursor = Cursors.Hand, Template = PlainTemplate(), Background = Brushes.Transparent,
+        };
+        AutomationProperties.SetName(NewTabButton, L.T("Nouveau terminal local"));
+        NewTabButton.Click += OnNewTabClick;
+        _dropMarker = Res(new Rectangle
+        {
+            Width = 2, Height = 18, IsHitTestVisible = false, Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
+        }, Shape.FillProperty, "AccentBrush");
+
+        var row = new DockPanel();
+        DockPanel.SetDock(NewTabButton, Dock.Right);
+        row.Children.Add(NewTabButton);
+        row.Children.Add(_scroll);
+        var layers = new Grid();
+        layers.Children.Add(row);
+        layers.Children.Add(_dropMarker);
+        Child = layers;
+        SetResourceReference(BorderBrushProperty, "Session.Divider");
+        BorderThickness = new Thickness(0, 0, 0, 1);
+    }
+
     public void Show(
         IReadOnlyList<TerminalTab> tabs,
         TerminalTab? selected,
