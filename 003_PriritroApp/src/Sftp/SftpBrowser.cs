@@ -13,6 +13,7 @@ using Priritro.Core.Sessions;
 using Priritro.Core.Sftp;
 using Priritro.Core.Ssh;
 using Priritro.Core.Terminal;
+using Priritro.App.Terminal;
 
 namespace Priritro.App.Sftp;
 
@@ -57,7 +58,7 @@ public sealed class SftpBrowser : IAsyncDisposable
 
     public Guid Id { get; } = Guid.NewGuid();
 
-    public SftpBrowser(Session session, Func<AskPassPolicy> policy, SessionConnection? ssh = null)
+    public SftpBrowser(Session session, Func<AskPassExpectation> policy, SessionConnection? ssh = null)
     {
         _session = session;
         ProtocolName = "SFTP";

@@ -289,12 +289,6 @@ public partial class MainWindow : Window
         if (effective.Type is SessionType.Telnet or SessionType.Serial)
             return OpenDirect(effective, credential);
 
-        // A serial port asks for no password.
-        if (effective.Type == SessionType.Serial)
-            return AddTab(effective.TabTitle, effective,
-                () => BuildLocal(p => SerialLaunch.Spec(effective.Serial, p)),
-                () => AskPassExpectation.None);
-
         // SSH: the shell and the SFTP browser share one connection.
         var ssh = SharedConnection(effective, credential);
         var tab = AddTab(effective.TabTitle, effective,
@@ -406,12 +400,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Builds a terminal tab, adds it to the page and selects it.</summary>
-    TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassPolicy>? policy,
-                       SessionConnection? ssh = null, Func<ISessionTerminal>? direct = null)
+    TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassExpectation>? policy = null,
+                       SessionConnection? ssh = null, Func<ISessionTerminal>? terminalFactory = null)
     {
         TerminalTab? tab = null;
         // Numbers only ever increase, so a closed tab's number is not reused.
-        tab = new TerminalTab(_nextNumber++, title, session, spec, policy, () => _settings, ssh, Terminal.TerminalHistory.For(_vault), direct);
+        tab = new TerminalTab(_nextNumber++, title, session, spec, policy, () => _settings, ssh, Terminal.TerminalHistory.For(_vault), terminalFactory);
         tab.CloseRequested += CloseTab;
         tab.RunningChanged += _ => RefreshTabs();
         tab.LegacyAlgorithmsChanged += _ => RefreshTabs();
