@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         MenuItem(menu, L.T("Dupliquer l'onglet"), () => DuplicateFileSession(tab), enabled: true);
         menu.Items.Add(new Separator());
         MenuItem(menu, L.T("Fermer"), () => CloseFileSession(tab), enabled: true);
-        MenuItem(menu, L.T("Fermer les autres onglets"), () => CloseFileSessions(tab), enabled: HasOtherTabs(tab));
+        MenuItem(menu, L.T("Fermer les autres onglets"), () => _ = CloseOtherTabsAsync(tab), enabled: HasOtherTabs(tab));
     }
 
     static async Task ReconnectAsync(FileSessionTab tab)

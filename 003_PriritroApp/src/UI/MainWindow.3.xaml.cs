@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         Add(L.T("Fermer"), () => CloseRdpTab(tab), true);
         // This is disabled when there is no other tab to close.
-        Add(L.T("Fermer les autres onglets"), () => CloseOtherTabs(tab), HasOtherTabs(tab));
+        Add(L.T("Fermer les autres onglets"), () => _ = CloseOtherTabsAsync(tab), HasOtherTabs(tab));
     }
 
     internal static string RdpAntiIdleHelp =>

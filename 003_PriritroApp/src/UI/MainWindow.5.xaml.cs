@@ -89,8 +89,7 @@ public partial class MainWindow : Window
 
     /// <summary>État des onglets ouverts.</summary>
     public SavedTabs CurrentSavedTabs() => SavedTabs.Collect(
-        TabOrder(allowShared: true, restoring: false).Select(item => item is FileSessionTab f ? (f.Original, f.IsShared)
-                                                                  : ((IPageTab)item).Identified()),
+        TabOrder(includeDetached: true, includeEditors: false).Select(TabSession),
         id => Store.Get(id) != null);
 
     /// <summary>Réagit au verrouillage du coffre.</summary>

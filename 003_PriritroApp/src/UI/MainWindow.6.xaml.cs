@@ -499,11 +499,11 @@ public partial class MainWindow : Window
     {
         var renamed = false;
         foreach (var tab in _tabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         foreach (var tab in _rdpTabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         foreach (var tab in _fileTabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         if (renamed) RefreshTabs();
     }
 }

@@ -92,7 +92,7 @@ public partial class MainWindow : Window
     SplitViewMenu(menu);
     menu.Items.Add(new Separator());
     Entry(L.T("Fermer"), () => CloseTab(tab));
-    Entry(L.T("Fermer les autres onglets"), () => CloseOtherTabs(tab), HasOtherTabs(tab));
+    Entry(L.T("Fermer les autres onglets"), () => _ = CloseOtherTabsAsync(tab), HasOtherTabs(tab));
   }
 
   /// <summary>

@@ -481,7 +481,7 @@ public partial class MainWindow : Window
 
         menu.Items.Add(new Separator());
         MenuItem(L.T("Fermer"), () => _ = CloseEditorAsync(tab), true);
-        MenuItem(L.T("Fermer les autres onglets"), () => CloseOtherTabs(tab), HasOtherTabs(tab));
+        MenuItem(L.T("Fermer les autres onglets"), () => _ = CloseOtherTabsAsync(tab), HasOtherTabs(tab));
     }
 
     /// <summary>
