@@ -76,6 +76,21 @@ public class TerminalControl : UserControl
         {
             if (e.Key == Key.Enter) { _connection?.WriteInput("\r"); e.Handled = true; }
         };
+        SizeChanged += (_, _) => Fit();
+    }
+
+    /// <summary>Terminal size in character cells, from the control's size and font.</summary>
+    public int Columns { get; private set; } = 80;
+
+    public int Rows { get; private set; } = 24;
+
+    private void Fit()
+    {
+        if (ActualWidth <= 0 || ActualHeight <= 0) return;
+        // A monospace cell is about 0.6 em wide and 1.2 em high.
+        Columns = Math.Max(1, (int)(ActualWidth / (_container.FontSize * 0.6)));
+        Rows = Math.Max(1, (int)(ActualHeight / (_container.FontSize * 1.2)));
+        _connection?.Resize((uint)Rows, (uint)Columns);
     }
 
     /// <summary>The connection shown; setting it starts it.</summary>
@@ -88,6 +103,7 @@ public class TerminalControl : UserControl
             _connection = value;
             if (value is null) return;
             value.TerminalOutput += OnOutput;
+            value.Resize((uint)Rows, (uint)Columns);
             value.Start();
         }
     }
@@ -96,6 +112,7 @@ public class TerminalControl : UserControl
     {
         _container.FontFamily = new System.Windows.Media.FontFamily(fontFamily);
         _container.FontSize = fontSize;
+        Fit();
     }
 
     private void OnOutput(object? sender, TerminalOutputEventArgs e) =>
