@@ -5,6 +5,7 @@ using Priritro.Core.Settings;
 using Priritro.Core.Sync;
 using Priritro.Core.Tunnels;
 using Priritro.Core.Vault;
+using Priritro.Stubs.WebService;
 
 namespace Priritro.Core.Tests.Sync;
 
@@ -56,7 +57,7 @@ public sealed class SyncControllerTests : IDisposable
 
     private sealed record Device(SyncController Sync, SessionStore Sessions, Vault.Vault Vault, string KnownHosts);
 
-    private Device NewDevice(string name, string? licence = "licence")
+    private Device NewDevice(string name, string? licence = "licence", Func<SyncKeyMaterial, ISyncStorage>? storage = null)
     {
         var vault = Vault.Vault.Create(Path.Combine(_folder.FullName, name + ".vault"), "pw"u8, new Argon2Settings(8, 1, 1), out var recovery);
         recovery.Dispose();
@@ -67,7 +68,7 @@ public sealed class SyncControllerTests : IDisposable
         var data = new SyncLocalData(sessions, new CredentialStore(vault), new MacroStore(vault), new TunnelStore(vault),
             () => settings, s => settings = s, VaultCertificatePins.S3(vault), VaultCertificatePins.S3Proposals(vault), knownHosts);
         var sync = new SyncController(data, new VaultSyncPersistence(vault), () => licence,
-            Path.Combine(_folder.FullName, name + "-backups"), name, Box, new NoTimers());
+            Path.Combine(_folder.FullName, name + "-backups"), name, storage ?? Box, new NoTimers());
         _owned.Add(sync);
         return new(sync, sessions, vault, knownHosts);
     }
@@ -113,6 +114,32 @@ public sealed class SyncControllerTests : IDisposable
         await b.Sync.PassAsync();
         Assert.Equal(SyncStatusKind.UpToDate, b.Sync.Status);
         Assert.Equal(["a", "b"], b.Sync.Devices.Select(d => d.Name).Order());
+    }
+
+    [Fact]
+    public async Task ChangesTravelBetweenTwoDevicesThroughTheRelay()
+    {
+        await using var relay = await WebServiceStandIn.StartAsync();
+        relay.AcceptWrites = true;
+        ISyncStorage Relay(SyncKeyMaterial key) => new RelaySyncStorage(key, () => "EUKPLUS1.licence", relay.CreateHandler(), () => relay.BaseUrl);
+        var a = NewDevice("a", storage: Relay);
+        a.Sessions.Upsert(Ssh("alpha"));
+        var key = await a.Sync.MakeNewKeyAsync();
+        a.Sync.Activate(key);
+        await UpToDate(a.Sync);
+
+        var b = NewDevice("b", storage: Relay);
+        await b.Sync.JoinAsync(Code(key));
+        await UpToDate(b.Sync);
+
+        Assert.Contains(b.Sessions.Sessions, s => s.Name == "alpha");
+    }
+
+    /// <summary>Over the network, the pass that Activate and Join start ends later.</summary>
+    private static async Task UpToDate(SyncController sync)
+    {
+        for (var i = 0; i < 200 && sync.Status != SyncStatusKind.UpToDate; i++) await Task.Delay(50);
+        Assert.Equal(SyncStatusKind.UpToDate, sync.Status);
     }
 
     [Fact]
