@@ -5,8 +5,8 @@ using Priritro.Core.Vault;
 
 namespace PriritroCore.Tests.Ssh;
 
-/// <summary>A server that only offers a legacy key exchange: learned, retried, remembered.</summary>
-public sealed class LegacyAlgorithmTests
+/// <summary>Servers set apart from the defaults: a legacy key exchange only, one session per connection.</summary>
+public sealed class RestrictedServerTests
 {
     private sealed class NoQuestions : ISshPrompts
     {
@@ -30,5 +30,17 @@ public sealed class LegacyAlgorithmTests
         Assert.Equal(["diffie-hellman-group14-sha1"], store.Find("127.0.0.1", server.Port));
         // ssh.exe is given the same algorithm for this host.
         Assert.Equal(["-o", "KexAlgorithms=+diffie-hellman-group14-sha1"], SshLaunch.LegacyOptions(session, store));
+    }
+
+    [Fact]
+    public async Task SessionRefusedByTheServerOpensAnotherConnection()
+    {
+        using var server = SshServer.With("MaxSessions 1");
+        server.TrustHostKey();
+        await using var connection = SessionConnection.For(server.NewSession(withKey: true), () => null, new NoQuestions());
+        var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
+        using var first = await connection.OpenTerminalAsync(80, 24, token);
+        using var second = await connection.OpenTerminalAsync(80, 24, token);
+        Assert.Equal(2, connection.ConnectionCount);
     }
 }
