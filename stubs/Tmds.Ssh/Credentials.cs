@@ -29,6 +29,14 @@ public sealed class PrivateKeyCredential(string path, Func<string?>? passwordPro
     internal override AuthenticationMethod ToMethod(string userName, AuthenticationScope scope) => new KeyFile(userName, this, scope);
 }
 
+/// <summary>The keys of the user's SSH agent (OpenSSH's agent: <c>SSH_AUTH_SOCK</c>, or its pipe on Windows).</summary>
+internal sealed class AgentCredential : Credential
+{
+    internal static bool Available => OperatingSystem.IsWindows() || Environment.GetEnvironmentVariable("SSH_AUTH_SOCK") is { Length: > 0 };
+
+    internal override AuthenticationMethod ToMethod(string userName, AuthenticationScope scope) => new AgentKeys(userName, scope);
+}
+
 /// <summary>Keyboard-interactive authentication: every round of questions goes to the callback.</summary>
 public sealed class KeyboardInteractiveCredential(Func<KeyboardInteractiveContext, CancellationToken, ValueTask<string[]?>> answer) : Credential
 {
@@ -72,7 +80,7 @@ public sealed class KeyboardInteractiveContext(SshConnectionInfo info, string na
 
 /// <summary>What the authentication methods of one hop share.</summary>
 internal sealed record AuthenticationScope(SshConnectionInfo Info, SshConfigSettings Config, ConnectTimer Timer,
-    bool LegacyClientKeys, CancellationToken Token);
+    bool LegacyClientKeys, Func<string?, IDisposable>? AgentSigning, CancellationToken Token);
 
 /// <summary>The connect timeout, paused while the user answers a question.</summary>
 public sealed class ConnectTimer : IDisposable
@@ -167,11 +175,48 @@ internal sealed class KeyFile(string userName, PrivateKeyCredential credential, 
         catch (Exception) { return null; }
     }
 
-    /// <summary>The key's signature algorithms, <c>ssh-rsa</c> (SHA-1) only when enabled as a legacy extra.</summary>
-    private sealed class Signatures(IPrivateKeySource key, bool legacy) : IPrivateKeySource
+}
+
+/// <summary>
+/// A key's signature algorithms, <c>ssh-rsa</c> (SHA-1) only when enabled as a legacy extra; an
+/// agent's signatures are announced through <paramref name="signing"/> while they last.
+/// </summary>
+internal sealed class Signatures(IPrivateKeySource key, bool legacy, Func<string?, IDisposable>? signing = null, string? comment = null)
+    : IPrivateKeySource
+{
+    public IReadOnlyCollection<HostAlgorithm> HostKeyAlgorithms { get; } = key.HostKeyAlgorithms
+        .Where(a => legacy || !SshClientSettings.LegacyClientKeyAlgorithms.Contains(a.Name))
+        .Select(a => signing == null ? a : new Announced(a, signing, comment)).ToList();
+
+    private sealed class Announced(HostAlgorithm inner, Func<string?, IDisposable> signing, string? comment) : HostAlgorithm(inner.Name)
     {
-        public IReadOnlyCollection<HostAlgorithm> HostKeyAlgorithms { get; } =
-            key.HostKeyAlgorithms.Where(a => legacy || !SshClientSettings.LegacyClientKeyAlgorithms.Contains(a.Name)).ToList();
+        public override byte[] Data => inner.Data;
+        public override bool VerifySignature(byte[] data, byte[] signature) => inner.VerifySignature(data, signature);
+
+        public override byte[] Sign(byte[] data)
+        {
+            using (signing(comment)) return inner.Sign(data);
+        }
+    }
+}
+
+/// <summary>Public key authentication with the keys the agent holds; the agent signs.</summary>
+internal sealed class AgentKeys(string userName, AuthenticationScope scope) : AuthenticationMethod(userName)
+{
+    public override string Name => "publickey";
+
+    public override AuthenticationResult Authenticate(Session session)
+    {
+        SshNet.Agent.SshAgentPrivateKey[] keys;
+        // An agent that does not answer is skipped like OpenSSH does.
+        try { keys = new SshNet.Agent.SshAgent((TimeSpan?)null) { IncludeLegacySshRsa = scope.LegacyClientKeys }.RequestIdentities(); }
+        catch (Exception) { return AuthenticationResult.Failure; }
+        if (keys.Length == 0) return AuthenticationResult.Failure;
+        using var method = new PrivateKeyAuthenticationMethod(Username,
+            keys.Select(k => (IPrivateKeySource)new Signatures(k, scope.LegacyClientKeys, scope.AgentSigning, k.Comment)).ToArray());
+        var result = method.Authenticate(session);
+        AllowedAuthentications = method.AllowedAuthentications;
+        return result;
     }
 }
 

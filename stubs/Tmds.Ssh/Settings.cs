@@ -98,6 +98,7 @@ public sealed class SshConfigSettings
                 ? files.Select(f => Expand(f, host))
                 : new[] { "id_ed25519", "id_ecdsa", "id_rsa" }.Select(f => Path.Combine(SshClientSettings.Home, ".ssh", f));
             credentials.AddRange(identities.Select(path => new PrivateKeyCredential(path, null, true, path)));
+            if (AgentCredential.Available) credentials.Add(new AgentCredential());
         }
         if (!No(SshConfigOption.PasswordAuthentication))
             credentials.Add(new PasswordCredential());
@@ -175,7 +176,7 @@ public sealed class SshClientSettings
     public int KeepAliveCountMax { get; set; } = 3;
     public Func<CancellationToken, ValueTask<X11DisplayTarget?>>? X11DisplayProvider { get; set; }
     public string? XAuthLocation { get; set; }
-    /// <summary>Called when an agent signature starts; the result is disposed when it ends (no agent support here).</summary>
+    /// <summary>Called when an agent signature starts; the result is disposed when it ends.</summary>
     public Func<string?, IDisposable>? SshAgentSigning { get; set; }
     public IReadOnlyList<string> UserKnownHostsFilePaths { get; set; } =
         [Path.Combine(Home, ".ssh", "known_hosts"), Path.Combine(Home, ".ssh", "known_hosts2")];

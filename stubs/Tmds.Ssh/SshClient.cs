@@ -1,6 +1,6 @@
 // Stand-in for the Tmds.Ssh library (not served here): the SSH client Priritro drives, written
 // from Priritro's calls and doing the work through SSH.NET 2026.0.1. Not done: X11 and agent
-// forwarding, and agent authentication; a connection asking for a forwarding throws
+// forwarding; a connection asking for a forwarding throws
 // NotSupportedException, which Priritro turns into its ssh.exe fallback.
 using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
@@ -81,7 +81,7 @@ public sealed class SshClient : IDisposable
         _config.PostConfigure?.Invoke(new SshConfigSettings.PostConfigureContext(settings, isProxy));
         var info = new SshConnectionInfo { HostName = settings.HostName, Port = settings.Port, UserName = settings.UserName, IsProxy = isProxy };
         using var timer = new ConnectTimer(settings.ConnectTimeout);
-        var scope = new AuthenticationScope(info, _config, timer, settings.ExtraLegacyAlgorithms.Intersect(SshClientSettings.LegacyClientKeyAlgorithms).Any(), token);
+        var scope = new AuthenticationScope(info, _config, timer, settings.ExtraLegacyAlgorithms.Intersect(SshClientSettings.LegacyClientKeyAlgorithms).Any(), settings.SshAgentSigning, token);
         var credentials = settings.Credentials.AsEnumerable();
         if (settings.PreferredAuthentications is { } preferred)
             credentials = credentials.Where(c => preferred.Contains(MethodName(c))).OrderBy(c => Array.IndexOf(preferred, MethodName(c)));
@@ -118,7 +118,7 @@ public sealed class SshClient : IDisposable
 
     private static string MethodName(Credential credential) => credential switch
     {
-        PrivateKeyCredential => "publickey",
+        PrivateKeyCredential or AgentCredential => "publickey",
         KeyboardInteractiveCredential => "keyboard-interactive",
         _ => "password",
     };

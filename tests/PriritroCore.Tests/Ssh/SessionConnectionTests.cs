@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 using Priritro.Core.Monitoring;
 using Priritro.Core.Sessions;
@@ -173,5 +174,31 @@ public sealed class SessionConnectionTests(SshServer server) : IClassFixture<Ssh
         var client = await connection.ConnectAsync(_token);
         connection.Distrust();
         Assert.Same(client, await connection.ConnectAsync(_token));
+    }
+
+    [Fact]
+    public async Task AgentKeyLogsIn()
+    {
+        server.TrustHostKey();
+        var socket = Path.Combine(server.Directory, "agent.sock");
+        using var agent = Process.Start("ssh-agent", ["-D", "-a", socket]);
+        var previous = Environment.GetEnvironmentVariable("SSH_AUTH_SOCK");
+        try
+        {
+            while (!File.Exists(socket)) await Task.Delay(20, _token);
+            var add = new ProcessStartInfo("ssh-add", [server.UserKeyPath]) { RedirectStandardError = true };
+            add.Environment["SSH_AUTH_SOCK"] = socket;
+            using (var adding = Process.Start(add)!) await adding.WaitForExitAsync(_token);
+            Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", socket);
+            var prompts = new Prompts();
+            await using var connection = await ConnectedAsync(server.NewSession(), prompts: prompts);
+            Assert.True(connection.IsConnected);
+            Assert.Empty(prompts.Secrets);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", previous);
+            agent.Kill();
+        }
     }
 }
