@@ -24,7 +24,7 @@ public partial class VaultWindow : Window
     /// maître, ou remplacer la clé de secours. Les deux dernières affichent le même écran de
     /// changement.
     /// </summary>
-    public enum Purpose { Open, ChangePassword, NewRecoveryKey }
+    public enum Purpose { Open, UnlockAndChangePassword, NewRecoveryKey }
 
     /// <summary>
     /// The same minimum drives both the setup hint and CheckNewPassword.
