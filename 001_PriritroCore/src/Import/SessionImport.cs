@@ -149,6 +149,16 @@ public static class SessionImport
         session.Host = "";
     }
 
+    /// <summary>The closing report once <paramref name="imported"/> sessions were added; <paramref name="disabled"/>
+    /// tells that their risky options were switched off.</summary>
+    public static ImportReport Report(ImportResult result, int imported, bool disabled) => new(
+        L.T("Import terminé"),
+        result.Source == ImportSource.Archive
+            ? ArchiveReport(result, imported, result.Duplicates, disabled)
+            : SourceReport(result, imported),
+        imported,
+        disabled ? result.RiskSummary : null);
+
     private static string ArchiveReport(ImportResult result, int imported, int duplicates, bool disabled)
     {
         var text = L.F("%lld session(s) importée(s).", (long)imported);
