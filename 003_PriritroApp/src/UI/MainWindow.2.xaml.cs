@@ -467,6 +467,24 @@ public partial class MainWindow : Window
 
     public bool DuplicateMacro(Macro macro) => WriteMacros(() => Macros.Duplicate(macro));
 
+    /// <summary>
+    /// Writes a change of the macros into the vault; false when the file could not be written. A
+    /// failed vault write and a vault changed on disk go on to the app, which alerts or locks.
+    /// </summary>
+    bool WriteMacros(Action write)
+    {
+        try
+        {
+            write();
+            return true;
+        }
+        catch (Exception ex) when (ex is (IOException or UnauthorizedAccessException) and not (VaultWriteException or VaultChangedOnDiskException))
+        {
+            TabLog?.Invoke("macros : enregistrement impossible : " + ex.Message);
+            return false;
+        }
+    }
+
     public NetworkScanWindow? ScannerView { get; private set; }
     public WakeOnLanWindow? WakeOnLanView { get; private set; }
     public PacketCaptureWindow? CaptureView { get; private set; }
