@@ -28,9 +28,6 @@ public partial class SettingsWindow : Window
     /// <summary>The tab shown last: the next window reopens on it.</summary>
     private static Section _lastSection;
 
-    /// <summary>The tab on screen.</summary>
-    public Section Current { get; private set; }
-
     /// <summary>Number of the current page build.</summary>
     private int _generation;
 
