@@ -444,10 +444,10 @@ public partial class MainWindow
 
         // Sessions is a lambda, so every call sees the store's current list.
         RdpTabServices services = new(
-            Window: this, PasswordOf: PasswordOf, Passwords: RdpPasswords,
-            Prompts: t => new SshPrompts(this, t), TunnelDebugOptions: TunnelDebugOptions,
+            Owner: this, CredentialPassword: PasswordOf, Passwords: RdpPasswords,
+            SshPrompts: t => new SshPrompts(this, t), TunnelOptions: TunnelDebugOptions,
             UseSshLibrary: RdpUsesSshLibrary(),
-            Sessions: () => [.. Store.Sessions]);
+            StoredSessions: () => [.. Store.Sessions]);
         // The post-increment gives each tab its own number, and that number tags its log lines.
         RdpTab tab = new(_nextNumber++, snapshot, credential, services);
         // Any change in running state refreshes the tab bar, which keeps its status display
