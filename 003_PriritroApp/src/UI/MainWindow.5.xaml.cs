@@ -500,7 +500,7 @@ public partial class MainWindow : Window
         {
             // Sans serveur, la session s'ouvre sans X11 et l'utilisateur est prévenu.
             TabLog?.Invoke("X11 : pas de serveur X (" + X11FailureReason() + "), session ouverte sans X11");
-            _ = ShowX11UnavailableAsync(session, null);
+            _ = AttachGraphicalAppX11Async(null, session);
         }
         // The session is marked ready so the Open call skips DeferForX11. Open still runs if the
         // server failed, but then without X11.
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
         onDemand.Unavailable = () => Dispatcher.BeginInvoke(() =>
         {
             TabLog?.Invoke($"X11 : « {session.DisplayName} » : canal X11 refusé, pas de serveur X ({X11FailureReason()})");
-            _ = ShowX11UnavailableAsync(session, onDemand);
+            _ = AttachGraphicalAppX11Async(onDemand, session);
         });
         return onDemand;
     }

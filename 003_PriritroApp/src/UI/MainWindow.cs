@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// Explique pourquoi les fenêtres X11 de la session ne s'affichent pas ; si le lancement du serveur
     /// est coupé dans les réglages, propose de le lancer pour cette session.
     /// </summary>
-    private async Task AttachGraphicalAppX11Async(X11OnDemand onDemand, Session session)
+    private async Task AttachGraphicalAppX11Async(X11OnDemand? onDemand, Session session)
     {
         var available = X11Support.IsAvailable();
         // Blocked only when the server is usable but launch is off in settings and this session
