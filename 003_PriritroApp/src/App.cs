@@ -148,7 +148,7 @@ public partial class App : Application
         // first, are dropped.
         if (_crashWritten) return;
         _crashWritten = true;
-        CrashReport.Write(AppPaths.CrashDirectory, exception, origin, AppInfo.Version, privacy: true);
+        CrashReport.Write(AppPaths.CrashDirectory, exception, origin, AppInfo.Version, pending: true);
     }
 
     private void OfferCrashRecovery(MainWindow main)

@@ -246,5 +246,7 @@ public sealed class VaultSession : IDisposable
         Suspended,
         Closing,
         ChangedOnDisk,
+        /// <summary>Relocking failed: nothing is collected from the windows.</summary>
+        Failed,
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Automation;
@@ -164,7 +165,7 @@ public partial class MainWindow : Window
   }
 
   /// <summary>Opens the editor for a session, then saves and optionally starts.</summary>
-  public void Edit(Session? session, string folder)
+  public void Edit(Session? session, string folder = "")
   {
     // A null session becomes a new SSH template in the given folder, carrying the default user and
     // agent forwarding.
@@ -176,7 +177,7 @@ public partial class MainWindow : Window
       // An open-only result is never stored, so the connection is started but not saved.
       if (dlg.OpenOnly)
       {
-        Open(result, reuse: false);
+        Open(result, persist: false);
       }
       else
       {

@@ -9,6 +9,7 @@ using Priritro.Core.Launch;
 using Priritro.Core.Localization;
 using Priritro.Core.Palette;
 using Priritro.Core.Plus;
+using Priritro.Core.Rdp;
 using Priritro.Core.Sessions;
 using Priritro.Core.Split;
 
@@ -106,7 +107,7 @@ public partial class MainWindow
             case PaletteCommand.OpenSession open
                 when Store.Get(open.Id) is { } session:
                 if (newTab)
-                    Open(session, focus: true);
+                    Open(session);
                 else
                     OpenOrSelect(session);
                 break;
@@ -278,7 +279,7 @@ public partial class MainWindow
                                   or SessionType.Mosh or SessionType.Shell)
             .Take(MosaicLayouts.Capacity(MosaicLayout.Grid))
             .ToList()
-            .Select(s => Open(s, focus: true))
+            .Select(s => Open(s))
             .OfType<TerminalTab>()
             .ToList();
         // The shared view needs at least two terminal tabs. With fewer, the opened tabs stay as

@@ -1,5 +1,6 @@
 namespace Priritro.App.UI.Sheets;
 
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Priritro.Core.Localization;

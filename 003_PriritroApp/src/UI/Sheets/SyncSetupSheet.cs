@@ -1,6 +1,7 @@
 namespace Priritro.App.UI.Sheets;
 
 using System.Security.Cryptography;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Priritro.Core.Localization;
