@@ -171,7 +171,7 @@ public partial class MainWindow : Window
                 OpenLocalTerminal, null, false, 21, 19),
             new("tunnels", active > 0 ? L.F("Tunnels SSH… (%lld actif%@)", active, AppInfo.PluralS(active))
                     : L.T("Tunnels SSH…"), L.T("Tunnels"), "arrow.triangle.swap", "Sys.Teal", OpenTunnels,
-                Badge: active > 0),
+                Highlighted: active > 0),
             new("passwords", L.T("Mots de passe…"), L.T("Mots de passe"),
                 "lock.rectangle.stack.fill", "Sys.Yellow", OpenCredentials),
             new("keys", L.T("Clés SSH…"), L.T("Clés SSH"),
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
                     return t.Run is { } run
                         ? new RibbonMenuEntry(title, () => SetPinnedTools(
                             RibbonPins.Toggled(t.Id, _settings.PinnedTools)),
-                            On: pinned.Contains(t.Id))
+                            Checked: pinned.Contains(t.Id))
                         : RibbonMenuEntry.NotPorted(title);
                 }),
             ]),

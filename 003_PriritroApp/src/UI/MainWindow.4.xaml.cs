@@ -131,16 +131,16 @@ namespace Priritro.App.UI
             return new RibbonMenuEntry[]
             {
                 new(split.Mosaic == null ? L.T("Split (mosaïque)") : L.T("Quitter le split"),
-                    split.ToggleSplit, enabled: true),
+                    split.ToggleSplit, Enabled: true),
                 RibbonMenuEntry.Submenu(L.T("Mosaïque"), [
                     .. Presets(),
                     RibbonMenuEntry.Separator,
                     new RibbonMenuEntry(L.T("Quitter la mosaïque"), split.Exit,
-                        enabled: split.Mosaic != null)
+                        Enabled: split.Mosaic != null)
                 ]),
                 RibbonMenuEntry.Separator,
-                new RibbonMenuEntry("MultiExec", split.ToggleMultiExec, enabled: true,
-                    isChecked: split.MultiExecOn, shortcut: ShortcutKeys.Text(ShortcutTable, ShortcutAction.MultiExec))
+                new RibbonMenuEntry("MultiExec", split.ToggleMultiExec, Enabled: true,
+                    Checked: split.MultiExecOn, Shortcut: ShortcutKeys.Text(ShortcutTable, ShortcutAction.MultiExec))
             };
         }
 

@@ -434,7 +434,7 @@ public partial class MainWindow : Window
     {
         // Only a saved session with collected stats is recorded.
         if (tab.Session is not { } s || tab.Monitor?.Stats is not { } stats || Store.Get(s.Id) == null) return;
-        Measures.Record(stats, s.Id, throttle: force ? TimeSpan.Zero : TimeSpan.FromSeconds(60));
+        Measures.Record(stats, s.Id, minimumInterval: force ? TimeSpan.Zero : TimeSpan.FromSeconds(60));
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public partial class MainWindow
             PaletteGroup.Sessions,
             new PaletteCommand.OpenSession(session.Id),
             session.DisplayName,
-            symbol: SfSymbol.Exists(symbol) ? symbol : SessionIcons.Symbol(session.Type))
+            Symbol: SfSymbol.Exists(symbol) ? symbol : SessionIcons.Symbol(session.Type))
         {
             Subtitle = details.Count == 0 ? null : string.Join(" · ", details),
             Trailing = SessionTypeInfo.Label(session.Type),

@@ -460,10 +460,10 @@ public partial class MainWindow : Window
 
         MenuItem(L.T("Enregistrer"), () => _ = tab.SaveAsync(),
             tab.IsModified && !tab.IsSaving,
-            ShortcutTable.ForAction(ShortcutAction.Save));
+            ShortcutKeys.Text(ShortcutTable, ShortcutAction.Save));
         MenuItem(L.T("Tout enregistrer"), () => _ = SaveAllEditorsAsync(),
             _editors.Any(e => e.IsModified),
-            ShortcutTable.ForAction(ShortcutAction.SaveAll));
+            ShortcutKeys.Text(ShortcutTable, ShortcutAction.SaveAll));
         // Reloading is disabled while a save is running.
         MenuItem(L.T("Recharger depuis le serveur"), () => _ = tab.LoadAsync(false),
             !tab.IsSaving);
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         {
             tab.TextEditor.SearchPanel.Open();
             tab.TextEditor.Focus();
-        }, ready, ShortcutTable.ForAction(ShortcutAction.FindInEditor));
+        }, ready, ShortcutKeys.Text(ShortcutTable, ShortcutAction.FindInEditor));
         MenuItem(L.T("Aller à la ligne…"), tab.GoToLine, ready, "Ctrl+G");
 
         menu.Items.Add(new Separator());

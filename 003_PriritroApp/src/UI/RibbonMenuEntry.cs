@@ -16,7 +16,8 @@ public sealed record RibbonMenuEntry(
     bool Enabled = true,
     bool Checked = false,
     IReadOnlyList<RibbonMenuEntry> Children = null,
-    string ToolTip = null)
+    string ToolTip = null,
+    string Shortcut = null)
 {
     /// <summary>
     /// This compares references, not record values: a new entry titled "-" is an ordinary item, and
@@ -58,6 +59,7 @@ public sealed record RibbonMenuEntry(
                 Header = entry.Title,
                 IsEnabled = entry.Enabled,
                 IsChecked = entry.Checked,
+                InputGestureText = entry.Shortcut,
             };
             AutomationProperties.SetName(menuItem, entry.Title);
             if (entry.ToolTip is { } tip)

@@ -46,7 +46,7 @@ public partial class SettingsWindow : Window
             " " + Priritro.Core.Localization.L.T("Au tout premier lancement, Priritro signale à son auteur qu'un PC de plus l'utilise : le numéro de version, rien d'autre."), name: "UpdatesSwitch"));
         // Turning news on fetches it right away, and turning it off clears what is shown.
         startup.Add(ToggleRow(Priritro.Core.Localization.L.T("Recevoir les nouvelles d'Priritro"), _settings.ReceiveNews,
-            v => { _settings.ReceiveNews = v; SettingsStore.Save(_settings); if (v) NewsService.Refresh(); else NewsService.Clear(); },
+            v => { _settings.ReceiveNews = v; SettingsStore.Save(_settings); NewsService.Shared.SetEnabled(v); },
             Priritro.Core.Localization.L.T("Une requête vers le site d'Priritro, sans information sur votre PC, pour afficher ses nouvelles en bas à gauche de la fenêtre. Décoché, aucune requête n'est faite."),
             name: "NewsSwitch"));
         startup.Add(ToggleRow(Priritro.Core.Localization.L.T("Rouvrir les onglets de la dernière fois"), _settings.RestoreTabs,
