@@ -500,7 +500,7 @@ public partial class MainWindow : Window
             existing.Activate();
             return;
         }
-        ScannerView = new NetworkScanWindow(this, s => Open(s, alwaysAsk: false),
+        ScannerView = new NetworkScanWindow(this, s => Open(s),
             () => (_settings.DefaultUsername, _settings.DefaultAgentForwarding));
         ScannerView.Closed += (_, _) => ScannerView = null;
         CloseWithWindow(ScannerView);

@@ -283,7 +283,7 @@ public partial class SettingsWindow : Window
 
         var status = Group(L.T("État de l'agent"));
         var agentValue = Value("");
-        var pipeValue = Value("", wrap: true);
+        var pipeValue = Value("");
         var agentLine = status.Add(Row("Agent", agentValue));
         var pipeLabel = Label(L.T("Canal"));
         pipeLabel.FontSize = Typo.Subheadline;

@@ -144,7 +144,7 @@ public partial class SettingsWindow : Window
         // One warning per rejected entry, in the report's order.
         foreach (var rejected in sync.LastReport.Rejected)
         {
-            enabledGroup.Add(Warning(L.F("Élément ignoré (%@)", rejected), wrap: true));
+            enabledGroup.Add(Warning(L.F("Élément ignoré (%@)", rejected)));
         }
         var devicesGroup = Group(L.F("Mes appareils (%lld)", sync.Devices.Count));
         foreach (var device in sync.Devices)
@@ -261,7 +261,7 @@ public partial class SettingsWindow : Window
                 // Shows "?" when no fingerprint can be computed for the entry, for example
                 // "ssh-ed25519 · ?".
                 var fingerprint = SshKeysWindow.Selectable(entry.KeyType + " · " + (Core.Sync.SyncKnownHosts.Fingerprint(entry) ?? "?"),
-                    Typo.MonoSmall, monospace: true, selectable: true);
+                    Typo.MonoSmall, mono: true);
                 fingerprint.SetResourceReference(ForegroundProperty, "Mac.SheetSecondary");
                 fingerprint.Name = "SyncSshProposalFingerprint";
                 labels.Children.Add(fingerprint);
