@@ -529,11 +529,11 @@ public partial class SettingsWindow
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
             var activate = PushButton(L.T("Activer la synchronisation…"), "SyncActivateButton");
             activate.Click += (_, _) =>
-                OpenSyncSheet(new SyncSetupSheet(this, sync, newKey: true));
+                OpenSyncSheet(new SyncSetupSheet(this, sync, create: true));
             var join = PushButton(L.T("J'ai déjà activé la synchro…"), "SyncJoinButton");
             join.Margin = new Thickness(8, 0, 0, 0);
             join.Click += (_, _) =>
-                OpenSyncSheet(new SyncSetupSheet(this, sync, newKey: false));
+                OpenSyncSheet(new SyncSetupSheet(this, sync, create: false));
             buttons.Children.Add(activate);
             buttons.Children.Add(join);
             g.Add(buttons);

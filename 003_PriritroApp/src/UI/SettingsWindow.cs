@@ -419,8 +419,8 @@ public partial class SettingsWindow : Window
         // return means only that no controller exists.
         SheetContent sheet = name switch
         {
-            "create" => new SyncSetupSheet(this, sync, creating: true),
-            "join" => new SyncSetupSheet(this, sync, creating: false),
+            "create" => new SyncSetupSheet(this, sync, create: true),
+            "join" => new SyncSetupSheet(this, sync, create: false),
             "change" => new SyncChangeKeySheet(this, sync),
             "enter" => new SyncEnterKeySheet(this, sync),
             "review" => new SyncApprovalSheet(this, sync),
