@@ -285,6 +285,14 @@ public partial class MainWindow : Window
         MenuItem(menu, L.T("Fermer les autres onglets"), () => CloseFileSessions(tab), enabled: HasOtherTabs(tab));
     }
 
+    /// <summary>Adds one entry to a tab's menu.</summary>
+    static void MenuItem(ContextMenu menu, string header, Action action, bool enabled)
+    {
+        var item = new MenuItem { Header = header, IsEnabled = enabled };
+        item.Click += (_, _) => action();
+        menu.Items.Add(item);
+    }
+
     static async Task ReconnectAsync(FileSessionTab tab)
     {
         // Closes and reopens the same browser. Its FileLogin, and so the secret, is kept.
