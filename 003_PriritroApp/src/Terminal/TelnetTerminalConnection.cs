@@ -238,11 +238,11 @@ public sealed class TelnetTerminalConnection : ISessionTerminal, ITerminalConnec
             if (read == 0)
                 return 0;
 
-            List<byte> reply;
-            List<byte> data;
+            List<byte> reply = [];
+            List<byte> data = [];
             // Protocol state is shared with Send, SendSecret and Resize, which all use _lock.
             lock (_lock)
-                _protocol.Feed(chunk.AsSpan(0, read), out reply, out data);
+                _protocol.Receive(chunk.AsSpan(0, read), data, reply);
 
             if (reply.Count > 0)
                 _output.Writer.TryWrite([.. reply]);
@@ -252,23 +252,25 @@ public sealed class TelnetTerminalConnection : ISessionTerminal, ITerminalConnec
 
             // Un texte ne se lit pas octet par octet : les caractères français (UTF-8 sur
             // 2 octets) comme les séquences ANSI doivent arriver entières à l'écran.
-            var bytes = _filter.Filter([.. data]);
-            // The filter can remove every byte of a chunk.
-            if (bytes.Count == 0)
-                continue;
-
-            _bracketed.Feed(bytes);
-            BracketedPaste = _bracketed.Enabled;
-
             // This is sized for the worst case. GetMaxCharCount gives n+1, for example 10 bytes
             // give 11 chars.
-            var chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Count)];
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(data.Count)];
             // With flush set to false, the decoder holds a split sequence, such as the first byte
             // of a 2-byte "é", until the next read. `used` counts only completed chars.
-            decoder.Convert([.. bytes], 0, bytes.Count, chars, 0, chars.Length, false,
+            decoder.Convert([.. data], 0, data.Count, chars, 0, chars.Length, false,
                 out _, out var used, out _);
 
-            TerminalOutput?.Invoke(this, new TerminalOutputEventArgs(new string(chars, 0, used)));
+            // Listeners of RawOutput get the text before filtering, as for the other connections.
+            var received = new string(chars, 0, used);
+            RawOutput?.Invoke(received);
+            // The filter keeps a sequence split between two chunks for the next one, and can
+            // remove every character of a chunk.
+            var text = _filter.Filter(received);
+            if (text.Length == 0)
+                continue;
+
+            BracketedPaste = _bracketed.Feed(text);
+            TerminalOutput?.Invoke(this, new TerminalOutputEventArgs(text));
         }
     }
 
