@@ -183,6 +183,34 @@ public sealed class SftpBrowser : IAsyncDisposable
         return message;
     }
 
+    /// Opens the browser's connection, then lists the home folder. Nothing happens while it is
+    /// connecting or once it is ready.
+    public async Task ConnectAsync()
+    {
+        if (Status is State.Connecting or State.Ready) return;
+        Status = State.Connecting;
+        Error = null;
+        Changed?.Invoke();
+        try
+        {
+            await ReleaseAsync();
+            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            (_client, _owner) = await _connector(limit.Token);
+            _client.Closed += ReportClosed;
+            Home = await _client.RealPathAsync(".", limit.Token);
+            Status = State.Ready;
+        }
+        catch (Exception e)
+        {
+            await ReleaseAsync();
+            Status = State.Failed;
+            Error = Explain(e);
+            Changed?.Invoke();
+            return;
+        }
+        await LoadAsync(Home, record: false);
+    }
+
     /// The connection behind the browser has just closed.
     private void OnClosed(Exception e)
     {

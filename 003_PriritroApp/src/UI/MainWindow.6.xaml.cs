@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         var browser = FilesBrowser;
         SftpPanel.Show(browser);
         // Connect on demand when the area is shown. The task is not awaited.
-        if (browser is { Status: SftpStatus.Disconnected }) _ = browser.ConnectAsync();
+        if (browser is { Status: SftpBrowser.State.Idle }) _ = browser.ConnectAsync();
     }
 
     public void ToggleMacros() => ShowSide(SideSwitch.Mode == SideMode.Macros ? SideMode.Sessions : SideMode.Macros);
