@@ -26,7 +26,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.ComponentModel;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -132,16 +131,16 @@ namespace Priritro.App.UI
             return new RibbonMenuEntry[]
             {
                 new(split.Mosaic == null ? L.T("Split (mosaïque)") : L.T("Quitter le split"),
-                    split.ToggleSplit, enabled: true),
+                    split.ToggleSplit, Enabled: true),
                 RibbonMenuEntry.Submenu(L.T("Mosaïque"), [
                     .. Presets(),
                     RibbonMenuEntry.Separator,
                     new RibbonMenuEntry(L.T("Quitter la mosaïque"), split.Exit,
-                        enabled: split.Mosaic != null)
+                        Enabled: split.Mosaic != null)
                 ]),
                 RibbonMenuEntry.Separator,
-                new RibbonMenuEntry("MultiExec", split.ToggleMultiExec, enabled: true,
-                    isChecked: split.MultiExecOn, shortcut: ShortcutKeys.Text(ShortcutTable, ShortcutAction.MultiExec))
+                new RibbonMenuEntry("MultiExec", split.ToggleMultiExec, Enabled: true,
+                    Checked: split.MultiExecOn, Shortcut: ShortcutKeys.Text(ShortcutTable, ShortcutAction.MultiExec))
             };
         }
 
