@@ -103,7 +103,7 @@ public static class FileSessionPrompts
         {
             var (title, message, trust) = CertificateTrust.PromptTexts(prompt);
             var sheet = new AlertSheet(
-                owner, title, message, [L.T("Refuser"), trust], primaryIndex: 0);
+                owner, title, message, [L.T("Refuser"), trust], cancelIndex: 0);
             // Refuse is button 0 and the primary one; only an explicit choice of button 1 trusts,
             // and any other result refuses.
             return await sheet.AskAsync() == 1;
@@ -187,8 +187,8 @@ public static class FileSessionPrompts
             message,
             advice,
             [.. buttons.Select(button => button.Title)],
-            primaryIndex: buttons.Count - 1,
-            checkboxTitle: offerApplyToAll ? L.T("Appliquer à tous") : null);
+            cancelIndex: buttons.Count - 1,
+            checkBox: offerApplyToAll ? L.T("Appliquer à tous") : null);
         var index = await sheet.AskAsync();
         // An index outside the buttons, such as a dismissal, means Cancel and never applies to
         // all.

@@ -858,7 +858,7 @@ public sealed class SftpBrowser : IAsyncDisposable
 
     /// Copies or cuts within this application. Cutting removes nothing: a move is only
     /// deferred to paste.
-    public void CopyToClipboard(IReadOnlyList<SftpEntry> items, bool cut)
+    public void CopyToClipboard(IReadOnlyList<SftpEntry> items, bool cut = false)
     {
         if (items.Count == 0 || Status != State.Ready) return;
 
@@ -947,7 +947,7 @@ public sealed class SftpBrowser : IAsyncDisposable
             // Publishing fails when the clipboard changed under us; the staged files are then removed.
             if (!SftpClipboard.Publish(data, token)) return;
 
-            SftpClipboard.Set(new(Id, source, items, Cut: false, token, staging));
+            SftpClipboard.Set(new(Id, source, items, IsCut: false, token, staging));
             done = true;
         }
         finally

@@ -211,7 +211,7 @@ public sealed class MonitorBar : Border
 
         switch (_monitor.State)
         {
-            case ServerMonitor.Phase.Loading:
+            case ServerMonitor.Phase.Starting:
                 _status.Children.Add(new Spinner { Margin = new Thickness(0, 0, 8, 0) });
                 _status.Children.Add(Secondary(L.T("Monitoring : connexion…")));
                 return;
@@ -357,7 +357,7 @@ public sealed class MonitorBar : Border
                         Width = Math.Max(3, 80 * Math.Min(1, d.Percent / 100)) },
                         Border.BackgroundProperty, ServerStats.LevelFor(d.Percent) switch
                         {
-                            MonitorLevel.Ok => "Sys.GreenBrush",
+                            MonitorLevel.Normal => "Sys.GreenBrush",
                             MonitorLevel.Warning => "Sys.OrangeBrush",
                             _ => "Sys.RedBrush",
                         })
