@@ -14,6 +14,9 @@ public sealed class InfoBubble : Button
     private readonly Popup _popup;
     private readonly List<(string symbol, string text)> _lines;
 
+    /// <summary>A bubble of a single line.</summary>
+    public InfoBubble(string label, (string symbol, string text) line) : this(label, [line]) { }
+
     public InfoBubble(string label, IEnumerable<(string symbol, string text)> lines, bool learnMore = false)
     {
         // The sequence is copied once here, before the popup is built below, because Build walks

@@ -16,7 +16,7 @@ internal static class TeamSheetKit
         => new() { Margin = new Thickness(20) };
 
     /// <summary>Title followed by an info bubble.</summary>
-    public static Grid TitleRow(string title, UIElement bubble)
+    public static Grid TitleRow(string title, UIElement? bubble = null)
     {
         // Three columns: the title and bubble size to their content, and the star column takes the
         // rest, so the bubble sits right after the title instead of at the far edge.
@@ -106,6 +106,9 @@ internal static class TeamSheetKit
         error.Text = text;
         error.Visibility = Visibility.Visible;
     }
+
+    /// <summary>Buttons on the right-hand side of the padded action row only.</summary>
+    public static Grid Buttons(params Button[] right) => Buttons([], right);
 
     /// <summary>Buttons grouped on each side of the padded action row.</summary>
     public static Grid Buttons(IEnumerable<Button> left, IEnumerable<Button> right)
