@@ -416,6 +416,16 @@ public sealed class WakeOnLanWindow : SheetContent
     /// <summary>What the message line shows now, for the headless listing.</summary>
     public string Message => _message.Visibility == Visibility.Visible ? _message.Text : "";
 
+    /// <summary>Writes the list to the vault; a write that fails is told in an alert, the list stays as it was.</summary>
+    private void Store(Action write)
+    {
+        try { write(); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            _ = AlertSheet.ShowMessageAsync(Owner!, L.T("Enregistrement impossible"), SystemMessage.For(e));
+        }
+    }
+
     private void ShowMessage(string text, bool error)
     {
         _message.Text = text;
