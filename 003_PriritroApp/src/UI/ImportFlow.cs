@@ -84,7 +84,7 @@ public sealed class ImportFlow
                 var agent = new AlertSheet(_main, ImportTexts.PickerTitle("MobaXterm"), ImportText.SafeFileName(paths[0]),
                     [L.T("Importer"), L.T("Annuler")], 1, ImportTexts.MobaXtermAgentForwarding, false);
                 if (await agent.AskAsync() != 0) return;
-                result = SessionImport.ReadMobaXterm(paths[0], false, agent.Checked);
+                result = SessionImport.ReadMobaXterm(paths[0], _session.Settings.DefaultAgentForwarding, agent.Checked);
                 break;
             case ImportKind.Termius:
                 result = SessionImport.ReadTermius(paths[0]);
