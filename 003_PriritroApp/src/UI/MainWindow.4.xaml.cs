@@ -127,7 +127,7 @@ namespace Priritro.App.UI
             var split = _split;
             IEnumerable<RibbonMenuEntry> Presets() =>
                 from layout in MosaicLayouts.All
-                select new RibbonMenuEntry(L.T(layout.Name), () => split.Set(layout));
+                select new RibbonMenuEntry(L.T(layout.Name), () => split.Set(layout.Layout));
             return new RibbonMenuEntry[]
             {
                 new(split.Mosaic == null ? L.T("Split (mosaïque)") : L.T("Quitter le split"),
