@@ -13,6 +13,7 @@ using Priritro.Core.Sessions;
 using Priritro.Core.Sftp;
 using Priritro.Core.Ssh;
 using Priritro.Core.Terminal;
+using Priritro.App.Terminal;
 
 namespace Priritro.App.Sftp;
 
@@ -57,7 +58,7 @@ public sealed class SftpBrowser : IAsyncDisposable
 
     public Guid Id { get; } = Guid.NewGuid();
 
-    public SftpBrowser(Session session, Func<AskPassPolicy> policy, SessionConnection? ssh = null)
+    public SftpBrowser(Session session, Func<AskPassExpectation> policy, SessionConnection? ssh = null)
     {
         _session = session;
         ProtocolName = "SFTP";
@@ -180,6 +181,34 @@ public sealed class SftpBrowser : IAsyncDisposable
             return L.T("La connexion SFTP n'a pas été établie à temps (authentification en attente ?).");
 
         return message;
+    }
+
+    /// Opens the browser's connection, then lists the home folder. Nothing happens while it is
+    /// connecting or once it is ready.
+    public async Task ConnectAsync()
+    {
+        if (Status is State.Connecting or State.Ready) return;
+        Status = State.Connecting;
+        Error = null;
+        Changed?.Invoke();
+        try
+        {
+            await ReleaseAsync();
+            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            (_client, _owner) = await _connector(limit.Token);
+            _client.Closed += ReportClosed;
+            Home = await _client.RealPathAsync(".", limit.Token);
+            Status = State.Ready;
+        }
+        catch (Exception e)
+        {
+            await ReleaseAsync();
+            Status = State.Failed;
+            Error = Explain(e);
+            Changed?.Invoke();
+            return;
+        }
+        await LoadAsync(Home, record: false);
     }
 
     /// The connection behind the browser has just closed.
@@ -829,7 +858,7 @@ public sealed class SftpBrowser : IAsyncDisposable
 
     /// Copies or cuts within this application. Cutting removes nothing: a move is only
     /// deferred to paste.
-    public void CopyToClipboard(IReadOnlyList<SftpEntry> items, bool cut)
+    public void CopyToClipboard(IReadOnlyList<SftpEntry> items, bool cut = false)
     {
         if (items.Count == 0 || Status != State.Ready) return;
 
@@ -918,7 +947,7 @@ public sealed class SftpBrowser : IAsyncDisposable
             // Publishing fails when the clipboard changed under us; the staged files are then removed.
             if (!SftpClipboard.Publish(data, token)) return;
 
-            SftpClipboard.Set(new(Id, source, items, Cut: false, token, staging));
+            SftpClipboard.Set(new(Id, source, items, IsCut: false, token, staging));
             done = true;
         }
         finally
