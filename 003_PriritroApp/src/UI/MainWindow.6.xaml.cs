@@ -289,12 +289,6 @@ public partial class MainWindow : Window
         if (effective.Type is SessionType.Telnet or SessionType.Serial)
             return OpenDirect(effective, credential);
 
-        // A serial port asks for no password.
-        if (effective.Type == SessionType.Serial)
-            return AddTab(effective.TabTitle, effective,
-                () => BuildLocal(p => SerialLaunch.Spec(effective.Serial, p)),
-                () => AskPassExpectation.None);
-
         // SSH: the shell and the SFTP browser share one connection.
         var ssh = SharedConnection(effective, credential);
         var tab = AddTab(effective.TabTitle, effective,
@@ -362,7 +356,7 @@ public partial class MainWindow : Window
         var browser = FilesBrowser;
         SftpPanel.Show(browser);
         // Connect on demand when the area is shown. The task is not awaited.
-        if (browser is { Status: SftpStatus.Disconnected }) _ = browser.ConnectAsync();
+        if (browser is { Status: SftpBrowser.State.Idle }) _ = browser.ConnectAsync();
     }
 
     public void ToggleMacros() => ShowSide(SideSwitch.Mode == SideMode.Macros ? SideMode.Sessions : SideMode.Macros);
@@ -406,12 +400,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Builds a terminal tab, adds it to the page and selects it.</summary>
-    TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassPolicy>? policy,
-                       SessionConnection? ssh = null, Func<ISessionTerminal>? direct = null)
+    TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassExpectation>? policy = null,
+                       SessionConnection? ssh = null, Func<ISessionTerminal>? terminalFactory = null)
     {
         TerminalTab? tab = null;
         // Numbers only ever increase, so a closed tab's number is not reused.
-        tab = new TerminalTab(_nextNumber++, title, session, spec, policy, () => _settings, ssh, Terminal.TerminalHistory.For(_vault), direct);
+        tab = new TerminalTab(_nextNumber++, title, session, spec, policy, () => _settings, ssh, Terminal.TerminalHistory.For(_vault), terminalFactory);
         tab.CloseRequested += CloseTab;
         tab.RunningChanged += _ => RefreshTabs();
         tab.LegacyAlgorithmsChanged += _ => RefreshTabs();
@@ -505,11 +499,11 @@ public partial class MainWindow : Window
     {
         var renamed = false;
         foreach (var tab in _tabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         foreach (var tab in _rdpTabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         foreach (var tab in _fileTabs)
-            if (Rename(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
         if (renamed) RefreshTabs();
     }
 }
