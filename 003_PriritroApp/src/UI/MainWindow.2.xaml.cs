@@ -319,7 +319,7 @@ public partial class MainWindow : Window
                 return;
             }
             var change = await Task.Run(() =>
-                HostKeyChange.PrepareAsync(confirmed, session, command: null, fallbackFiles: null));
+                HostKeyChange.PrepareAsync(confirmed, session));
             // Checked again after the awaits, since another alert may have opened in the meantime.
             if (HostKeyView?.IsOpen == true)
                 return;

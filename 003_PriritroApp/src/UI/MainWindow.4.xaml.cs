@@ -243,9 +243,8 @@ namespace Priritro.App.UI
         internal void GenerateKeyInTerminal(KeyGenerationType type, string fileName, string comment)
         {
             var (spec, path) = KeyStore.GenerationLaunch(type, fileName, comment);
-            var tab = AddTab(L.F("Générer %@", fileName.Trim()),
-                launch: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; },
-                closable: null);
+            var tab = AddTab(L.F("Générer %@", fileName.Trim()), null,
+                () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; });
             tab.RunningChanged += t =>
             {
                 // Without a once-only flag, this runs every time the process stops and the file
@@ -271,9 +270,8 @@ namespace Priritro.App.UI
             bool resident, bool verifyRequired)
         {
             var (spec, path) = KeyStore.SecurityKeyLaunch(type, fileName, comment, resident, verifyRequired);
-            var tab = AddTab(L.F("Générer %@", fileName.Trim()),
-                launch: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; },
-                closable: null);
+            var tab = AddTab(L.F("Générer %@", fileName.Trim()), null,
+                () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; });
             // RunningChanged can fire again after the process has stopped, so this flag makes the
             // rights check, the reload and the ECDSA offer happen at most once per tab. The
             // handler is async, so the flag is set before the first await.
@@ -321,7 +319,7 @@ namespace Priritro.App.UI
             // setting does not reach a restart of this tab.
             environment["SSH_AUTH_SOCK"] = pipe;
             var spec = new LaunchSpec(SshKeyStore.SshAddExe, [key.Path], environment);
-            AddTab(L.F("Ajouter %@ à l'agent", key.Name), launch: () => spec, closable: null);
+            AddTab(L.F("Ajouter %@ à l'agent", key.Name), null, () => spec);
         }
 
         /// <summary>

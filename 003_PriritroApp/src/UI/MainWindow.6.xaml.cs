@@ -311,7 +311,7 @@ public partial class MainWindow : Window
             timer.Stop();
             // Only for a session still shown in its tab: once the user has moved to Home, the
             // editor or another page, the sidebar must not jump to the file list.
-            if (Session != effective || ReferenceEquals(_selected, _selectedEditor) || ReferenceEquals(_selected, _selectedFile) || _rdpTabs.Contains(_selected!)
+            if (_selected?.Session != effective || ReferenceEquals(_selected, _selectedEditor) || ReferenceEquals(_selected, _selectedFile) || _rdpTabs.Contains(_selectedRdp!)
                 || SideMode == SideMode.Macros) return;
             ShowSide(credential != null ? SideMode.Sftp : SideMode.Sessions);
         };

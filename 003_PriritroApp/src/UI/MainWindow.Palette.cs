@@ -521,7 +521,7 @@ public partial class MainWindow
             ForgetDetached(detached);
         tab.Shutdown();
         _rdpTabs.Remove(tab);
-        ContentHost.Children.Remove(tab);
+        ContentHost.Children.Remove((UIElement)tab);
         // Closing a tab that is not in front leaves the current selection alone, so only the tab
         // bar is refreshed.
         if (!ReferenceEquals(_selectedRdp, tab))
