@@ -64,8 +64,8 @@ internal sealed class TeamSidebar
         {
             var notes = new List<SidebarNote>
             {
-                new("create", L.T("Créer une équipe…"), "person.2.badge.plus", null, null, Clickable: true),
-                new("join", L.T("Rejoindre une équipe…"), "person.badge.key", null, null, Clickable: true),
+                new("create", L.T("Créer une équipe…"), "person.2.badge.plus", null, null, IsAction: true),
+                new("join", L.T("Rejoindre une équipe…"), "person.badge.key", null, null, IsAction: true),
             };
             if (!allowed) notes.Add(new SidebarNote("plus", L.T("Réservé à Priritro+"), "", null, null));
             notes.AddRange(pending);
@@ -316,7 +316,7 @@ internal sealed class TeamSidebar
         var items = new SideMenu(menu.Items);
         if (row is null) return;
         // Team header and hint rows share the team's administration menu.
-        if (row.Kind is RowKind.Team or RowKind.Hint)
+        if (row.Kind is RowKind.Header or RowKind.Hint)
         {
             if (ConfigOf(row) is { } config) TeamMenu(config, items);
             return;
