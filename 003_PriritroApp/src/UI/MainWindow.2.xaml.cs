@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             // An empty username skips the prompt and connects with an empty password.
             if (session.Username.Length > 0
                 && !await EnsureSecretAsync(login, L.F("Connexion FTP à %@", host), L.F("Mot de passe de %@", session.Username), "PRIRITRO_FTP_PASSWORD"))
-                throw new SftpClosedException(L.T("connexion annulée"), clean: true);
+                throw new SftpClosedException(L.T("connexion annulée"), sftp: false);
             var secret = login.Secret;
             var password = secret is null ? "" : System.Text.Encoding.UTF8.GetString(secret.ReadOnlySpan);
             try
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         {
             if (session.Username.Length > 0
                 && !await EnsureSecretAsync(login, L.F("Connexion S3 à %@", host), L.F("Clé secrète de la clé d'accès %@", session.Username), "PRIRITRO_S3_SECRET"))
-                throw new SftpClosedException(L.T("connexion annulée"), clean: true);
+                throw new SftpClosedException(L.T("connexion annulée"), sftp: false);
             // With a username, EnsureSecretAsync has just returned true, so Secret is not null
             // here.
             var credentials = session.Username.Length == 0
@@ -327,12 +327,12 @@ public partial class MainWindow : Window
                 return;
             }
             var change = await Task.Run(() =>
-                HostKeyChange.PrepareAsync(confirmed, session, command: null, fallbackFiles: null));
+                HostKeyChange.PrepareAsync(confirmed, session));
             // Checked again after the awaits, since another alert may have opened in the meantime.
             if (HostKeyView?.IsOpen == true)
                 return;
             ShowHostKeyChange(new HostKeyChangeRequest(change, byApp,
-                Remove: () => Task.Run(() =>
+                RemoveOldKey: () => Task.Run(() =>
                 {
                     // Returns a message to show, or null when at least one old key was removed.
                     if (change.EntryName is null)

@@ -244,8 +244,7 @@ namespace Priritro.App.UI
         {
             var (spec, path) = KeyStore.GenerationLaunch(type, fileName, comment);
             var tab = AddTab(L.F("Générer %@", fileName.Trim()),
-                launch: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; },
-                closable: null);
+                session: null, spec: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; });
             tab.RunningChanged += t =>
             {
                 // Without a once-only flag, this runs every time the process stops and the file
@@ -272,8 +271,7 @@ namespace Priritro.App.UI
         {
             var (spec, path) = KeyStore.SecurityKeyLaunch(type, fileName, comment, resident, verifyRequired);
             var tab = AddTab(L.F("Générer %@", fileName.Trim()),
-                launch: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; },
-                closable: null);
+                session: null, spec: () => { try { KeyStore.PathForFileName(fileName); } catch (SshKeyException error) { throw new LaunchException(error.Message); } return spec; });
             // RunningChanged can fire again after the process has stopped, so this flag makes the
             // rights check, the reload and the ECDSA offer happen at most once per tab. The
             // handler is async, so the flag is set before the first await.
@@ -321,7 +319,7 @@ namespace Priritro.App.UI
             // setting does not reach a restart of this tab.
             environment["SSH_AUTH_SOCK"] = pipe;
             var spec = new LaunchSpec(SshKeyStore.SshAddExe, [key.Path], environment);
-            AddTab(L.F("Ajouter %@ à l'agent", key.Name), launch: () => spec, closable: null);
+            AddTab(L.F("Ajouter %@ à l'agent", key.Name), session: null, spec: () => spec);
         }
 
         /// <summary>

@@ -465,7 +465,7 @@ public partial class MainWindow : Window
             _editors.Any(e => e.IsModified),
             ShortcutKeys.Text(ShortcutTable, ShortcutAction.SaveAll));
         // Reloading is disabled while a save is running.
-        MenuItem(L.T("Recharger depuis le serveur"), () => _ = tab.LoadAsync(false),
+        MenuItem(L.T("Recharger depuis le serveur"), () => _ = tab.LoadAsync(),
             !tab.IsSaving);
 
         menu.Items.Add(new Separator());
