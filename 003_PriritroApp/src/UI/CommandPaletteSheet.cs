@@ -49,7 +49,7 @@ public sealed class CommandPaletteSheet : SheetContent {
         // MaxHeight.
         SheetSize = new Size(600, double.NaN);
         // The offset is measured below the window caption. Without window chrome it is just 90.
-        TopOffset = 90 + (WindowChrome.GetWindowChrome(owner)?.CaptionHeight ?? 0);
+        TopOffset = 90 + (System.Windows.Shell.WindowChrome.GetWindowChrome(owner)?.CaptionHeight ?? 0);
         FrameRadius = 12;
         HasShadow = true;
         RimKey = "Palette.Rim";
