@@ -246,6 +246,9 @@ public partial class SettingsWindow : Window
         // Read once per build: the pipe path field and the footer appear only when the page is
         // built with the custom choice.
         bool isCustom = _settings.AgentSocket == "custom";
+        // The custom pipe box and its warning, checked by the agent page's pipe field below.
+        TextBox? pipePath = null;
+        TextBlock? pipeWarning = null;
         if (isCustom)
         {
             var path = FormField("AgentPipeBox", _settings.CustomAgentSocketPath);
@@ -255,17 +258,7 @@ public partial class SettingsWindow : Window
                 FontSize = Typo.Callout,
                 Margin = new Thickness(0, 4, 0, 0),
             };
-            void ShowWarning() =>
-                warning.Text = AgentSocket.CustomPipeUsageWarning(_settings.CustomAgentSocketPath);
-            path.TextChanged += (_, _) =>
-            {
-                // A null text is stored as an empty path, and surrounding spaces are removed
-                // before saving.
-                _settings.CustomAgentSocketPath = path.Text?.Trim() ?? "";
-                Changed();
-                ShowWarning();
-            };
-            ShowWarning();
+            (pipePath, pipeWarning) = (path, warning);
             var pipeRows = new StackPanel();
             pipeRows.Children.Add(Row(L.T("Chemin du canal"), WithPlaceholder(path, @"\\.\pipe\…")));
             pipeRows.Children.Add(warning);
@@ -327,55 +320,19 @@ public partial class SettingsWindow : Window
         var detailsLine = status.Add(details);
         detailsLine.Visibility = Visibility.Collapsed;
 
-        // The build number this page was made under, compared on every later status update.
-        int generation = _generation;
-        void UpdateAgentStatus()
+        // The agent page probes the agent this page shows and fills these rows; the build number
+        // it keeps lets a late probe drop its result once the page has been rebuilt.
+        var page = new AgentPage(this, test, isCustom, _generation, summary, agentValue, pipeValue,
+            agentLine, pipeLine, fingerprints, explanation, details, detailsLine);
+        test.Click += page.Test;
+        if (pipePath is not null && pipeWarning is not null)
         {
-            var result = AgentSocket.Check(_settings.CustomAgentSocketPath);
-            // Another tab, or a generation opened since: the controls are no
-            // longer the ones this check was made for.
-            if (Current != Section.Ssh || generation != _generation)
-            {
-                return;
-            }
-            summary.Text = L.T(result.SummaryFrench);
-            pipeValue.Text = result.Path;
-            // When the agent is reachable only the pipe line is shown; the failure message and key
-            // list are shown only when it is not.
-            if (result.Available)
-            {
-                agentLine.Visibility = detailsLine.Visibility = Visibility.Collapsed;
-                pipeLine.Visibility = Visibility.Visible;
-                return;
-            }
-
-            // A missing or empty message from the last check falls back to a generic text.
-            agentValue.Text = AgentSocket.LastCheckMessage is { Length: > 0 } message
-                                  ? L.T(message)
-                                  : L.T("Connexion impossible.");
-            // An empty key list gets a placeholder, and the explanation turns to the warning
-            // colour.
-            fingerprints.Text = result.Fingerprints.Length == 0
-                ? L.T("Aucune clé enregistrée dans l'agent.")
-                : string.Join('\n', result.Fingerprints);
-            explanation.Foreground = AppTheme.Brush(result.Fingerprints.Length == 0
-                ? "WarningBrush" : "Mac.SheetSecondary");
-            explanation.Text = L.T(result.ExplanationFrench);
-            agentLine.Visibility = detailsLine.Visibility = Visibility.Visible;
-            pipeLine.Visibility = Visibility.Collapsed;
+            var pipeField = new AgentPipeField(page, pipePath, pipeWarning);
+            pipePath.TextChanged += pipeField.PathChanged;
+            pipeField.Validate();
         }
-        test.Click += (_, _) =>
-        {
-            // Only the non-custom choice resets the path before checking; a custom pipe is checked
-            // as entered.
-            if (_settings.AgentSocket != "custom")
-            {
-                AgentSocket.ResetPath(_settings.AgentSocket);
-            }
-            UpdateAgentStatus();
-        };
         // The status is checked once as soon as the page is built.
-        UpdateAgentStatus();
+        page.Probe();
     }
 
     private void BuildTerminal()
