@@ -12,7 +12,12 @@ public enum MosaicLayout
 }
 
 /// A pane rectangle, in the host's units.
-public readonly record struct Box(double X, double Y, double Width, double Height);
+public readonly record struct Box(double X, double Y, double Width, double Height)
+{
+	/// Where the box ends on the right and at the bottom.
+	public double Right => X + Width;
+	public double Bottom => Y + Height;
+}
 
 /// A draggable bar between panes: the split it moves, its direction and where it sits.
 public sealed record Divider(int Split, bool Vertical, Box Box);

@@ -72,7 +72,7 @@ public partial class SessionEditor : SheetContent
         ("Cloudflare R2 (remplacer ID_DU_COMPTE)", "ID_DU_COMPTE.r2.cloudflarestorage.com", "auto", true, 443, S3Addressing.Path),
         ("Backblaze B2", "s3.eu-central-003.backblazeb2.com", "eu-central-003", true, 443, S3Addressing.Path),
         ("Wasabi", "s3.eu-central-1.wasabisys.com", "eu-central-1", true, 443, S3Addressing.Path),
-        ("DigitalOcean Spaces", "fra1.digitaloceanspaces.com", "fra1", true, 443, S3Addressing.VirtualHost),
+        ("DigitalOcean Spaces", "fra1.digitaloceanspaces.com", "fra1", true, 443, S3Addressing.VirtualHosted),
         ("Scaleway Object Storage", "s3.fr-par.scw.cloud", "fr-par", true, 443, S3Addressing.Path),
         ("OVHcloud Object Storage", "s3.gra.io.cloud.ovh.net", "gra", true, 443, S3Addressing.Path)
     ];
@@ -661,8 +661,8 @@ public partial class SessionEditor : SheetContent
         };
         reset.Click += (_, _) =>
         {
-            _session.SetIcon(null);
-            _session.SetIconTint(null);
+            _session.Icon = null;
+            _session.IconTint = null;
             Reflect(null);
             // Le bouton « Par défaut » se masque : le focus revient à « Choisir… » pour
             // que le clavier ne se perde pas.
@@ -749,7 +749,7 @@ public partial class SessionEditor : SheetContent
                 AutomationProperties.SetName(button, name);
                 button.Click += (_, _) =>
                 {
-                    _session.SetIcon(name);
+                    _session.Icon = name;
                     changed(ChoiceName(name));
                 };
                 grid.Children.Add(button);
@@ -782,7 +782,7 @@ public partial class SessionEditor : SheetContent
             AutomationProperties.SetName(button, TintLabel(tint));
             button.Click += (_, _) =>
             {
-                _session.SetIconTint(tint);
+                _session.IconTint = tint;
                 changed("TintChoice_" + tint);
             };
             tints.Children.Add(button);

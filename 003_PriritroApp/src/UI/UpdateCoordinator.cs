@@ -159,7 +159,7 @@ public sealed class UpdateCoordinator
         var body = L.F("Vous utilisez la version %@.", AppInfo.VersionLabel);
         if (early)
             body += L.F("\nEn avance grâce à Priritro+ : elle sera publique le %@.",
-                LongDate(UpdateRules.OpeningDate(release, manual: false)));
+                LongDate(UpdateRules.OpeningDate(release, isPlus: false)));
         if (release.Notes is { Length: > 0 } notes)
             body += "\n\n" + Clip(notes);
 

@@ -145,7 +145,7 @@ public sealed class SyncSetupSheet : SheetContent
             {
                 // The untrimmed text is passed. Trimming here only decides whether the button is
                 // enabled.
-                _sync.JoinExisting(JoinField.Text);
+                await _sync.JoinAsync(JoinField.Text);
                 Close(true);
             }
             catch (SyncSetupException ex)
