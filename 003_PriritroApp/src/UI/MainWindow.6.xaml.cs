@@ -295,6 +295,8 @@ public partial class MainWindow : Window
             () => Spec(effective, null, RootPassword(effective)),
             () => credential != null ? AskPassExpectation.PasswordThenMore : AskPassExpectation.AuthenticationOnly,
             ssh);
+        // ssh.exe asks in the terminal: the tab types the stored password at its first prompt.
+        if (ssh == null) tab.LoginPassword = RootPassword(effective);
         // The browser uses the same connection as the shell, or null when SharedConnection fell
         // back.
         tab.Sftp = new SftpBrowser(effective, () => credential != null ? AskPassExpectation.DataTransfer : AskPassExpectation.None, ssh)
@@ -398,6 +400,38 @@ public partial class MainWindow : Window
             return null;
         }
     }
+
+    /// <summary>
+    /// The ssh.exe command of an SSH tab, when the built-in connection can't be used: the session's
+    /// options as ssh arguments, the legacy algorithms kept for the host (<paramref name="legacy"/>
+    /// null: the default store) and, with a stored password, the password asked first.
+    /// </summary>
+    static LaunchSpec Spec(Session session, LegacyAlgorithmStore? legacy, Func<SecretBuffer?>? password)
+    {
+        var options = session.Ssh;
+        List<string> arguments = [.. SshAgentChoice.IdentityAgentArguments];
+        if (password != null) arguments.AddRange(["-o", "PreferredAuthentications=password,keyboard-interactive"]);
+        if (session.Port is > 0 and not 22) arguments.AddRange(["-p", session.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        if (session.Username.Trim().Length > 0) arguments.AddRange(["-l", session.Username.Trim()]);
+        if (options.PrivateKeyPath.Length > 0) arguments.AddRange(["-i", SshLaunch.ExpandHome(options.PrivateKeyPath)]);
+        if (options.JumpHost.Length > 0) arguments.AddRange(["-J", options.JumpHost]);
+        if (options.AgentForwarding) arguments.Add("-A");
+        if (options.X11Forwarding) arguments.Add("-X");
+        if (options.Compression) arguments.Add("-C");
+        if (KeepAlivePolicy.OptionSeconds(options.KeepAliveSeconds) is { } seconds)
+            arguments.AddRange(["-o", "ServerAliveInterval=" + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        arguments.AddRange(SshLaunch.SplitArguments(options.ExtraArguments));
+        arguments.AddRange(SshLaunch.LegacyOptions(session, legacy));
+        arguments.AddRange(["-t", "--", session.Host.Trim()]);
+        if (options.RemoteCommand.Trim().Length > 0) arguments.Add(options.RemoteCommand);
+        var environment = SshLaunch.BaseEnvironment();
+        if (options.X11Forwarding) X11Support.Environment()?.AddTo(environment);
+        return new LaunchSpec(SshLaunch.SshExe, arguments, environment);
+    }
+
+    /// <summary>The password of the session's own credential (team or personal), read when asked; null without one.</summary>
+    Func<SecretBuffer?>? RootPassword(Session session)
+        => CredentialOf(session.CredentialId) is { } credential ? () => PasswordOf(credential.Id) : null;
 
     /// <summary>Builds a terminal tab, adds it to the page and selects it.</summary>
     TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassExpectation>? policy = null,

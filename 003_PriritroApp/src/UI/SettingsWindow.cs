@@ -22,7 +22,7 @@ public partial class SettingsWindow : Window
         syncNow.IsEnabled = sync.Status != Core.Sync.SyncStatusKind.Running;
         syncNow.Click += async (_, _) =>
         {
-            await sync.SynchronizeAsync();
+            await sync.PassAsync();
             // Rebuilt after the run so the status, failure and report sections show its outcome.
             RefreshSyncPage();
         };
@@ -128,7 +128,7 @@ public partial class SettingsWindow : Window
                 // together with its token source.
                 controller.ConfirmPendingDeletions();
                 var progress = new CancellationTokenSource();
-                _ = CompleteSyncAsync(controller.SynchronizeAsync(progress.Token), progress);
+                _ = CompleteSyncAsync(controller.PassAsync(cancel: progress.Token), progress);
             };
             deletionNote.Children.Add(confirmDeletions);
             enabledGroup.Add(deletionNote);
@@ -190,7 +190,7 @@ public partial class SettingsWindow : Window
             devicesGroup.Add(Warning("⚠ " + issue.Message));
         }
         // A single enter-key button is shown however many untrusted-Windows issues there are.
-        if (sync.Issues.Any(i => i.Kind == Core.Sync.SyncIssue.IssueKind.UntrustedWindows))
+        if (sync.Issues.Any(i => i.Kind == Core.Sync.SyncIssue.IssueKind.OtherKey))
         {
             var enterKey = PushButton(L.T("Saisir la nouvelle clé…"), name: "SyncIssueEnterKey");
             enterKey.HorizontalAlignment = HorizontalAlignment.Left;
@@ -210,7 +210,7 @@ public partial class SettingsWindow : Window
                 // Reads _sync at click time, as for the other deferred actions on this page.
                 var controller = _sync;
                 if (controller is null) return;
-                await controller.RepublishBoxAsync();
+                controller.RepublishHere();
                 RefreshSyncPage();
             };
             boxChoices.Children.Add(republish);
@@ -231,12 +231,9 @@ public partial class SettingsWindow : Window
                 {
                     var controller = _sync;
                     if (controller is null) return;
-                    // The page is rebuilt only when the controller reports the proposal was
-                    // handled. Otherwise the row stays as it is.
-                    if (controller.ConfirmKnownHostsProposal(entry))
-                    {
-                        RefreshSyncPage();
-                    }
+                    // The page is rebuilt once the controller has handled the proposal.
+                    controller.AcceptSshHostKey(entry);
+                    RefreshSyncPage();
                 };
                 DockPanel.SetDock(accept, Dock.Right);
                 var ignore = PushButton(L.T("Ignorer"), name: "SyncSshProposalIgnore");
@@ -246,10 +243,8 @@ public partial class SettingsWindow : Window
                 {
                     var controller = _sync;
                     if (controller is null) return;
-                    if (controller.IgnoreKnownHostsProposal(entry))
-                    {
-                        RefreshSyncPage();
-                    }
+                    controller.DismissSshHostKey(entry);
+                    RefreshSyncPage();
                 };
                 DockPanel.SetDock(ignore, Dock.Right);
                 // Children dock in the order added. Accept therefore sits at the far right, Ignore
@@ -270,18 +265,18 @@ public partial class SettingsWindow : Window
             }
         }
         var categories = Group(L.T("Ce qui est synchronisé"));
-        categories.Add(SyncToggle(L.T("Sessions et dossiers"), sync.Categories.Sessions, v => sync.SetSynchronizesSessions(v), "SyncSessionsSwitch"));
-        categories.Add(SyncToggle(L.T("Identifiants du gestionnaire"), sync.Categories.Credentials, v => sync.SetSynchronizesCredentials(v), "SyncCredentialsSwitch"));
-        var passwordsSwitch = SyncToggle(L.T("Mots de passe de ces identifiants"), sync.Categories.Passwords, v => sync.SetSynchronizesPasswords(v), "SyncPasswordsSwitch");
+        categories.Add(SyncToggle(L.T("Sessions et dossiers"), sync.Categories.Sessions, v => sync.SetCategories(sync.Categories with { Sessions = v }), "SyncSessionsSwitch"));
+        categories.Add(SyncToggle(L.T("Identifiants du gestionnaire"), sync.Categories.Credentials, v => sync.SetCategories(sync.Categories with { Credentials = v }), "SyncCredentialsSwitch"));
+        var passwordsSwitch = SyncToggle(L.T("Mots de passe de ces identifiants"), sync.Categories.Passwords, v => sync.SetCategories(sync.Categories with { Passwords = v }), "SyncPasswordsSwitch");
         // The passwords switch is usable only while credentials are synced. This is evaluated once
         // when the page is built, so toggling credentials changes it only after a rebuild.
         passwordsSwitch.IsEnabled = sync.Categories.Credentials;
         passwordsSwitch.Margin = new Thickness(18, 0, 0, 0);
         categories.Add(passwordsSwitch);
-        categories.Add(SyncToggle(L.T("Macros"), sync.Categories.Macros, v => sync.SetSynchronizesMacros(v), "SyncMacrosSwitch"));
-        categories.Add(SyncToggle(L.T("Tunnels SSH"), sync.Categories.Tunnels, v => sync.SetSynchronizesTunnels(v), "SyncTunnelsSwitch"));
-        categories.Add(SyncToggle(L.T("Empreintes des serveurs connus"), sync.Categories.HostKeys, v => sync.SetSynchronizesHostKeys(v), "SyncHostKeysSwitch"));
-        categories.Add(SyncToggle(L.T("Réglages et thèmes"), sync.Categories.Settings, v => sync.SetSynchronizesSettings(v), "SyncSettingsSwitch"));
+        categories.Add(SyncToggle(L.T("Macros"), sync.Categories.Macros, v => sync.SetCategories(sync.Categories with { Macros = v }), "SyncMacrosSwitch"));
+        categories.Add(SyncToggle(L.T("Tunnels SSH"), sync.Categories.Tunnels, v => sync.SetCategories(sync.Categories with { Tunnels = v }), "SyncTunnelsSwitch"));
+        categories.Add(SyncToggle(L.T("Empreintes des serveurs connus"), sync.Categories.HostKeys, v => sync.SetCategories(sync.Categories with { HostKeys = v }), "SyncHostKeysSwitch"));
+        categories.Add(SyncToggle(L.T("Réglages et thèmes"), sync.Categories.Settings, v => sync.SetCategories(sync.Categories with { Settings = v }), "SyncSettingsSwitch"));
         categories.Add(Row(L.T("Clés SSH privées"), Value(L.T("jamais synchronisées"))));
         var keyGroup = Group(L.T("Clé de synchronisation"));
         var keyButtons = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -358,13 +353,13 @@ public partial class SettingsWindow : Window
             () => Sheets.CredentialAccess.AuthorizeAsync(this, L.T("afficher la clé de synchronisation")));
         switch (reveal.Result)
         {
-            case Core.Sync.SyncKeyReveal.Outcome.Refused:
+            case Core.Sync.SyncKeyReveal.Outcome.Denied:
                 break;
-            case Core.Sync.SyncKeyReveal.Outcome.NoKey:
+            case Core.Sync.SyncKeyReveal.Outcome.Missing:
                 _revealError = L.T("La clé de synchronisation n'est plus dans le coffre de ce PC.");
                 RefreshSyncPage();
                 break;
-            case Core.Sync.SyncKeyReveal.Outcome.Revealed:
+            case Core.Sync.SyncKeyReveal.Outcome.Key:
                 RefreshSyncPage();
                 // For the Revealed outcome the key is taken as present. The page is rebuilt first
                 // so a cleared error disappears before the sheet opens.
