@@ -189,7 +189,7 @@ public partial class SettingsWindow : Window
         {
             devicesGroup.Add(Warning("⚠ " + issue.Message));
         }
-        // A single enter-key button is shown however many untrusted-Windows issues there are.
+        // A single enter-key button is shown however many other-key issues there are.
         if (sync.Issues.Any(i => i.Kind == Core.Sync.SyncIssue.IssueKind.OtherKey))
         {
             var enterKey = PushButton(L.T("Saisir la nouvelle clé…"), name: "SyncIssueEnterKey");
