@@ -331,12 +331,7 @@ public partial class VaultWindow : Window
             _session.Opened(vault);
             // A new vault starts with no failed attempts left over.
             _session.Throttle.RecordSuccess();
-            _recoveryKey = recoveryKey;
-            // The encoded text is kept only until the user confirms two groups or the window
-            // closes. ForgetRecoveryKey wipes both copies.
-            _recoveryText = RecoveryKey.Encode(recoveryKey.ReadOnlySpan);
-            RecoveryGroups.ItemsSource = Groups(_recoveryText);
-            ShowStep(Step.Recovery);
+            ShowRecoveryKey(recoveryKey);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -432,6 +427,16 @@ public partial class VaultWindow : Window
             return diff == 0;
         }
         finally { Marshal.ZeroFreeGlobalAllocUnicode(ptr); }
+    }
+
+    private void ShowRecoveryKey(SecretBuffer recoveryKey)
+    {
+        _recoveryKey = recoveryKey;
+        // The encoded text is kept only until the user confirms two groups or the window
+        // closes. ForgetRecoveryKey wipes both copies.
+        _recoveryText = RecoveryKey.Encode(recoveryKey.ReadOnlySpan);
+        RecoveryGroups.ItemsSource = Groups(_recoveryText);
+        ShowStep(Step.Recovery);
     }
 
     private void ForgetRecoveryKey()
@@ -700,10 +705,7 @@ public partial class VaultWindow : Window
                 Finish();
                 return;
             }
-            _recoveryKey = recoveryKey;
-            _recoveryText = RecoveryKey.Encode(recoveryKey.ReadOnlySpan);
-            RecoveryGroups.ItemsSource = Groups(_recoveryText);
-            ShowStep(Step.Recovery);
+            ShowRecoveryKey(recoveryKey);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
