@@ -58,7 +58,8 @@ public sealed class SftpBrowser : IAsyncDisposable
 
     public Guid Id { get; } = Guid.NewGuid();
 
-    public SftpBrowser(Session session, Func<AskPassExpectation> policy, SessionConnection? ssh = null)
+    public SftpBrowser(Session session, Func<AskPassExpectation> policy, SessionConnection? ssh = null,
+        Func<Priritro.Core.Vault.SecretBuffer?>? password = null)
     {
         _session = session;
         ProtocolName = "SFTP";
@@ -73,6 +74,7 @@ public sealed class SftpBrowser : IAsyncDisposable
                     session,
                     System.IO.Path.Combine(AppContext.BaseDirectory, "priritro-askpass.exe"),
                     policy(),
+                    password,
                     token);
 
             // The client gets the host without surrounding spaces.

@@ -299,7 +299,8 @@ public partial class MainWindow : Window
         if (ssh == null) tab.LoginPassword = RootPassword(effective);
         // The browser uses the same connection as the shell, or null when SharedConnection fell
         // back.
-        tab.Sftp = new SftpBrowser(effective, () => credential != null ? AskPassExpectation.DataTransfer : AskPassExpectation.None, ssh)
+        tab.Sftp = new SftpBrowser(effective, () => credential != null ? AskPassExpectation.DataTransfer : AskPassExpectation.None, ssh,
+            RootPassword(effective))
         {
             FollowTerminal = _settings.FollowShellDirectory
         };
