@@ -65,6 +65,7 @@ namespace Priritro.Core.Import
             ImportSource.Termius => "Termius",
             ImportSource.Rdp => "RDP",
             ImportSource.Vnc => "VNC",
+            ImportSource.Archive => "Priritro",
             _ => "",
         };
 
@@ -174,10 +175,9 @@ namespace Priritro.Core.Import
             // checkbox appears.
             bool risky = this.HasRiskyOptions;
 
-            // Termius files are the only source that can prompt without risky options, and then
-            // only when opened from Explorer, where the question is about trusting the file
-            // itself.
-            if (this.Source == ImportSource.Termius)
+            // Archives are the only source that can prompt without risky options, and then only
+            // when opened from Explorer, where the question is about trusting the file itself.
+            if (this.Source == ImportSource.Archive)
             {
                 if (!openedFromExplorer && !risky)
                 {
@@ -212,7 +212,7 @@ namespace Priritro.Core.Import
                     SecondaryButton: L.T("Annuler"));
             }
 
-            // Every source other than Termius asks only about risky options, so with none there is
+            // Every source other than an archive asks only about risky options, so with none there is
             // no question at all.
             if (!risky)
             {

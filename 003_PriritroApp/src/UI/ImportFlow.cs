@@ -72,7 +72,7 @@ public sealed class ImportFlow
     /// <summary>Asks for the files of <paramref name="kind"/>, then imports them.</summary>
     public Task RunAsync(ImportKind kind) => Guarded(async () =>
     {
-        var paths = Pick(kind);
+        var paths = await PickAsync(kind);
         if (paths is null) return;
         ImportResult result;
         switch (kind)
@@ -177,8 +177,8 @@ public sealed class ImportFlow
         finally { IsBusy = false; }
     }
 
-    // The open dialog of each source; RDP and VNC take several files at once.
-    private string[]? Pick(ImportKind kind)
+    // The open dialog of each source; RDP and VNC take several files at once, or folders.
+    private async Task<string[]?> PickAsync(ImportKind kind)
     {
         var (title, source, extensions) = kind switch
         {
@@ -188,6 +188,17 @@ public sealed class ImportFlow
             ImportKind.Rdp => (ImportTexts.RdpPickerTitle, "RDP", ImportTexts.RdpExtensions),
             _ => (ImportTexts.VncPickerTitle, "VNC", ImportTexts.VncExtensions),
         };
+        if (kind is ImportKind.Rdp or ImportKind.Vnc)
+        {
+            var message = kind == ImportKind.Rdp ? ImportTexts.RdpPickerMessage : ImportTexts.VncPickerMessage;
+            int answer = await new AlertSheet(_main, title, message, [L.T("Fichiers…"), L.T("Dossier…"), L.T("Annuler")], 2).AskAsync();
+            if (answer is not (0 or 1)) return null;
+            if (answer == 1)
+            {
+                var folders = new OpenFolderDialog { Title = title, Multiselect = true };
+                return folders.ShowDialog(_main) == true ? folders.FolderNames : null;
+            }
+        }
         var dialog = new OpenFileDialog
         {
             Title = title,

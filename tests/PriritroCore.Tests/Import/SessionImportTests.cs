@@ -40,7 +40,7 @@ public sealed class SessionImportTests : IDisposable
     }
 
     [Fact]
-    public void ATermiusConfigWithAgentForwardingAsksWhetherToTrustTheFile()
+    public void ATermiusConfigWithAgentForwardingAsksWhetherToKeepItsOptions()
     {
         var config = File("termius.txt", """
             Host db
@@ -59,8 +59,9 @@ public sealed class SessionImportTests : IDisposable
         var session = Assert.Single(result.Sessions);
         Assert.Equal(("db.example", 2200, "carol", true), (session.Host, session.Port, session.Username, session.Ssh.AgentForwarding));
         Assert.Equal(2, result.Warnings.Count);
-        Assert.Equal(ImportPromptKind.ConfirmArchive, result.Prompt()?.Kind);
-        Assert.NotNull(result.Prompt()?.TrustCheckbox);
+        var prompt = result.Prompt(openedFromExplorer: true);
+        Assert.Equal(ImportPromptKind.KeepRiskyOptions, prompt?.Kind);
+        Assert.Contains("votre propre Termius.", prompt?.Message);
     }
 
     [Fact]
@@ -99,7 +100,7 @@ public sealed class SessionImportTests : IDisposable
     }
 
     [Fact]
-    public void AnExportedArchiveIsReadBackWithItsRiskyOptionsAndOnlyOnce()
+    public void AnExportedArchiveIsReadBackWithItsRiskyOptionsAndOnlyOnceAndAsksForTrustFromExplorer()
     {
         var imported = SessionImport.ReadRdp([File("office.rdp", "full address:s:rdp.example\ndrivestoredirect:s:*\n")]);
         var archive = Path.Combine(_folder, "backup." + SessionArchive.FileExtension);
@@ -111,7 +112,17 @@ public sealed class SessionImportTests : IDisposable
         var session = Assert.Single(first.Sessions);
         Assert.Equal(("rdp.example", 3389, "Import RDP"), (session.Host, session.Port, session.Folder));
         Assert.True(RdpOptions.Read(session).RedirectDrives);
-        Assert.Equal(ImportPromptKind.KeepRiskyOptions, first.Prompt()?.Kind);
+        Assert.Equal(ImportPromptKind.ConfirmArchive, first.Prompt()?.Kind);
+        Assert.NotNull(first.Prompt()?.TrustCheckbox);
         Assert.Equal((0, 1), (again.Sessions.Count, again.Duplicates));
+
+        // Without risky options an archive asks only when opened from Explorer, and then about the file.
+        var plain = SessionImport.ReadVnc([File("lab.vnc", "[connection]\nhost=vnc.example\n")]);
+        SessionArchive.Write(archive, [.. plain.Sessions], plain.Folders, _ => null, "Priritro test");
+        var safe = SessionImport.ReadArchive(archive, []);
+        Assert.Null(safe.Prompt());
+        var trust = safe.Prompt(openedFromExplorer: true);
+        Assert.Equal((ImportPromptKind.ConfirmArchive, null), (trust?.Kind, trust?.TrustCheckbox));
+        Assert.StartsWith("1 session(s), 1 nouvelle(s).", trust?.Message);
     }
 }
