@@ -153,11 +153,11 @@ public static class PaletteCatalogBuilder
         var creditsGroup = L.T("Crédits");
         return
         [
-            Page("ssh", "SSH", L.T("Agent SSH, clés, transfert de l'agent"), "key.fill", PaletteSettingsPage.OfTab(0), ["agent", "clés", "keys", "pageant", "forwarding"]),
+            Page("ssh", "SSH", L.T("Agent SSH, clés, transfert de l'agent"), "key.fill", PaletteSettingsPage.OfTab(2), ["agent", "clés", "keys", "pageant", "forwarding"]),
             Page("terminal", L.T("Terminal"), L.T("Thème, police, taille, suggestions de commandes"), "apple.terminal", PaletteSettingsPage.OfTab(1), ["thème", "theme", "couleurs", "police", "font", "taille", "suggestions", "historique", "history"]),
-            Page("editor", L.T("Éditeur"), L.T("Options de l'éditeur de texte"), "doc.text", PaletteSettingsPage.OfTab(2), ["texte", "editor", "coloration", "indentation"]),
-            Page("shortcuts", L.T("Raccourcis"), L.T("Changer les raccourcis clavier"), "keyboard", PaletteSettingsPage.OfTab(3), ["clavier", "keyboard", "shortcuts", "touches", "palette"]),
-            Page("general", L.T("Général"), L.T("Apparence, mises à jour, connexions, sessions"), "gearshape", PaletteSettingsPage.OfTab(4), ["apparence", "mises à jour", "connexions", "reconnexion", "navigateur sftp", "monitoring", "onglets", "lancement", "general", "updates"]),
+            Page("editor", L.T("Éditeur"), L.T("Options de l'éditeur de texte"), "doc.text", PaletteSettingsPage.OfTab(3), ["texte", "editor", "coloration", "indentation"]),
+            Page("shortcuts", L.T("Raccourcis"), L.T("Changer les raccourcis clavier"), "keyboard", PaletteSettingsPage.OfTab(4), ["clavier", "keyboard", "shortcuts", "touches", "palette"]),
+            Page("general", L.T("Général"), L.T("Apparence, mises à jour, connexions, sessions"), "gearshape", PaletteSettingsPage.OfTab(0), ["apparence", "mises à jour", "connexions", "reconnexion", "navigateur sftp", "monitoring", "onglets", "lancement", "general", "updates"]),
             Page("about", L.T("À propos"), creditsGroup, "info.circle", PaletteSettingsPage.OfCredits(PaletteCreditsPage.About), ["version", "crédits", "about"]),
             Page("license", L.T("Licence"), creditsGroup, "doc.text", PaletteSettingsPage.OfCredits(PaletteCreditsPage.License), ["licence", "conditions", "license"]),
             Page("security", L.T("Sécurité et confidentialité"), creditsGroup, "lock.shield", PaletteSettingsPage.OfCredits(PaletteCreditsPage.Security), ["sécurité", "confidentialité", "données", "security", "privacy"]),

@@ -24,19 +24,22 @@ public partial class SettingsWindow : Window
     void BuildGeneral()
     {
         NewFormPage();
+        // Created at the end of the page, once the rows it reads exist; the pickers call it only
+        // when the user changes them.
+        GeneralPageActions? actions = null;
 
         var appearance = Group(Priritro.Core.Localization.L.T("Apparence"));
         appearance.Add(Row(
             Priritro.Core.Localization.L.T("Mode"),
             Picker("AppearanceBox", _settings.Appearance,
-                v => _settings.Appearance = v,
+                v => actions!.ChangeAppearance(v),
                 (Priritro.Core.Localization.L.T("Suivre le système"), "system"),
                 (Priritro.Core.Localization.L.T("Clair"), "light"),
                 (Priritro.Core.Localization.L.T("Sombre"), "dark"))));
         appearance.Add(Row(
             Priritro.Core.Localization.L.T("Fond de la barre latérale"),
             Picker("SidebarBackgroundBox", _settings.SidebarBackground,
-                v => _settings.SidebarBackground = v,
+                v => actions!.ChangeSidebarBackground(v),
                 (Priritro.Core.Localization.L.T("Graphite"), "graphite"), (Priritro.Core.Localization.L.T("Eucalyptus"), "eucalyptus"), (Priritro.Core.Localization.L.T("Nuit"), "night"))));
 
         var startup = Group(Priritro.Core.Localization.L.T("Au lancement"));
@@ -134,7 +137,16 @@ public partial class SettingsWindow : Window
         var idleBox = Picker("IdleBox",
             _settings.VaultLockMode == VaultLockMode.IdleMinutes
                 ? _settings.VaultIdleLockMinutes.ToString(inv) : _settings.VaultLockModeValue,
-            v => _settings.VaultLockModeValue = v,
+            v =>
+            {
+                // A minute count is the inactivity mode with those minutes; a keyword is the mode.
+                if (int.TryParse(v, NumberStyles.None, inv, out int minutes))
+                {
+                    _settings.VaultLockMode = VaultLockMode.IdleMinutes;
+                    _settings.VaultIdleLockMinutes = minutes;
+                }
+                else _settings.VaultLockModeValue = v;
+            },
             [.. lockChoices]);
         // The picker carries the same text as the info icon next to its label.
         idleBox.ToolTip = VaultLockHelp;
@@ -170,11 +182,12 @@ public partial class SettingsWindow : Window
             helpButtons.Children.Add(button);
         }
         AddHelpButton(Priritro.Core.Localization.L.T("Raccourcis clavier"), "HelpShortcutsButton", () => new ShortcutsWindow().ShowDialog());
-        AddHelpButton(Priritro.Core.Localization.L.T("Bienvenue dans Priritro…"), "HelpWelcomeButton", () => new WelcomeWindow().ShowDialog());
+        AddHelpButton(Priritro.Core.Localization.L.T("Bienvenue dans Priritro…"), "HelpWelcomeButton", () => (Owner as MainWindow)?.ShowWelcome());
         AddHelpButton(Priritro.Core.Localization.L.T("À propos d'Priritro"), "HelpAboutButton", () => new AboutWindow().ShowDialog());
         AddHelpButton(Priritro.Core.Localization.L.T("Rechercher les mises à jour…"), "HelpUpdatesButton", () => new UpdateWindow().ShowDialog());
         AddHelpButton("Priritro+", "HelpPlusButton", () => new WalletWindow(_vault, _settings).ShowDialog());
         help.Add(helpButtons);
+        actions = new GeneralPageActions(this, user, (FrameworkElement)attempts, inv, helpButtons);
     }
 
 

@@ -44,4 +44,12 @@ public class PaletteEngineTests
         Assert.Contains("settings:license", Ids(PaletteEngine.Sections("licence", Catalog), PaletteGroup.Settings));
         Assert.Contains("macro:", Ids(PaletteEngine.Sections("depl", Catalog), PaletteGroup.Actions)[0]);
     }
+
+    [Fact]
+    public void SettingsRowsNumberTheirPagesInTheSettingsWindowsOrder()
+    {
+        // The settings window's sections: General, Terminal, Ssh, Editor, Shortcuts.
+        var tabs = PaletteCatalogBuilder.SettingsItems().ToDictionary(i => i.Id, i => ((PaletteCommand.Settings)i.Command).Page.Tab);
+        Assert.Equal<int?>([0, 1, 2, 3, 4], new[] { "general", "terminal", "ssh", "editor", "shortcuts" }.Select(id => tabs["settings:" + id]));
+    }
 }
