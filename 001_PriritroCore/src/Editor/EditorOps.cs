@@ -221,7 +221,10 @@ public static class EditorLineOps
     public static List<TextEdit> SavePreparation(string text, bool trimTrailingWhitespace, bool ensureFinalNewline)
     {
         var edits = new List<TextEdit>();
-        if (ensureFinalNewline && text.Length > 0 && text[^1] != '\n')
+        // The check is made on the text as the trim leaves it, so a last line of spaces gets no
+        // second newline.
+        var trimmed = trimTrailingWhitespace ? text.TrimEnd(' ', '\t') : text;
+        if (ensureFinalNewline && trimmed.Length > 0 && trimmed[^1] != '\n')
             edits.Add(new TextEdit(text.Length, 0, "\n", text.Length + 1, 0));
         if (trimTrailingWhitespace)
         {

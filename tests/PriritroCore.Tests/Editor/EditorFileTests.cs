@@ -35,6 +35,13 @@ public sealed class EditorFileTests : IDisposable
     }
 
     [Fact]
+    public void SavePreparationGivesALastLineOfSpacesNoSecondNewline()
+    {
+        var text = "echo $HOME  \n  \t";
+        Assert.Equal("echo $HOME\n", EditorLineOps.Apply(text, EditorLineOps.SavePreparation(text, true, true)));
+    }
+
+    [Fact]
     public async Task RefusesBinaryAndOversizedFilesUntilForced()
     {
         var path = Path.Combine(_folder, "blob.bin");
