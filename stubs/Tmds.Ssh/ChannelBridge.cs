@@ -18,6 +18,8 @@ internal sealed class SessionBridge
     private static readonly MethodInfo CreateChannelSession = Need(ISession.GetMethod("CreateChannelSession"));
     private static readonly MethodInfo SendMessage = Need(ISession.GetMethod("SendMessage"));
     private static readonly Type GlobalRequest = Need(Library.GetType("Renci.SshNet.Messages.Connection.GlobalRequestMessage"));
+    private static readonly MethodInfo CreateChannelDirectTcpip = Need(ISession.GetMethod("CreateChannelDirectTcpip"));
+    private static readonly Type IChannelDirectTcpip = Need(Library.GetType("Renci.SshNet.Channels.IChannelDirectTcpip"));
 
     private readonly Session _session;
     private readonly object _gate = new();
@@ -83,6 +85,49 @@ internal sealed class SessionBridge
             throw new SshException(e.Message, e);
         }
         return channel;
+    }
+
+    /// <summary>
+    /// Opens a direct-tcpip channel to <paramref name="host"/>:<paramref name="port"/> and pumps it to
+    /// <paramref name="socket"/> until either side closes; a refusal of the server keeps its reason code.
+    /// </summary>
+    public void OpenDirect(string host, int port, System.Net.Sockets.Socket socket)
+    {
+        var channel = (IDisposable)CreateChannelDirectTcpip.Invoke(_session, null)!;
+        object? Call(string name, params object[] arguments)
+        {
+            try { return Need(IChannelDirectTcpip.GetMethod(name) ?? IChannelDirectTcpip.GetProperty(name)?.GetMethod).Invoke(channel, arguments); }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e.InnerException);
+                throw;
+            }
+        }
+        _openFailure = null;
+        try
+        {
+            // The channel only reads the forwarded port's Closing event: one that never starts will do.
+            Call("Open", host, (uint)port, new ForwardedPortLocal("127.0.0.1", host, (uint)port), socket);
+            if (!(bool)Call("IsOpen")!)
+                throw new SshChannelOpenException(_openFailure ?? 0, $"The server did not open a connection to {host}:{port}.");
+        }
+        catch (Exception e) when (e is not SshException)
+        {
+            channel.Dispose();
+            throw new SshException(e.Message, e);
+        }
+        catch
+        {
+            channel.Dispose();
+            throw;
+        }
+        // Bind pumps the socket to the channel until one of them ends.
+        new Thread(() =>
+        {
+            try { Call("Bind"); }
+            catch (Exception) { }
+            finally { channel.Dispose(); socket.Dispose(); }
+        }) { IsBackground = true, Name = "direct-tcpip" }.Start();
     }
 }
 

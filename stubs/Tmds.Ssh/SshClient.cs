@@ -2,6 +2,7 @@
 // from Priritro's calls and doing the work through SSH.NET 2026.0.1. Not done: X11 and agent
 // forwarding; a connection asking for a forwarding throws
 // NotSupportedException, which Priritro turns into its ssh.exe fallback.
+using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using Renci.SshNet;
@@ -231,6 +232,45 @@ public sealed class SshClient : IDisposable
         var bridge = _bridge ?? throw new InvalidOperationException("Not connected.");
         // SSH.NET waits for the server's answers on the calling thread.
         return Task.Run(() => RemoteProcess.Start(bridge, kind, argument, options), token);
+    }
+
+    /// <summary>A TCP connection opened by the server to <paramref name="host"/>:<paramref name="port"/>.</summary>
+    public async Task<SshDataStream> OpenTcpConnectionAsync(string host, int port, CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(_disposed != 0, this);
+        var bridge = _bridge ?? throw new InvalidOperationException("Not connected.");
+        var (ours, theirs) = await SocketPair.OpenAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            // SSH.NET waits for the server's answer on the calling thread.
+            await Task.Run(() => bridge.OpenDirect(host, port, theirs), cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            ours.Dispose();
+            theirs.Dispose();
+            throw;
+        }
+        return new SshDataStream(ours);
+    }
+
+    /// <summary>Listens on <paramref name="bindEP"/> and has the server carry each connection on to <paramref name="remoteEP"/>.</summary>
+    public Task<LocalForward> StartForwardAsync(EndPoint bindEP, RemoteEndPoint remoteEP, CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(_disposed != 0, this);
+        var client = _client ?? throw new InvalidOperationException("Not connected.");
+        if (bindEP is not IPEndPoint local || remoteEP is not RemoteHostEndPoint remote)
+            throw new NotSupportedException("Only an IP end point forwarded to a host end point.");
+        var port = new ForwardedPortLocal(local.Address.ToString(), (uint)local.Port, remote.Host, (uint)remote.Port);
+        client.AddForwardedPort(port);
+        try { port.Start(); }
+        catch (Exception e)
+        {
+            client.RemoveForwardedPort(port);
+            port.Dispose();
+            throw new SshException(e.Message, e);
+        }
+        return Task.FromResult(new LocalForward(client, port, new IPEndPoint(local.Address, (int)port.BoundPort)));
     }
 
     private void Lost()

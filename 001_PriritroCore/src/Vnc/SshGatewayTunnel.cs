@@ -31,4 +31,39 @@ public static class SshGatewayTunnel
         session.Ssh.ExtraArguments = extraArguments ?? "";
         return session;
     }
+
+    /// <summary>
+    /// The SSH connection of the gateway, dialled. A gateway has no password of its own in the
+    /// vault: its questions (host key, password) go to <paramref name="prompts"/>. The caller
+    /// disposes it when the connection it carries ends.
+    /// </summary>
+    public static async Task<SessionConnection> ConnectAsync(string jumpHost, string? extraArguments, ISshPrompts prompts, CancellationToken token)
+    {
+        var gateway = SessionConnection.For(GatewaySession(jumpHost, extraArguments), () => null, prompts);
+        try
+        {
+            await gateway.ConnectAsync(token).ConfigureAwait(false);
+        }
+        catch
+        {
+            await gateway.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+        return gateway;
+    }
+
+    /// <summary>The relay's connector to the VNC server <paramref name="host"/>:<paramref name="port"/> as the gateway reaches it.</summary>
+    public static Func<CancellationToken, Task<Stream>> Connector(SessionConnection gateway, string host, int port)
+        => async token =>
+        {
+            try
+            {
+                var client = await gateway.ConnectAsync(token).ConfigureAwait(false);
+                return await client.OpenTcpConnectionAsync(host, port, token).ConfigureAwait(false);
+            }
+            catch (Exception e) when (e is Tmds.Ssh.SshException or SshConnectException)
+            {
+                throw VncRelayException.Unreachable(host, port, e);
+            }
+        };
 }

@@ -8,6 +8,7 @@ using Priritro.App.Browser;
 using Priritro.App.UI;
 using Priritro.Core.Localization;
 using Priritro.Core.Sessions;
+using Priritro.Core.Ssh;
 using Priritro.Core.Vault;
 using Priritro.Core.Vnc;
 
@@ -63,17 +64,27 @@ public sealed class VncTab : SessionPage
         }
         using (typed)
         {
+            // Avec une passerelle SSH, le serveur est joint par elle : la passerelle est ouverte d'abord.
+            var jump = Session.Ssh.JumpHost.Trim();
+            SessionConnection? gateway = null;
+            if (jump.Length > 0)
+            {
+                try { gateway = await SshGatewayTunnel.ConnectAsync(jump, string.Join(' ', _services.TunnelOptions()), _services.SshPrompts(Session.TabTitle), CancellationToken.None); }
+                catch (Exception e) when (e is SshConnectException or SshFallbackException or SshGatewayException) { End(e.Message); return; }
+            }
             // Le relais écoute avant que la page ne soit chargée ; il attend qu'elle s'y branche.
             _relay = VncRelay.Start(new VncRelayOptions
             {
                 Handshake = new RfbHandshakeOptions
                 {
                     Host = host, Port = port, Pins = _services.Pins, AskCertificate = _services.AskCertificate,
-                    RequireTls = options.RequireEncryption, Log = line => Log?.Invoke(line),
+                    RequireTls = VncPath.RequiresTls(options.RequireEncryption, host, jump), Log = line => Log?.Invoke(line),
                 },
-                ConnectServer = VncRelay.TcpConnector(host, port, TimeSpan.FromSeconds(15)),
+                ConnectServer = gateway is null ? VncRelay.TcpConnector(host, port, TimeSpan.FromSeconds(15)) : SshGatewayTunnel.Connector(gateway, host, port),
                 AllowedOrigin = VncPage.Origin,
             });
+            // La passerelle vit autant que le relais.
+            if (gateway is not null) _ = _relay.Completion.ContinueWith(_ => gateway.DisposeAsync().AsTask(), TaskScheduler.Default).Unwrap();
             _ = WatchAsync(_relay);
             try
             {

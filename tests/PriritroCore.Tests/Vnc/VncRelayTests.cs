@@ -2,7 +2,9 @@ using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using Priritro.Core.Ssh;
 using Priritro.Core.Vnc;
+using PriritroCore.Tests.Ssh;
 
 namespace Priritro.Core.Tests.Vnc;
 
@@ -10,10 +12,11 @@ public class VncRelayTests(XvncFixture xvnc) : IClassFixture<XvncFixture>
 {
     private const string Origin = "https://novnc.priritro.local";
 
-    private VncRelay StartRelay() => VncRelay.Start(new VncRelayOptions
+    private VncRelay StartRelay(SessionConnection? gateway = null) => VncRelay.Start(new VncRelayOptions
     {
         Handshake = new RfbHandshakeOptions { Host = "127.0.0.1", Port = xvnc.Port },
-        ConnectServer = VncRelay.TcpConnector("127.0.0.1", xvnc.Port, TimeSpan.FromSeconds(5)),
+        ConnectServer = gateway is null ? VncRelay.TcpConnector("127.0.0.1", xvnc.Port, TimeSpan.FromSeconds(5))
+            : SshGatewayTunnel.Connector(gateway, "127.0.0.1", xvnc.Port),
         AllowedOrigin = Origin,
         ClientWait = TimeSpan.FromSeconds(20),
     });
@@ -28,11 +31,17 @@ public class VncRelayTests(XvncFixture xvnc) : IClassFixture<XvncFixture>
     }
 
     [Theory]
-    [InlineData(XvncFixture.Password, 0u)]
-    [InlineData("wrong123", 1u)]
-    public async Task ThePageAuthenticatesToXvncThroughTheRelay(string password, uint expected)
+    [InlineData(XvncFixture.Password, 0u, false)]
+    [InlineData("wrong123", 1u, false)]
+    [InlineData(XvncFixture.Password, 0u, true)]
+    public async Task ThePageAuthenticatesToXvncThroughTheRelay(string password, uint expected, bool viaSshGateway)
     {
-        await using var relay = StartRelay();
+        // The session's « Passerelle SSH » is a local sshd: the relay reaches Xvnc through it.
+        using var ssh = viaSshGateway ? new SshServer() : null;
+        ssh?.TrustHostKey();
+        await using var gateway = ssh is null ? null : await SshGatewayTunnel.ConnectAsync($"{SshServer.User}@127.0.0.1:{ssh.Port}",
+            $"-o UserKnownHostsFile={ssh.KnownHostsPath} -o IdentityFile={ssh.UserKeyPath}", new NoAnswers(), CancellationToken.None);
+        await using var relay = StartRelay(gateway);
         using var socket = await OpenPage(relay, Origin);
         var page = new Page(socket);
 
@@ -63,6 +72,12 @@ public class VncRelayTests(XvncFixture xvnc) : IClassFixture<XvncFixture>
         Assert.False(relay.ClientConnected);
         using var socket = await OpenPage(relay, Origin);
         Assert.True(relay.ClientConnected);
+    }
+
+    private sealed class NoAnswers : ISshPrompts
+    {
+        public Task<string?> AskSecretAsync(string prompt, AskPassKind kind, CancellationToken token) => Task.FromResult<string?>(null);
+        public Task<bool> ConfirmUnknownHostAsync(string host, int port, string keyType, string sha256Fingerprint, CancellationToken token) => Task.FromResult(false);
     }
 
     /// <summary>VNC authentication: the challenge encrypted with DES, keyed by the password with each byte's bits reversed.</summary>
