@@ -270,7 +270,7 @@ public sealed class SshClient : IDisposable
             port.Dispose();
             throw new SshException(e.Message, e);
         }
-        return Task.FromResult(new LocalForward(client, port, new IPEndPoint(local.Address, (int)port.BoundPort)));
+        return Task.FromResult(new LocalForward(new IPEndPoint(local.Address, (int)port.BoundPort)));
     }
 
     private void Lost()
