@@ -583,6 +583,8 @@ public sealed class SyncController : IDisposable
     public async Task<int> ChangeKeyAsync(SyncKeyMaterial newKey, CancellationToken cancel = default)
     {
         if (_engine is not { } engine) return 0;
+        // A pass under way saves the vault too: the key is written once it has ended.
+        while (_isRunning) await Task.Delay(50);
         // The raw vault bytes are kept so that a failure can restore the whole slot, hash key
         // included. If the slot was empty, nothing is restored and the new key stays in the vault.
         var stored = _persistence.Read(SyncSlot.Secrets);

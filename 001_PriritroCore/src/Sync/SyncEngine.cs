@@ -244,9 +244,13 @@ public sealed class SyncEngine
             return true;
         }).ToList();
 
-        // The counter comes from the files' headers as well as from state.bin.
+        // The counter comes from the files' headers as well as from state.bin, and from the items
+        // of this device the box still holds: a state started afresh under a new key must not
+        // publish a file below its own items' counters.
         State.Counter = Math.Max(State.Counter,
-            decoded.Where(d => d.Header.DeviceHex == State.DeviceId).Select(d => d.Header.Counter).Append(0UL).Max());
+            decoded.Where(d => d.Header.DeviceHex == State.DeviceId).Select(d => d.Header.Counter)
+                .Concat(decoded.SelectMany(d => d.Document.Items).Where(i => i.Device == State.DeviceId).Select(i => i.Counter))
+                .Append(0UL).Max());
 
         // This device's own file takes part in the merge like any peer's file.
         List<SyncItem> candidates = decoded.SelectMany(d => d.Document.Items).ToList();
@@ -302,8 +306,9 @@ public sealed class SyncEngine
         int added = merged.Winners.Values.Count(i => i.Deleted
             && State.Ledger.TryGetValue(i.Id, out SyncLedgerEntry? known) && !known.Deleted);
         // When held back, the pruned state is saved but nothing is written and LastSeen is not
-        // advanced. The same files are judged again next pass.
-        if (!allowMassDeletion && ExceedsDeletionBudget(State.DeletionLog.Count, added, State.Ledger.Count))
+        // advanced. The same files are judged again next pass. A pass that deletes nothing is not
+        // held back by deletions already published.
+        if (!allowMassDeletion && added > 0 && ExceedsDeletionBudget(State.DeletionLog.Count, added, State.Ledger.Count))
         {
             report.WithheldDeletions = true;
             report.PendingDeletions = added;

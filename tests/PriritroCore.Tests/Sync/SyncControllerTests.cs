@@ -120,6 +120,35 @@ public sealed class SyncControllerTests : IDisposable
     public async Task ChangesTravelBetweenTwoDevicesThroughTheRelay()
     {
         await using var relay = await WebServiceStandIn.StartAsync();
+        var (_, b) = await PairOverAsync(relay);
+        Assert.Contains(b.Sessions.Sessions, s => s.Name == "alpha");
+    }
+
+    [Fact]
+    public async Task AfterAKeyChangeOverTheRelayBothDevicesListEachOther()
+    {
+        await using var relay = await WebServiceStandIn.StartAsync();
+        var (a, b) = await PairOverAsync(relay);
+        b.Sessions.Upsert(Ssh("beta"));
+        await b.Sync.PassAsync();
+
+        var newKey = SyncKeyMaterial.Generate();
+        await a.Sync.ChangeKeyAsync(newKey);
+        await UpToDate(a.Sync);
+        b.Sync.EnterNewKey(Code(newKey));
+        await UpToDate(b.Sync);
+        // B starts afresh under the new key: its file must not fall below its own items' counters.
+        await b.Sync.PassAsync();
+        await a.Sync.PassAsync();
+
+        Assert.Empty(b.Sync.Issues);
+        Assert.Equal(["a", "b"], a.Sync.Devices.Select(d => d.Name).Order());
+        Assert.Equal(["a", "b"], b.Sync.Devices.Select(d => d.Name).Order());
+    }
+
+    /// <summary>A with a session and B joined through the stand-in's relay, writes accepted by the test.</summary>
+    private async Task<(Device A, Device B)> PairOverAsync(WebServiceStandIn relay)
+    {
         relay.AcceptWrites = true;
         ISyncStorage Relay(SyncKeyMaterial key) => new RelaySyncStorage(key, () => "EUKPLUS1.licence", relay.CreateHandler(), () => relay.BaseUrl);
         var a = NewDevice("a", storage: Relay);
@@ -131,8 +160,7 @@ public sealed class SyncControllerTests : IDisposable
         var b = NewDevice("b", storage: Relay);
         await b.Sync.JoinAsync(Code(key));
         await UpToDate(b.Sync);
-
-        Assert.Contains(b.Sessions.Sessions, s => s.Name == "alpha");
+        return (a, b);
     }
 
     /// <summary>Over the network, the pass that Activate and Join start ends later.</summary>
@@ -189,6 +217,11 @@ public sealed class SyncControllerTests : IDisposable
         Assert.Equal(12, b.Sessions.Sessions.Count);
         await b.Sync.PassAsync(allowMassDeletion: true);
         Assert.Empty(b.Sessions.Sessions);
+
+        // The confirmed deletions do not hold back the next pass, which deletes nothing.
+        b.Sessions.Upsert(Ssh("after"));
+        await b.Sync.PassAsync();
+        Assert.True(b.Sync.LastReport.Published);
     }
 
     [Fact]
