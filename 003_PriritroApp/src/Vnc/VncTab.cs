@@ -23,7 +23,7 @@ public sealed class VncTab : SessionPage
     readonly VncTabServices _services;
     readonly WebView2 _view = new();
     VncRelay? _relay;
-    bool _userEnded, _started;
+    bool _userEnded, _started, _retry;
 
     public VncTab(int number, Session session, Credential? credential, VncTabServices services)
         : base(number, session)
@@ -56,7 +56,8 @@ public sealed class VncTab : SessionPage
         VncTypedCredentials? typed = null;
         if (password is null)
         {
-            typed = await new VncCredentialsSheet(_services.Owner, host, user, askUser: false, retry: false, canRemember: true).AskAsync();
+            typed = await new VncCredentialsSheet(_services.Owner, host, user, askUser: false, retry: _retry, canRemember: true).AskAsync();
+            _retry = false;
             if (typed is null) { End(L.T("Connexion annulée.")); return; }
             password = typed.Password;
             if (typed.Remember) _services.Passwords.Remember(Session.Id, typed.User, host, port, typed.Password.ReadOnlySpan);
@@ -96,10 +97,15 @@ public sealed class VncTab : SessionPage
                 view = VncOptions.ViewName(options.View),
             });
             // La page demande ses réglages une fois chargée ; ils ne passent jamais par l'adresse.
+            // Elle dit aussi un mot de passe refusé, avec la raison du serveur. Seul le lancement en
+            // cours répond : ceux d'avant, sur la même vue, se taisent.
+            var relay = _relay;
             core.WebMessageReceived += (_, e) =>
             {
-                if (e.Source.StartsWith(VncPage.Origin, StringComparison.Ordinal) && e.TryGetWebMessageAsString() == "ready")
-                    core.PostWebMessageAsJson(settings);
+                if (relay != _relay || !e.Source.StartsWith(VncPage.Origin, StringComparison.Ordinal)) return;
+                var message = e.TryGetWebMessageAsString();
+                if (message == "ready") core.PostWebMessageAsJson(settings);
+                else if (message.StartsWith("refused:", StringComparison.Ordinal)) Refused(message["refused:".Length..]);
             };
             core.Navigate(VncPage.Url);
         }
@@ -118,6 +124,16 @@ public sealed class VncTab : SessionPage
             var end = VncErrors.Describe(relay.Relaying, _userEnded, false, null, relay.Failure, relay.EndedByServer, Session.Host.Trim());
             End(end.Message);
         });
+    }
+
+    /// <summary>Le serveur a refusé l'identification : un mot de passe refusé est oublié et redemandé au prochain lancement.</summary>
+    void Refused(string reason)
+    {
+        var end = VncErrors.Describe(false, _userEnded, true, reason, null, false, Session.Host.Trim());
+        Log?.Invoke($"identification refusée ({reason})");
+        _retry = end.Kind == VncEndKind.CredentialsRejected;
+        if (_retry) _services.Passwords.Forget(Session.Id);
+        End(end.Message);
     }
 
     void End(string message)
