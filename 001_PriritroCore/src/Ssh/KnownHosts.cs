@@ -554,6 +554,11 @@ public static class KnownHosts
     public static string Resolved(string path)
     {
         string fullPath = Path.GetFullPath(path);
+        // The calls below are Windows's own; elsewhere the full path is compared alone.
+        if (!OperatingSystem.IsWindows())
+        {
+            return fullPath;
+        }
         using SafeFileHandle handle = NativeMethods.CreateFileW(
             fullPath,
             0,

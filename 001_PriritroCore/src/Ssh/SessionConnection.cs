@@ -377,10 +377,11 @@ public sealed partial class SessionConnection : IAsyncDisposable
             var refusal = attempt.RefusedReason;
             // A reason recorded by the callbacks wins over the exception's text. Fallback to
             // ssh.exe is only offered when no such reason exists and the failure is a network
-            // failure.
+            // failure. A refused host key is handed on either way: a changed key always records
+            // its reason.
             throw new SshConnectException(refusal ?? Explain(e),
                 e, fallback: refusal == null && IsNetworkFailure(e))
-            { RejectedHostKey = refusal == null ? RejectedKey(e) : null };
+            { RejectedHostKey = RejectedKey(e) };
         }
         return client;
     }

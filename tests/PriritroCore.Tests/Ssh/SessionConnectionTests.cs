@@ -95,11 +95,15 @@ public sealed class SessionConnectionTests(SshServer server) : IClassFixture<Ssh
         var other = File.ReadAllText(server.UserKeyPath + ".pub").Split(' ');
         File.WriteAllText(server.KnownHostsPath, $"[127.0.0.1]:{server.Port} {other[0]} {other[1]}\n");
         var prompts = new Prompts(acceptHost: true);
+        var session = server.NewSession(withKey: true);
         var error = await Assert.ThrowsAsync<SshConnectException>(
-            () => ConnectedAsync(server.NewSession(withKey: true), prompts: prompts));
+            () => ConnectedAsync(session, prompts: prompts));
         Assert.Equal(0, prompts.HostQuestions);
         Assert.Contains("known_hosts", error.Message);
         Assert.False(error.IsNetwork);
+        // The refused key is handed on for the identity alert, which confirms it against the file.
+        Assert.NotNull(error.RejectedHostKey);
+        Assert.Same(error.RejectedHostKey, await HostKeyChange.ConfirmAsync(session, error.RejectedHostKey, detectedByApp: true, _token));
     }
 
     [Fact]
