@@ -20,7 +20,7 @@ public sealed record ThirdPartyComponent(string Name, string Version, string Rol
     public static IReadOnlyList<ThirdPartyComponent> All =>
     [
         new("Microsoft.Terminal.Wpf", "1.25.260303002", L.T("Contrôle de terminal de Windows Terminal"), "MIT", "LICENSE-WindowsTerminal", "https://github.com/microsoft/terminal"),
-        new("Microsoft.Windows.Console.ConPTY", "1.25.260930003", L.T("Pseudo-console de Windows (conpty.dll et OpenConsole.exe)"), "MIT", "LICENSE-WindowsTerminal", "https://github.com/microsoft/terminal"),
+        new("Microsoft.Windows.Console.ConPTY", "1.24.260710001", L.T("Pseudo-console de Windows (conpty.dll et OpenConsole.exe)"), "MIT", "LICENSE-WindowsTerminal", "https://github.com/microsoft/terminal"),
         new("NSec", "26.4.0", L.T("Chiffrement du coffre (Argon2id, XChaCha20-Poly1305)"), "MIT", "LICENSE-NSec", "https://nsec.rocks"),
         new("libsodium", "1.0.22", L.T("Bibliothèque cryptographique utilisée par NSec"), "ISC", "LICENSE-libsodium", "https://libsodium.org"),
         new("Inter", "4.1", L.T("Police de l'interface"), "SIL OFL 1.1", "LICENSE-Inter", "https://rsms.me/inter/"),
