@@ -28,6 +28,8 @@ public sealed class SshShell
     /// <summary>Le message de l'échec de connexion, s'il y en a eu un.</summary>
     public string? Error { get; private set; }
     public HostKeyWarning? RejectedHostKey { get; private set; }
+    /// <summary>La connexion intégrée ne peut pas servir cette session : ssh.exe doit la reprendre.</summary>
+    public bool FallsBack { get; private set; }
 
     /// <param name="watchAgent">abonne l'attente de l'agent ; ce qu'il rend la désabonne.</param>
     /// <param name="connected">appelé une fois le canal ouvert, avant Connected.</param>
@@ -75,6 +77,7 @@ public sealed class SshShell
         {
             Error = e.Message;
             RejectedHostKey = (e as SshConnectException)?.RejectedHostKey;
+            FallsBack = e is SshFallbackException;
             Notice?.Invoke(SshShellNotice.Lost, e.Message.Length > 0 ? e.Message : L.T("Connexion perdue."));
         }
         HasExited = true;

@@ -32,6 +32,8 @@ public sealed class SshTerminalConnection : ISessionTerminal
     /// <summary>La clé présentée par le serveur, quand l'hôte ne correspondait pas à
     /// l'enregistrement.</summary>
     public Core.Ssh.HostKeyWarning? RejectedHostKey => _shell.RejectedHostKey;
+    /// <summary>La session demande ssh.exe (<see cref="SshFallbackException"/>).</summary>
+    public bool FallsBack => _shell.FallsBack;
 
     public SshTerminalConnection(SessionConnection ssh)
     {

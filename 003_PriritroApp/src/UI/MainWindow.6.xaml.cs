@@ -295,8 +295,9 @@ public partial class MainWindow : Window
             () => Spec(effective, null, RootPassword(effective)),
             () => credential != null ? AskPassExpectation.PasswordThenMore : AskPassExpectation.AuthenticationOnly,
             ssh);
-        // ssh.exe asks in the terminal: the tab types the stored password at its first prompt.
-        if (ssh == null) tab.LoginPassword = RootPassword(effective);
+        // ssh.exe asks in the terminal, here or once the tab falls back to it: the tab types the
+        // stored password at its first prompt.
+        tab.LoginPassword = RootPassword(effective);
         // The browser uses the same connection as the shell, or null when SharedConnection fell
         // back.
         tab.Sftp = new SftpBrowser(effective, () => credential != null ? AskPassExpectation.DataTransfer : AskPassExpectation.None, ssh)
