@@ -68,14 +68,17 @@ public sealed class SftpBrowser : IAsyncDisposable
 
         _connector = async token =>
         {
-            var transport = ssh is not null
-                ? await SftpTransport.OpenAsync(ssh, token)
-                : await SftpTransport.ConnectAsync(
-                    session,
-                    System.IO.Path.Combine(AppContext.BaseDirectory, "priritro-askpass.exe"),
-                    policy(),
-                    password,
-                    token);
+            Task<SftpTransport> OverSshExe() => SftpTransport.ConnectAsync(
+                session,
+                System.IO.Path.Combine(AppContext.BaseDirectory, "priritro-askpass.exe"),
+                policy(),
+                password,
+                token);
+            SftpTransport transport;
+            try { transport = ssh is not null ? await SftpTransport.OpenAsync(ssh, token) : await OverSshExe(); }
+            // The terminal's connection hands the session to ssh.exe (agent or X11 forwarding): so
+            // does the browser.
+            catch (SshFallbackException) when (ssh is not null) { transport = await OverSshExe(); }
 
             // The client gets the host without surrounding spaces.
             transport.Client.Host = session.Host.Trim();
