@@ -55,7 +55,8 @@ namespace ICSharpCode.AvalonEdit
         public int CaretOffset
         {
             get => TextArea.CaretIndex;
-            set => TextArea.CaretIndex = Math.Clamp(value, 0, TextArea.Text.Length);
+            set => TextArea.CaretIndex = value >= 0 && value <= TextArea.Text.Length
+                ? value : throw new ArgumentOutOfRangeException(nameof(value), value, "Caret offset outside the document.");
         }
 
         public bool WordWrap

@@ -3,13 +3,13 @@ namespace Priritro.Core.Relay;
 /// <summary>What the relay server said went wrong, as the user is told it.</summary>
 /// <remarks>
 /// The sync path names two of these differently: <see cref="NoNetwork"/> is <see cref="NoInternet"/>
-/// and <see cref="Offline"/> is <see cref="Unreachable"/>.
+/// and <see cref="Offline"/> is <see cref="Unreachable"/>. A relay that can't be reached is told and
+/// retried as one that does not answer: <see cref="Unreachable"/> is <see cref="ServerUnavailable"/>.
 /// </remarks>
 public enum RelayProblem
 {
     NotConfigured,
     NoInternet,
-    Unreachable,
     ServerUnavailable,
     BadReply,
     Refused,
@@ -23,6 +23,7 @@ public enum RelayProblem
     QuotaExceeded,
     Conflict,
     NoNetwork = NoInternet,
+    Unreachable = ServerUnavailable,
     Offline = Unreachable,
 }
 

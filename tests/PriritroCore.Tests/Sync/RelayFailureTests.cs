@@ -6,7 +6,7 @@ namespace Priritro.Core.Tests.Sync;
 public class RelayFailureTests
 {
     [Fact]
-    public void SyncRelayErrorsMapToTheTeamsProblems()
+    public async Task SyncRelayErrorsMapToTheTeamsProblems()
     {
         var offline = RelayFailure.Make(new RelayException(RelayErrorKind.Offline, RelayNetworkFailure.None), RelayContext.Sync);
         Assert.Equal(RelayProblem.NoInternet, offline.Problem);
@@ -16,5 +16,15 @@ public class RelayFailureTests
         var server = RelayFailure.Make(new RelayException(RelayErrorKind.ServerError, null, "503"), RelayContext.Sync);
         Assert.Equal(RelayProblem.ServerUnavailable, server.Problem);
         Assert.Equal("http_503", server.DebugCode);
+
+        // A relay whose port refuses the connection is told and retried as a server that does not answer.
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var closed = new Uri($"https://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/");
+        listener.Stop();
+        var refused = RelayFailure.Make(await Assert.ThrowsAsync<RelayException>(() =>
+            new RelaySyncStorage(SyncKeyMaterial.Generate(), () => "licence", null, () => closed).ListFilesAsync()), RelayContext.Sync);
+        Assert.True(refused.IsTransient);
+        Assert.Equal(RelayFailure.MessageFor(RelayProblem.ServerUnavailable, RelayContext.Sync), refused.Message);
     }
 }
