@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Priritro.Core.Sessions;
+using Priritro.Core.Tests;
 
 namespace PriritroCore.Tests.Ssh;
 
@@ -33,7 +34,7 @@ public sealed class SshServer : IDisposable
         Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", HostKeyPath);
         Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-C", "priritro-test", "-f", UserKeyPath);
         File.Copy(UserKeyPath + ".pub", Path.Combine(Directory, "authorized_keys"));
-        Port = FreePort();
+        Port = LocalPort.Free();
         var config = Path.Combine(Directory, "sshd_config");
         File.WriteAllLines(config,
         [
@@ -113,15 +114,6 @@ public sealed class SshServer : IDisposable
                 Thread.Sleep(50);
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>The local account the tests log in as, with a password drawn for this run.</summary>

@@ -18,10 +18,7 @@ public class RelayFailureTests
         Assert.Equal("http_503", server.DebugCode);
 
         // A relay whose port refuses the connection is told and retried as a server that does not answer.
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var closed = new Uri($"https://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/");
-        listener.Stop();
+        var closed = new Uri($"https://127.0.0.1:{LocalPort.Free()}/");
         var refused = RelayFailure.Make(await Assert.ThrowsAsync<RelayException>(() =>
             new RelaySyncStorage(SyncKeyMaterial.Generate(), () => "licence", null, () => closed).ListFilesAsync()), RelayContext.Sync);
         Assert.True(refused.IsTransient);

@@ -43,13 +43,10 @@ public class TunnelTests
         // A server that accepts and says nothing keeps ssh waiting: alive, so running.
         var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
         var tunnel = new Tunnel
         {
-            SshHost = "127.0.0.1", SshPort = ((IPEndPoint)silent.LocalEndpoint).Port, ListenPort = ((IPEndPoint)free.LocalEndpoint).Port,
+            SshHost = "127.0.0.1", SshPort = ((IPEndPoint)silent.LocalEndpoint).Port, ListenPort = LocalPort.Free(),
         };
-        free.Stop();
         var legacy = new LegacyAlgorithmStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json"));
         using var runner = new TunnelRunner(sshExe: "/usr/bin/ssh", legacyStore: legacy);
         var states = new List<TunnelState>();

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 
 namespace Priritro.Core.Tests.Vnc;
@@ -15,10 +14,7 @@ public sealed class XvncFixture : IDisposable
 
     public XvncFixture()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = LocalPort.Free();
         var passwordFile = Path.Combine(_folder, "passwd");
         using (var encode = Process.Start(new ProcessStartInfo("vncpasswd", "-f")
                { RedirectStandardInput = true, RedirectStandardOutput = true })!)
