@@ -174,6 +174,7 @@ internal sealed class SessionChannel(object channel) : IDisposable
     public bool Request(string name, params object[] arguments) => (bool)Call(name, arguments);
     public void SendData(byte[] data, int offset, int count) => Call("SendData", data, offset, count);
     public void SendEof() => Call("SendEof");
+    public bool IsOpen => (bool)Invoke(SessionBridge.Need(IChannel.GetProperty("IsOpen")).GetMethod!)!;
     public void Dispose() => Call("Dispose");
 
     /// <summary>Binds a handler to one of the channel's events, whatever its (non-public) argument type.</summary>

@@ -156,8 +156,13 @@ public sealed class RemoteProcess : IDisposable
     public ValueTask WriteLineAsync(string text, CancellationToken cancellationToken = default)
         => WriteAsync(text + "\n", cancellationToken);
 
-    /// <summary>Tells the process its input has ended.</summary>
-    public void WriteEof() => Guard(() => _channel!.SendEof());
+    /// <summary>Tells the process its input has ended; a process that has already closed its channel has none left.</summary>
+    public void WriteEof() => Guard(() =>
+    {
+        // SSH.NET refuses EOF on a channel the server has closed with an InvalidOperationException.
+        try { _channel!.SendEof(); }
+        catch (InvalidOperationException) when (!_channel!.IsOpen) { }
+    });
 
     /// <summary>The input of the process, as a stream.</summary>
     public Stream StandardInputStream => field ??= new InputStream(this);
