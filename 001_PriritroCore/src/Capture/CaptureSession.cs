@@ -211,21 +211,42 @@ public sealed class CaptureSession : IDisposable
             Fail(CapturePhase.Failed, L.T("La capture n'a pas pu démarrer : ") + Shorten(SystemMessage.For(ex)));
             return;
         }
+        bool abandoned;
+        CancellationToken token = default;
         lock (_gate)
         {
-            // The launcher may return no process. MonitorAsync then falls back to polling the
-            // state file.
-            _process = process;
-            _startedAt = DateTimeOffset.UtcNow;
-            _sourceName = L.F("Capture en direct (%@)", "pktmon");
-            _phase = CapturePhase.Capturing;
-            _message = null;
-            _messageIsError = false;
+            // A ShutDown or Dispose during the administrator prompt leaves the phase elsewhere;
+            // this capture is then no longer wanted.
+            abandoned = _disposed || _phase != CapturePhase.WaitingForAuthorization || _directory != directory;
+            if (!abandoned)
+            {
+                // The launcher may return no process. MonitorAsync then falls back to polling the
+                // state file.
+                _process = process;
+                _startedAt = DateTimeOffset.UtcNow;
+                _sourceName = L.F("Capture en direct (%@)", "pktmon");
+                _phase = CapturePhase.Capturing;
+                _message = null;
+                _messageIsError = false;
+                // The token is taken now. ShutDown later swaps _cancel for a new source, so this
+                // monitor keeps the old token, and that is the one ShutDown cancels.
+                token = _cancel.Token;
+            }
+        }
+        if (abandoned)
+        {
+            // Stops the helper, waits up to 90 seconds for it, then removes its files.
+            TryCreate(stopFile);
+            if (process is not null)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+                try { await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false); } catch (Exception) { }
+                try { process.Dispose(); } catch (Exception) { }
+            }
+            DeleteCaptureFiles(directory, stopFile);
+            return;
         }
         Raise();
-        // The token is taken now. ShutDown later swaps _cancel for a new source, so this monitor
-        // keeps the old token, and that is the one ShutDown cancels.
-        var token = _cancel.Token;
         _ = Task.Run(() => MonitorAsync(process, directory, token));
     }
 
