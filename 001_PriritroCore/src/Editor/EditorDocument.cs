@@ -260,18 +260,22 @@ public sealed class LocalEditorFile : IEditorFileIO
         // saves.
         var temp = Path.Combine(dir, $".~priritro-{Guid.NewGuid():N}.tmp");
         bool replaced = false;
+        bool written = false;
         // Only an existing file can be swapped; a new file goes straight to the in-place write.
         if (File.Exists(target))
         {
             try
             {
                 await File.WriteAllBytesAsync(temp, data, token);
+                written = true;
                 File.Replace(temp, target, null, true);
                 replaced = true;
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
+            catch (Exception e) when ((e is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
+                                      && (written || e is not IOException))
             {
                 // Volume without atomic swap: writing in place, slightly less safe but more tolerant.
+                // An I/O failure while writing the temp file propagates, leaving the original intact.
             }
             finally
             {
