@@ -208,6 +208,6 @@ public static class SyntaxHighlighter
             }
         }
 
-        return tokens;
+        return tokens.OrderBy(t => t.Start).ToList();
     }
 }
