@@ -820,13 +820,16 @@ namespace Priritro.Core.Ftp
             if (progress is not null)
                 try { total = (await StatAsync(normalized, true, token)).Size; }
                 catch (SftpStatusException) { /* the transfer stands without a known total */ }
+            var resume = false;
             try
             {
                 await Transfer(async c =>
                 {
-                    // Resume lets a retried attempt continue from the bytes already written to the
-                    // local file.
-                    var reply = await c.DownloadFile(local, normalized, FtpLocalExists.Resume, FtpVerify.None, new Relay(progress, total), token);
+                    // The first attempt overwrites any existing local file; Resume lets a retried
+                    // attempt continue from the bytes already written to the local file.
+                    var mode = resume ? FtpLocalExists.Resume : FtpLocalExists.Overwrite;
+                    resume = true;
+                    var reply = await c.DownloadFile(local, normalized, mode, FtpVerify.None, new Relay(progress, total), token);
                     if (reply != FtpStatus.Success)
                         throw new SftpStatusException(SftpStatus.Failure, Localization.L.T("refusé par le serveur"), remote);
                     return true;
@@ -952,6 +955,7 @@ namespace Priritro.Core.Ftp
             {
                 await Transfer(async c =>
                 {
+                    buffer.SetLength(0);
                     if (!await c.DownloadStream(buffer, normalized, token: token))
                         throw new SftpStatusException(SftpStatus.Failure, Localization.L.T("refusé par le serveur"), path);
                     return true;

@@ -22,6 +22,8 @@ public class FtpFileClientTests(FtpServer server) : IClassFixture<FtpServer>
             var entry = Assert.Single(await client.ListAsync("/docs"));
             Assert.Equal(("note.txt", 7UL), (entry.Name, entry.Attributes.Size));
 
+            // An older local file of the same name is replaced, not resumed.
+            await File.WriteAllTextAsync(local + ".back", "au revoir");
             await client.DownloadAsync("/docs/note.txt", local + ".back");
             Assert.Equal("bonjour", await File.ReadAllTextAsync(local + ".back"));
 
