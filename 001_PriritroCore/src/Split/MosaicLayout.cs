@@ -60,7 +60,7 @@ public static class MosaicGeometry
 				SplitColumn(new Box(0, 0, width, height), splits[0], 0, divider, halves, underSplit);
 				for (var i = 0; i < halves.Count; i++)
 				{
-					var rows = Math.Min(2, count - i * 2);
+					var rows = Math.Min(2, (count + 1 - i) / 2);
 					if (rows <= 0) break;
 					if (rows == 1) panes.Add(halves[i]);
 					else SplitRow(halves[i], splits[1 + i], 1 + i, divider, panes, dividers);
