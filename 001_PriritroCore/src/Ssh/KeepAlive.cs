@@ -53,7 +53,7 @@ public static class KeepAlivePolicy
         int maxMissed = configuredMaxMissed > 0 ? configuredMaxMissed : DefaultMaxMissed;
         if (configuredMaxMissed <= 0 && configuredInterval > TimeSpan.Zero)
         {
-            return new KeepAliveSettings(null, maxMissed);
+            return new KeepAliveSettings(configuredInterval, maxMissed);
         }
         // A positive adaptive interval wins over the profile value, even when that value is 0
         // (disabled) or the unset sentinel.
