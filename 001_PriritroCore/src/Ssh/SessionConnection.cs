@@ -1224,7 +1224,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
                     "-a" => SshConfigOption.ForwardAgent,
                     "-Y" => SshConfigOption.ForwardX11,
                     _ => SshConfigOption.ForwardX11
-                }] = arguments[i] is "-C" or "-A" or "-Y" ? "yes" : "no";
+                }] = arguments[i] is "-C" or "-A" or "-Y" or "-X" ? "yes" : "no";
                 continue;
             }
             var raw = arguments[i] == "-o" && i + 1 < arguments.Count ? arguments[++i]
