@@ -99,7 +99,9 @@ public static partial class TerminalPrompts
         var folded = t.ToLowerInvariant();
         // Lowered but not folded. "user@host:~$ " ends in '$' and holds no listed word, so it is a
         // command prompt; "Password >" is not.
-        return !CommandPromptSecretWords.Any(w => folded.Contains(w, StringComparison.Ordinal));
+        return !CommandPromptSecretWords.Any(w => w is { Length: <= 4 } && w.All(c => c < 128)
+            ? Regex.IsMatch(folded, @"(?<![\p{L}\p{N}])" + Regex.Escape(w) + @"(?![\p{L}\p{N}])", RegexOptions.CultureInvariant)
+            : folded.Contains(w, StringComparison.Ordinal));
     }
 
     // Lowers the line invariantly, strips the marks of decomposable letters

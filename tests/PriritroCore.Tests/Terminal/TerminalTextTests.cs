@@ -32,6 +32,7 @@ public class TerminalTextTests
     public void TellsACommandPromptFromAQuestion()
     {
         Assert.True(TerminalPrompts.LooksLikeCommandPrompt("ann@host:~$ "));
+        Assert.True(TerminalPrompts.LooksLikeCommandPrompt("ann@spinner:~$ "));
         Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Continue?"));
         Assert.False(TerminalPrompts.LooksLikeCommandPrompt("Password >"));
     }
