@@ -252,8 +252,9 @@ public sealed class UpdateChecker
                 return;
             }
             var cache = JsonSerializer.Deserialize<Cache>(File.ReadAllBytes(_cacheFile!));
-            // A JSON literal null deserializes to null, which leaves the state empty.
-            if (cache is null)
+            // A JSON literal null deserializes to null, and a cache without its body has nothing to
+            // verify; both leave the state empty.
+            if (cache is null || cache.Body is null)
             {
                 return;
             }

@@ -59,6 +59,9 @@ public class UpdateCheckerTests
 
         Assert.Equal(UpdateErrorKind.InvalidFeed, refused.Kind);
         Assert.Equal("9.0", Assert.IsType<UpdateOutcome.Available>(outcome).Release.Version);
+        // A cache without its body is started over, not a failed start.
+        await File.WriteAllTextAsync(cache, """{"CheckedAt":"2026-01-01T00:00:00+00:00"}""");
+        Assert.Null(Checker(body).LastCheck);
         Directory.Delete(Path.GetDirectoryName(cache)!, true);
     }
 
