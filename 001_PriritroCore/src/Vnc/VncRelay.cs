@@ -522,6 +522,14 @@ public sealed class VncRelay : IAsyncDisposable
             {
             }
         }
+        try
+        {
+            _socket?.Dispose();
+            if (_server is not null) await _server.DisposeAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
+        {
+        }
         Log("fermeture du relais");
     }
 
