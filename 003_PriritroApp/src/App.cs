@@ -391,7 +391,7 @@ public partial class App : Application
             // Crash recovery comes after the Welcome choice and before held edits are restored.
             if (_crashPending) OfferCrashRecovery(main);
             // Ce qui a été tapé avant le verrouillage revient dans la fenêtre principale.
-            if (_held.Count > 0) main.RestoreHeldEdits(_held.Take());
+            if (_held.Count > 0 && _main == main) main.RestoreHeldEdits(_held.Take());
             // Après le choix d'accueil : le premier plan reste l'Priritro principale.
             OpenPendingArchives();
             // L'invitation attend en dernier, l'import d'archive a le premier droit (il existe et
