@@ -954,7 +954,7 @@ public partial class SftpPanel : UserControl
             ClipboardMenu(entries);
             if (entries.Count == 1) Add(L.T("Renommer…"), () => Rename(entries[0]), "F2");
             if (_browser.SupportsPermissions) Add(L.T("Droits…"), () => EditPermissions(entries));
-            Add(_browser.IsObjectStorage ? L.T("Copier l'adresse s3://") : L.T("Copier le chemin"), () => Clipboard.SetText(string.Join("\n", entries.Select(_browser.DisplayPath))));
+            Add(_browser.IsObjectStorage ? L.T("Copier l'adresse s3://") : L.T("Copier le chemin"), () => { try { Clipboard.SetText(string.Join("\n", entries.Select(_browser.DisplayPath))); } catch (System.Runtime.InteropServices.COMException) { /* presse-papiers occupé */ } });
             // Le lien ne s'applique qu'à un seul objet. Sur une sélection multiple il n'y a pas de choix raisonnable.
             if (_browser.IsObjectStorage && entries is { Count: 1 } one && one[0] is { IsDirectory: false } linkTarget)
                 Add(L.T("Copier un lien présigné…"), () => CopyPresignedLink(linkTarget));
