@@ -76,7 +76,16 @@ public sealed class SerialTerminalConnection : ISessionTerminal
 
         // WriteInput drops input until this assignment, so nothing typed before the port opens is
         // queued.
-        lock (_lock) _port = port;
+        bool exited;
+        lock (_lock) { exited = _exited != 0; if (!exited) _port = port; }
+        if (exited)
+        {
+            // The session was closed while the port was opening, so Exit had nothing to dispose.
+            try { port.Dispose(); } catch (Exception ex) when
+                (ex is System.IO.IOException or UnauthorizedAccessException or
+                    InvalidOperationException) { }
+            return;
+        }
         Notice?.Invoke(SshShellNotice.Info,
             L.F("%@ à %@ bauds", _portName, _baudRate.ToString()));
 
