@@ -40,8 +40,9 @@ internal static class Accessibility
 
     internal static void NameFromToolTip(ButtonBase button)
     {
-        // A button with plain string content already has that text as its automation name.
-        if (button.Content is string)
+        // A button with plain string content that is not only icon glyphs already has that text as
+        // its automation name.
+        if (button.Content is string content && !IsIconGlyph(content))
         {
             return;
         }
