@@ -87,7 +87,7 @@ public sealed partial class CredentialEditor : SheetContent
             },
         };
         int row = 0;
-        void Row(string label, FrameworkElement field, bool top = false)
+        void Row(string label, FrameworkElement field, bool top = false, Control? target = null)
         {
             fields.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var lab = SheetParts.Text(label);
@@ -112,16 +112,16 @@ public sealed partial class CredentialEditor : SheetContent
             fields.Children.Add(field);
             // The visible label doubles as the accessible name for screen readers and UI
             // automation.
-            if (field is Control labelled)
+            if ((target ?? field) is Control labelled)
             {
                 AutomationProperties.SetName(labelled, label);
             }
             row++;
         }
 
-        Row(L.T("Nom"), Field(_name, _credential.Name, L.T("ex. Serveurs HomeLAB")));
-        Row(L.T("Utilisateur"), Field(_user, _credential.Username, "root"));
-        Row(L.T("Domaine (RDP)"), Field(_domain, _credential.Domain, L.T("facultatif")));
+        Row(L.T("Nom"), Field(_name, _credential.Name, L.T("ex. Serveurs HomeLAB")), target: _name);
+        Row(L.T("Utilisateur"), Field(_user, _credential.Username, "root"), target: _user);
+        Row(L.T("Domaine (RDP)"), Field(_domain, _credential.Domain, L.T("facultatif")), target: _domain);
 
         // Password: a masked PasswordBox and a revealed TextBox share one
         // cell; the placeholder ("inchangé") is overlaid and hidden as soon
@@ -187,7 +187,8 @@ public sealed partial class CredentialEditor : SheetContent
         passwordField.Children.Add(gen);
         passwordField.Children.Add(_eye);
         passwordField.Children.Add(pwdStack);
-        Row(L.T("Mot de passe"), passwordField);
+        Row(L.T("Mot de passe"), passwordField, target: _password);
+        AutomationProperties.SetName(_revealedBox, L.T("Mot de passe"));
 
         // Notes: multi-line TextBox with a top-aligned label.
         _notes.Style = (Style)FindResource("Sheet.TextBox");
