@@ -104,9 +104,9 @@ public sealed class PinnedToolsStrip : StackPanel
             b.PreviewMouseLeftButtonUp += (_, e) => OnDragEnd(index, e);
             b.LostMouseCapture += (_, _) =>
             {
-                // Capture lost while the button is up, for example when the window loses focus,
-                // abandons the drag and snaps everything back.
-                if (_dragging == index && Mouse.LeftButton == MouseButtonState.Released) CancelDrag();
+                // Capture lost mid-drag, for example when the window loses focus, abandons the
+                // drag and snaps everything back.
+                if (_dragging == index) CancelDrag();
             };
             // Handled so no other context menu opens for the same click.
             b.MouseRightButtonUp += (_, e) => { e.Handled = true; OpenMenu(index); };
