@@ -497,9 +497,16 @@ public partial class SettingsWindow : Window
     {
         var text = Label(label());
         Panel spinner;
+        Action? refresh = null;
         (spinner, var minus, var plus) =
-            SheetParts.Spin(delta => { set(Math.Max(min, Math.Min(max, get() + delta))); Changed(); },
+            SheetParts.Spin(delta => { set(Math.Max(min, Math.Min(max, get() + delta))); Changed(); refresh?.Invoke(); },
                 name + "Minus", name + "Plus", text.Text);
+        refresh = () =>
+        {
+            text.Text = label();
+            minus.IsEnabled = get() > min;
+            plus.IsEnabled = get() < max;
+        };
         AutomationProperties.SetName(minus, Priritro.Core.Localization.L.T("Réduire"));
         AutomationProperties.SetName(plus, Priritro.Core.Localization.L.T("Augmenter"));
         // Buttons start disabled at a limit, so a value already at min or max cannot be pushed
