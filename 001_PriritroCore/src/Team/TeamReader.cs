@@ -51,14 +51,14 @@ public sealed partial class TeamReader
         IReadOnlyDictionary<string, TeamFolderLocal>? local = null)
     {
         var result = new Result();
-        var files2 = new Dictionary<string, List<(string, TeamParsedFile)>>();
+        var filesByFolder = new Dictionary<string, List<(string, TeamParsedFile)>>();
         foreach (var (name, data) in files)
         {
             if (!TeamFileCodec.IsTeamFileName(name)) continue;
             try
             {
                 var p = TeamFileCodec.Parse(data);
-                if (!files2.TryGetValue(p.FolderIdHex, out var l)) files2[p.FolderIdHex] = l = new();
+                if (!filesByFolder.TryGetValue(p.FolderIdHex, out var l)) filesByFolder[p.FolderIdHex] = l = new();
                 l.Add((name, p));
             }
             catch (TeamFileException ex) when (ex.Kind == "newer-format")
@@ -71,13 +71,13 @@ public sealed partial class TeamReader
 
         // Folders are loaded in ordinal id order, so the output order depends only on the files
         // given.
-        foreach (var folderId in files2.Keys.Order(StringComparer.Ordinal))
+        foreach (var folderId in filesByFolder.Keys.Order(StringComparer.Ordinal))
         {
             TeamFolderLocal folder;
             // A folder with no local record is read with a fresh TeamFolderLocal.
             if (local is not null && local.TryGetValue(folderId, out var l)) folder = l;
             else folder = new TeamFolderLocal();
-            var outcome = LoadFolder(folderId, files2[folderId], folder);
+            var outcome = LoadFolder(folderId, filesByFolder[folderId], folder);
             if (outcome is not null) result.Folders.Add(outcome);
         }
         return result;
@@ -104,7 +104,7 @@ public sealed partial class TeamReader
 
         var candidates = new List<Candidate>();
         var keyCandidates = new Dictionary<int, List<byte[]>>();
-        var recipientWrong = new HashSet<string>();
+        var addressedToReader = new HashSet<string>();
         foreach (var (name, p) in matrices)
         {
             // The file name must be the name derived from the raw content. Otherwise the file is
@@ -118,10 +118,10 @@ public sealed partial class TeamReader
             try { ext = TeamFileCodec.ParseMembersExtension(p.Ext); }
             catch (TeamFileException) { issues.Add(new(TeamIssueCode.Malformed, name)); continue; }
             candidates.Add(new(name, p, ext));
-            foreach (var (wrap, env) in ext.Envelopes)
+            foreach (var (recipient, env) in ext.Envelopes)
             {
-                if (TeamHex.Encode(wrap) != myId) continue;
-                recipientWrong.Add(name);
+                if (TeamHex.Encode(recipient) != myId) continue;
+                addressedToReader.Add(name);
                 try
                 {
                     // Open yields keys for possibly several epochs. Each epoch keeps every
@@ -183,7 +183,7 @@ public sealed partial class TeamReader
                 // simply hold no key for its epoch.
                 if (matrix is null)
                 {
-                    if (recipientWrong.Contains(candidate.Name))
+                    if (addressedToReader.Contains(candidate.Name))
                         Reject(candidate.Name, TeamIssueCode.Modified);
                     continue;
                 }
@@ -209,29 +209,29 @@ public sealed partial class TeamReader
         // Without an authentic version 1, the folder counts as revoked only if some matrix had
         // addressed the reader. Otherwise it is left out of the result.
         if (chain.Count == 0)
-            return recipientWrong.Count > 0 ? new TeamFolderOutcome.Revoked(folderId, null) : null;
-        var reader = chain[^1];
+            return addressedToReader.Count > 0 ? new TeamFolderOutcome.Revoked(folderId, null) : null;
+        var headLink = chain[^1];
 
         // A next version that no longer addresses this reader may be its
         // removal: one that proves it ends access here, and any other
         // authentic one is reported as a transition.
-        if (reader.Body.Member(myId) is { } observedMember)
+        if (headLink.Body.Member(myId) is { } observedMember)
         {
             // Only a candidate for the very next version, linked to this head's hash and not
             // addressed to the reader, is examined. Candidates that addressed the reader were
             // already judged in the walk above.
             foreach (var candidate in candidates)
             {
-                if (candidate.File.Mv != reader.Body.Version + 1
-                    || !candidate.Ext.Previous.AsSpan().SequenceEqual(reader.Hash)
-                    || recipientWrong.Contains(candidate.Name))
+                if (candidate.File.Mv != headLink.Body.Version + 1
+                    || !candidate.Ext.Previous.AsSpan().SequenceEqual(headLink.Hash)
+                    || addressedToReader.Contains(candidate.Name))
                     continue;
-                var author = reader.Body.Member(candidate.File.AuthorHex);
+                var author = headLink.Body.Member(candidate.File.AuthorHex);
                 if (author is null || !CanRemoveSomeone(author)) continue;
                 var proposedRecipients = candidate.Ext.Envelopes
                     .Select(entry => TeamHex.Encode(entry.Recipient)).ToList();
-                if (IsGenuineRemoval(candidate.File, proposedRecipients, observedMember, reader.Body))
-                    return new TeamFolderOutcome.Revoked(folderId, reader.Body.Folder.Name);
+                if (IsGenuineRemoval(candidate.File, proposedRecipients, observedMember, headLink.Body))
+                    return new TeamFolderOutcome.Revoked(folderId, headLink.Body.Folder.Name);
                 // A next version that is signed but proves no removal is reported once as a
                 // transition. One whose signature fails is passed over without an issue.
                 if (TeamHex.Decode(author.Sign) is { } authorKey
@@ -244,25 +244,25 @@ public sealed partial class TeamReader
         // ---------------------------------------------------------------
         // 2. State under the final head: keyring, then items and tombstones.
         // ---------------------------------------------------------------
-        if (reader.Body.Member(myId) is not { } me)
-            return new TeamFolderOutcome.Revoked(folderId, reader.Body.Folder.Name);
+        if (headLink.Body.Member(myId) is not { } me)
+            return new TeamFolderOutcome.Revoked(folderId, headLink.Body.Folder.Name);
 
         // Any failure to reparse or open leaves the keyring empty. Later deletions and journals
         // under an epoch without a key are then reported as modified.
         var keyring = new Dictionary<int, byte[]>();
         try
         {
-            var ownEnvelope = TeamFileCodec.ParseMembersExtension(reader.File.Ext).Envelopes
+            var ownEnvelope = TeamFileCodec.ParseMembersExtension(headLink.File.Ext).Envelopes
                 .FirstOrDefault(e => TeamHex.Encode(e.Recipient) == myId);
             // A default tuple with a null envelope means the head carries no envelope for the
             // reader.
             if (ownEnvelope.Envelope != null)
-                keyring = TeamCrypto.Open(ownEnvelope.Envelope, reader.File.FolderId,
-                    reader.File.Epoch, identity.MemberId, identity.EncryptionSecret);
+                keyring = TeamCrypto.Open(ownEnvelope.Envelope, headLink.File.FolderId,
+                    headLink.File.Epoch, identity.MemberId, identity.EncryptionSecret);
         }
         catch (Exception e) when (e is TeamFileException or TeamCryptoException) { }
 
-        var body = reader.Body;
+        var body = headLink.Body;
         var founderSign = chain[0].Body.Owner?.Sign;
         // How long each member has been on the team, for anything deciding
         // trust by recency: version of the first matrix that lists them.
@@ -281,12 +281,12 @@ public sealed partial class TeamReader
         {
             Meta = body.Folder,
             Head = body,
-            HeadHash = reader.Hash,
+            HeadHash = headLink.Hash,
             Me = me,
             Keys = keyring,
             FounderSign = founderSign,
             MemberSince = memberSince,
-            HeadAuthor = reader.File.AuthorHex,
+            HeadAuthor = headLink.File.AuthorHex,
             OwnerConfirmed = local.OwnerSigningKey is not null && local.OwnerSigningKey == founderSign,
         };
         // The highest version whose author was owner in the version below. For version 1, the
@@ -301,7 +301,7 @@ public sealed partial class TeamReader
         // A head older than the version this client already recorded is reported, but the folder
         // still opens.
         if (local.MinVersion > body.Version)
-            issues.Add(new(TeamIssueCode.Rollback, reader.Name,
+            issues.Add(new(TeamIssueCode.Rollback, headLink.Name,
                 $"{body.Version} < {local.MinVersion}"));
 
         // An honoured deletion ends the load, so items and journals are not read.
@@ -495,14 +495,14 @@ public sealed partial class TeamReader
         var keysChanged = body.Epoch != previous.Epoch || body.EpochStart != previous.EpochStart
             || body.Relay != previous.Relay;
         // True when the only change is to epoch, epoch start or relay.
-        var ownerMutation = added.Count == 0 && removedNow.Count == 0 && changed.Count == 0 && !nameChanged
+        var keysOnlyChange = added.Count == 0 && removedNow.Count == 0 && changed.Count == 0 && !nameChanged
             && keysChanged;
         // A single-owner team without rights-carrying members is judged by
         // the older rule, unless the change only turns its keys.
         var legacyAuthority = !body.Members.Any(m => m.Role == TeamRole.Member)
             && !previous.Members.Any(m => m.Role == TeamRole.Member)
             && ownerCount == 1 && previous.Members.Count(m => m.Role == TeamRole.Owner) == 1;
-        if (legacyAuthority && !ownerMutation)
+        if (legacyAuthority && !keysOnlyChange)
             return ValidateLegacy(signer, previous, body, before, after, added, removedNow, changed);
         // A key-only change by anyone but the owner fails in CheckEpoch: rotate comes out false
         // while the keys did change.
@@ -519,7 +519,7 @@ public sealed partial class TeamReader
             }
             else
             {
-                var role = RawRights(signer);
+                var signerRights = RawRights(signer);
                 // A member may never rename the folder, remove itself, or alter its own role or
                 // rights.
                 if (nameChanged || removedNow.Contains(signer.Id)
@@ -542,14 +542,14 @@ public sealed partial class TeamReader
                     // they end as Member.
                     if (!signer.Has("rights") || was.Role == TeamRole.Owner
                         || now.Role != TeamRole.Member) return TeamIssueCode.Transition;
-                    var extra = RawRights(now);
-                    var originalNow = RawRights(was);
+                    var newRights = RawRights(now);
+                    var oldRights = RawRights(was);
                     // Every right added or taken away must be one the signer holds. Example: a
                     // signer with {edit, rights} may turn {connect} into {connect, edit}, but not
                     // into {connect, delete}.
-                    var restored = new HashSet<string>(extra, StringComparer.Ordinal);
-                    restored.SymmetricExceptWith(originalNow);
-                    if (!restored.IsSubsetOf(role)) return TeamIssueCode.Transition;
+                    var changedRights = new HashSet<string>(newRights, StringComparer.Ordinal);
+                    changedRights.SymmetricExceptWith(oldRights);
+                    if (!changedRights.IsSubsetOf(signerRights)) return TeamIssueCode.Transition;
                 }
             }
         }
@@ -564,7 +564,7 @@ public sealed partial class TeamReader
                 var now = c.Now.EffectiveRights;
                 return TeamRights.Writing.Any(r => was.Contains(r) && !now.Contains(r));
             })
-            || (ownerMutation && signer.Role == TeamRole.Owner);
+            || (keysOnlyChange && signer.Role == TeamRole.Owner);
         return CheckEpoch(closesEpoch, body, previous);
     }
 
