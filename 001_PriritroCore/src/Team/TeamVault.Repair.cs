@@ -103,7 +103,7 @@ public sealed partial record TeamVault
             target = MovedTo(OpenBox(key));
         }
 
-        var body2 = new TeamMembersBody
+        var membersBody = new TeamMembersBody
         {
             Version = version,
             Epoch = epoch,
@@ -156,7 +156,7 @@ public sealed partial record TeamVault
 
         // The membership file is written after the items, so it becomes the head only once the box
         // already holds them.
-        var written = await target.WriteMembersAsync(body2, state.HeadHash, keys);
+        var written = await target.WriteMembersAsync(membersBody, state.HeadHash, keys);
 
         // The old box gets the new membership file too, so it names the new box.
         if (rotate)

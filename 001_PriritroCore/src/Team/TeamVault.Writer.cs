@@ -56,7 +56,7 @@ public sealed partial record TeamVault
             throw new TeamException(TeamError.ReadOnly);
         }
 
-        if (state.LatestEpochKey is not { } key2 || TeamHex.Decode(state.Id) is not { } folderId)
+        if (state.LatestEpochKey is not { } epochKey || TeamHex.Decode(state.Id) is not { } folderId)
         {
             throw new TeamException(TeamError.Unavailable);
         }
@@ -64,8 +64,8 @@ public sealed partial record TeamVault
         // a version above the previous one, even when the local clock reads earlier
         var previous = state.ItemModified.TryGetValue(key, out var modified)
             ? modified
-            : state.ItemBodies.TryGetValue(key, out var body0)
-                ? body0.Modified
+            : state.ItemBodies.TryGetValue(key, out var storedBody)
+                ? storedBody.Modified
                 : 0L;
 
         var body = new TeamItemBody
@@ -89,7 +89,7 @@ public sealed partial record TeamVault
         };
 
         // The version is written under the head's current epoch key and version, not a new one.
-        await WriteItemAsync(body, folderId, state.Head.Epoch, state.Head.Version, key2, key);
+        await WriteItemAsync(body, folderId, state.Head.Epoch, state.Head.Version, epochKey, key);
 
         // Best-effort removal of the version files this one replaces.
         if (state.ItemVersions.GetValueOrDefault(key) is { } previousVersions)
@@ -117,19 +117,19 @@ public sealed partial record TeamVault
         state.ItemBodies.TryGetValue(key, out var previous);
 
         // unprovided, an update keeps the item's path
-        var path2 = path ?? previous?.Path ?? "";
-        if (path2.Length > 0)
+        var itemPath = path ?? previous?.Path ?? "";
+        if (itemPath.Length > 0)
         {
             // a path with an invalid element is refused
-            if (TeamPath.Normalize(path2) is not { } normalized)
+            if (TeamPath.Normalize(itemPath) is not { } normalized)
             {
                 throw new TeamException(TeamError.InvalidName);
             }
 
-            path2 = normalized;
+            itemPath = normalized;
         }
 
-        await WriteVersionAsync(state, type, key, data, path2, false);
+        await WriteVersionAsync(state, type, key, data, itemPath, false);
 
         await RecordAsync(
             state,

@@ -295,9 +295,9 @@ public sealed partial record TeamVault(ITeamStorage Storage, TeamIdentity Identi
 
         // Rotation is decided on the target's effective rights, which may differ from the listed
         // ones compared above.
-        var lost = TeamRights.Effective(target.Role, target.Rights);
+        var effectiveBefore = TeamRights.Effective(target.Role, target.Rights);
         // Rotation happens when any writing right the target could use is not kept.
-        var rotate = TeamRights.Writing.Any(r => lost.Contains(r) && !wanted.Contains(r));
+        var rotate = TeamRights.Writing.Any(r => effectiveBefore.Contains(r) && !wanted.Contains(r));
         if (rotate && !state.Can("create"))
         {
             // Withdrawing a writing right rotates the key, which needs "create".
@@ -500,13 +500,13 @@ public sealed partial record TeamVault(ITeamStorage Storage, TeamIdentity Identi
     public async Task<TeamFolderState> CreateSubfolderAsync(string path, TeamFolderState state)
     {
         // An empty path would name the root, which is not a subfolder.
-        var path2 = TeamPath.Normalize(path);
-        if (path2 is null || path2.Length == 0)
+        var normalizedPath = TeamPath.Normalize(path);
+        if (normalizedPath is null || normalizedPath.Length == 0)
         {
             throw new TeamException(TeamError.InvalidName);
         }
 
-        var clean = path2;
+        var clean = normalizedPath;
         // Creating a folder that already exists is a no-op and writes no journal entry.
         if (state.FolderPaths.Contains(clean))
         {
