@@ -2173,11 +2173,11 @@ public sealed class TeamController
 
         await RefreshAsync();
 
-        (TeamVault vault2, TeamFolderState state3) = WritableVaultFor(selection);
+        (TeamVault freshVault, TeamFolderState freshState) = WritableVaultFor(selection);
 
         // After the re-read the relay is still the one the first attempt started from. Replaying
         // would hit the same conflict, so the conflict is thrown.
-        if (state3.Head.Relay == state.Head.Relay)
+        if (freshState.Head.Relay == state.Head.Relay)
         {
             // Nothing moved: the conflict is reported rather than retried.
             throw new TeamException(TeamError.Conflict);
@@ -2185,7 +2185,7 @@ public sealed class TeamController
 
         // The replay runs once, on the fresh state, without the name tracking; its result is taken
         // as it comes.
-        TeamFolderState replayed = await work(vault2, state3);
+        TeamFolderState replayed = await work(freshVault, freshState);
 
         Replace(replayed, selection);
     }

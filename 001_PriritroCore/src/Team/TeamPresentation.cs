@@ -151,7 +151,7 @@ public static class TeamPresentation
             slots[slot] = value;
             return slot.ToString();
         }
-        string who = WhoSlot.ToString(), thing = ItemSlot.ToString(), who2 = TargetSlot.ToString();
+        string who = WhoSlot.ToString(), thing = ItemSlot.ToString(), target = TargetSlot.ToString();
         string? template = entry.Payload.Action switch
         {
             "create" => L.F("%@ a ajouté **%@**", who, thing),
@@ -159,12 +159,12 @@ public static class TeamPresentation
             "reveal" => L.F("%@ a révélé le mot de passe de **%@**", who, thing),
             "delete" => L.F("%@ a retiré **%@**", who, thing),
             "rotate" => L.F("%@ a changé la clé du dossier", who),
-            "member-add" => L.F("%@ a ajouté **%@** au dossier", who, who2),
-            "member-remove" => L.F("%@ a retiré **%@** du dossier", who, who2),
+            "member-add" => L.F("%@ a ajouté **%@** au dossier", who, target),
+            "member-remove" => L.F("%@ a retiré **%@** du dossier", who, target),
             "member-role" => entry.Payload.Role == TeamRoles.Raw(TeamRole.Owner)
-                ? L.F("%@ a nommé **%@** administrateur", who, who2)
-                : L.F("%@ a changé le rôle de **%@** : %@", who, who2, Fill(RoleSlot, TeamRoles.Parse(entry.Payload.Role) is { } r ? TeamRoles.Label(r) : "?")),
-            "member-rights" => L.F("%@ a changé les droits de **%@**", who, who2),
+                ? L.F("%@ a nommé **%@** administrateur", who, target)
+                : L.F("%@ a changé le rôle de **%@** : %@", who, target, Fill(RoleSlot, TeamRoles.Parse(entry.Payload.Role) is { } r ? TeamRoles.Label(r) : "?")),
+            "member-rights" => L.F("%@ a changé les droits de **%@**", who, target),
             "folder-create" => L.F("%@ a créé le dossier **%@**", who, thing),
             "connect" => L.F("%@ s'est connecté à **%@**", who, thing),
             "leave" => L.F("%@ a quitté le dossier", who),
