@@ -82,9 +82,7 @@ public sealed partial record TeamVault(ITeamStorage Storage, TeamIdentity Identi
         IReadOnlyDictionary<string, TeamFolderLocal>? local = null
     )
     {
-        var reader = Reader;
-        var files = await ReadFilesAsync();
-        return reader.Load(files, local);
+        return Reader.Load(await ReadFilesAsync(), local);
     }
 
     private TeamReader Reader => new(Identity);

@@ -186,8 +186,7 @@ public sealed record UpdateFeed(
 		{
 			// Nesting beyond 16 levels makes parsing throw JsonException, which becomes
 			// InvalidFeed.
-			var options = new JsonDocumentOptions { MaxDepth = 16 };
-			using var document = JsonDocument.Parse(body.ToArray(), options);
+			using var document = JsonDocument.Parse(body.ToArray(), new JsonDocumentOptions { MaxDepth = 16 });
 			JsonElement root = document.RootElement;
 			if (root.ValueKind != JsonValueKind.Object
 				|| !root.TryGetProperty("releases", out JsonElement list)

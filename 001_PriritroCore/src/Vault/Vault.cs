@@ -231,8 +231,7 @@ public sealed class Vault : IDisposable
     {
         // This seals with a fresh random nonce on every save. The data key stays the same across
         // saves, so a body nonce must never repeat under it.
-        var seal = Seal(DataKey, _file.Envelopes, Contents, VaultCrypto.RandomBytes(24));
-        WriteFile(seal);
+        WriteFile(Seal(DataKey, _file.Envelopes, Contents, VaultCrypto.RandomBytes(24)));
     }
 
     /// <summary>Changes the master password: the contents are untouched, only the password envelope is replaced.</summary>
