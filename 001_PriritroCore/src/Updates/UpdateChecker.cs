@@ -126,9 +126,9 @@ public sealed class UpdateChecker
                 // verification rejects.
                 signature = response.Headers.TryGetValues("X-Priritro-Signature", out var values)
                     ? values.FirstOrDefault() : null;
-                // 250 * 1024 = 256,000 bytes at most; a larger body gives null and becomes
+                // UpdateFeed.MaximumSize = 256,000 bytes at most; a larger body gives null and becomes
                 // InvalidFeed.
-                raw = await ReadLimitedAsync(response.Content, 250 * 1024, timeout.Token)
+                raw = await ReadLimitedAsync(response.Content, UpdateFeed.MaximumSize, timeout.Token)
                           .ConfigureAwait(false)
                       ?? throw new UpdateException(UpdateErrorKind.InvalidFeed);
             }
@@ -169,7 +169,7 @@ public sealed class UpdateChecker
         // Only a body that Decode accepted gets here, so the cache holds nothing that failed to
         // decode.
         SaveCache(raw, signature);
-        return UpdateRules.Outcome(feed, CurrentVersion, isPlus, _clock.GetUtcNow(), 15);
+        return UpdateRules.Outcome(feed, CurrentVersion, isPlus, _clock.GetUtcNow(), UpdateRules.EarlyAccessDays);
     }
 
     /// The decision combines the current feed with the highest verified limit
