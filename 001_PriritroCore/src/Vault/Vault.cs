@@ -48,17 +48,17 @@ public sealed class Vault : IDisposable
     /// </summary>
     public static Vault Create(string path, ReadOnlySpan<byte> password, Argon2Settings settings, out SecretBuffer recoveryKey)
     {
-        var dataKey = SecretBuffer.Random(32);
-        var secretRecovery = SecretBuffer.Random(32);
+        var dataKey = SecretBuffer.Random(VaultFormat.KeyLength);
+        var secretRecovery = SecretBuffer.Random(VaultFormat.KeyLength);
         var contents = new VaultContents();
         try
         {
             var envelopes = new List<Envelope>
             {
-                PasswordEnvelope(dataKey.ReadOnlySpan, password, settings, VaultCrypto.RandomBytes(16), VaultCrypto.RandomBytes(24)),
-                RecoveryEnvelope(dataKey.ReadOnlySpan, secretRecovery.ReadOnlySpan, VaultCrypto.RandomBytes(24)),
+                PasswordEnvelope(dataKey.ReadOnlySpan, password, settings, VaultCrypto.RandomBytes(VaultFormat.SaltLength), VaultCrypto.RandomBytes(VaultFormat.NonceLength)),
+                RecoveryEnvelope(dataKey.ReadOnlySpan, secretRecovery.ReadOnlySpan, VaultCrypto.RandomBytes(VaultFormat.NonceLength)),
             };
-            var file = Seal(dataKey.ReadOnlySpan, envelopes, contents, VaultCrypto.RandomBytes(24));
+            var file = Seal(dataKey.ReadOnlySpan, envelopes, contents, VaultCrypto.RandomBytes(VaultFormat.NonceLength));
             var vault = new Vault(path, dataKey, file, contents, null);
             KeepOrphanBackup(path);
             vault.WriteFile(file, replaceBackup: false);
@@ -208,7 +208,7 @@ public sealed class Vault : IDisposable
             // This method accepts a span of any length, so the length is checked before the key is
             // used. With a raw key there is no envelope to fail, so a wrong key is reported as
             // Tampered.
-            if (dataKey.Length != 32
+            if (dataKey.Length != VaultFormat.KeyLength
                 || !VaultCrypto.CheckHeaderTag(dataKey.ReadOnlySpan, VaultFormat.SealedHeader(file.Envelopes), file.HeaderTag))
             {
                 throw new VaultUnlockException(VaultUnlockFailure.Tampered, "Le coffre a été modifié en dehors d'Priritro : ouverture refusée.");
@@ -231,13 +231,13 @@ public sealed class Vault : IDisposable
     {
         // This seals with a fresh random nonce on every save. The data key stays the same across
         // saves, so a body nonce must never repeat under it.
-        WriteFile(Seal(DataKey, _file.Envelopes, Contents, VaultCrypto.RandomBytes(24)));
+        WriteFile(Seal(DataKey, _file.Envelopes, Contents, VaultCrypto.RandomBytes(VaultFormat.NonceLength)));
     }
 
     /// <summary>Changes the master password: the contents are untouched, only the password envelope is replaced.</summary>
     public void ChangePassword(ReadOnlySpan<byte> newPassword, Argon2Settings settings)
     {
-        var replaced = PasswordEnvelope(DataKey, newPassword, settings, VaultCrypto.RandomBytes(16), VaultCrypto.RandomBytes(24));
+        var replaced = PasswordEnvelope(DataKey, newPassword, settings, VaultCrypto.RandomBytes(VaultFormat.SaltLength), VaultCrypto.RandomBytes(VaultFormat.NonceLength));
         var envelopes = _file.Envelopes.Select(e => e.Type == EnvelopeType.Password ? replaced : e).ToList();
         // The body stays sealed under the unchanged data key. Only the header tag needs
         // recomputing, because it covers the envelopes.
@@ -251,16 +251,16 @@ public sealed class Vault : IDisposable
     /// </summary>
     public SecretBuffer RotateKeys(ReadOnlySpan<byte> newPassword, Argon2Settings settings)
     {
-        var dataKey = SecretBuffer.Random(32);
-        var recoveryKey = SecretBuffer.Random(32);
+        var dataKey = SecretBuffer.Random(VaultFormat.KeyLength);
+        var recoveryKey = SecretBuffer.Random(VaultFormat.KeyLength);
         try
         {
             var envelopes = new List<Envelope>
             {
-                PasswordEnvelope(dataKey.ReadOnlySpan, newPassword, settings, VaultCrypto.RandomBytes(16), VaultCrypto.RandomBytes(24)),
-                RecoveryEnvelope(dataKey.ReadOnlySpan, recoveryKey.ReadOnlySpan, VaultCrypto.RandomBytes(24)),
+                PasswordEnvelope(dataKey.ReadOnlySpan, newPassword, settings, VaultCrypto.RandomBytes(VaultFormat.SaltLength), VaultCrypto.RandomBytes(VaultFormat.NonceLength)),
+                RecoveryEnvelope(dataKey.ReadOnlySpan, recoveryKey.ReadOnlySpan, VaultCrypto.RandomBytes(VaultFormat.NonceLength)),
             };
-            WriteFile(Seal(dataKey.ReadOnlySpan, envelopes, Contents, VaultCrypto.RandomBytes(24)), replaceBackup: true);
+            WriteFile(Seal(dataKey.ReadOnlySpan, envelopes, Contents, VaultCrypto.RandomBytes(VaultFormat.NonceLength)), replaceBackup: true);
             // The key is swapped only after the write succeeds. If the write fails, the vault
             // keeps its old key and the new secrets are disposed.
             var previous = _dataKey;
@@ -290,10 +290,10 @@ public sealed class Vault : IDisposable
     /// <summary>New recovery key; returns the new secret once (the caller must show it and then dispose it).</summary>
     public SecretBuffer ReplaceRecoveryKey()
     {
-        var recoveryKey = SecretBuffer.Random(32);
+        var recoveryKey = SecretBuffer.Random(VaultFormat.KeyLength);
         try
         {
-            var envelope = RecoveryEnvelope(DataKey, recoveryKey.ReadOnlySpan, VaultCrypto.RandomBytes(24));
+            var envelope = RecoveryEnvelope(DataKey, recoveryKey.ReadOnlySpan, VaultCrypto.RandomBytes(VaultFormat.NonceLength));
             var envelopes = _file.Envelopes.Where(e => e.Type != EnvelopeType.RecoveryKey).Append(envelope).ToList();
             var next = _file with { Envelopes = envelopes, HeaderTag = VaultCrypto.HeaderTag(DataKey, VaultFormat.SealedHeader(envelopes)) };
             WriteFile(next, replaceBackup: true);
@@ -361,14 +361,14 @@ public sealed class Vault : IDisposable
         using var kek = VaultCrypto.DeriveFromPassword(password, salt, settings);
         // Unlock recomputes the associated data from the stored envelope. The result must
         // therefore be the same with this 48-byte placeholder as with the real wrapped key.
-        var envelope = new Envelope(EnvelopeType.Password, settings, salt, nonce, new byte[48]);
+        var envelope = new Envelope(EnvelopeType.Password, settings, salt, nonce, new byte[VaultFormat.WrappedKeyLength]);
         return envelope with { WrappedKey = VaultCrypto.Seal(kek.ReadOnlySpan, nonce, VaultFormat.EnvelopeAssociatedData(envelope), dataKey) };
     }
 
     internal static Envelope RecoveryEnvelope(ReadOnlySpan<byte> dataKey, ReadOnlySpan<byte> recoveryKey, byte[] nonce)
     {
         using var kek = VaultCrypto.DeriveFromRecoveryKey(recoveryKey);
-        var envelope = new Envelope(EnvelopeType.RecoveryKey, null, null, nonce, new byte[48]);
+        var envelope = new Envelope(EnvelopeType.RecoveryKey, null, null, nonce, new byte[VaultFormat.WrappedKeyLength]);
         return envelope with { WrappedKey = VaultCrypto.Seal(kek.ReadOnlySpan, nonce, VaultFormat.EnvelopeAssociatedData(envelope), dataKey) };
     }
 
