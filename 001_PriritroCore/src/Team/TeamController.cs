@@ -139,9 +139,9 @@ public sealed class TeamController
         // Entries whose code is not exactly 8 symbols are dropped on load and vanish from the
         // store at the next save.
         _invitations.AddRange((Decode<List<TeamInvitation>>(secrets.Secret(InvitationsAccount)) ?? [])
-            .Where(i => i.Code.Length == 8));
+            .Where(i => i.Code.Length == TeamInviteCode.Length));
         _pendingJoins.AddRange((Decode<List<TeamPendingJoin>>(secrets.Secret(JoinsAccount)) ?? [])
-            .Where(j => j.Code.Length == 8));
+            .Where(j => j.Code.Length == TeamInviteCode.Length));
 
         // This stays null until EnsureIdentity creates one; every write path checks for it.
         Identity = TeamIdentity.Load(secrets);
@@ -707,7 +707,7 @@ public sealed class TeamController
 
         // The name is cut one UTF-16 unit at a time until its UTF-8 form fits 48 bytes. For
         // example, 20 three-byte characters (60 bytes) become 16 (48 bytes).
-        while (Encoding.UTF8.GetByteCount(userName) > 48 && userName.Length > 0)
+        while (Encoding.UTF8.GetByteCount(userName) > TeamPublicIdentity.MaximumNameBytes && userName.Length > 0)
         {
             userName = userName[..^1];
         }

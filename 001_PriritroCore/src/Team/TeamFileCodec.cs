@@ -89,7 +89,7 @@ public static class TeamFileCodec
             if (file[4] > Version) throw new TeamFileException("newer-format", "");
             throw new TeamFileException("malformed", "version");
         }
-        if (file[5] != Suite || file[7] != 0 || file[6] is < 1 or > 6) throw new TeamFileException("malformed", "en-tête");
+        if (file[5] != Suite || file[7] != 0 || file[6] is < KindMembers or > KindDeletion) throw new TeamFileException("malformed", "en-tête");
         long epoch = U32(file, 24), mv = U32(file, 28);
         // Both stay within 1..int.MaxValue, so the casts to int below lose nothing.
         if (epoch is < 1 or > 0x7fffffff || mv is < 1 or > 0x7fffffff) throw new TeamFileException("malformed", "époque");
@@ -101,7 +101,7 @@ public static class TeamFileCodec
         if (cipherLengthAt + 4 > file.Length) throw new TeamFileException("malformed", "extension");
         long cipherLen = U32(file, (int)cipherLengthAt);
         // The file must end exactly at the signature, so trailing bytes are refused.
-        if (cipherLen < 16 || cipherLengthAt + 4 + cipherLen + SignatureLength != file.Length)
+        if (cipherLen < TeamCrypto.TagLength || cipherLengthAt + 4 + cipherLen + SignatureLength != file.Length)
             throw new TeamFileException("malformed", "longueurs");
         int cipherAt = (int)cipherLengthAt;
         int signatureAt = (int)(cipherLengthAt + 4 + cipherLen);
@@ -128,7 +128,7 @@ public static class TeamFileCodec
         byte[] ext, byte[] body, byte[] key, byte[]? nonce = null)
     {
         // A fresh 24-byte nonce is drawn unless the caller supplies one.
-        nonce ??= TeamCrypto.RandomBytes(24);
+        nonce ??= TeamCrypto.RandomBytes(TeamCrypto.NonceLength);
         byte[] header = TeamCrypto.Concat(Magic, [Version, Suite, kind, 0], folderId,
             TeamCrypto.U32(epoch), TeamCrypto.U32(mv), author.MemberId, nonce);
         // Catches a folder id, member id or nonce of the wrong size.

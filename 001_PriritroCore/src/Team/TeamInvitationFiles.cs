@@ -89,7 +89,7 @@ public static class TeamInvitationFiles
     /// </summary>
     private static byte[] AnswerKey(byte[] shared, byte[] ephemeralPublic, byte[] recipientPublic) =>
         TeamCrypto.Hkdf(shared, TeamCrypto.Concat(ephemeralPublic, recipientPublic),
-                        AnswerKeyInfo, 32);
+                        AnswerKeyInfo, TeamCrypto.KeyLength);
 
     /// <summary>
     /// A request file under <see cref="ZeroFolder"/>, its plaintext a <see cref="TeamJoinRequestBody"/>
@@ -113,7 +113,7 @@ public static class TeamInvitationFiles
         };
         // Kind 4, epoch 1, mv 1 and an empty ext are exactly what OpenRequest demands. Changing
         // any of them here makes every request it opens fail as Malformed.
-        byte[] data = TeamFileCodec.Build(4, ZeroFolder, 1, 1,
+        byte[] data = TeamFileCodec.Build(TeamFileKind.Request, ZeroFolder, 1, 1,
                                            identity, [],
                                            TeamFileCodec.ToJson(body), requestKey, nonce);
         return (data, TeamFileCodec.ContentName(data));
@@ -135,7 +135,7 @@ public static class TeamInvitationFiles
             if (TeamFileCodec.ContentName(data) != name)
                 throw new TeamInvitationException(TeamInvitationError.Malformed);
             TeamParsedFile parsed = TeamFileCodec.Parse(data);
-            if (parsed.Kind != 4
+            if (parsed.Kind != TeamFileKind.Request
                 || !parsed.FolderId.AsSpan().SequenceEqual(ZeroFolder)
                 || parsed.Epoch != 1 || parsed.Mv != 1
                 || parsed.Ext.Length != 0)
@@ -195,7 +195,7 @@ public static class TeamInvitationFiles
 
         // Ext is the 32-byte request hash followed by the 32-byte ephemeral public key, 64 bytes
         // in all, which is the layout OpenAnswer checks.
-        byte[] data = TeamFileCodec.Build(5, folder, 1, 1,
+        byte[] data = TeamFileCodec.Build(TeamFileKind.Answer, folder, 1, 1,
                                            admin, TeamCrypto.Concat(requestHash, ephemeralPublic),
                                            TeamFileCodec.ToJson(body), key, nonce);
         return (data, AnswerName(requestHash));
@@ -214,7 +214,7 @@ public static class TeamInvitationFiles
 
         // The answer must be kind 5, its ext exactly 64 bytes, and its first 32 bytes must cite
         // this request's hash. Anything else is refused before any key work.
-        if (parsed.Kind != 5 || parsed.Ext.Length != 64
+        if (parsed.Kind != TeamFileKind.Answer || parsed.Ext.Length != 64
             || !parsed.Ext.AsSpan(0, 32).SequenceEqual(requestHash))
             throw new TeamInvitationException(TeamInvitationError.Malformed);
 

@@ -145,7 +145,7 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
     /// The key task 51 encrypts the join request under (the answer itself is encrypted by ECDH to
     /// its recipient, not by this key). (§21)
     /// </summary>
-    public byte[] RequestKey() => TeamCrypto.Hkdf(Stretched, [], KeyInfo, 32);
+    public byte[] RequestKey() => TeamCrypto.Hkdf(Stretched, [], KeyInfo, TeamCrypto.KeyLength);
 
     /// <summary>
     /// A plain ordinal comparison is enough, because Parse has already normalised case, look-alikes

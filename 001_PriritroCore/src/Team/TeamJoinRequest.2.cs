@@ -175,7 +175,7 @@ public sealed class TeamKeptStorage : ITeamStorage
         catch (TeamFileException) { return false; }
         // Kind 3 files are named by folder, author and segment, not by content. Bytes 0–3 of the
         // 8-byte ext hold the big-endian segment number.
-        if (parsed.Kind == 3)
+        if (parsed.Kind == TeamFileKind.Journal)
         {
             if (parsed.Ext.Length != 8) return false;
             int segment = BinaryPrimitives.ReadInt32BigEndian(parsed.Ext.AsSpan(0, 4));

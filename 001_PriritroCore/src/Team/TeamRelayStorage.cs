@@ -277,7 +277,7 @@ public sealed class TeamRelayStorage : ITeamStorage, IDisposable
             if (etag is not null && etag.Length > 0 && _cache.TryGetValue(name, out var cached) && cached.Etag == etag)
                 return (byte[])cached.Content.Clone();
         }
-        var reply = await SendAsync(HttpMethod.Get, stem, 16_777_216).ConfigureAwait(false);
+        var reply = await SendAsync(HttpMethod.Get, stem, TeamFileCodec.MaximumFileSize).ConfigureAwait(false);
         if (reply.Status == 404)
         {
             // A vanished file must not be served later from the cache.
@@ -305,7 +305,7 @@ public sealed class TeamRelayStorage : ITeamStorage, IDisposable
     {
         var stem = Stem(name);
         // Same 16 MiB cap as a download, so anything written can be read back.
-        if (data.Length > 16_777_216) throw new TeamRelayException(TeamRelayErrorKind.TooLarge);
+        if (data.Length > TeamFileCodec.MaximumFileSize) throw new TeamRelayException(TeamRelayErrorKind.TooLarge);
         // Writes carry the license, and a missing or empty license fails with PlusRequired before
         // anything is sent.
         var reply = await SendAsync(HttpMethod.Put, stem, MaximumReplySize, data, license: true).ConfigureAwait(false);

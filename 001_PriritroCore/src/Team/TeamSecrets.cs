@@ -94,8 +94,8 @@ public sealed class TeamIdentity : IEquatable<TeamIdentity>
             var stored = JsonSerializer.Deserialize<Stored>(text);
             // Only version 1 with two 32-byte secrets is accepted. Anything else, including JSON
             // null, gives null instead of an exception. The stored name is used as it is.
-            if (stored is not { V: 1 } || TeamHex.Decode(stored.Enc) is not { Length: 32 } enc
-                || TeamHex.Decode(stored.Sign) is not { Length: 32 } sign) return null;
+            if (stored is not { V: 1 } || TeamHex.Decode(stored.Enc) is not { Length: TeamCrypto.KeyLength } enc
+                || TeamHex.Decode(stored.Sign) is not { Length: TeamCrypto.KeyLength } sign) return null;
             return new TeamIdentity(stored.Name, enc, sign);
         }
         catch (JsonException) { return null; }

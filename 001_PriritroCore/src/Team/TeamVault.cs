@@ -18,7 +18,7 @@ public sealed partial record TeamVault(ITeamStorage Storage, TeamIdentity Identi
     {
         // Files above 16 MiB are dropped before the size checks, so they neither count toward
         // MaximumBoxSize nor get read.
-        var listed = (await Storage.ListFilesAsync()).Where(f => f.Size <= 16 * 1024 * 1024).ToList();
+        var listed = (await Storage.ListFilesAsync()).Where(f => f.Size <= TeamFileCodec.MaximumFileSize).ToList();
         // The listed sizes are checked up front so an oversized box fails before any read; a
         // negative listed size counts as zero.
         if (listed.Sum(f => Math.Max(f.Size, 0)) > MaximumBoxSize)
