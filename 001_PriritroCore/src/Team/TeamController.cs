@@ -331,7 +331,7 @@ public sealed class TeamController
             await RemoveMembersWhoLeftAsync();
         }
 
-        // B-1057/B-1063: a folder whose items disagree with what it signs is repaired by
+        // A folder whose items disagree with what it signs is repaired by
         // its owner before anything below asks it a question.
         await RepairDamagedFoldersAsync();
 
@@ -538,7 +538,7 @@ public sealed class TeamController
                 state.RestoredFromCopy = IsRestoredCopy(state);
                 snapshot.Folders.Add(state);
 
-                // What each folder has been seen to contain can only grow (B-1061): the
+                // What each folder has been seen to contain can only grow: the
                 // version floor and the journal counts per author.
                 RememberRead(state);
 
@@ -716,7 +716,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Creates a team of one's own, with its first folder, ready to be shared (B-1053).
+    /// Creates a team of one's own, with its first folder, ready to be shared.
     /// Requires the licence. The team's own relay is made by the vault itself.
     /// </summary>
     public async Task<TeamSelection> CreateTeamAsync(string name, string firstFolder = null)
@@ -922,7 +922,7 @@ public sealed class TeamController
 
     /// <summary>
     /// Remembers which identity a folder is attributed to. Being an owner is never decided
-    /// from this alone (B-1053): the folder is asked every time.
+    /// from this alone: the folder is asked every time.
     /// </summary>
     public void Pin(string ownerSigningKey, string folder)
     {
@@ -965,8 +965,7 @@ public sealed class TeamController
             throw new TeamException(TeamError.FolderUnreachable);
         }
 
-        // The invitation is signed by the person making it, who need not be the owner
-        // (B-1046).
+        // The invitation is signed by the person making it, who need not be the owner.
         if (!state.Can("invite"))
         {
             throw new TeamException(TeamError.NotAllowed);
@@ -1044,8 +1043,7 @@ public sealed class TeamController
                     continue;
                 }
 
-                // An invitation whose publisher lost the right behind it is taken back
-                // (B-1046).
+                // An invitation whose publisher lost the right behind it is taken back.
                 TeamFolderState known = KnownFolder(invitation.Folder);
 
                 // An invitation whose folder was never read is not taken back here.
@@ -1124,7 +1122,7 @@ public sealed class TeamController
                         continue;
                     }
 
-                    // Refused right away rather than left to wait (B-1058).
+                    // Refused right away rather than left to wait.
                     try
                     {
                         await AnswerRefusalAsync(request, storage, identity);
@@ -1165,7 +1163,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Accepts a request (B-1058): adds the member once (B-1050) and answers with what the
+    /// Accepts a request: adds the member once and answers with what the
     /// folder needs. An invitation that is used or expired is refused before anything moves.
     /// </summary>
     public async Task AcceptAsync(TeamIncomingRequest incoming)
@@ -1244,8 +1242,7 @@ public sealed class TeamController
         {
         }
 
-        // An invitation is for one person: whoever asks with it afterwards is refused
-        // (B-1050).
+        // An invitation is for one person: whoever asks with it afterwards is refused.
         invitation.Used = true;
         PersistInvitations();
         _requests.RemoveAll(r => r.Invitation == invitation.Id);
@@ -1288,7 +1285,7 @@ public sealed class TeamController
     // --- The other side: joining a team ---
 
     /// <summary>
-    /// Sends a request to join the team. The invitation is stretched <b>now</b>, where
+    /// Sends a request to join the team. The invitation is stretched <b>now</b>, where
     /// it may take the time it takes, so that the polling never pays for it (3.8.3).
     /// </summary>
     public async Task JoinTeamAsync(string codeText, string name)
@@ -1439,8 +1436,8 @@ public sealed class TeamController
             {
                 TeamJoinAnswerBody answer = TeamInvitationFiles.OpenAnswer(file, hash, identity);
 
-                // A second invitation for a folder already followed is not joined again
-                // (B-1051). Ignored, and nothing on this machine changes.
+                // A second invitation for a folder already followed is not joined again.
+                // Ignored, and nothing on this machine changes.
                 if (!FinishJoin(join, answer))
                 {
                     // It is marked refused so that this join is not polled again.
@@ -1462,7 +1459,7 @@ public sealed class TeamController
                 }
 
                 // The invitation has been spent: the box would shelter the secrets
-                // otherwise (B-1051).
+                // otherwise.
                 try
                 {
                     await storage.DeleteAsync(TeamInvitationFiles.AnswerName(hash));
@@ -1486,7 +1483,7 @@ public sealed class TeamController
 
     /// <returns>
     /// <c>false</c>: the answer is malformed, or carries a folder this machine already
-    /// follows (B-1051).
+    /// follows.
     /// </returns>
     private bool FinishJoin(TeamPendingJoin join, TeamJoinAnswerBody answer)
     {
@@ -1689,7 +1686,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Deleting belongs to the owners: the one place where a wrong initiator empties
+    /// Deleting belongs to the owners: the one place where a wrong initiator empties
     /// a folder for everybody.
     /// </summary>
     public async System.Threading.Tasks.Task DeleteSharedFolderAsync(TeamSelection selection)
@@ -1709,7 +1706,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Leaves a folder of the team. There is no receipt and no required wait; the
+    /// Leaves a folder of the team. There is no receipt and no required wait; the
     /// others are informed in the journal.
     /// 
     /// Permitted without the licence (2.1): the folder is then only dropped on this machine,
@@ -1763,13 +1760,13 @@ public sealed class TeamController
 
     /// <summary>
     /// True when this machine is the only owner left: what has to be given up is
-    /// administration first.
+    /// administration first.
     /// </summary>
     public static bool IsLastOwner(TeamFolderState folder) =>
         folder.IsOwner && folder.Head.Owners.Count == 1;
 
     /// <summary>
-    /// Makes a member an administrator.
+    /// Makes a member an administrator.
     /// </summary>
     public async System.Threading.Tasks.Task MakeAdministratorAsync(string memberId, TeamSelection selection)
     {
@@ -1779,7 +1776,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Stops being an administrator.
+    /// Stops being an administrator.
     /// </summary>
     public async System.Threading.Tasks.Task StepDownAsync(TeamSelection selection)
     {
@@ -1804,7 +1801,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// Changes what a person <i>can do</i> (B-1058). The role does not change.
+    /// Changes what a person <i>can do</i>. The role does not change.
     /// </summary>
     public async System.Threading.Tasks.Task SetRightsAsync(
         string memberId, IEnumerable<string> rights, TeamSelection selection)
@@ -1815,7 +1812,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// A change that raced another machine's (B-1059): the folders are read again and the
+    /// A change that raced another machine's: the folders are read again and the
     /// conflict is handed back.
     /// </summary>
     private async Task<T> RereadOnConflictAsync<T>(Func<Task<T>> work)
@@ -1833,7 +1830,7 @@ public sealed class TeamController
 
     /// <summary>
     /// Gives up administration and leaves the folder. The sole administrator must first
-    /// name an administrator, or this is refused.
+    /// name an administrator, or this is refused.
     /// </summary>
     public async System.Threading.Tasks.Task LeaveAsAdministratorAsync(string successorId, TeamSelection selection)
     {
@@ -1870,7 +1867,7 @@ public sealed class TeamController
 
     /// <summary>
     /// The folders of a team whose administration this machine alone holds, with the member
-    /// who would receive it by default on leaving (B-1059).
+    /// who would receive it by default on leaving.
     /// </summary>
     public IReadOnlyList<(TeamFolderState Folder, TeamMember Successor)> AdministeredFolders(System.Guid teamId)
     {
@@ -1890,7 +1887,7 @@ public sealed class TeamController
 
     /// <summary>
     /// Gives up a team on this machine after passing on any administration that this machine
-    /// holds. A folder without a successor is left as it stands (3.9.5).
+    /// holds. A folder without a successor is left as it stands (3.9.5).
     /// </summary>
     public async System.Threading.Tasks.Task LeaveTeamAsync(System.Guid teamId)
     {
@@ -1899,7 +1896,7 @@ public sealed class TeamController
             return;
         }
 
-        // The administration is passed on against the freshly read heads.
+        // The administration is passed on against the freshly read heads.
         await RefreshAsync(force: true);
 
         foreach ((TeamFolderState state, TeamMember successor) in AdministeredFolders(teamId))
@@ -1929,8 +1926,7 @@ public sealed class TeamController
     }
 
     /// <summary>
-    /// The credentials whose passwords the others must update once this member has left
-    /// (B-1062).
+    /// The credentials whose passwords the others must update once this member has left.
     /// 
     /// A query <i>before</i> writing, over the state as it currently is. <c>null</c> when
     /// the folder cannot be acted upon from here; a failure then is left to
@@ -1970,7 +1966,7 @@ public sealed class TeamController
         }
 
         // Merged, not replaced: a password still to change from an earlier exit must not
-        // be forgotten because a newer exit had nothing to add (B-1062). A new entry takes
+        // be forgotten because a newer exit had nothing to add. A new entry takes
         // the place of the older one.
         HashSet<string> ids = report.Passwords.Select(p => p.CredentialId).ToHashSet();
         local.ToChange.RemoveAll(p => ids.Contains(p.CredentialId));
