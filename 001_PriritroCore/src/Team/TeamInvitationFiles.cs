@@ -4,14 +4,14 @@ using System.Text.Json.Serialization;
 namespace Priritro.Core.Team;
 
 /// <summary>
-/// The body of a join request (§21 tasks 50 and 51): what an applicant sends, encrypted under the
+/// The body of a join request: what an applicant sends, encrypted under the
 /// key derived from the invite code they already know.
 /// </summary>
 public sealed class TeamJoinRequestBody
 {
     /// <summary>The format version, 1; read it before trusting a single key.</summary>
     [JsonPropertyName("v")] [JsonRequired] public int V { get; set; } = 1;
-    /// <summary>The applicant's trust key, hex (§21, step 2).</summary>
+    /// <summary>The applicant's trust key, hex.</summary>
     [JsonPropertyName("sign")] [JsonRequired] public string Sign { get; set; } = "";
     /// <summary>Their public encryption key, hex — where the answer will be sealed to.</summary>
     [JsonPropertyName("enc")] [JsonRequired] public string Enc { get; set; } = "";
@@ -30,12 +30,12 @@ public sealed class TeamJoinRequestBody
 public sealed class TeamJoinAnswerBody
 {
     [JsonPropertyName("v")] [JsonRequired] public int V { get; set; } = 1;
-    /// <summary>A refusal says nothing else about the group (§21, step 4) — not its name, not its data.</summary>
+    /// <summary>A refusal says nothing else about the group — not its name, not its data.</summary>
     [JsonPropertyName("refused")] public bool? Refused { get; set; }
     [JsonPropertyName("folder")] public string? Folder { get; set; }
     [JsonPropertyName("owner")] public string? Owner { get; set; }
     [JsonPropertyName("team")] public string? Team { get; set; }
-    /// <summary>Published along with it, so a grant is enough on its own to open that one folder's own relay (§21 task 12).</summary>
+    /// <summary>Published along with it, so a grant is enough on its own to open that one folder's own relay.</summary>
     [JsonPropertyName("relay")] public string? Relay { get; set; }
     /// <summary>The name the owner already gave this folder.</summary>
     [JsonPropertyName("folderName")] public string? FolderName { get; set; }
@@ -43,7 +43,7 @@ public sealed class TeamJoinAnswerBody
     [JsonPropertyName("rights")] public List<string>? Rights { get; set; }
 }
 
-/// <summary>A failed handoff (§21, step 7).</summary>
+/// <summary>A failed handoff.</summary>
 public sealed class TeamInvitationException : Exception
 {
     public TeamInvitationError Error { get; }
@@ -52,10 +52,10 @@ public sealed class TeamInvitationException : Exception
 }
 
 /// <summary>
-/// Reading, validating and building the join / answer exchange (§21 tasks 60 to 62).
+/// Reading, validating and building the join / answer exchange.
 ///
 /// Requests sit under the zero folder id and are encrypted under a key derived from the invite code
-/// (§21, step 1: the group does not exist yet for the applicant); answers are sealed to the
+/// (the group does not exist yet for the applicant); answers are sealed to the
 /// applicant's own encryption key.
 /// </summary>
 public static class TeamInvitationFiles
@@ -75,7 +75,7 @@ public static class TeamInvitationFiles
 
     /// <summary>
     /// The answer's name, not its content: an answer cannot be named after its content, because
-    /// the grant is chosen after the request existed (§21 task 50). A hash over the request's own
+    /// the grant is chosen after the request existed. A hash over the request's own
     /// hash is enough to find the right answer.
     /// </summary>
     public static string AnswerName(byte[] requestHash) =>
@@ -121,7 +121,7 @@ public static class TeamInvitationFiles
 
     /// <summary>
     /// Confirms well-formed and authentic <em>as its own person's</em>, then leaves it to the caller
-    /// to decide whether it is within its own time window (§21 task 60).
+    /// to decide whether it is within its own time window.
     /// </summary>
     public static TeamJoinRequest OpenRequest(byte[] data, string name, TeamInviteCode code) =>
         OpenRequest(data, name, code.RequestKey());
@@ -178,7 +178,7 @@ public static class TeamInvitationFiles
 
     /// <summary>
     /// A join answer (kind 5), sealed by ephemeral X25519 ECDH to its named recipient's own
-    /// encryption key (§21 tasks 59 to 61). The header's folder defaults to <see cref="ZeroFolder"/>.
+    /// encryption key. The header's folder defaults to <see cref="ZeroFolder"/>.
     /// </summary>
     public static (byte[] Data, string Name) Answer(
         TeamJoinAnswerBody body, byte[] requestHash, TeamPublicIdentity person, TeamIdentity admin,
@@ -202,9 +202,9 @@ public static class TeamInvitationFiles
     }
 
     /// <summary>
-    /// Reads an already-fetched answer as its one recipient (§21 task 61). The ephemeral key
+    /// Reads an already-fetched answer as its one recipient. The ephemeral key
     /// sitting as plaintext beside the ciphertext is what lets the key be re-derived here, by the
-    /// same ECDH the sender used (§21 step 4).
+    /// same ECDH the sender used.
     /// </summary>
     public static TeamJoinAnswerBody OpenAnswer(byte[] data, byte[] requestHash, TeamIdentity identity)
     {

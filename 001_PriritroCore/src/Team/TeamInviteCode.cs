@@ -5,7 +5,7 @@ using NSec.Cryptography;
 namespace Priritro.Core.Team;
 
 /// <summary>
-/// The invite code every join file rests on (§21 task 49): eight symbols from Crockford's base32
+/// The invite code every join file rests on: eight symbols from Crockford's base32
 /// alphabet, so each carries five bits, 40 in all. Written and read as their symbols, 4 + 4 the
 /// only form anyone ever sees; the relay's address is derived from the code itself.
 /// </summary>
@@ -19,7 +19,7 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
 
     /// <summary>
     /// Three passes over 64 MiB, on one thread: the same cost however many cores a prospective
-    /// joiner's node happens to have (§21 task 49).
+    /// joiner's node happens to have.
     /// </summary>
     private const int Passes = 3;
     /// <summary>
@@ -40,19 +40,19 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
 
     public const string KeyInfo = "priritro-team/v2/invite-key";
 
-    /// <summary>How long a code stays valid, counted from its creation (§21 step 6).</summary>
+    /// <summary>How long a code stays valid, counted from its creation.</summary>
     public static readonly TimeSpan Validity = TimeSpan.FromMinutes(5);
 
     /// <summary>
-    /// How long a joiner waits for an answer once its request is sent (§21 task 56, case 6): a
+    /// How long a joiner waits for an answer once its request is sent: a
     /// window of its own, paid once.
     /// </summary>
     public static readonly TimeSpan JoinWait = TimeSpan.FromMinutes(15);
 
-    /// <summary>Published for advertising only (§21): the relay's own address is already derived from this code alone, so hiding <em>this</em> buys nothing the address did not already give away.</summary>
+    /// <summary>Published for advertising only: the relay's own address is already derived from this code alone, so hiding <em>this</em> buys nothing the address did not already give away.</summary>
     public const string LinkPrefix = "https://app.example/rejoindre#";
 
-    /// <summary>Only keyed by distinct 8-symbol codes per process lifetime. (§24)</summary>
+    /// <summary>Only keyed by distinct 8-symbol codes per process lifetime.</summary>
     private static readonly ConcurrentDictionary<string, byte[]> StretchedCache = new();
 
     /// <param name="symbols">Already validated and uppercase — never the code as the person typed it.</param>
@@ -68,20 +68,19 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
     public static TeamInviteCode Generate() => new(new string(TeamCrypto.RandomBytes(Length)
         .Select(b => "0123456789ABCDEFGHJKMNPQRSTVWXYZ"[b & 0x1f]).ToArray()));
 
-    /// <summary>The form ingestion accepts, and what the file name and address are computed from: both sides have to derive from the same eight symbols, not from how anyone chose to type them (task 49).</summary>
+    /// <summary>The form ingestion accepts, and what the file name and address are computed from: both sides have to derive from the same eight symbols, not from how anyone chose to type them.</summary>
     public string Compact => Symbols;
 
     /// <summary>What is shown to the person — the two clusters of four cross a meeting table intact — never what a name or address is computed from, for exactly that reason.</summary>
     public string Display => Symbols.Length == Length ? $"{Symbols[..4]}-{Symbols[4..]}" : Symbols;
 
-    /// <summary>The link that wraps the code for publishing (§21 task 49) — carrying nothing the code alone does not already.</summary>
+    /// <summary>The link that wraps the code for publishing — carrying nothing the code alone does not already.</summary>
     public string Link => LinkPrefix + Display;
 
     /// <summary>
-    /// Accepts a pasted line or a raw code (task 49): isolates everything after its last
+    /// Accepts a pasted line or a raw code: isolates everything after its last
     /// <c>#</c> or <c>/</c>; upper-cases; maps Crockford's look-alikes (O to 0, I and L to 1);
     /// strips separators; then refuses whatever still is not exactly 8 symbols from the alphabet.
-    /// (§21)
     /// </summary>
     public static TeamInviteCode Parse(string text)
     {
@@ -109,7 +108,7 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
     }
 
     /// <summary>
-    /// Argon2id over the code (task 49) — the entire security margin of everything derived from it
+    /// Argon2id over the code — the entire security margin of everything derived from it
     /// afterwards. Identical on both sides, hence the salt can never be per-user or random.
     /// </summary>
     public byte[] Stretched
@@ -137,13 +136,13 @@ public sealed class TeamInviteCode : IEquatable<TeamInviteCode>
         }
     }
 
-    /// <summary>The relay both peers point their bundle at (task 50) — exactly the rule <see cref="TeamCrypto.RelayAddressOf"/> already states.</summary>
+    /// <summary>The relay both peers point their bundle at — exactly the rule <see cref="TeamCrypto.RelayAddressOf"/> already states.</summary>
     public TeamCrypto.RelayAddress Address() =>
         TeamCrypto.RelayAddressOf(Stretched, IdInfo, TokenInfo);
 
     /// <summary>
-    /// The key task 51 encrypts the join request under (the answer itself is encrypted by ECDH to
-    /// its recipient, not by this key). (§21)
+    /// The key the join request is encrypted under (the answer itself is encrypted by ECDH to
+    /// its recipient, not by this key).
     /// </summary>
     public byte[] RequestKey() => TeamCrypto.Hkdf(Stretched, [], KeyInfo, TeamCrypto.KeyLength);
 

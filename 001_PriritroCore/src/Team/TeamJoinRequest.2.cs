@@ -5,7 +5,7 @@ namespace Priritro.Core.Team;
 
 /// <summary>
 /// Wraps a relay storage and keeps a local copy of every genuine relay file it sees, so that a
-/// relay that comes back empty can be given its files back (§21 task 59).
+/// relay that comes back empty can be given its files back.
 /// </summary>
 public sealed class TeamKeptStorage : ITeamStorage
 {
@@ -55,7 +55,7 @@ public sealed class TeamKeptStorage : ITeamStorage
     /// </summary>
     public static ITeamStorage Wrap(ITeamStorage storage, string root, byte[] relaySecret)
     {
-        // A folder that could not even be opened will not be restored either. (§21 task 59)
+        // A folder that could not even be opened will not be restored either.
         if (storage is UnavailableTeamStorage) return storage;
         string? directory = Directory(root, relaySecret);
         return directory is null ? storage : new TeamKeptStorage(storage, directory);
@@ -256,7 +256,7 @@ public sealed class TeamKeptStorage : ITeamStorage
 }
 
 /// <summary>
-/// Team secrets kept in the vault (§21 task 20).
+/// Team secrets kept in the vault.
 /// </summary>
 public sealed class VaultTeamSecrets(Vault.Vault vault, TimeProvider? clock = null) : ITeamSecrets
 {
