@@ -53,12 +53,12 @@ public sealed record HostKeyChange
 
         string user = session.Username.Length == 0 ? "" : session.Username + "@";
         // Port 22 is left out of the address, e.g. "me@host" versus "me@host:2222".
-        string port0 = session.Port == 22 ? "" : $":{session.Port}";
+        string portSuffix = session.Port == 22 ? "" : $":{session.Port}";
 
         return new HostKeyChange
         {
             SessionName = session.DisplayName,
-            Address = $"{user}{host}{port0}",
+            Address = $"{user}{host}{portSuffix}",
             KeyType = warning.KeyType,
             NewFingerprint = warning.NewFingerprint,
             EntryName = entryName,

@@ -66,10 +66,10 @@ public static partial class HostKeyOutput
         var text = Clean(raw);
         var changed = text.Contains("REMOTE HOST IDENTIFICATION HAS CHANGED", StringComparison.Ordinal);
         var strict = StrictLine().IsMatch(text);
-        var unknown = OffendingLine().IsMatch(text);
+        var offending = OffendingLine().IsMatch(text);
         // An Offending line counts only together with the verification-failure line. The banner or
         // the strict-checking line counts on its own.
-        if (!changed && !strict && !(unknown && text.Contains("Host key verification failed", StringComparison.Ordinal)))
+        if (!changed && !strict && !(offending && text.Contains("Host key verification failed", StringComparison.Ordinal)))
         {
             return null;
         }

@@ -141,11 +141,11 @@ public static partial class LegacyAlgorithms
             .Take(256)];
         // Legacy keeps only names found both in the registry and in the refused category's legacy
         // list, in registry order. A legacy KEX name inside a cipher offer is therefore dropped.
-        List<string> offered = [.. Sanitize(tokens)
+        List<string> legacy = [.. Sanitize(tokens)
             .Where(n => CategoryOptions(category).Contains(n))];
         // Offered carries every filtered token, modern or unknown ones included. SshExeOnly is
         // filled only for a MAC refusal and is empty otherwise.
-        return new SshExeRefusal(category, tokens, offered,
+        return new SshExeRefusal(category, tokens, legacy,
             category == SshExeCategory.Mac ? SanitizeSshExeOnly(tokens) : []);
     }
 

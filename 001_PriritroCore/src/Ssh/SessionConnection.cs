@@ -238,12 +238,12 @@ public sealed partial class SessionConnection : IAsyncDisposable
     /// </summary>
     private bool LearnFrom(Attempt attempt, SshConnectException error)
     {
-        if (LegacyAlgorithms.FindNoCommon(error) is not { } norm)
+        if (LegacyAlgorithms.FindNoCommon(error) is not { } noCommon)
             return false;
-        var offered = LegacyAlgorithms.RetryList(norm);
+        var offered = LegacyAlgorithms.RetryList(noCommon);
         if (offered.Count == 0)
             return false;
-        var key = LegacyAlgorithmStore.Key(norm.ConnectionInfo.HostName, norm.ConnectionInfo.Port);
+        var key = LegacyAlgorithmStore.Key(noCommon.ConnectionInfo.HostName, noCommon.ConnectionInfo.Port);
         var known = ExtrasFor(attempt, key);
         // A retry would bring nothing new when every offered algorithm is already known for the
         // host. In that case the error propagates.
@@ -252,7 +252,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
         attempt.Learned[key] = LegacyAlgorithms.Sanitize(known.Concat(offered));
         Logging?.CreateLogger("Priritro.Ssh")
             .LogInformation("{Host} : aucun algorithme commun ({Category}), nouvelle tentative avec d'anciens algorithmes : {Names}",
-                key, norm.Category, string.Join(", ", attempt.Learned[key]));
+                key, noCommon.Category, string.Join(", ", attempt.Learned[key]));
         return true;
     }
 
@@ -261,9 +261,9 @@ public sealed partial class SessionConnection : IAsyncDisposable
     {
         // The key is split at its last colon, so colons earlier in the host stay in the host part.
         // For example, "host:2222" gives "host" and port 2222.
-        var port = key.LastIndexOf(':');
+        var colon = key.LastIndexOf(':');
         return LegacyAlgorithms.Sanitize(
-            LegacyStore.Find(key[..port], int.Parse(key[(port + 1)..], CultureInfo.InvariantCulture))
+            LegacyStore.Find(key[..colon], int.Parse(key[(colon + 1)..], CultureInfo.InvariantCulture))
                 .Concat(attempt.Learned.GetValueOrDefault(key) ?? []));
     }
 
@@ -282,9 +282,9 @@ public sealed partial class SessionConnection : IAsyncDisposable
             // A host is remembered when its key exchange was reached in this attempt, even if the
             // overall connection failed.
             if (!proves && !proved) continue;
-            var port = key.LastIndexOf(':');
-            LegacyStore.Remember(key[..port],
-                int.Parse(key[(port + 1)..], CultureInfo.InvariantCulture), learned);
+            var colon = key.LastIndexOf(':');
+            LegacyStore.Remember(key[..colon],
+                int.Parse(key[(colon + 1)..], CultureInfo.InvariantCulture), learned);
         }
     }
 
@@ -298,9 +298,9 @@ public sealed partial class SessionConnection : IAsyncDisposable
         RememberReached(attempt, succeeded: true);
         var key = attempt.TargetKey;
         if (key == null) return;
-        var port = key.LastIndexOf(':');
-        var host = key[..port];
-        var portNumber = int.Parse(key[(port + 1)..], CultureInfo.InvariantCulture);
+        var colon = key.LastIndexOf(':');
+        var host = key[..colon];
+        var portNumber = int.Parse(key[(colon + 1)..], CultureInfo.InvariantCulture);
         // Nothing is recorded when no stored extras were applied to the target, or when they were
         // learned in this attempt, since RememberReached has already stored those.
         if (attempt.TargetExtras.Count == 0 || attempt.Learned.ContainsKey(key)) return;
@@ -553,9 +553,9 @@ public sealed partial class SessionConnection : IAsyncDisposable
         }
         // Without PreferredAuthentications the server is assumed to accept keyboard-interactive.
         // With the option set, the list must name it.
-        var server = !_options.TryGetValue(SshConfigOption.PreferredAuthentications, out var values)
+        var serverAllowsKeyboardInteractive = !_options.TryGetValue(SshConfigOption.PreferredAuthentications, out var values)
                      || values.Split(',').Any(m => m.Trim().Equals("keyboard-interactive", StringComparison.OrdinalIgnoreCase));
-        if (_keyboardInteractive && server)
+        if (_keyboardInteractive && serverAllowsKeyboardInteractive)
         {
             var insertAt = credentials.FindIndex(c => c is PasswordCredential);
             // Keyboard-interactive goes before the password credential, or last when there is
