@@ -138,10 +138,10 @@ public sealed partial class SessionConnection : IAsyncDisposable
     public static SessionConnection For(Session session, Func<SecretBuffer?> storedPassword, ISshPrompts prompts)
     {
         try { SessionSafety.Validate(session); }
-        catch (SessionSafetyException e) { throw new SshConnectException(e.Message, fallback: false); }
+        catch (SessionSafetyException e) { throw new SshConnectException(e.Message, isNetwork: false); }
         // A host made only of blanks is rejected like an empty one.
         if (session.Host.Trim().Length == 0)
-            throw new SshConnectException(L.T("Aucun hôte n'est renseigné pour cette session."), fallback: false);
+            throw new SshConnectException(L.T("Aucun hôte n'est renseigné pour cette session."), isNetwork: false);
         return new SessionConnection(session, storedPassword, prompts, OptionsFor(session));
     }
 
@@ -380,7 +380,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
             // failure. A refused host key is handed on either way: a changed key always records
             // its reason.
             throw new SshConnectException(refusal ?? Explain(e),
-                e, fallback: refusal == null && IsNetworkFailure(e))
+                e, isNetwork: refusal == null && IsNetworkFailure(e))
             { RejectedHostKey = RejectedKey(e) };
         }
         return client;
@@ -843,7 +843,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
                 : _connecting is { IsCompleted: false } pending ? pending : null;
         }
         if (connection == null)
-            throw new SshConnectException(L.T("La connexion SSH a été interrompue."), fallback: false);
+            throw new SshConnectException(L.T("La connexion SSH a été interrompue."), isNetwork: false);
         return await OpenSessionChannelAsync(connection, interactive: false,
             client => client.ExecuteAsync(command, new ExecuteOptions { AllocateTerminal = false }, token), token)
             .ConfigureAwait(false);
@@ -887,7 +887,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
                 // Refused on a connection that opened nothing yet: the server
                 // refuses sessions regardless of their number.
                 if (member.Opened == 0)
-                    throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir une session.", _session.Host.Trim()), full, fallback: false);
+                    throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir une session.", _session.Host.Trim()), full, isNetwork: false);
                 member.Full = true;
                 Logging?.CreateLogger("Priritro.Ssh")
                     .LogInformation("{Host} : le serveur limite le nombre de sessions par connexion ({Opened} ouvertes) : {Reason}",
@@ -895,7 +895,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
             }
             finally { member.OpenGate.Release(); }
         }
-        throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir d'autres sessions, même sur %lld connexions.", _session.Host.Trim(), MaxConnections), fallback: false);
+        throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir d'autres sessions, même sur %lld connexions.", _session.Host.Trim(), MaxConnections), isNetwork: false);
     }
     /// <summary>
     /// What the server answers with when it will open no more session:<br/>
@@ -937,7 +937,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
                     // Only live connections count toward the cap. With MaxConnections at 16, a
                     // seventeenth dial is refused while sixteen are up.
                     if (_members.Count(m => m.IsAlive) >= MaxConnections)
-                        throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir d'autres sessions, même sur %lld connexions.", _session.Host.Trim(), MaxConnections), fallback: false);
+                        throw new SshConnectException(L.F("Le serveur %@ refuse d'ouvrir d'autres sessions, même sur %lld connexions.", _session.Host.Trim(), MaxConnections), isNetwork: false);
                     // Recorded with the dial so that callers joining it know whether it could ask
                     // questions.
                     _extraConnectingInteractive = interactive;

@@ -26,9 +26,9 @@ public sealed class SshConnectException : System.Exception
     /// <summary>Whether the failure counts as a network error.</summary>
     public bool IsNetwork { get; }
 
-    /// <summary><paramref name="fallback"/>: a network failure, where ssh.exe may do better.</summary>
-    public SshConnectException(string message, bool fallback) : this(message, null, fallback) { }
+    /// <summary><paramref name="isNetwork"/>: a network failure, where ssh.exe may do better.</summary>
+    public SshConnectException(string message, bool isNetwork) : this(message, null, isNetwork) { }
 
-    public SshConnectException(string message, System.Exception? inner, bool fallback) : base(message, inner)
-        => IsNetwork = fallback;
+    public SshConnectException(string message, System.Exception? inner, bool isNetwork) : base(message, inner)
+        => IsNetwork = isNetwork;
 }
