@@ -26,7 +26,7 @@ public static class QrCode
 	public static bool IsAlphanumeric(string text) =>
 		text.Length > 0 && text.All(c => AlphanumericSet.Contains(c));
 
-	private static readonly (int Size, int BlocksG1, int DataG1, int BlocksG2, int DataG2)[] LevelM =
+	private static readonly (int CorrectionPerBlock, int BlocksG1, int DataG1, int BlocksG2, int DataG2)[] LevelM =
 	[
 		(10, 1, 16, 0, 0), (16, 1, 28, 0, 0), (26, 1, 44, 0, 0), (18, 2, 32, 0, 0), (24, 2, 43, 0, 0),
 		(16, 4, 27, 0, 0), (18, 4, 31, 0, 0), (22, 2, 38, 2, 39), (22, 3, 36, 2, 37), (26, 4, 43, 1, 44),
@@ -109,7 +109,7 @@ public static class QrCode
 	private static int TotalCodewords(int version)
 	{
 		var info = LevelM[version - 1];
-		return (info.BlocksG1 + info.BlocksG2) * info.Size +
+		return (info.BlocksG1 + info.BlocksG2) * info.CorrectionPerBlock +
 			info.BlocksG1 * info.DataG1 + info.BlocksG2 * info.DataG2;
 	}
 
@@ -190,7 +190,7 @@ public static class QrCode
 	private static byte[] Interleave(byte[] data, int version)
 	{
 		var info = LevelM[version - 1];
-		var degree = info.Size;
+		var degree = info.CorrectionPerBlock;
 		var groupOneBlocks = info.BlocksG1;
 		var groupOneData = info.DataG1;
 		var groupTwoData = info.DataG2;

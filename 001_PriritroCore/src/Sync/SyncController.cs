@@ -596,12 +596,12 @@ public sealed class SyncController : IDisposable
             var newStorage = RelayOf(newKey);
             // _engine is replaced only after the change succeeds. On failure the old engine and
             // its storage remain in use.
-            var (newEngine, history) = await ExclusiveAsync(() => engine.ChangeKeyAsync(newKey, newStorage, cancel));
+            var (newEngine, retiredOldFiles) = await ExclusiveAsync(() => engine.ChangeKeyAsync(newKey, newStorage, cancel));
             _engine = newEngine;
             _failures = 0;
             SetStatus(SyncStatusKind.UpToDate);
             RequestSync(TimeSpan.Zero, manual: true);
-            return history;
+            return retiredOldFiles;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

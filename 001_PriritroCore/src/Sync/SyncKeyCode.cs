@@ -74,12 +74,12 @@ namespace Priritro.Core.Sync
             if (symbols.Length != TotalSymbols)
                 throw new SyncKeyFormatException(SyncKeyError.WrongLength);
 
-            var text52 = symbols.ToString();
+            var compact = symbols.ToString();
             // Every symbol is in the alphabet by now, so null only means the four trailing pad
             // bits were not zero.
-            var data = DecodeBits(text52[..DataSymbols])
+            var data = DecodeBits(compact[..DataSymbols])
                 ?? throw new SyncKeyFormatException(SyncKeyError.InvalidCharacter);
-            if (text52[DataSymbols..] != CheckSymbolsFor(data))
+            if (compact[DataSymbols..] != CheckSymbolsFor(data))
                 throw new SyncKeyFormatException(SyncKeyError.CheckMismatch);
             return data;
         }

@@ -289,9 +289,9 @@ public sealed class SyncLocalData(
         var sessionDeletes = new HashSet<Guid>();
         var folderUpserts = new List<string>();
         var folderDeletes = new HashSet<string>();
-        var writes = new List<(string Id, SyncKnownHosts.Entry Entry)>();
+        var sshHostKeys = new List<(string Id, SyncKnownHosts.Entry Entry)>();
         AppSettings? settingChanges = null;
-        bool themeChanged = false;
+        bool anySettingChanged = false;
 
         // Changes are handled before removals. Macros and SSH host keys need the whole batch, so
         // they are only collected here and judged after the loop.
@@ -470,7 +470,7 @@ public sealed class SyncLocalData(
                         { outcomes[item.Id] = SyncApplyResult.Rejected("empreinte illisible"); break; }
                         // Traitée plus bas avec le fichier known_hosts (ADR 0038) : les nouvelles
                         // empreintes sont seulement proposées.
-                        writes.Add((item.Id, new SyncKnownHosts.Entry(host, keyType, key)));
+                        sshHostKeys.Add((item.Id, new SyncKnownHosts.Entry(host, keyType, key)));
                         break;
                     }
                     // Any other scope, including a missing one, goes through ApplyHostKey.
@@ -491,7 +491,7 @@ public sealed class SyncLocalData(
                     { outcomes[item.Id] = SyncApplyResult.Rejected($"réglage « {key} » invalide"); break; }
                     // This flag is set by a change to any setting, not only the theme. The clone
                     // is saved only if at least one value actually differs.
-                    if (!previous.Equals(spec.Get(settingChanges))) themeChanged = true;
+                    if (!previous.Equals(spec.Get(settingChanges))) anySettingChanged = true;
                     outcomes[item.Id] = SyncApplyResult.Applied;
                     break;
                 }
@@ -597,15 +597,15 @@ public sealed class SyncLocalData(
 
         // Fichier known_hosts (ADR 0038) : nouvelles empreintes proposées, divergences
         // signalées par entrée.
-        if (writes.Count > 0 && KnownHostsFile is { } knownFile && SshProposals is { } sshProposals)
+        if (sshHostKeys.Count > 0 && KnownHostsFile is { } knownFile && SshProposals is { } sshProposals)
         {
             var entries = new List<SyncKnownHosts.Entry>();
-            entries.AddRange(writes.Select(k => k.Entry));
-            // Results are read by index, so result i belongs to writes[i].
+            entries.AddRange(sshHostKeys.Select(k => k.Entry));
+            // Results are read by index, so result i belongs to sshHostKeys[i].
             IReadOnlyList<SyncKnownHosts.Outcome> results = SyncKnownHosts.Apply(entries, knownFile, false);
-            for (int i = 0; i < writes.Count; i++)
+            for (int i = 0; i < sshHostKeys.Count; i++)
             {
-                (string Id, SyncKnownHosts.Entry Entry) = writes[i];
+                (string Id, SyncKnownHosts.Entry Entry) = sshHostKeys[i];
                 // Added means the key is not yet in the file. It only goes to the proposals list:
                 // Proposed if Propose accepts it, otherwise Skipped.
                 outcomes[Id] = results[i] switch
@@ -622,11 +622,11 @@ public sealed class SyncLocalData(
         else
         {
             // Without a known_hosts file, every received SSH key ends up Skipped.
-            foreach ((string Id, _) in writes) outcomes[Id] = SyncApplyResult.Skipped;
+            foreach ((string Id, _) in sshHostKeys) outcomes[Id] = SyncApplyResult.Skipped;
         }
 
         // Settings are saved before sessions and folders, which are all written by one call.
-        if (themeChanged && settingChanges is not null) saveSettings(settingChanges);
+        if (anySettingChanged && settingChanges is not null) saveSettings(settingChanges);
         Sessions.ApplySynced(sessionUpserts, sessionDeletes, folderUpserts, folderDeletes);
         return outcomes;
     }
