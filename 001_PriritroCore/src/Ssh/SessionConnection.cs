@@ -78,7 +78,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
     /// <summary>
     /// Replaced by PostConfigure on each primary connection before the watchdog starts.
     /// </summary>
-    private KeepAliveSettings _keepAlive = new(TimeSpan.FromSeconds(15), 3);
+    private KeepAliveSettings _keepAlive = new(TimeSpan.FromSeconds(KeepAlivePolicy.DefaultSeconds), KeepAlivePolicy.DefaultMaxMissed);
 
     /// <summary>
     /// The legacy algorithms negotiated by this session's connection: empty<br/>

@@ -36,7 +36,7 @@ public sealed class SshExeLegacy
         SshExeRefusal? refusal;
         // The cap of four relaunches stops a server that keeps refusing from causing a loop;
         // output the parser rejects also yields nothing.
-        if (_relaunches >= 4 || (refusal = LegacyAlgorithms.ParseSshExeOutput(output)) is null)
+        if (_relaunches >= LegacyAlgorithms.MaximumSshExeRelaunches || (refusal = LegacyAlgorithms.ParseSshExeOutput(output)) is null)
         {
             return [];
         }
