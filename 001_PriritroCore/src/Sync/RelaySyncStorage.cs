@@ -447,7 +447,7 @@ public sealed class RelaySyncStorage : ISyncStorage, IDisposable
     /// The generation counter of a sync file, read big-endian at offset 32; null for a file shorter than
     /// 72 bytes.
     public static ulong? CounterOf(byte[] file)
-        => file.Length < 72
+        => file.Length < SyncFileCodec.HeaderLength
             ? null
             : BinaryPrimitives.ReadUInt64BigEndian(file.AsSpan(32, 8));
 

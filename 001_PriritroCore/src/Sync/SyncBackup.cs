@@ -36,7 +36,7 @@ public static class SyncBackup
             ("tunnels", SyncValue.Of(data.Tunnels.Tunnels.Select(t => SyncValue.Parse(t.ToJson()))))
         ).ToBytes();
 
-        var nonce = SyncCrypto.RandomBytes(24);
+        var nonce = SyncCrypto.RandomBytes(SyncCrypto.NonceLength);
         // Header is magic, version byte 1 and the 24-byte nonce (29 bytes), and it is passed as
         // associated data, so editing any header byte makes decryption fail.
         var head = new byte[Magic.Length + 1 + nonce.Length];
@@ -45,7 +45,7 @@ public static class SyncBackup
         nonce.CopyTo(head, Magic.Length + 1);
 
         // The local key is never used directly; a separate 32-byte key is derived for backups.
-        var key = SyncCrypto.Hkdf(localKey, KeyInfo, 32);
+        var key = SyncCrypto.Hkdf(localKey, KeyInfo, SyncCrypto.KeyLength);
         byte[] file;
         try
         {
@@ -75,15 +75,15 @@ public static class SyncBackup
     {
         var all = File.ReadAllBytes(path);
         // Under 45 bytes (29-byte header plus 16) cannot be a backup.
-        if (all.Length < Magic.Length + 1 + 24 + 16
+        if (all.Length < Magic.Length + 1 + SyncCrypto.NonceLength + SyncCrypto.TagLength
             || !all.AsSpan(0, Magic.Length).SequenceEqual(Magic) || all[Magic.Length] != 1)
             return null;
 
-        var key = SyncCrypto.Hkdf(localKey, KeyInfo, 32);
+        var key = SyncCrypto.Hkdf(localKey, KeyInfo, SyncCrypto.KeyLength);
         try
         {
-            var plain = SyncCrypto.Decrypt(all.AsSpan(Magic.Length + 1 + 24), key,
-                all.AsSpan(Magic.Length + 1, 24), all.AsSpan(0, Magic.Length + 1 + 24));
+            var plain = SyncCrypto.Decrypt(all.AsSpan(Magic.Length + 1 + SyncCrypto.NonceLength), key,
+                all.AsSpan(Magic.Length + 1, SyncCrypto.NonceLength), all.AsSpan(0, Magic.Length + 1 + SyncCrypto.NonceLength));
             // Null from decryption means wrong key or altered data; I/O errors still propagate.
             return plain is null ? null : SyncValue.Parse(plain);
         }

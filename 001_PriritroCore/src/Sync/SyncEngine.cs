@@ -113,7 +113,7 @@ public sealed class SyncEngine
     public static void Sanitize(SyncState state, long nowMs)
     {
         // Values above this cap are treated as corrupt. NextCounter refuses to go past it.
-        const ulong cap = 9007199254740991UL; // 2^53 - 1
+        const ulong cap = SyncFileCodec.MaximumCounter; // 2^53 - 1
         if (state.Counter > cap)
             state.Counter = 0;
         state.LastSeen = state.LastSeen.Where(p => p.Value <= cap)
@@ -136,7 +136,7 @@ public sealed class SyncEngine
     public static ulong NextCounter(ulong current)
     {
         // Throwing here happens before anything is encoded or written.
-        if (current >= 9007199254740991UL)
+        if (current >= SyncFileCodec.MaximumCounter)
             throw new SyncCounterExhaustedException();
         return current + 1;
     }
@@ -155,7 +155,7 @@ public sealed class SyncEngine
         foreach (SyncRemoteFile file in listed)
         {
             // Files over 64 MiB are reported but never downloaded.
-            if (file.Size > 67108864L)
+            if (file.Size > SyncFileCodec.MaximumFileSize)
             {
                 report.Issues.Add(new SyncIssue(file.Name, "", SyncIssue.IssueKind.TooLarge, "", (int)Math.Min(file.Size, int.MaxValue)));
                 continue;
@@ -463,7 +463,7 @@ public sealed class SyncEngine
         foreach (SyncRemoteFile file in await _storage.ListFilesAsync(cancel))
         {
             // This device's own file is left out; it is replaced by the publish under the new key.
-            if (file.Name == ownName || file.Size > 67108864L || SyncFileCodec.DeviceIdFromFileName(file.Name) == null)
+            if (file.Name == ownName || file.Size > SyncFileCodec.MaximumFileSize || SyncFileCodec.DeviceIdFromFileName(file.Name) == null)
                 continue;
             try
             {

@@ -107,7 +107,7 @@ namespace Priritro.Core.Sync
             var json = DocumentJson(document);
             // The header holds exactly 24 bytes of nonce at offset 48.
             var header = new Header(key.KeyId, deviceId, document.Counter, document.Written,
-                nonce ?? SyncCrypto.RandomBytes(24));
+                nonce ?? SyncCrypto.RandomBytes(SyncCrypto.NonceLength));
             var headerBytes = header.Bytes();
             byte[] plain = null, ciphertext;
             try
@@ -179,7 +179,7 @@ namespace Priritro.Core.Sync
                     writer.WriteNumber(pair.Key, pair.Value);
                 writer.WriteEndObject();
                 // Decode rejects a schema version above 1 as a newer format.
-                writer.WriteNumber("version", 1);
+                writer.WriteNumber("version", SyncDocument.CurrentVersion);
                 writer.WriteNumber("written", document.Written);
                 writer.WriteEndObject();
             }
@@ -190,7 +190,7 @@ namespace Priritro.Core.Sync
         public static Header ParseHeader(ReadOnlySpan<byte> file)
         {
             // Shortest accepted file: 72 + 16 = 88 bytes.
-            if (file.Length < HeaderLength + 16)
+            if (file.Length < HeaderLength + SyncCrypto.TagLength)
                 throw new SyncFileException(SyncFileErrorKind.TooShort);
             if (file.Length > MaximumFileSize)
                 throw new SyncFileException(SyncFileErrorKind.TooLarge);
@@ -215,7 +215,7 @@ namespace Priritro.Core.Sync
             if (written < 0)
                 throw new SyncFileException(SyncFileErrorKind.InvalidContent, "date");
             return new Header(file[8..16].ToArray(), file[16..32].ToArray(),
-                counter, written, file.Slice(48, 24).ToArray());
+                counter, written, file.Slice(48, SyncCrypto.NonceLength).ToArray());
         }
 
         public static (Header Header, SyncDocument Document) Decode(
@@ -260,7 +260,7 @@ namespace Priritro.Core.Sync
             // for the error.
             var schema = root["version"]?.AsInt
                 ?? throw new SyncFileException(SyncFileErrorKind.InvalidContent, "JSON");
-            if (schema > 1)
+            if (schema > SyncDocument.CurrentVersion)
                 throw new SyncFileException(SyncFileErrorKind.NewerFormat, "", (int)Math.Min(schema, int.MaxValue));
 
             var document = MapDocument(root);

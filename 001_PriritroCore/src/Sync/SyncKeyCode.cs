@@ -34,7 +34,7 @@ namespace Priritro.Core.Sync
 
         public static string CompactString(ReadOnlySpan<byte> secret)
         {
-            if (secret.Length != 32) throw new ArgumentException("Clé de synchro de 32 octets.", nameof(secret));
+            if (secret.Length != SyncCrypto.KeyLength) throw new ArgumentException("Clé de synchro de 32 octets.", nameof(secret));
             return EncodeBits(secret) + CheckSymbolsFor(secret);
         }
 
@@ -45,8 +45,8 @@ namespace Priritro.Core.Sync
         {
             var compact = CompactString(secret);
             var result = new List<string>();
-            for (int i = 0; i < compact.Length; i += 4)
-                result.Add(compact.Substring(i, Math.Min(4, compact.Length - i)));
+            for (int i = 0; i < compact.Length; i += GroupSize)
+                result.Add(compact.Substring(i, Math.Min(GroupSize, compact.Length - i)));
             return result;
         }
 
@@ -131,7 +131,7 @@ namespace Priritro.Core.Sync
 
         private static byte[] DecodeBits(string symbols)
         {
-            var output = new List<byte>(32);
+            var output = new List<byte>(SyncCrypto.KeyLength);
             uint buffer = 0;
             int bits = 0;
             foreach (var symbol in symbols)
@@ -148,7 +148,7 @@ namespace Priritro.Core.Sync
                 }
             }
             // Requiring zero leftover bits means each key has exactly one accepted code.
-            return output.Count == 32 && buffer == 0 ? output.ToArray() : null;
+            return output.Count == SyncCrypto.KeyLength && buffer == 0 ? output.ToArray() : null;
         }
     }
 }

@@ -27,7 +27,7 @@ public sealed class SyncKeyMaterial : IEquatable<SyncKeyMaterial>
             throw new ArgumentException("La clé de synchro fait 32 octets.", nameof(secret));
         // Copied, so later changes to the caller's buffer do not affect this instance.
         Secret = secret.ToArray();
-        EncryptionKey = SyncCrypto.Hkdf(secret, EncryptionInfo, 32);
+        EncryptionKey = SyncCrypto.Hkdf(secret, EncryptionInfo, SyncCrypto.KeyLength);
         KeyId = SyncCrypto.Hkdf(secret, KeyIdInfo, KeyIdLength);
         // 16 bytes become a 32-character lowercase hex id.
         RelayBoxId = SyncCrypto.Hex(SyncCrypto.Hkdf(secret, RelayIdInfo, 16));
@@ -41,7 +41,7 @@ public sealed class SyncKeyMaterial : IEquatable<SyncKeyMaterial>
     /// <summary>Justificatif de lecture/écriture auprès du relais ; ne chiffre rien.</summary>
     public string RelayToken { get; }
 
-    public static SyncKeyMaterial Generate() => new(SyncCrypto.RandomBytes(32));
+    public static SyncKeyMaterial Generate() => new(SyncCrypto.RandomBytes(SyncCrypto.KeyLength));
 
     /// <summary>
     /// Secrets are compared in constant time. Equal secrets derive equal key ids, so GetHashCode
