@@ -110,8 +110,7 @@ public static partial class ServerRefusal
         // drops carriage returns so a CRLF line still matches the penalty phrase.
         foreach (Match m in BannerLine().Matches(Sanitize(output, keepLines: true)))
         {
-            var line = m.Groups["text"].Value;
-            if (IsPenalty(line)) return PenaltyMessage;
+            if (IsPenalty(m.Groups["text"].Value)) return PenaltyMessage;
         }
 
         // Only the penalty phrase is recognised in stderr; any other banner text gives null.

@@ -64,8 +64,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
                 // A disposed client counts as dead rather than throwing.
                 try
                 {
-                    var token = Client.Disconnected;
-                    return !token.IsCancellationRequested;
+                    return !Client.Disconnected.IsCancellationRequested;
                 }
                 catch (Exception e) when (e is ObjectDisposedException or InvalidOperationException)
                 {
