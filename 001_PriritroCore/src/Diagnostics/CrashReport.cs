@@ -4,7 +4,7 @@ using Priritro.Core.Vault;
 
 namespace Priritro.Core.Diagnostics;
 
-/// <summary>Bounded, scrubbed crash reports (V01).</summary>
+/// <summary>Bounded, scrubbed crash reports.</summary>
 /// <remarks>
 /// <para>
 /// The field list here is the whole of the safety argument, and it names only what
