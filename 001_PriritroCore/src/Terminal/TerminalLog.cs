@@ -55,12 +55,12 @@ public sealed class TerminalLog : IDisposable
             AtomicFile.RestrictToCurrentUser(directory);
         }
         string path = System.IO.Path.Combine(directory, FileName(tabName, now));
-        bool isNewFile = File.Exists(path);
+        bool existed = File.Exists(path);
         // Append keeps earlier content under the same name. Other processes may read the file but
         // not write it.
         FileStream stream = new(path, FileMode.Append, FileAccess.Write, FileShare.Read);
         // Only a file this call created is restricted.
-        if (!isNewFile) AtomicFile.RestrictToCurrentUser(path);
+        if (!existed) AtomicFile.RestrictToCurrentUser(path);
         return new TerminalLog(path, stream);
     }
 
