@@ -279,8 +279,8 @@ public static class RemoteFileTree
     {
         var basename = SftpPath.LocalName(name);
         var uniqueName = basename;
-        var suffix = Path.GetFileNameWithoutExtension(basename);
-        var rest = Path.GetExtension(basename);
+        var stem = Path.GetFileNameWithoutExtension(basename);
+        var extension = Path.GetExtension(basename);
         var n = 1;
         // A name enters taken only once it is free on disk, with case decided by the set's
         // comparer. If a.txt is taken this gives a (1).txt, then a (2).txt; README gives README
@@ -288,7 +288,7 @@ public static class RemoteFileTree
         while (File.Exists(Path.Combine(directory, uniqueName))
             || Directory.Exists(Path.Combine(directory, uniqueName))
             || !taken.Add(uniqueName))
-            uniqueName = $"{suffix} ({n++}){rest}";
+            uniqueName = $"{stem} ({n++}){extension}";
         return uniqueName;
     }
 

@@ -16,13 +16,13 @@ public sealed partial class SftpClient
         {
             while (true)
             {
-                await _output.ReadExactlyAsync(header);
+                await _fromServer.ReadExactlyAsync(header);
                 var length = BinaryPrimitives.ReadUInt32BigEndian(header);
                 if (length > MaxPacket) throw new SftpProtocolException(Localization.L.T("paquet trop grand"));
                 // Large frames (file blocks) come from the pool and go back once consumed.
                 var pooled = length >= PooledFrameMinimum;
                 var frame = pooled ? ArrayPool<byte>.Shared.Rent((int)length) : new byte[length];
-                try { await _output.ReadExactlyAsync(frame.AsMemory(0, (int)length)); }
+                try { await _fromServer.ReadExactlyAsync(frame.AsMemory(0, (int)length)); }
                 catch { if (pooled) ArrayPool<byte>.Shared.Return(frame); throw; }
                 Dispatch(frame, (int)length, pooled);
             }

@@ -14,7 +14,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
 {
     public const int ChunkSize = 32768;
     public const int MaxPacket = 1048576;
-    public const int MaximumDepth = 64;
+    public const int MaximumExtensionPairs = 64;
 
     public string ProtocolName => "SFTP";
     /// <summary>
@@ -48,7 +48,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
     public TimeSpan ListTimeout { get; set; } = TimeSpan.FromSeconds(300);
 
     private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly Stream _input, _output;
+    private readonly Stream _toServer, _fromServer;
     private readonly ConcurrentDictionary<uint, TaskCompletionSource<(SftpPacketType type, SftpReader reader)>> _pending = new();
     private TaskCompletionSource<(SftpPacketType, SftpReader)>? _init;
     private uint _nextId = 1;
@@ -56,11 +56,11 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
     private Task? _readLoop;
     private bool _posixRenameUnsupported;
 
-    private SftpClient(Stream input, Stream output)
+    private SftpClient(Stream toServer, Stream fromServer)
     {
-        // ConnectAsync passes the stream toward the server first, so _input is the stream Send
+        // ConnectAsync passes the stream toward the server first, so _toServer is the stream Send
         // writes to and flushes.
-        _input = input; _output = output;
+        _toServer = toServer; _fromServer = fromServer;
     }
 
     public bool IsOpen => _closed is null;
@@ -96,11 +96,11 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
     {
         try
         {
-            var depth = 0;
+            var pairs = 0;
             // Each pair is two length-prefixed strings, so fewer than 8 remaining bytes cannot
             // hold another pair. At most 64 pairs are read, and a malformed string counts as not
             // advertised.
-            while (version.Remaining >= 8 && depth++ < MaximumDepth)
+            while (version.Remaining >= 8 && pairs++ < MaximumExtensionPairs)
             {
                 var name = version.String();
                 var data = version.String();
@@ -175,7 +175,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         // Write and flush ignore the token because a frame cut halfway would throw every later
         // packet on the stream out of step. An I/O failure closes the client for all callers, and
         // the exception thrown is whichever reason closed it first.
-        try { await _input.WriteAsync(packet, CancellationToken.None); await _input.FlushAsync(CancellationToken.None); }
+        try { await _toServer.WriteAsync(packet, CancellationToken.None); await _toServer.FlushAsync(CancellationToken.None); }
         catch (Exception error) when (error is IOException or ObjectDisposedException) { Fail(new SftpClosedException(error.Message, true)); throw _closed!; }
         finally { _writeLock.Release(); }
     }
@@ -870,8 +870,8 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         // Fail runs first, so waiting requests end with a closed error before the streams go away.
         Fail(new SftpClosedException("", true));
         // Disposing the streams unblocks the read loop, which is given 3 seconds to end.
-        try { await _input.DisposeAsync(); } catch (IOException) { }
-        try { await _output.DisposeAsync(); } catch (IOException) { }
+        try { await _toServer.DisposeAsync(); } catch (IOException) { }
+        try { await _fromServer.DisposeAsync(); } catch (IOException) { }
         if (_readLoop is not null)
             try { await _readLoop.WaitAsync(TimeSpan.FromSeconds(3)); } catch (Exception error) when (error is IOException or ObjectDisposedException or TimeoutException) { }
     }
