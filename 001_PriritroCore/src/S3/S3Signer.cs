@@ -89,7 +89,7 @@ public static class S3Signer
     public static string Scope(string day, string region)
         => $"{day}/{region}/s3/aws4_request";
 
-    static (string Signed, string List) CanonicalHeaders(IReadOnlyDictionary<string, string> headers)
+    static (string Canonical, string SignedHeaders) CanonicalHeaders(IReadOnlyDictionary<string, string> headers)
     {
         // Names are lower-cased. Runs of spaces and tabs collapse to one space and the ends are
         // trimmed, so "a  b\t c " becomes "a b c".
@@ -126,11 +126,11 @@ public static class S3Signer
         IReadOnlyDictionary<string, string> headers, string payloadHash)
     {
         var (amz, day) = Timestamps(date);
-        var (signed, list) = CanonicalHeaders(headers);
-        var request = string.Join('\n', method, encodedPath, CanonicalQuery(query), signed, list, payloadHash);
+        var (canonicalHeaders, signedHeaders) = CanonicalHeaders(headers);
+        var request = string.Join('\n', method, encodedPath, CanonicalQuery(query), canonicalHeaders, signedHeaders, payloadHash);
         var scope = Scope(day, region);
         var toSign = string.Join('\n', Algorithm, amz, scope, Sha256Hex(Encoding.UTF8.GetBytes(request)));
-        return $"{Algorithm} Credential={credentials.AccessKey}/{scope}, SignedHeaders={list}, Signature={Signature(credentials, day, region, toSign)}";
+        return $"{Algorithm} Credential={credentials.AccessKey}/{scope}, SignedHeaders={signedHeaders}, Signature={Signature(credentials, day, region, toSign)}";
     }
 
     public static List<(string Name, string Value)> PresignedQuery(S3Credentials credentials, string region,
