@@ -231,15 +231,15 @@ namespace Priritro.Core.Ftp
             client.Encoding = new System.Text.UTF8Encoding(false);
             // Trace is read once here. A later change applies only to connections opened
             // afterwards.
-            var swallow = Trace;
-            if (swallow is not null)
+            var sink = Trace;
+            if (sink is not null)
                 client.LegacyLogger = (level, message) =>
                 {
                     try
                     {
                         // Only IOException is swallowed, and any other exception from the sink
                         // propagates.
-                        swallow($"{client.GetHashCode():x8} {level} {message}");
+                        sink($"{client.GetHashCode():x8} {level} {message}");
                     }
                     catch (IOException)
                     {
@@ -524,9 +524,9 @@ namespace Priritro.Core.Ftp
         {
             // Example: "a\r\nb" becomes "a  b". The result is trimmed and then cut to 300
             // characters.
-            var text2 = new string((text ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray());
-            text2 = text2.Trim();
-            return text2.Length <= 300 ? text2 : text2[..300];
+            var cleaned = new string((text ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+            cleaned = cleaned.Trim();
+            return cleaned.Length <= 300 ? cleaned : cleaned[..300];
         }
 
         internal SftpException Translate(Exception e, string? path)
