@@ -6,7 +6,7 @@ namespace Priritro.Core.Sftp;
 
 /// <summary>
 /// An item that lives in the transfer list: its progress, its state, and
-/// the means to cancel it. Created by the <see cref="TransferScheduler"/> and
+/// the means to cancel it. Created by the <see cref="TransferQueue"/> and
 /// observable from the outside through <see cref="Snapshot"/>.
 /// </summary>
 public sealed class TransferItem : ITransferObserver, IProgress<(ulong Done, ulong? Total)>
