@@ -220,7 +220,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
     {
         if (r.type != SftpPacketType.Status) throw new SftpProtocolException(Localization.L.F("réponse inattendue (%@)", r.type));
         var (code, message) = Status(r.reader);
-        if (code != (uint)SftpStatus.Ok) throw new SftpStatusException(code, message, path);
+        if (code != SftpStatus.Ok) throw new SftpStatusException(code, message, path);
     }
 
     private static List<SftpEntry> Names((SftpPacketType type, SftpReader reader) r, string path, bool listing = false)
@@ -366,7 +366,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
                     if (answer.type == SftpPacketType.Status)
                     {
                         (code, message) = Status(answer.reader);
-                        if (code == (uint)SftpStatus.Eof) break;
+                        if (code == SftpStatus.Eof) break;
                         throw new SftpStatusException(code, message, path);
                     }
                     page = Names(answer, path, listing: true);
@@ -376,10 +376,10 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
                     // These bounds are checked after a page is added, so one page may carry the
                     // total past a bound before the throw.
                     if (listedChars > MaximumListChars)
-                        throw new SftpStatusException((uint)SftpStatus.Failure,
+                        throw new SftpStatusException(SftpStatus.Failure,
                             Localization.L.T("réponse du serveur SFTP trop volumineuse (plus de 64 Mio) : ouvrez un sous-dossier"), path);
                     if (all.Count > MaximumListEntries)
-                        throw new SftpStatusException((uint)SftpStatus.Failure,
+                        throw new SftpStatusException(SftpStatus.Failure,
                             Localization.L.F("plus de %lld éléments dans ce dossier : ouvrez un sous-dossier", MaximumListEntries), path);
                 }
             }
@@ -394,7 +394,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         {
             // Only the deadline turns into a status error; cancellation from the caller's token
             // still propagates as cancellation.
-            throw new SftpStatusException((uint)SftpStatus.Failure, Localization.L.T("le serveur met trop de temps à envoyer la liste de ce dossier"), path);
+            throw new SftpStatusException(SftpStatus.Failure, Localization.L.T("le serveur met trop de temps à envoyer la liste de ce dossier"), path);
         }
         // Dot entries are dropped before link indices are taken, so the indices refer to this
         // list.
@@ -489,7 +489,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
                 var (code, message) = Status(r.reader);
                 // End of file gives an empty default chunk. Its status frame is released here
                 // because no chunk owns it.
-                if (code == (uint)SftpStatus.Eof) { r.reader.Release(); return default; }
+                if (code == SftpStatus.Eof) { r.reader.Release(); return default; }
                 throw new SftpStatusException(code, message, null);
             }
             if (r.type != SftpPacketType.Data) throw new SftpProtocolException(Localization.L.F("réponse inattendue (%@)", r.type));
@@ -848,10 +848,10 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
             var r = await Request(SftpPacketType.Extended, w => w.String("posix-rename@openssh.com").String(from).String(to), token);
             if (r.type != SftpPacketType.Status) throw new SftpProtocolException(Localization.L.F("réponse inattendue (%@)", r.type));
             var (code, message) = Status(r.reader);
-            if (code == (uint)SftpStatus.Ok) return;
+            if (code == SftpStatus.Ok) return;
             // Only an unsupported verb is remembered; a plain failure falls back for this one call.
-            if (code == (uint)SftpStatus.OperationUnsupported) _posixRenameUnsupported = true;
-            else if (code != (uint)SftpStatus.Failure) throw new SftpStatusException(code, message, from);
+            if (code == SftpStatus.OperationUnsupported) _posixRenameUnsupported = true;
+            else if (code != SftpStatus.Failure) throw new SftpStatusException(code, message, from);
         }
         await RemoteFileTree.ReplaceByMovingAsideAsync(RenameAsync, (path, ct) => RemoveFileAsync(path, ct), from, to, token);
     }

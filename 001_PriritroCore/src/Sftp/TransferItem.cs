@@ -82,7 +82,7 @@ public sealed class TransferItem : ITransferObserver, IProgress<(ulong Done, ulo
             var total = Total;
             // Done can exceed Total, so the remainder is clamped to zero. There is no estimate
             // while the total is unknown or zero.
-            return total is > 0 ? Speed.Remaining((ulong)(total.Value > Done ? total.Value - Done : 0)) : null;
+            return total is > 0 ? Speed.Remaining(total.Value > Done ? total.Value - Done : 0) : null;
         }
     }
 
