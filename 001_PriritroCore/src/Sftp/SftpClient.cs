@@ -347,7 +347,6 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
         var listedChars = 0L;
         (SftpPacketType type, SftpReader reader) opened, answer;
         List<SftpEntry> page;
-        CancellationToken cancelled;
         uint code;
         string message;
         try
@@ -359,8 +358,7 @@ public sealed partial class SftpClient : IRemoteFileClient, IAsyncDisposable
             {
                 while (true)
                 {
-                    cancelled = deadline.Token;
-                    cancelled.ThrowIfCancellationRequested();
+                    deadline.Token.ThrowIfCancellationRequested();
                     answer = await Request(SftpPacketType.Readdir, w => w.Data(dir),
                                            deadline.Token, capacity: 128);
                     if (answer.type == SftpPacketType.Status)
