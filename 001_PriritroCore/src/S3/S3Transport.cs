@@ -80,7 +80,7 @@ public sealed record S3Endpoint(string Host, int Port, bool Secure, S3Addressing
         if (!Uri.TryCreate(url,
             new UriCreationOptions { DangerousDisablePathAndQueryCanonicalization = true },
             out var uri) || uri.Scheme is not ("http" or "https"))
-            throw new SftpStatusException(4u /* SSH_FX_FAILURE */, L.T("adresse invalide"), key);
+            throw new SftpStatusException(SftpStatus.Failure, L.T("adresse invalide"), key);
         return new S3Target(uri, authority, encodedPath, query);
     }
 

@@ -25,7 +25,7 @@ public static class RemotePermissions
         {
             // The top entry is depth 0, so at most 64 directory levels are walked. Deeper trees
             // throw, and entries changed before that keep their new mode.
-            if (depth >= 64)
+            if (depth >= RemoteFileTree.MaximumDepth)
                 throw new SftpException(L.T("Arborescence trop profonde."));
 
             // The directory is listed before its own mode changes, so a mode that removes read or
