@@ -97,7 +97,7 @@ public sealed class TerminalOutputFilter
                 // SPACE reached by ESC SP ST.
                 switch (c)
                 {
-                    case '\x1b':
+                    case Esc:
                         // ESC ESC follows no introducer this filter knows.
                         output.Append(Esc);
                         break;

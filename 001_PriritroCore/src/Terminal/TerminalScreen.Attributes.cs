@@ -63,8 +63,8 @@ public sealed partial class TerminalScreen
                     case "4":
                         // 4:0 turns the underline off. Any other 4:n turns it on and keeps n as
                         // the style.
-                        if (part == "4:0") { _sgr.Flags &= unchecked((ushort)~(1 << 3)); _sgr.UnderlineStyle = null; }
-                        else { _sgr.Flags |= 1 << 3; _sgr.UnderlineStyle = part; }
+                        if (part == "4:0") { _sgr.Flags &= unchecked((ushort)~(1 << Underline)); _sgr.UnderlineStyle = null; }
+                        else { _sgr.Flags |= 1 << Underline; _sgr.UnderlineStyle = part; }
                         continue;
                     default: continue;
                 }
