@@ -18,7 +18,7 @@ public interface IMonitorChannel : IDisposable
     ValueTask SendAsync(string text, CancellationToken token);
 
     /// <summary>Reads whatever came back.</summary>
-    ValueTask<(bool More, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token);
+    ValueTask<(bool IsError, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token);
 
     /// <summary>The shell's status once it has gone; <c>null</c> before that.</summary>
     int? ExitCode { get; }
@@ -45,7 +45,7 @@ public sealed class SshMonitorChannel : IMonitorChannel
     public ValueTask SendAsync(string text, CancellationToken token) => _process.WriteAsync(text, token);
 
     /// <inheritdoc/>
-    public ValueTask<(bool More, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token)
+    public ValueTask<(bool IsError, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token)
         => _process.ReadAsync(stdout, stderr, token);
 
     /// <summary>

@@ -17,7 +17,7 @@ public class ServerMonitorTests
             await _shell.StandardInput.FlushAsync(token);
         }
 
-        public async ValueTask<(bool More, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token) =>
+        public async ValueTask<(bool IsError, int Count)> ReadAsync(Memory<byte> stdout, Memory<byte> stderr, CancellationToken token) =>
             (false, await _shell.StandardOutput.BaseStream.ReadAsync(stdout, token));
 
         public int? ExitCode => _shell.HasExited ? _shell.ExitCode : null;
