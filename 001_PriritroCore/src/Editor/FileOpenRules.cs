@@ -213,16 +213,16 @@ public static class FileOpenRules
         var clean = Priritro.Core.Ssh.ServerText.Clean(fileName, 4000).Replace('\n', ' ');
         if (clean.Length <= limit) return clean;
         // Keep the name recognisable: both ends, with the middle cut away.
-        var head = limit / 2;
-        // One place is left for the ellipsis. With limit 120, head is 60 and tail is 59: the first
+        var endLength = limit / 2;
+        // One place is left for the ellipsis. With limit 120, endLength is 60 and startLength is 59: the first
         // 59 characters, then "…", then the last 60, for 120 in all.
-        var tail = limit - head - 1;
-        while (tail > 0 && char.IsHighSurrogate(clean[tail - 1])) tail--;
+        var startLength = limit - endLength - 1;
+        while (startLength > 0 && char.IsHighSurrogate(clean[startLength - 1])) startLength--;
         // Both cut points move away from the middle of a surrogate pair, so no half character is
         // left at either side. The result can then be one or two characters shorter than the
         // limit.
-        var cutFrom = clean.Length - head;
+        var cutFrom = clean.Length - endLength;
         while (cutFrom < clean.Length && char.IsLowSurrogate(clean[cutFrom])) cutFrom++;
-        return clean[..tail] + "…" + clean[cutFrom..];
+        return clean[..startLength] + "…" + clean[cutFrom..];
     }
 }

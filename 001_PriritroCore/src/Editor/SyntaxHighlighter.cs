@@ -104,7 +104,7 @@ public static class SyntaxHighlighter
     static List<SyntaxToken> CoreTokens(string text, SyntaxLanguage language, int start, int length)
     {
         const byte Comment = 1;
-        const byte Text = 2;
+        const byte Coloured = 2;
 
         var tokens = new List<SyntaxToken>();
 
@@ -124,7 +124,7 @@ public static class SyntaxHighlighter
             for (var i = relative; i < relative + count; i++)
             {
                 var owner = claimed[i];
-                if (owner == Comment || (owner == Text && !allowingStrings))
+                if (owner == Comment || (owner == Coloured && !allowingStrings))
                 {
                     return false;
                 }
@@ -168,7 +168,7 @@ public static class SyntaxHighlighter
 
                         var kind = language.ScannerKinds[group];
                         tokens.Add(new SyntaxToken(match.Index, match.Length, kind));
-                        Claim(match.Index, match.Length, kind == TokenKind.Comment ? Comment : Text);
+                        Claim(match.Index, match.Length, kind == TokenKind.Comment ? Comment : Coloured);
                         break;
                     }
                 }
@@ -199,7 +199,7 @@ public static class SyntaxHighlighter
                     // rules may still colour the same characters.
                     if (!rule.InsideStrings)
                     {
-                        Claim(target.Index, target.Length, Text);
+                        Claim(target.Index, target.Length, Coloured);
                     }
                 }
             }
