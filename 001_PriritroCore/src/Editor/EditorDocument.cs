@@ -128,7 +128,7 @@ public sealed class EditorFile
         {
             // Normal limit: beyond it, opening stays a decision. Forced reading still has a
             // hard ceiling, since the whole content goes into memory.
-            var (data, modified) = await IO.ReadAsync(force ? 1_073_741_824L : 104_857_600L, token);
+            var (data, modified) = await IO.ReadAsync(force ? EditorTextCodec.HardLimit : EditorTextCodec.ConfirmSize, token);
             // A forced load skips the binary check, so the user can still open a file that was
             // refused as binary.
             if (!force && EditorTextCodec.LooksBinary(data))
@@ -154,7 +154,7 @@ public sealed class EditorFile
         {
             // Forcing only helps when the normal limit was hit; at the 1 GiB ceiling the file is
             // refused for good.
-            return new EditorLoadResult(null, e.Message, e.Limit < 1_073_741_824L);
+            return new EditorLoadResult(null, e.Message, e.Limit < EditorTextCodec.HardLimit);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                     or Sftp.SftpException or InvalidOperationException)
