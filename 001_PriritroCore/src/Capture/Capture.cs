@@ -157,7 +157,7 @@ function Test-FiltresPresents([string]$texte) {
 		// jamais à l'utilisateur courant.
 		const string gardiensAcl = "*S-1-5-32-544:(OI)(CI)F";
 		const string maitreAcl = "*S-1-5-18:(OI)(CI)F";
-		var quotedUserSid = "*" + userSid;
+		var userSidPrincipal = "*" + userSid;
 
 		var script = new StringBuilder();
 		script.AppendLine("$ErrorActionPreference = 'Stop'");
@@ -284,7 +284,7 @@ function Lancer([string]$exe, [string[]]$arguments) {
 		script.AppendLine("    # Le dossier et ce qu'il contient reviennent à l'utilisateur.");
 		// /T applies to everything inside and /C continues past errors, so one failing file does
 		// not stop the rest from being handed back.
-		script.AppendLine("    try { $null = Lancer $icacls @($dossier, '/grant:r', " + Quote(quotedUserSid + ":(OI)(CI)F") + ", '/T', '/C') } catch { }");
+		script.AppendLine("    try { $null = Lancer $icacls @($dossier, '/grant:r', " + Quote(userSidPrincipal + ":(OI)(CI)F") + ", '/T', '/C') } catch { }");
 		script.AppendLine("    try { $null = Lancer $icacls @($dossier, '/setowner', " + Quote("*" + userSid) + ", '/T', '/C') } catch { }");
 		script.AppendLine("  }");
 		script.AppendLine("}");

@@ -410,10 +410,10 @@ public static class PacketDecoder
         if (Has(53) && payload.Length > 2 && ParseDns(payload[2..]) is { } overTcp)
             Apply(overTcp, false, packet);
 
-        if (ParseTlsClientHello(payload) is { } appearsIn)
+        if (ParseTlsClientHello(payload) is { } serverName)
         {
-            packet.Name = appearsIn;
-            packet.Info = L.F("Se connecte à %@ (chiffré)", appearsIn);
+            packet.Name = serverName;
+            packet.Info = L.F("Se connecte à %@ (chiffré)", serverName);
             packet.Service = L.T("Web chiffré (HTTPS / TLS)");
             return;
         }
@@ -443,8 +443,8 @@ public static class PacketDecoder
             // The banner is capped at 60 bytes and cut at the first CR or LF, so only the version
             // line is shown.
             var banner = payload[..Math.Min(60, payload.Length)];
-            var end2 = banner.IndexOfAny("\r\n"u8);
-            if (end2 >= 0) banner = banner[..end2];
+            var lineEnd = banner.IndexOfAny("\r\n"u8);
+            if (lineEnd >= 0) banner = banner[..lineEnd];
             packet.Info = L.F("Début d'une connexion SSH (%@)", HostileText(Encoding.UTF8.GetString(banner), 60));
             packet.Service = L.T("Connexion SSH");
             return;
@@ -845,8 +845,8 @@ public static class PacketDecoder
             var path = parts.Length > 1 ? HostileText(parts[1], 80) : "";
             // Host and path are joined directly, so host h and path /a show as "h/a". Without a
             // Host header only the path follows the method.
-            var text2 = L.F("Requête web non chiffrée : %@ %@%@", parts.Length > 0 ? parts[0] : "", host ?? "", path);
-            return new HttpInfo(text2, host, exposes);
+            var summary = L.F("Requête web non chiffrée : %@ %@%@", parts.Length > 0 ? parts[0] : "", host ?? "", path);
+            return new HttpInfo(summary, host, exposes);
         }
 
         // "HTTP/1.1 " is nine characters, so line[9..] starts at the status code. The length test
