@@ -363,7 +363,7 @@ function Lancer([string]$exe, [string[]]$arguments) {
 		return exitCode switch
 		{
 			null => new PktmonResult(PktmonResultKind.Error, "script", ExitOther),
-			0 => new PktmonResult(PktmonResultKind.Error, "etat", ExitOther),
+			ExitOk => new PktmonResult(PktmonResultKind.Error, "etat", ExitOther),
 			ExitDirectory => new PktmonResult(PktmonResultKind.DirectoryExists, "dossier", ExitDirectory),
 			_ => new PktmonResult(PktmonResultKind.Error, "script", exitCode.Value),
 		};
