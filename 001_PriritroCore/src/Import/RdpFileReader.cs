@@ -452,8 +452,7 @@ public static class RdpFileReader
 		if(gateway.Length > 0 && Number("gatewayusagemethod") != 0)
 		{
 			extra["gateway"] = gateway;
-			var gatewayMethod = Number("gatewayusagemethod");
-			if(gatewayMethod == 4) extra["gatewayMode"] = "exceptLocal";
+			if(Number("gatewayusagemethod") == 4) extra["gatewayMode"] = "exceptLocal";
 			var gatewayUser = Text("gatewayusername");
 			if(gatewayUser.Length > 0)
 			{

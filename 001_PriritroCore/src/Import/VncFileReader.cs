@@ -60,8 +60,7 @@ public static class VncFileReader
         var serverPort = int.TryParse(Text("port"), NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) && parsed is >= 1 and <= 65535 ? parsed : (int?)null;
         session.Port = port ?? serverPort ?? 5900;
         session.Username = Text("username");
-        var viewOnly = Text("viewonly");
-        if (viewOnly is "1" or "true" or "True")
+        if (Text("viewonly") is "1" or "true" or "True")
         {
             new VncOptions { ViewOnly = true }.Write(session);
         }
