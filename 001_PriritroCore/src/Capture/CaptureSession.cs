@@ -511,8 +511,7 @@ public sealed class CaptureSession : IDisposable
             return records.Count;
         }
         // Other formats are rebuilt by PcapWriter, which reports how many packets it wrote.
-        var written = PcapWriter.Write(data, records, out var count);
-        File.WriteAllBytes(path, written);
+        File.WriteAllBytes(path, PcapWriter.Write(data, records, out var count));
         return count;
     }
 
