@@ -38,9 +38,8 @@ public sealed class CredentialStore
 
     public bool HasPassword(Guid id)
     {
-        VaultItem? item = _vault.Contents.Get("secret", id);
         // Get can return an item marked deleted, which counts as having no password.
-        return item is { Deleted: false };
+        return _vault.Contents.Get("secret", id) is { Deleted: false };
     }
 
     public HashSet<Guid> IdsWithPassword()

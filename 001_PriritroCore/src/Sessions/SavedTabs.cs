@@ -158,9 +158,8 @@ public sealed class SavedTabs
 
     public static bool Clear(Vault.Vault vault, TimeProvider? clock = null)
     {
-        VaultItem? existing = vault.Contents.Get(ItemKind, ItemId);
         // False when no live item exists; nothing is saved then.
-        if (existing is not { Deleted: false }) return false;
+        if (vault.Contents.Get(ItemKind, ItemId) is not { Deleted: false }) return false;
         vault.Contents.Delete(ItemKind, ItemId, (clock ?? TimeProvider.System).GetUtcNow());
         vault.Save();
         return true;

@@ -66,8 +66,7 @@ public sealed class SessionStore
     {
         // True only if a tombstone exists and the session is no longer in memory. An id that was
         // never stored gives false.
-        VaultItem? item = _vault.Contents.Get("session", id);
-        return item is { Deleted: true } && Get(id) is null;
+        return _vault.Contents.Get("session", id) is { Deleted: true } && Get(id) is null;
     }
 
     /// <summary>The session tree filtered by <paramref name="filter"/>.</summary>
