@@ -9,14 +9,14 @@ public static class QuickConnect
         string s = text.Trim(); if (s.Length == 0) return null;
 
         SessionType type = SessionType.Ssh; bool explicitType = false;
-        int contextStart = s.IndexOf(' ');
+        int firstSpace = s.IndexOf(' ');
         // Only a space after at least one character can split off a type word.
-        if (contextStart > 0)
+        if (firstSpace > 0)
         {
-            string prefix = s[..contextStart].ToLowerInvariant();
+            string prefix = s[..firstSpace].ToLowerInvariant();
             // -1 marks no match, so an unknown first word stays part of the target.
             SessionType match = Enum.GetValues<SessionType>().FirstOrDefault(t => SessionTypeInfo.RawValue(t) == prefix, (SessionType)(-1));
-            if ((int)match >= 0) { type = match; explicitType = true; s = s[(contextStart + 1)..].Trim(); }
+            if ((int)match >= 0) { type = match; explicitType = true; s = s[(firstSpace + 1)..].Trim(); }
         }
         s = QuickConnectSyntax.StripScheme(s, ref type, ref explicitType);
 

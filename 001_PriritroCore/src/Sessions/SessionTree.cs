@@ -198,10 +198,10 @@ public static class SidebarSelection
     public static List<Session> Sessions(IEnumerable<SidebarPick> picksInListOrder)
     {
         var shown = new HashSet<Guid>();
-        var out2 = new List<Session>();
+        var picked = new List<Session>();
         foreach (var pick in picksInListOrder)
-            if (pick is { IsTeam: false, Session: { } s } && shown.Add(s.Id)) out2.Add(s);
-        return out2;
+            if (pick is { IsTeam: false, Session: { } s } && shown.Add(s.Id)) picked.Add(s);
+        return picked;
     }
 
     /// <summary>The folder label the MoveTo entries show — its components joined with " › ".</summary>
