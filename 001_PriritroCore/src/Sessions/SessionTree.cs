@@ -255,13 +255,13 @@ public static class SidebarSelection
         // With 13 names this gives 10 bullets followed by "… et 3 autre(s)".
         var lines = names.Take(ListedNames).Select(n => "• " + n).ToList();
         if (names.Count > ListedNames)
-            lines.Add(Localization.L.F("… et %lld autre(s)", names.Count - 10));
+            lines.Add(Localization.L.F("… et %lld autre(s)", names.Count - ListedNames));
         // A blank line separates the name list from the warning.
         return string.Join("\n", lines) + "\n\n" + Localization.L.T("Cette action est définitive.");
     }
 
     /// <summary>Whether opening <paramref name="count"/> sessions asks first (>10).</summary>
-    public static bool AsksBeforeOpening(int count) => count > 10;
+    public static bool AsksBeforeOpening(int count) => count > OpenWithoutAsking;
 
     public static string OpenTitle(int count) =>
         Localization.L.F("Ouvrir %lld sessions ?", count);

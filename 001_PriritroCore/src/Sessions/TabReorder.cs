@@ -95,7 +95,7 @@ public static class TabReorder
     // clamped so the offset stays within the strip's real overflow.
     // zone / maxStep defaults exist so the math is testable with small round numbers.
     public static double AutoScrollStep(double x, double offset, double extentWidth, double viewportWidth,
-        double zone = 36, double maxStep = 18)
+        double zone = AutoScrollZone, double maxStep = AutoScrollMaxStep)
     {
         // Depth 0 gives 2 and depth zone gives maxStep. With zone 36 and maxStep 18, depth 18
         // gives 10. The clamp holds maxStep once the cursor is past the window edge. This reads
