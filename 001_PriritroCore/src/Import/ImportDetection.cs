@@ -104,13 +104,13 @@ public static class ImportText
     };
 
     /// <summary>Line breaks beyond \n: CR, NEL, U+2028/U+2029, vertical tab and form feed all end a line.</summary>
-    private static readonly string[] QtLineBreaks = { "\r\n", "\n", "\r", "\u0085", "\u2028", "\u2029", "\u000B", "\u000C" };
+    private static readonly string[] LineBreaks = { "\r\n", "\n", "\r", "\u0085", "\u2028", "\u2029", "\u000B", "\u000C" };
 
     /// <summary>
     /// "\r\n" comes before "\n" and "\r" so a CRLF counts as one break and not two. Empty lines are
     /// kept, so a trailing break adds a final empty entry.
     /// </summary>
-    public static string[] Lines(string text) => text.Split(QtLineBreaks, StringSplitOptions.None);
+    public static string[] Lines(string text) => text.Split(LineBreaks, StringSplitOptions.None);
 }
 
 public sealed class ImportException : Exception

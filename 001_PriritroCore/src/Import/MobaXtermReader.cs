@@ -310,10 +310,10 @@ public static partial class MobaXtermReader
             }
 
             // Block 6 slot 1 becomes the notes; "-1" stands for none.
-            var customCommand = Field(6, 1).Trim();
+            var comment = Field(6, 1).Trim();
             // Notes are written only for a non-empty slot other than "-1"; otherwise Session.New's
             // value stays.
-            if (customCommand.Length > 0 && customCommand != "-1") session.Notes = customCommand;
+            if (comment.Length > 0 && comment != "-1") session.Notes = comment;
             return session;
         }
 
