@@ -165,7 +165,7 @@ public static class RdpFileReader
 	private static ImportException TooLarge()
 	{
 		return ArchiveError(L.F("trop volumineuse (plus de %lld Mo ou %lld fichiers)",
-			(long) (MaxArchiveBytes >> 20), (long) MaxArchiveEntries));
+			MaxArchiveBytes >> 20, (long) MaxArchiveEntries));
 	}
 
 	/// <summary>Opens the archive, checking its declared entry count before any entry reading.</summary>
