@@ -15,7 +15,7 @@ public static partial class MobaXtermReader
         string? sshDirectory = null,
         Func<string, string>? credentialLookup = null)
         => Parse(
-            ImportText.Decode(ImportText.ReadFile(path, 20_000_000)),
+            ImportText.Decode(ImportText.ReadFile(path, ImportText.MaxFileBytes)),
             agentForwardingDefault,
             rootFolder,
             sshDirectory,

@@ -16,7 +16,7 @@ public static class SessionImport
         Func<Guid, Credential>? credential = null)
     {
         var contents = Guard(path, () => SessionArchive.Read(ImportText.ReadFile(path,
-            20000000)));
+            SessionArchive.MaximumSize)));
         var parsed = new ParsedImport();
         foreach (var s in contents.Sessions) parsed.Sessions.Add(s);
         foreach (var f in contents.Folders) parsed.AddFolder(f);

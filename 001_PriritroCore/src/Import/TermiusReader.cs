@@ -17,7 +17,7 @@ public static class TermiusReader
 
     public static ParsedImport Read(string path, string rootFolder = "", string? sshDirectory = null)
     {
-        return Parse(ImportText.Decode(ImportText.ReadFile(path, 20000000)), rootFolder, sshDirectory);
+        return Parse(ImportText.Decode(ImportText.ReadFile(path, ImportText.MaxFileBytes)), rootFolder, sshDirectory);
     }
 
     /// <summary>Decides between the configuration text and the spreadsheet.</summary>
