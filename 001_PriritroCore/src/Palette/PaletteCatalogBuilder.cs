@@ -60,34 +60,34 @@ public static class PaletteCatalogBuilder
         var fileGroup = L.T("Fichier");
         // Ids come from ActionId, so a row's id changes when its ActionId string changes. Keywords
         // default to an empty array, never null.
-        void Lin(PaletteAction id, string title, string symbol, string tint, string family,
+        void AddAction(PaletteAction id, string title, string symbol, string tint, string family,
                  string[]? keywords = null, ShortcutAction? shortcut = null)
             => items.Add(new PaletteItem("action:" + ActionId(id), PaletteGroup.Actions, new PaletteCommand.Action(id), title, symbol)
             {
                 Trailing = family, TintKey = tint, Keywords = keywords ?? System.Array.Empty<string>(), Shortcut = shortcut
             });
 
-        Lin(PaletteAction.ImportMobaXterm, L.T("Importer mes sessions de MobaXterm…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "moba"]);
-        Lin(PaletteAction.ImportTermius, L.T("Importer mes sessions de Termius…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import"]);
-        Lin(PaletteAction.ImportRdp, L.T("Importer des sessions RDP (.rdp, dossier ou .zip)…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "bureau à distance"]);
-        Lin(PaletteAction.ImportArchive, L.T("Importer un fichier .priritro…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "sauvegarde"]);
-        Lin(PaletteAction.ExportSessions, L.T("Exporter mes sessions (.priritro)…"), "arrow.up.doc", "AccentColor", fileGroup, ["exporter", "export", "sauvegarde"]);
+        AddAction(PaletteAction.ImportMobaXterm, L.T("Importer mes sessions de MobaXterm…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "moba"]);
+        AddAction(PaletteAction.ImportTermius, L.T("Importer mes sessions de Termius…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import"]);
+        AddAction(PaletteAction.ImportRdp, L.T("Importer des sessions RDP (.rdp, dossier ou .zip)…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "bureau à distance"]);
+        AddAction(PaletteAction.ImportArchive, L.T("Importer un fichier .priritro…"), "square.and.arrow.down.fill", "AccentColor", fileGroup, ["importer", "import", "sauvegarde"]);
+        AddAction(PaletteAction.ExportSessions, L.T("Exporter mes sessions (.priritro)…"), "arrow.up.doc", "AccentColor", fileGroup, ["exporter", "export", "sauvegarde"]);
 
         var viewGroup = L.T("Présentation");
         // The title flips with SidebarVisible, while the id stays "action:toggleSidebar".
-        Lin(PaletteAction.ToggleSidebar, state.SidebarVisible ? L.T("Masquer la barre latérale") : L.T("Afficher la barre latérale"),
+        AddAction(PaletteAction.ToggleSidebar, state.SidebarVisible ? L.T("Masquer la barre latérale") : L.T("Afficher la barre latérale"),
             "list.bullet.rectangle.fill", "Sys.Gray", viewGroup, ["panneau", "sessions", "fichiers", "sidebar"], ShortcutAction.ToggleSidebar);
         // Home and LockVault carry their own families instead of viewGroup, even though they are
         // listed among the presentation rows.
-        Lin(PaletteAction.ShowHome, L.T("Accueil"), "house.fill", "Sys.Gray", L.T("Onglets"), ["reprendre", "favoris", "home"], ShortcutAction.Home);
-        Lin(PaletteAction.LockVault, L.T("Verrouiller le coffre"), "lock.fill", "Sys.Gray", L.T("Coffre"), ["cadenas", "mot de passe maître", "lock", "vault"], ShortcutAction.LockVault);
+        AddAction(PaletteAction.ShowHome, L.T("Accueil"), "house.fill", "Sys.Gray", L.T("Onglets"), ["reprendre", "favoris", "home"], ShortcutAction.Home);
+        AddAction(PaletteAction.LockVault, L.T("Verrouiller le coffre"), "lock.fill", "Sys.Gray", L.T("Coffre"), ["cadenas", "mot de passe maître", "lock", "vault"], ShortcutAction.LockVault);
 
         var helpGroup = L.T("Aide");
-        Lin(PaletteAction.ShortcutsHelp, L.T("Raccourcis clavier"), "keyboard", "Sys.Blue", helpGroup, ["aide", "touches", "help", "shortcuts"]);
-        Lin(PaletteAction.Welcome, L.T("Bienvenue dans Priritro…"), "sparkles.fill", "Sys.Blue", helpGroup, ["bienvenue", "premier lancement", "welcome"]);
-        Lin(PaletteAction.About, L.T("À propos d'Priritro"), "info.circle", "Sys.Blue", helpGroup, ["version", "crédits", "about"]);
-        Lin(PaletteAction.CheckForUpdates, L.T("Rechercher les mises à jour…"), "arrow.down.circle.fill", "Sys.Blue", helpGroup, ["version", "mise à jour"]);
-        Lin(PaletteAction.PlusPage, "Priritro+", "leaf.fill", "AccentColor", helpGroup, ["licence", "soutien"]);
+        AddAction(PaletteAction.ShortcutsHelp, L.T("Raccourcis clavier"), "keyboard", "Sys.Blue", helpGroup, ["aide", "touches", "help", "shortcuts"]);
+        AddAction(PaletteAction.Welcome, L.T("Bienvenue dans Priritro…"), "sparkles.fill", "Sys.Blue", helpGroup, ["bienvenue", "premier lancement", "welcome"]);
+        AddAction(PaletteAction.About, L.T("À propos d'Priritro"), "info.circle", "Sys.Blue", helpGroup, ["version", "crédits", "about"]);
+        AddAction(PaletteAction.CheckForUpdates, L.T("Rechercher les mises à jour…"), "arrow.down.circle.fill", "Sys.Blue", helpGroup, ["version", "mise à jour"]);
+        AddAction(PaletteAction.PlusPage, "Priritro+", "leaf.fill", "AccentColor", helpGroup, ["licence", "soutien"]);
 
         // ToolItem below is a local function, so it can be declared after the return and still
         // capture state.
