@@ -49,7 +49,7 @@ public static class RdpErrors
     {
         // A description that is blank or only whitespace counts as none, so the fallbacks below
         // take over.
-        string? typed = string.IsNullOrWhiteSpace(description) ? null : description.Trim();
+        string? serverText = string.IsNullOrWhiteSpace(description) ? null : description.Trim();
 
         // The caller already knows it asked.
         if (userRequested || reason == RpcDisconnect) return new(RdpEndKind.Ended, null);
@@ -71,7 +71,7 @@ public static class RdpErrors
 
         // Reason 3 with no extended reason is a clean end. Otherwise only the server's own words
         // are reported, and the message is null when it sent none.
-        if (reason == 3) return extended == 0 ? new(RdpEndKind.Ended, null) : new(RdpEndKind.Failed, typed);
+        if (reason == 3) return extended == 0 ? new(RdpEndKind.Ended, null) : new(RdpEndKind.Failed, serverText);
 
         if (reason == UserDeclined) return new(RdpEndKind.Failed, L.T("Connexion annulée."));
 
@@ -85,23 +85,23 @@ public static class RdpErrors
             return new(RdpEndKind.Failed, gateway is null ? L.T("Nom de serveur introuvable.") : GatewayMessage(gateway));
 
         // Invariant culture keeps the fallback number plain digits in every locale.
-        if (Tls.Contains(reason)) return new(RdpEndKind.Failed, L.F("Échec de la négociation TLS : %@", typed ?? reason.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        if (Tls.Contains(reason)) return new(RdpEndKind.Failed, L.F("Échec de la négociation TLS : %@", serverText ?? reason.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
         // Reasons 0x3000000 to 0x3000FFF take the gateway message whenever a gateway is set,
         // connected or not. Without one, they fall through to the generic message.
-        bool truncated = reason is >= 0x300_0000 and < 0x300_1000;
+        bool isGatewayReason = reason is >= 0x300_0000 and < 0x300_1000;
 
         // Unreachable codes only mean "no server there" before the connection was up. A drop after
         // connecting falls through to the generic message.
-        if ((Unreachable.Contains(reason) && !wasConnected) || truncated)
+        if ((Unreachable.Contains(reason) && !wasConnected) || isGatewayReason)
         {
             // The RD Gateway *is* the server the user has to check.
             if (gateway is not null) return new(RdpEndKind.Failed, GatewayMessage(gateway));
-            if (!truncated) return new(RdpEndKind.Failed, NotResponding(target));
+            if (!isGatewayReason) return new(RdpEndKind.Failed, NotResponding(target));
         }
 
         // For example, reason 1234 with no description gives "Erreur 1234".
-        return new(RdpEndKind.Failed, typed ?? L.F("Erreur %@", reason.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        return new(RdpEndKind.Failed, serverText ?? L.F("Erreur %@", reason.ToString(System.Globalization.CultureInfo.InvariantCulture)));
     }
 
     /// <summary>What a user needs to hear when the address doesn’t answer at all: check power, the protocol, and the port.</summary>

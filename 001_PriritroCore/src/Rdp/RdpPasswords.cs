@@ -83,10 +83,10 @@ public sealed class RdpPasswords
                         // never fails for want of room — and nothing is ever copied through
                         // a managed `string`.
                         var staged = SecretBuffer.Allocate(reader.HasValueSequence ? (int)reader.ValueSequence.Length : reader.ValueSpan.Length);
-                        int answered = reader.CopyString(staged.Span);
+                        int written = reader.CopyString(staged.Span);
                         // CopyString reports the unescaped length. An exact fit keeps the staged
                         // buffer, and otherwise only the used prefix is copied out.
-                        password = answered == staged.Length ? staged : SecretBuffer.CopyOf(staged.ReadOnlySpan[..answered]);
+                        password = written == staged.Length ? staged : SecretBuffer.CopyOf(staged.ReadOnlySpan[..written]);
                         if (!ReferenceEquals(password, staged)) staged.Dispose();
                     }
                 }
