@@ -278,8 +278,8 @@ public sealed class TunnelRunner : IDisposable
     public static string FailureText(string errors, int code)
     {
         var message = errors.Length == 0 ? Localization.L.F("ssh s'est arrêté (code %d).", code) : errors;
-        var legacy = Sync.SyncKnownHosts.BatchModeHint(errors);
-        return legacy is null ? message : $"{message}\n{legacy}";
+        var hint = Sync.SyncKnownHosts.BatchModeHint(errors);
+        return hint is null ? message : $"{message}\n{hint}";
     }
 
     /// <summary>Regroupe stderr en une ligne, supprime les lignes du style <c>Warning: Permanently added '[host]:port' (ED25519) to the list of known hosts.</c>.</summary>
