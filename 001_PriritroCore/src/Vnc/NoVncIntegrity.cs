@@ -70,9 +70,9 @@ public static class NoVncIntegrity
     public static Dictionary<string, string>? ParseManifest(string text)
     {
         var entries = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var z in text.Split('\n'))
+        foreach (var rawLine in text.Split('\n'))
         {
-            var line = z.TrimEnd('\r');
+            var line = rawLine.TrimEnd('\r');
             if (line.Length == 0) continue;
             if (line.Length < 64 + 2 || line[64] != ' ' || line[65] != ' ' || !line[..64].All(Uri.IsHexDigit))
                 return null;
