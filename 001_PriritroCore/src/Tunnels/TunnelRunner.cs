@@ -83,8 +83,7 @@ public sealed class TunnelRunner : IDisposable
                 return;
             }
             var credential = logins.Find(tunnel);
-            var resolved = tunnel.SshUser.Length > 0 ? tunnel.SshUser : credential?.Username ?? "";
-            user = resolved;
+            user = tunnel.SshUser.Length > 0 ? tunnel.SshUser : credential?.Username ?? "";
             if (user.Length == 0)
             {
                 Set(id, new TunnelStatus(TunnelState.Failed, Localization.L.T("Indiquez l'utilisateur du serveur SSH : ni le tunnel ni son identifiant n'en donnent un.")));
@@ -319,7 +318,7 @@ public sealed class TunnelRunner : IDisposable
         };
         try
         {
-            socket.Bind(new IPEndPoint(address, (int)tunnel.ListenPort));
+            socket.Bind(new IPEndPoint(address, tunnel.ListenPort));
             return false;
         }
         catch (System.Net.Sockets.SocketException exception) when (
