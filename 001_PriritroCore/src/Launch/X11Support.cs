@@ -138,7 +138,7 @@ public static partial class X11Support
             // created.
             X11Authority? authority = null;   // owned by the server once it runs
             X11Server server;
-            string folder, log, verifyProblem;
+            string folder, verifyProblem;
             List<string> arguments;
             Dictionary<string, string> environment;
             IX11Process process;
@@ -151,7 +151,7 @@ public static partial class X11Support
                 RotateLog(Path.Combine(folder, "serveur.log"));
                 arguments = ServerArguments(number.Value, authority.FilePath,
                     Path.Combine(host.ServerDirectory, XkbFolderName),
-                    log = Path.Combine(folder, "serveur.log"), host.ScreenDpi);
+                    Path.Combine(folder, "serveur.log"), host.ScreenDpi);
                 // Kept in the new server's environment only: other local X clients never inherit it.
                 environment = new Dictionary<string, string> { ["XAUTHORITY"] = authority.FilePath };
                 if (!protectedFiles.FolderUnchanged(out verifyProblem))
