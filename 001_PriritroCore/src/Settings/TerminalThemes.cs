@@ -54,7 +54,7 @@ public static class TerminalThemes
         // A per-session size is clamped to 8–32, e.g. 40 becomes 32 and 5 becomes 8. NaN or
         // infinity falls back to settings.FontSize, which is not clamped here.
         double fontSize = options?.FontSize is double size && double.IsFinite(size)
-            ? Math.Clamp(size, 8d, 32d)
+            ? Math.Clamp(size, AppSettings.MinFontSize, AppSettings.MaxFontSize)
             : settings.FontSize;
         return new TerminalAppearance(theme, fontName, fontSize);
     }
