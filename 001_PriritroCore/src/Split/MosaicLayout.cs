@@ -49,21 +49,21 @@ public static class MosaicGeometry
 		switch (layout)
 		{
 			// Columns and Rows always make one split into two panes, whatever the count.
-			case MosaicLayout.Columns: SplitRow(new Box(0, 0, width, height), splits[0], 0, divider, panes, dividers); break;
-			case MosaicLayout.Rows: SplitColumn(new Box(0, 0, width, height), splits[0], 0, divider, panes, dividers); break;
+			case MosaicLayout.Columns: SplitRow(new Box(0, 0, width, height), splits[MosaicSplits.Main], MosaicSplits.Main, divider, panes, dividers); break;
+			case MosaicLayout.Rows: SplitColumn(new Box(0, 0, width, height), splits[MosaicSplits.Main], MosaicSplits.Main, divider, panes, dividers); break;
 			default:
 				var halves = new List<Box>();
 				var mainDividers = new List<Divider>();
 				// Main cuts the area into a top half and a bottom half, and each half then takes
 				// up to two panes. With three panes, for example, the top half is split and the
 				// bottom half stays whole.
-				SplitColumn(new Box(0, 0, width, height), splits[0], 0, divider, halves, mainDividers);
+				SplitColumn(new Box(0, 0, width, height), splits[MosaicSplits.Main], MosaicSplits.Main, divider, halves, mainDividers);
 				for (var i = 0; i < halves.Count; i++)
 				{
 					var panesInHalf = Math.Min(2, (count + 1 - i) / 2);
 					if (panesInHalf <= 0) break;
 					if (panesInHalf == 1) panes.Add(halves[i]);
-					else SplitRow(halves[i], splits[1 + i], 1 + i, divider, panes, dividers);
+					else SplitRow(halves[i], splits[MosaicSplits.FirstRow + i], MosaicSplits.FirstRow + i, divider, panes, dividers);
 				}
 				// This puts Main's divider ahead of the row dividers added in the loop.
 				dividers.InsertRange(0, mainDividers);
