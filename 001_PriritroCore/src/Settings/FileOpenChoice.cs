@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Priritro.Core.Settings;
 
 /// <summary>
-/// One file-opening destination (TEL-60) : built-in viewer/editor, the system default
+/// One file-opening destination : built-in viewer/editor, the system default
 /// program, or a chosen app. Records the kind and, for <see cref="App"/>, its path.
 /// </summary>
 public sealed class FileOpenChoice
@@ -42,7 +42,7 @@ public sealed class FileOpenChoice
 }
 
 /// <summary>
-/// The user's remembered file-opening destinations (TEL-60): one choice for every
+/// The user's remembered file-opening destinations: one choice for every
 /// extension (<see cref="DefaultChoice"/>), extendable with per-extension overrides
 /// (<see cref="Rules"/>), together with whether the files-asked question has been
 /// answered at least once (hasChosen).

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Priritro.Core.Settings;
 
 /// <summary>
-/// Pure logic of the customizable shortcut ribbon (SPEC.md section 5.8, TEL-32): the
+/// Pure logic of the customizable shortcut ribbon (SPEC.md section 5.8): the
 /// pinned tools, filtered (unknown ids — from a newer or older version — are not shown)
 /// and deduplicated, plus the pin/unpin toggle. The ordered list is persisted in
 /// <c>ui-state.json</c> as <c>ribbonPins</c>.
