@@ -18,7 +18,7 @@ namespace Priritro.App.UI;
 public partial class MainWindow : Window
 {
     // =====================================================================
-    // 4. Onglets — terminaux, RDP, transferts de fichiers et éditeurs.
+    // Onglets — terminaux, RDP, transferts de fichiers et éditeurs.
     // =====================================================================
 
     /// <summary>Ordre des onglets : terminaux, RDP, transferts de fichiers,

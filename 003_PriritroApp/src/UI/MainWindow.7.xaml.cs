@@ -30,7 +30,7 @@ public partial class MainWindow : Window
 
   private void RefreshTabs()
   {
-    // Nothing may stay pinned to a tab that is no longer open (issue 538).
+    // Nothing may stay pinned to a tab that is no longer open.
     if (_tabPlaces.Count > 0)
     {
       // The set compares by reference, so a pin survives only while that very tab instance is
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     // Restart is offered only once the tab's session has stopped.
     Entry(L.T("Relancer la session"), tab.Restart, !tab.IsRunning);
     DetachTabMenu(tab, Entry);
-    // Split a tile off again through the terminal's own menu (issue 500).
+    // Split a tile off again through the terminal's own menu.
     if (!IsDetached(tab))
     {
       SplitTabMenu(tab, Entry);
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
     Entry(tab.IsLogging ? L.T("Arrêter l'enregistrement de la sortie")
                         : L.T("Enregistrer la sortie dans un fichier"), tab.ToggleLogging);
 
-    // Where those recordings land, and the opt-ins behind them (issue 421).
+    // Where those recordings land, and the opt-ins behind them.
     Entry(L.T("Afficher le dossier des journaux"), ShowLogsFolder);
     menu.Items.Add(new Separator());
     SplitViewMenu(menu);
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
   protected override void OnClosing(CancelEventArgs e)
   {
     // Un éditeur modifié retient la fermeture jusqu'à sa décision : la fenêtre
-    // supprimée ne reviendrait jamais pour demander (issue 591).
+    // supprimée ne reviendrait jamais pour demander.
     if (HoldClosingForUnsavedEditors(e))
     {
       return;
