@@ -258,9 +258,9 @@ public partial class HomeView : UserControl
         name.TextWrapping = TextWrapping.NoWrap;
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         header.Children.Add(name);
-        if (session.LastUsed is { } ll)
+        if (session.LastUsed is { } lastUsed)
         {
-            var when = Text(HomeFormat.Age(ll, now), Typo.Caption, "Home.Placeholder");
+            var when = Text(HomeFormat.Age(lastUsed, now), Typo.Caption, "Home.Placeholder");
             when.TextWrapping = TextWrapping.NoWrap;
             when.Margin = new Thickness(8, 0, 0, 0);
             when.VerticalAlignment = VerticalAlignment.Center;

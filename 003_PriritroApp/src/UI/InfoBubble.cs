@@ -41,9 +41,9 @@ public sealed class InfoBubble : Button
         };
         // A click only ever opens the bubble and never closes it. Closing comes from StaysOpen
         // being false, from CloseBubble, or from Unloaded.
-        void Toggle(object? _, RoutedEventArgs __) { if (!_popup.IsOpen) _popup.IsOpen = true; }
+        void OpenBubble(object? _, RoutedEventArgs __) { if (!_popup.IsOpen) _popup.IsOpen = true; }
         void Close(object? _, RoutedEventArgs __) => _popup.IsOpen = false;
-        Click += Toggle;
+        Click += OpenBubble;
         // Closes the popup when the button leaves the visual tree, so the bubble is not left
         // floating without its target.
         Unloaded += Close;

@@ -15,7 +15,7 @@ public partial class MacrosPanel : UserControl
 {
     const double RowHeight = 38;
     const double PlaySize = 17;            // the round play button's symbol
-    static readonly System.Windows.DependencyProperty Shape_Fill = System.Windows.Shapes.Shape.FillProperty;
+    static readonly System.Windows.DependencyProperty ShapeFillProperty = System.Windows.Shapes.Shape.FillProperty;
 
     MainWindow _main;
 
@@ -90,7 +90,7 @@ public partial class MacrosPanel : UserControl
         };
         // A resource reference, so a theme change recolours the symbol: red while playing, green
         // when usable, otherwise the disabled brush.
-        icon.SetResourceReference(Shape_Fill,
+        icon.SetResourceReference(ShapeFillProperty,
             playing ? "Sys.RedBrush" : (object)(_main.CanUseMacros ? "Sys.GreenBrush" : "Macros.PlayDisabled"));
         var play = new Button
         {

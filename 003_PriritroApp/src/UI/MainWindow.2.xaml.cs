@@ -575,9 +575,9 @@ public partial class MainWindow : Window
         if (SheetHost.OpenSheets(this).Count > 0)
             return;
         // The item runs at Background priority, after the palette's own handling has finished.
-        _palette = new CommandPaletteSheet(this, BuildPaletteCatalog(), text, ShortcutTable) { Activated = (item, new_tab) => Dispatcher.BeginInvoke(
+        _palette = new CommandPaletteSheet(this, BuildPaletteCatalog(), text, ShortcutTable) { Activated = (item, newTab) => Dispatcher.BeginInvoke(
                 DispatcherPriority.Background,
-                new Action(() => RunPaletteItem(item, new_tab))) };
+                new Action(() => RunPaletteItem(item, newTab))) };
         // On dismissal, focus returns to the selected terminal, if there is one.
         _palette.Dismissed = () => Dispatcher.BeginInvoke(
             DispatcherPriority.Background,
