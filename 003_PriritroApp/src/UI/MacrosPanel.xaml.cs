@@ -91,7 +91,7 @@ public partial class MacrosPanel : UserControl
         // A resource reference, so a theme change recolours the symbol: red while playing, green
         // when usable, otherwise the disabled brush.
         icon.SetResourceReference(ShapeFillProperty,
-            playing ? "Sys.RedBrush" : (object)(_main.CanUseMacros ? "Sys.GreenBrush" : "Macros.PlayDisabled"));
+            playing ? "Sys.RedBrush" : _main.CanUseMacros ? "Sys.GreenBrush" : "Macros.PlayDisabled");
         var play = new Button
         {
             Style = (Style)FindResource("Side.Plain"),

@@ -441,7 +441,7 @@ public partial class MainWindow : Window
 
     /// <summary>Valeurs partagées par les onglets VNC.</summary>
     private VncTabServices VncServices()
-        => new((Window)this, id => PasswordOf(id),
+        => new(this, id => PasswordOf(id),
             _vncPasswords ??= new Priritro.Core.Vnc.VncPasswords(RdpPasswords),
             title => new SshPrompts(this, title), TunnelDebugOptions,
             RdpUsesSshLibrary(),
