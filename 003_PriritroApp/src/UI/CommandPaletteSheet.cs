@@ -190,11 +190,10 @@ public sealed class CommandPaletteSheet : SheetContent {
         row.Children.Add(tip);
         // Footer() is called after FrameRadius is set to 12, so the bottom corners match the sheet
         // frame.
-        var band = new Border {
+        return new Border {
             Child = row,
             CornerRadius = new CornerRadius(0, 0, FrameRadius, FrameRadius),
         }.Themed(Border.BackgroundProperty, "Palette.Footer");
-        return band;
     }
 
     private static TextBlock Small(string text, Thickness margin) =>

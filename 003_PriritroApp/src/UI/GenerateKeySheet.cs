@@ -146,8 +146,7 @@ public sealed class GenerateKeySheet : SheetContent
         _advice.Margin = new Thickness(0, 14, 0, 0);
         panel.Children.Add(_advice);
 
-        StackPanel securityKeySteps = new() { Margin = new Thickness(0, 14, 0, 0) };
-        _securityKeyHelp = securityKeySteps;
+        _securityKeyHelp = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
         string[] steps =
         [
             L.T("Branchez votre clé de sécurité (YubiKey ou autre clé FIDO2) avant de cliquer sur " +

@@ -545,8 +545,7 @@ public partial class MainWindow : Window
             existing.Activate();
             return;
         }
-        ICaptureSource source = new LiveCaptureSource();
-        CaptureView = new PacketCaptureWindow(this, source);
+        CaptureView = new PacketCaptureWindow(this, new LiveCaptureSource());
         CaptureView.Closed += (_, _) => CaptureView = null;
         CloseWithWindow(CaptureView);
         CaptureView.Show();

@@ -34,8 +34,7 @@ public partial class MainWindow : Window
             .Concat(_fileTabs.Select(f => (f.Number, (object)f)));
         // When includeEditors is false, an empty sequence keeps the concatenation uniform.
         IEnumerable<(int Number, object Tab)> edits = includeEditors ? _editors.Select(e => (e.Number, (object)e)) : [];
-        var all = sessionTabs.Concat(edits);
-        return all
+        return sessionTabs.Concat(edits)
             .Where(p => includeDetached || p.Tab is not IDetachableTab det || !IsDetached(det))
             .OrderBy(p => OrderKey(p.Tab, p.Number))
             .Select(p => p.Tab)

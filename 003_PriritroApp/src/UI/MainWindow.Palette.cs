@@ -26,7 +26,7 @@ public partial class MainWindow
     {
         // The catalog is a snapshot. Tools without a Run action are left out so every listed tool
         // can run, and a tunnel with an empty Name gets no summary.
-        var catalog = new PaletteCatalog
+        return new PaletteCatalog
         {
             Sessions = [.. Store.Sessions.Select(PaletteSessionItem)],
             Actions = Priritro.Core.Palette.PaletteCatalogBuilder.ActionItems(new PaletteActionState
@@ -56,7 +56,6 @@ public partial class MainWindow
             Settings = Priritro.Core.Palette.PaletteCatalogBuilder.SettingsItems(),
             DefaultUser = _settings.DefaultUsername,
         };
-        return catalog;
     }
 
     /// <summary>Une fiche de session, prête à recevoir son icône et sa teinte.</summary>
