@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         // don't run twice. Only children whose root is this window get through.
         if (msg.hwnd == own || GetAncestor(msg.hwnd, 2 /* GA_ROOT */) != own) return;
 
-        if (msg.message == WM_MOUSEWHEEL && (msg.wParam.ToInt64() & 0x8 /* MK_CONTROL */) != 0 && _selected is { } tab)
+        if (msg.message == WM_MOUSEWHEEL && (msg.wParam.ToInt64() & MK_CONTROL) != 0 && _selected is { } tab)
         {
             // The wheel delta is the signed high word of wParam. The cast to short keeps its sign,
             // so 0xFF880008 gives -120, which zooms out.

@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         // Delta 0 resets to 13; otherwise the size is clamped to 8..40. For example, 39 + 2 gives
         // 40, and at 40 another +1 also gives 40, so nothing is saved.
         var target = delta == 0 ? 13
-            : Math.Clamp(settings.Editor.FontSize + delta, 8, 40);
+            : Math.Clamp(settings.Editor.FontSize + delta, EditorOptions.MinFontSize, EditorOptions.MaxFontSize);
         if (Math.Abs(target - settings.Editor.FontSize) < 0.01) return;
         settings.Editor.FontSize = target;
         // Saving raises SettingsChanged, which makes every open editor apply the new size.
