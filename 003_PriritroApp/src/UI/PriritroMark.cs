@@ -71,10 +71,10 @@ public sealed class PriritroMark : FrameworkElement
     }
 
     /// <summary>
-    /// Despite the name, this remaps [low, high] onto [0, 1] and clamps the result. For example,
-    /// Clamp(0.15, 0, 0.30) = 0.5.
+    /// Remaps [low, high] onto [0, 1] and clamps the result. For example,
+    /// Ramp(0.15, 0, 0.30) = 0.5.
     /// </summary>
-    static double Clamp(double x, double low, double high) => Math.Min(1, Math.Max(0, (x - low) / (high - low)));
+    static double Ramp(double x, double low, double high) => Math.Min(1, Math.Max(0, (x - low) / (high - low)));
 
     /// <summary>
     /// Each leaf grows over 0.20 of progress. Leaf 0 grows from 0.52 to 0.72. The curve passes
@@ -173,7 +173,7 @@ public sealed class PriritroMark : FrameworkElement
             WindowRect.Width * side, WindowRect.Height * side);
 
         // Window: faint fill, thin rounded outline traced progressively, and title line.
-        double appear = Clamp(p, 0, 0.30);
+        double appear = Ramp(p, 0, 0.30);
         if (appear > 0)
         {
             double radius = side * 0.05;
@@ -197,7 +197,7 @@ public sealed class PriritroMark : FrameworkElement
         {
             // The dots appear in turn, 0.04 apart. Dot 0 scales over 0.22–0.34 and dot 2 over
             // 0.30–0.42.
-            double v = Clamp(p, 0.22 + 0.04 * i, 0.34 + 0.04 * i);
+            double v = Ramp(p, 0.22 + 0.04 * i, 0.34 + 0.04 * i);
             if (v <= 0) continue;
             double diameter = side * 0.025 * v;
             Point center = new(window.Left + side * (0.0475 + 0.04 * i), window.Top + side * 0.0425);
@@ -207,7 +207,7 @@ public sealed class PriritroMark : FrameworkElement
         }
 
         // Stem: the stroke grows along its curve once the window is drawn.
-        double stemFill = Clamp(p, 0.30, 0.58);
+        double stemFill = Ramp(p, 0.30, 0.58);
         if (stemFill > 0)
         {
             StreamGeometry curve = TrimmedBezier(Map(BranchPoint(StemStart)), Map(BranchPoint(StemC1)),

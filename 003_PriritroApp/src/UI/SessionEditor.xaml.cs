@@ -970,9 +970,9 @@ public partial class SessionEditor : SheetContent
         {
             // Le mode et les identifiants de passerelle n'ont de sens qu'avec une
             // passerelle : leurs lignes apparaissent au besoin.
-            bool changed = rdp.Gateway.Trim().Length > 0;
+            bool hadGateway = rdp.Gateway.Trim().Length > 0;
             rdp.Gateway = v;
-            if (changed != v.Trim().Length > 0) RebuildKeepingFocus("RdpGateway");
+            if (hadGateway != v.Trim().Length > 0) RebuildKeepingFocus("RdpGateway");
         }, L.T("aucune - ex. passerelle.entreprise.fr"), "RdpGateway"), 36);
         if (rdp.Gateway.Trim().Length > 0)
         {
@@ -1005,9 +1005,9 @@ public partial class SessionEditor : SheetContent
         _form.Row(L.T("Programme à lancer"), Text(rdp.StartProgram, v =>
         {
             // Le dossier de travail n'existe qu'avec un programme : sa ligne suit.
-            bool changed = rdp.StartProgram.Length > 0;
+            bool hadProgram = rdp.StartProgram.Length > 0;
             rdp.StartProgram = v;
-            if (changed != v.Length > 0) RebuildKeepingFocus("RdpStartProgram");
+            if (hadProgram != v.Length > 0) RebuildKeepingFocus("RdpStartProgram");
         }, L.T("à la place du bureau - ex. C:\\Apps\\compta.exe"), "RdpStartProgram"), 36);
         if (rdp.StartProgram.Length > 0)
             _form.Row(L.T("Dossier de travail"), Text(rdp.StartDirectory, v => rdp.StartDirectory = v, L.T("facultatif"), "RdpStartDirectory"), 36);

@@ -484,11 +484,11 @@ public sealed class SshKeysWindow : SheetContent
         // detail pane.
         if (key.HasPrivate)
         {
-            var label3 = SheetParts.Text(SshKeyAudit.Label(key.Strength), Typo.Caption, StrengthBrush(key.Strength), FontWeights.SemiBold);
-            label3.ToolTip = SshKeyAudit.Reason(key.Type, key.Bits);
-            label3.Margin = new Thickness(4, 0, 0, 0);
-            AutomationProperties.SetName(label3, SshKeyAudit.Label(key.Strength));
-            badges.Children.Add(label3);
+            var strengthLabel = SheetParts.Text(SshKeyAudit.Label(key.Strength), Typo.Caption, StrengthBrush(key.Strength), FontWeights.SemiBold);
+            strengthLabel.ToolTip = SshKeyAudit.Reason(key.Type, key.Bits);
+            strengthLabel.Margin = new Thickness(4, 0, 0, 0);
+            AutomationProperties.SetName(strengthLabel, SshKeyAudit.Label(key.Strength));
+            badges.Children.Add(strengthLabel);
         }
         // HasPassphrase has three states. True shows a lock and false an open lock. Null shows no
         // passphrase badge.

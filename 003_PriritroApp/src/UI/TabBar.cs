@@ -207,12 +207,12 @@ public sealed class TabBar : Border
     private FrameworkElement Item(
         object key, int number, string text, Session? session, bool running, bool selected,
         Action select,
-        Action closeTab, Action<ContextMenu> fillMenu, IDetachableTab? terminal = null,
+        Action closeTab, Action<ContextMenu> fillMenu, IDetachableTab? detachable = null,
         string? legacyHint = null)
     {
         // A detached tab shows the window symbol in the secondary text colour. That icon is
         // coloured through Fill rather than Tint.
-        var detached = terminal != null && IsDetachedTab(terminal);
+        var detached = detachable != null && IsDetachedTab(detachable);
         var tintKey = detached
             ? "Session.SecondaryText"
             : session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Shell);
@@ -308,7 +308,7 @@ public sealed class TabBar : Border
         {
             if (!EndDrag(item)) select();
         };
-        AttachDrag(item, key, terminal, label.Text, SymbolFor(session),
+        AttachDrag(item, key, detachable, label.Text, SymbolFor(session),
                    session != null ? SessionIcons.TintKey(session) : SessionIcons.TintKey(SessionType.Shell));
         item.MouseUp += (_, e) => { if (e.ChangedButton == MouseButton.Middle) closeTab(); };
         var menu = new ContextMenu();

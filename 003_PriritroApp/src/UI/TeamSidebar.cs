@@ -604,8 +604,8 @@ internal sealed class TeamSidebar
         if (payload.TeamSession is { } raw && TeamTag.ParseDragPayload(raw) is { } parsed && parsed.Item1 == target.Selection.Folder)
             team.Add(parsed.Item2);
         // Ids that do not parse, or that no stored session matches, are skipped silently.
-        foreach (var raw2 in payload.PersonalIds)
-            if (Guid.TryParse(raw2, out var id) && _main.Store.Get(id) is { } session)
+        foreach (var personalId in payload.PersonalIds)
+            if (Guid.TryParse(personalId, out var id) && _main.Store.Get(id) is { } session)
                 personal.Add(session);
         if (team.Count == 0 && personal.Count == 0) return false;
         // Moving needs "edit" and sharing needs "create". Missing either refuses the whole drop.

@@ -235,9 +235,9 @@ public sealed partial class TunnelEditor : SheetContent
 		Add("SshHost", L.T("Hôte"), Text("SshHost", _tunnel.SshHost, v => _tunnel.SshHost = v, "SshHostBox"));
 		Add("SshPort", L.T("Port"), Port("SshPort", _tunnel.SshPort, v => _tunnel.SshPort = v, "SshPortBox"));
 		// P-09: an unset user resolves to the chosen credential's – show it.
-		var sshUser = _credentials.Get(_tunnel.CredentialId);
+		var credential = _credentials.Get(_tunnel.CredentialId);
 		// When no user is typed, the credential's username shows as a placeholder.
-		Add("SshUser", L.T("Utilisateur"), Text("SshUser", _tunnel.SshUser, v => _tunnel.SshUser = v, "SshUserBox", sshUser?.Username ?? ""));
+		Add("SshUser", L.T("Utilisateur"), Text("SshUser", _tunnel.SshUser, v => _tunnel.SshUser = v, "SshUserBox", credential?.Username ?? ""));
 
 		_form.Section(L.T("Authentification"));
 		_form.Row(L.T("Méthode"), AuthenticationPicker(), 36);

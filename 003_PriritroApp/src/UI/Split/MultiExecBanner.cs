@@ -31,14 +31,14 @@ internal sealed class MultiExecBanner : Border
 
         _text.SetResourceReference(TextBlock.ForegroundProperty, "Session.Text");
         // Wears Session.Text, like the sentence beside it.
-        var electricBolt = new SfSymbol
+        var groupIcon = new SfSymbol
         {
             Symbol = "rectangle.3.group.fill",
             Width = 16.5, Height = 12.5,
             Stretch = Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        electricBolt.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Session.Text");
+        groupIcon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Session.Text");
 
         var off = new Button
         {
@@ -57,12 +57,12 @@ internal sealed class MultiExecBanner : Border
         // Only raises the event; the banner stays visible until its owner calls Show(false).
         off.Click += (_, _) => TurnOff?.Invoke();
 
-        // The text must be added last so it fills the space between the bolt and the button.
+        // The text must be added last so it fills the space between the icon and the button.
         var row = new DockPanel { LastChildFill = true };
         DockPanel.SetDock(off, Dock.Right);
-        DockPanel.SetDock(electricBolt, Dock.Left);
+        DockPanel.SetDock(groupIcon, Dock.Left);
         row.Children.Add(off);
-        row.Children.Add(electricBolt);
+        row.Children.Add(groupIcon);
         row.Children.Add(_text);
         Child = row;
 
