@@ -449,7 +449,7 @@ public partial class SettingsWindow : Window
         // If no tag matches, the first item is shown, but nothing is written back, because the
         // handler is attached afterwards. An empty item list makes Items[0] throw.
         box.SelectedItem = box.Items.OfType<ComboBoxItem>()
-            .FirstOrDefault(i => (string?)i.Tag == selected) ?? (object)box.Items[0];
+            .FirstOrDefault(i => (string?)i.Tag == selected) ?? box.Items[0];
         box.SelectionChanged += (_, _) =>
         {
             // The captured value is updated on each change, so reselecting the current item

@@ -239,7 +239,7 @@ public partial class SettingsWindow : Window
             (L.T("Agent de Windows"), "system"),
             (L.T("Canal personnalisé"), "custom"),
         ]);
-        agent.Add(Row((FrameworkElement)LabelWithInfo(
+        agent.Add(Row(LabelWithInfo(
             L.T("Agent SSH"),
             L.T("Bitwarden et 1Password se branchent sur le canal de l'agent de Windows : « Agent de Windows » les couvre aussi. Si ~/.ssh/config a une ligne IdentityAgent, Priritro la suit."),
             "AgentInfo"), socket));

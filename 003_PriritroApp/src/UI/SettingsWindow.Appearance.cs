@@ -96,7 +96,7 @@ public partial class SettingsWindow
             content = new TextBlock
             {
                 Text = L.T("Tapez la combinaison…"),
-                Foreground = (Brush)AppTheme.Brush("Sys.OrangeBrush"),
+                Foreground = AppTheme.Brush("Sys.OrangeBrush"),
                 VerticalAlignment = VerticalAlignment.Center,
             };
         }
@@ -112,7 +112,7 @@ public partial class SettingsWindow
             content = new TextBlock
             {
                 Text = L.T("Aucun"),
-                Foreground = (Brush)AppTheme.Brush("Mac.SheetSecondary"),
+                Foreground = AppTheme.Brush("Mac.SheetSecondary"),
                 VerticalAlignment = VerticalAlignment.Center,
             };
         }
@@ -146,7 +146,7 @@ public partial class SettingsWindow
     /// <summary>One key of a chord, drawn as a keycap.</summary>
     private static Border Keycap(string key) => new()
     {
-        Background = (Brush)AppTheme.Brush("Settings.KeyCap"),
+        Background = AppTheme.Brush("Settings.KeyCap"),
         CornerRadius = new CornerRadius(5),
         MinHeight = 22,
         Padding = new Thickness(2, 0, 2, 0),
@@ -424,7 +424,7 @@ public partial class SettingsWindow
 
         var link = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run(L.T("En savoir plus")))
         {
-            Foreground = (Brush)AppTheme.Brush("AccentBrush"),
+            Foreground = AppTheme.Brush("AccentBrush"),
         };
         link.Click += (_, _) => OpenUrl(LearnMoreUrl());
         var linkBlock = new TextBlock
@@ -545,7 +545,7 @@ public partial class SettingsWindow
                 Text = L.T("La synchronisation entre vos ordinateurs fait partie d'Priritro+."),
                 Name = "SyncPlusNote",
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = (Brush)AppTheme.Brush("Mac.SheetSecondary"),
+                Foreground = AppTheme.Brush("Mac.SheetSecondary"),
                 FontSize = Typo.Body,
             };
             var discover = PushButton(L.T("Découvrir Priritro+"), "SyncDiscoverPlus");
@@ -581,7 +581,7 @@ public partial class SettingsWindow
     private TextBlock Warning(string text, bool small = false) => new()
     {
         Text = text,
-        Foreground = (Brush)AppTheme.Brush("WarningBrush"),
+        Foreground = AppTheme.Brush("WarningBrush"),
         FontSize = small ? Typo.Subheadline : Typo.Callout,
         TextWrapping = TextWrapping.Wrap,
     };
@@ -592,7 +592,7 @@ public partial class SettingsWindow
         {
             Width = 8,
             Height = 8,
-            Fill = (Brush)AppTheme.Brush(brushKey),
+            Fill = AppTheme.Brush(brushKey),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 1, 7, 0),
         };
@@ -600,7 +600,7 @@ public partial class SettingsWindow
         TextBlock Text(string text, string brushKey) => new()
         {
             Text = text,
-            Foreground = (Brush)AppTheme.Brush(brushKey),
+            Foreground = AppTheme.Brush(brushKey),
             VerticalAlignment = VerticalAlignment.Center,
         };
 
@@ -619,7 +619,7 @@ public partial class SettingsWindow
                     Symbol = "arrow.triangle.2.circlepath",
                     Width = 12,
                     Height = 12,
-                    Fill = (Brush)AppTheme.Brush("Mac.SheetSecondary"),
+                    Fill = AppTheme.Brush("Mac.SheetSecondary"),
                     Margin = new Thickness(0, 0, 7, 0),
                 });
                 row.Children.Add(Text(L.T("Synchronisation…"), "Mac.SheetLabel"));
@@ -644,7 +644,7 @@ public partial class SettingsWindow
                     Symbol = "exclamationmark.triangle.fill",
                     Width = 13,
                     Height = 13,
-                    Fill = (Brush)AppTheme.Brush("WarningBrush"),
+                    Fill = AppTheme.Brush("WarningBrush"),
                     Margin = new Thickness(0, 0, 7, 1),
                 });
                 row.Children.Add(Text(L.T("Synchronisation interrompue"), "WarningBrush"));

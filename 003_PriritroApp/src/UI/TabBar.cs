@@ -578,7 +578,7 @@ public sealed class TabBar : Border
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         content.VerticalAlignment = VerticalAlignment.Center;
         // A detached editor shows the window symbol instead of the file symbol.
-        content.Children.Add(IsDetachedTab(tab) ? (FrameworkElement)DetachedIcon() : Res(new SfSymbol
+        content.Children.Add(IsDetachedTab(tab) ? DetachedIcon() : Res(new SfSymbol
         {
             Symbol = "doc.text", Width = 10, Height = 12.5, Stretch = Stretch.Fill,
             Margin = new Thickness(0.5, 0, 1.5, 0), VerticalAlignment = VerticalAlignment.Center

@@ -206,8 +206,8 @@ namespace Priritro.App.UI.Sheets
 
             _sheets.Remove(entry);
             Children.Remove(entry.Frame);
-            ((Border)((Grid)entry.Frame).Children.OfType<Border>()
-                .First(b => ReferenceEquals(b.Child, entry.Content))).Child = null;
+            ((Grid)entry.Frame).Children.OfType<Border>()
+                .First(b => ReferenceEquals(b.Child, entry.Content)).Child = null;
 
             Restack();
             _root.SheetsChanged();
