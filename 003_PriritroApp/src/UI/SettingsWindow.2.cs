@@ -380,12 +380,11 @@ public partial class SettingsWindow : Window
     // Champ texte de formulaire.
     TextBox FormField(string name, string text)
     {
-        var field = new TextBox
+        return new TextBox
         {
             Style = (Style)FindResource("Sheet.FormTextBox"),
             Text = text, Name = name, HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        return field;
     }
 
     // Réglage sans effet : ses contrôles sont désactivés et grisés.

@@ -844,11 +844,10 @@ public sealed class SshKeysWindow : SheetContent
             else
                 menu = SheetParts.Menu(sessions.Select(s =>
                 {
-                    var deploySession = s;
                     // publicLine is called when the menu item is chosen, not when the menu is
                     // built. For a stored key it is null until the public key has loaded, and
                     // InstallAsync then returns at once.
-                    return (DeployLabel(s), (Action)(() => InstallAsync(deploySession, publicLine())), true);
+                    return (DeployLabel(s), (Action)(() => InstallAsync(s, publicLine())), true);
                 }).ToArray());
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Bottom;

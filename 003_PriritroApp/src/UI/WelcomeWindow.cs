@@ -67,8 +67,7 @@ public sealed class WelcomeWindow : SheetContent
     public static WelcomeChoice PresentIfNeeded(Window main, VaultSession session, SessionStore store)
     {
         if (!session.IsUnlocked) return WelcomeChoice.None;
-        var settings = session.Settings;
-        if (!Onboarding.ShouldShow(settings, store.Sessions.Count > 0)) return WelcomeChoice.None;
+        if (!Onboarding.ShouldShow(session.Settings, store.Sessions.Count > 0)) return WelcomeChoice.None;
         var welcome = new WelcomeWindow(main, store.Sessions.Count);
         welcome.ShowDialog();
         // The vault may have locked while the sheet was open; nothing can be saved then.
