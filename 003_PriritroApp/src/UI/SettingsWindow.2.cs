@@ -85,7 +85,7 @@ public partial class SettingsWindow : Window
         attempts = connections.Add(Stepper(
             () => Priritro.Core.Localization.L.Pick($"{_settings.AutoReconnectAttempts} tentatives", $"{_settings.AutoReconnectAttempts} attempts"),
             () => _settings.AutoReconnectAttempts,
-            v => _settings.AutoReconnectAttempts = (int)v, 1, 20, "Attempts"));
+            v => _settings.AutoReconnectAttempts = (int)v, 1, AppSettings.MaxReconnectAttempts, "Attempts"));
         // Initial visibility of the attempts stepper mirrors the reconnect setting; afterwards
         // only the switch changes it.
         attempts.Visibility = _settings.AutoReconnect

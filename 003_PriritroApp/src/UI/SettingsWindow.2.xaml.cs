@@ -351,7 +351,7 @@ public partial class SettingsWindow : Window
         appearance.Add(Stepper(
             () => L.F("Taille : %lld pt", (int)_settings.FontSize),
             () => _settings.FontSize, v => _settings.FontSize = v,
-            8, 32, name: "FontSize"));
+            AppSettings.MinFontSize, AppSettings.MaxFontSize, name: "FontSize"));
 
         var copyPaste = Group(L.T("Copier / coller"));
         copyPaste.Add(ToggleRow(

@@ -116,7 +116,7 @@ public partial class SettingsWindow
                 options.FontSize = value;
                 Changed();
                 BuildForm();
-            }, 8, 40, "EditorFontSize"));
+            }, EditorOptions.MinFontSize, EditorOptions.MaxFontSize, "EditorFontSize"));
         appearance.Add(ToggleRow(L.T("Numéros de ligne"), options.LineNumbers,
             v => { options.LineNumbers = v; Changed(); BuildForm(); }, name: "EditorLineNumbers"));
         appearance.Add(ToggleRow(L.T("Surligner la ligne du curseur"), options.HighlightCurrentLine,

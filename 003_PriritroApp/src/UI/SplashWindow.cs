@@ -177,10 +177,8 @@ public sealed class SplashWindow : Window
         ShowInTaskbar = false;
         Topmost = true;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        // These literals must match SplashView.WindowWidth and WindowHeight, which RenderFrame
-        // uses.
-        Width = 600;
-        Height = 560;
+        Width = SplashView.WindowWidth;
+        Height = SplashView.WindowHeight;
         Content = _view;
         Cursor = System.Windows.Input.Cursors.Arrow;
         // The first shown frame already holds the start state, before the clock runs.

@@ -346,7 +346,7 @@ public sealed class WakeOnLanWindow : SheetContent
             return;
         // The send runs on the thread pool so the dialog stays responsive while the network calls
         // run.
-        var outcome = await Task.Run(() => WakeOnLan.Send(bytes, WakeOnLan.Routes(target.Broadcast, LocalNetwork.Networks()), 9));
+        var outcome = await Task.Run(() => WakeOnLan.Send(bytes, WakeOnLan.Routes(target.Broadcast, LocalNetwork.Networks()), WakeOnLan.Port));
         LastOutcome = outcome;
         // Sent > 0 counts as success even if some routes failed. With none sent, the first failure
         // text is shown, or a generic one when there is none.

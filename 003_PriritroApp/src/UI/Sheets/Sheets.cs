@@ -74,7 +74,7 @@ public class SheetContent : UserControl
     public double TopOffset { get; set; } = double.NaN;
 
     /// <summary>Rayon des quatre coins (S.8.2) ; 0 pour une feuille rectangulaire.</summary>
-    public double FrameRadius { get; set; } = 16;
+    public double FrameRadius { get; set; } = SheetHost.CornerRadius;
 
     public SheetContent()
     {

@@ -17,11 +17,11 @@ namespace Priritro.App.UI.Split;
 internal sealed class MosaicPane : Grid
 {
     /// <summary>
-    /// The height of 22 must match the top margin of _back; change both together.
+    /// The height matches the top margin of _back.
     /// </summary>
     private readonly Border _header = new()
     {
-        Height = 22,
+        Height = SplitController.HeaderHeight,
         VerticalAlignment = VerticalAlignment.Top,
     };
 
@@ -30,7 +30,7 @@ internal sealed class MosaicPane : Grid
     /// </summary>
     private readonly Border _back = new()
     {
-        Margin = new Thickness(0, 22, 0, 0),
+        Margin = new Thickness(0, SplitController.HeaderHeight, 0, 0),
     };
 
     /// <summary>
@@ -39,7 +39,7 @@ internal sealed class MosaicPane : Grid
     /// </summary>
     private readonly Border _frame = new()
     {
-        BorderThickness = new Thickness(1.5),
+        BorderThickness = new Thickness(SplitController.Frame),
         IsHitTestVisible = false,
     };
 
