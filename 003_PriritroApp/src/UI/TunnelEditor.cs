@@ -234,7 +234,7 @@ public sealed partial class TunnelEditor : SheetContent
 		_form.Section(L.T("Serveur SSH"));
 		Add("SshHost", L.T("Hôte"), Text("SshHost", _tunnel.SshHost, v => _tunnel.SshHost = v, "SshHostBox"));
 		Add("SshPort", L.T("Port"), Port("SshPort", _tunnel.SshPort, v => _tunnel.SshPort = v, "SshPortBox"));
-		// P-09: an unset user resolves to the chosen credential's – show it.
+		// An unset user resolves to the chosen credential's – show it.
 		var credential = _credentials.Get(_tunnel.CredentialId);
 		// When no user is typed, the credential's username shows as a placeholder.
 		Add("SshUser", L.T("Utilisateur"), Text("SshUser", _tunnel.SshUser, v => _tunnel.SshUser = v, "SshUserBox", credential?.Username ?? ""));
@@ -402,7 +402,7 @@ public sealed partial class TunnelEditor : SheetContent
 		browse.Margin = new Thickness(12, 0, 0, 0);
 		browse.Click += (_, _) =>
 		{
-			// P-10: open in the user's ssh directory, not whatever the last
+			// Open in the user's ssh directory, not whatever the last
 			// save dialog left behind.
 			var ssh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
 			var dialog = new Microsoft.Win32.OpenFileDialog { Title = L.T("Clé privée") };
