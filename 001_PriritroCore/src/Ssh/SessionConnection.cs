@@ -791,7 +791,7 @@ public sealed partial class SessionConnection : IAsyncDisposable
     /// Opens an <c>sftp</c> subsystem channel: its input side, its output side
     /// (the error side ignored) and the channel itself, which the caller closes.
     /// </summary>
-    public async Task<(Stream Output, Stream Error, RemoteProcess Remote)> OpenSftpChannelAsync(
+    public async Task<(Stream ToServer, Stream FromServer, RemoteProcess Remote)> OpenSftpChannelAsync(
         CancellationToken token)
     {
         // The window is 8 MiB, that is 8,388,608 bytes.
