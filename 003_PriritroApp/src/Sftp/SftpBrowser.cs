@@ -441,7 +441,7 @@ public sealed class SftpBrowser : IAsyncDisposable
 
         // RefreshAsync clears Error when the listing succeeds, so the operation's error is kept
         // aside here.
-        var nature = Error;
+        var operationError = Error;
 
         // Reload first, then notify: clearing Error before the reload would show a blank frame in between.
         if (refresh)
@@ -450,9 +450,9 @@ public sealed class SftpBrowser : IAsyncDisposable
             Changed?.Invoke();
 
         // A successful reload clears Error: bring back the operation's own error.
-        if (refresh && nature is not null && Error is null)
+        if (refresh && operationError is not null && Error is null)
         {
-            Error = nature;
+            Error = operationError;
             Changed?.Invoke();
         }
     }
@@ -552,12 +552,12 @@ public sealed class SftpBrowser : IAsyncDisposable
         if (AskConflict is not { } ask) return null;
 
         // One decision serves for the whole batch, and an upload may run several workers: only one may ask.
-        var one = _conflictGate;
+        var gate = _conflictGate;
         UploadConflictChoice? remembered = null;
 
         return async (conflict, token) =>
         {
-            await one.WaitAsync(token);
+            await gate.WaitAsync(token);
             try
             {
                 // A remembered Replace is skipped where this conflict cannot be replaced, and the
@@ -571,7 +571,7 @@ public sealed class SftpBrowser : IAsyncDisposable
                 if (all && picked != UploadConflictChoice.KeepBoth) remembered = picked;
                 return picked;
             }
-            finally { one.Release(); }
+            finally { gate.Release(); }
         };
     }
 
@@ -868,14 +868,14 @@ public sealed class SftpBrowser : IAsyncDisposable
         if (items.Count == 0 || Status != State.Ready) return;
 
         var source = Path;
-        var text = new DataObject();
-        text.SetText(string.Join("\r\n", items.Select(e => SftpPath.Join(source, e.Name))));
+        var data = new DataObject();
+        data.SetText(string.Join("\r\n", items.Select(e => SftpPath.Join(source, e.Name))));
 
         // The paths go on the clipboard at once, tagged with a token that later steps check
         // to know the clipboard is still ours.
         var token = SftpClipboard.NewToken();
         // When the clipboard could not be taken, nothing is recorded and nothing is prefetched.
-        if (!SftpClipboard.Publish(text, token)) return;
+        if (!SftpClipboard.Publish(data, token)) return;
 
         SftpClipboard.Set(new(Id, source, items, cut, token));
 
@@ -974,11 +974,11 @@ public sealed class SftpBrowser : IAsyncDisposable
     {
         if (Status != State.Ready) return false;
 
-        var selected = SftpClipboard.Current;
-        if (selected is not null)
+        var content = SftpClipboard.Current;
+        if (content is not null)
         {
             // From another browser: upload the files downloaded for the clipboard, once they are ready.
-            if (selected.BrowserId != Id)
+            if (content.BrowserId != Id)
             {
                 if (SftpClipboard.Files() is { Count: > 0 } files) await UploadAsync(files);
                 else
@@ -989,13 +989,13 @@ public sealed class SftpBrowser : IAsyncDisposable
                 return true;
             }
 
-            if (selected.IsCut)
+            if (content.IsCut)
             {
                 // Cleared before the move, so a second paste cannot move the same items again.
                 SftpClipboard.Clear();
-                await MoveAsync(selected.Items, selected.Directory, Path);
+                await MoveAsync(content.Items, content.Directory, Path);
             }
-            else await CopyAsync(selected.Items, selected.Directory, Path);
+            else await CopyAsync(content.Items, content.Directory, Path);
 
             return true;
         }
@@ -1029,16 +1029,16 @@ public sealed class SftpBrowser : IAsyncDisposable
     {
         var directory = Path;
         // The drag's own staging folder. Only the placeholders go into it for now.
-        var seed = TransferStaging.Default.Create("glisser");
+        var staging = TransferStaging.Default.Create("glisser");
 
         // Placeholders only: nothing is downloaded before the drop.
         var locals = new List<string>();
         foreach (var (entry, place) in items.Zip(SftpTree.PlannedLocalNames(items.Select(e => e.Name))))
         {
-            var destination = System.IO.Path.Combine(seed, place);
+            var destination = System.IO.Path.Combine(staging, place);
             // A remote name that would resolve outside the staging folder is refused before
             // anything is written.
-            if (!SftpPath.IsInside(seed, destination))
+            if (!SftpPath.IsInside(staging, destination))
                 throw new SftpException(L.F("Nom refusé : %@", entry.Name));
 
             // An empty folder or file, replaced by the real one once downloaded.
@@ -1047,7 +1047,7 @@ public sealed class SftpBrowser : IAsyncDisposable
             locals.Add(destination);
         }
 
-        return new(Id, directory, items, seed, locals);
+        return new(Id, directory, items, staging, locals);
     }
 
     public async Task<bool> FulfillDragAsync(DragOut drag)

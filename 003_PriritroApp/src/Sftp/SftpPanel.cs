@@ -1010,8 +1010,8 @@ public partial class SftpPanel : UserControl
     private async void OnDrop(object sender, DragEventArgs e)
     {
         if (InternalDrop(e)) return;
-        bool listoDeChargement = _browser?.Status != SftpBrowser.State.Ready;
-        if (listoDeChargement || e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
+        bool notReady = _browser?.Status != SftpBrowser.State.Ready;
+        if (notReady || e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
         // A drop on a folder row uploads into that folder. Anywhere else, target stays null.
         string? target = (e.OriginalSource as DependencyObject)?.FindAncestor<ListBoxItem>()?.Tag is SftpEntry { IsDirectory: true } entry
             ? SftpPath.Join(_browser.Path, entry.Name) : null;
