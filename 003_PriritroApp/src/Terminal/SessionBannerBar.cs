@@ -81,13 +81,13 @@ public sealed class SessionBannerBar : Border
 
         // The text is added last, so LastChildFill gives it the width left between the icon and
         // the buttons, and it wraps there.
-        var grid = new DockPanel { Margin = new Thickness(10, 4, 8, 4), LastChildFill = true };
+        var layout = new DockPanel { Margin = new Thickness(10, 4, 8, 4), LastChildFill = true };
         DockPanel.SetDock(_icon, Dock.Left);
-        grid.Children.Add(_icon);
+        layout.Children.Add(_icon);
         DockPanel.SetDock(_buttons, Dock.Right);
-        grid.Children.Add(_buttons);
-        grid.Children.Add(_text);
-        Child = grid;
+        layout.Children.Add(_buttons);
+        layout.Children.Add(_text);
+        Child = layout;
 
         // The timer is created stopped; Refresh starts it only for banners that need a per-second
         // update.
