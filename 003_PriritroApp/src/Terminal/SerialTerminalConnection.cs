@@ -94,8 +94,7 @@ public sealed class SerialTerminalConnection : ISessionTerminal
             // Not awaited: the write loop swallows its own failures, and only the read loop
             // decides when the session ends.
             _ = WriteLoopAsync(port.BaseStream);
-            var status = await ReadLoopAsync(port.BaseStream);
-            Exit(status);
+            Exit(await ReadLoopAsync(port.BaseStream));
         }
         catch (Exception ex)
         {
