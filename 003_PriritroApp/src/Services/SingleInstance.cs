@@ -73,7 +73,7 @@ public sealed class SingleInstance : IDisposable
         // Files are sent first, so they are queued before the owner is told to come forward.
         if (files is { Count: > 0 })
             Send(pipeName, files);
-        AllowSetForegroundWindow(-1); // ASFW_ANY: let the owner take the foreground
+        AllowSetForegroundWindow(ASFW_ANY); // let the owner take the foreground
         activate.Set(); // fallback for an instance started before pipe support
         activate.Dispose();
         mutex.Dispose();

@@ -947,7 +947,7 @@ public sealed class SftpBrowser : IAsyncDisposable
             drop.AddRange([.. paths]);
             data.SetFileDropList(drop);
             data.SetText(string.Join("\r\n", items.Select(e => SftpPath.Join(source, e.Name))));
-            data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes(1))); //< DROPEFFECT_COPY: Explorer copy, never move.
+            data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Copy))); //< DROPEFFECT_COPY: Explorer copy, never move.
 
             // Publishing fails when the clipboard changed under us; the staged files are then removed.
             if (!SftpClipboard.Publish(data, token)) return;

@@ -50,7 +50,7 @@ public sealed class SshShell
     async Task RunAsync()
     {
         // 255, comme ssh pour une connexion perdue ou refusée (SshExit.IsConnectionLost).
-        var code = 255;
+        var code = SshTerminalConnection.ConnectionLost;
         try
         {
             using (_watchAgent())
