@@ -65,14 +65,14 @@ internal static class EditorSheets
                 T("Annuler")],
             cancelIndex: 2, destructive: 1);
 
-    /// <summary>Lock with modified files (REQ-016) — same three-way choice as quit.</summary>
+    /// <summary>Lock with modified files — same three-way choice as quit.</summary>
     public static Task<int> SaveAllBeforeLockAsync(Window owner, IReadOnlyList<string> names)
         => AskAsync(owner, F("%lld fichiers ne sont pas enregistrés", names.Count),
             string.Join("\n", names.Select(n => "• " + n)),
             [T("Tout enregistrer"), T("Ne pas enregistrer"), T("Annuler")],
             cancelIndex: 2, destructive: 1);
 
-    /// <summary>Activate + remote + "modified since you opened it" confirm (REQ-018 §3).</summary>
+    /// <summary>Activate + remote + "modified since you opened it" confirm.</summary>
     public static async Task<bool> ConfirmReloadAsync(Window owner, string fileName)
         => await AskAsync(owner, F("Recharger « %@ » ?", fileName),
             T("Les modifications non enregistrées seront perdues."),
@@ -90,13 +90,13 @@ internal static class EditorSheets
             [T("Écraser"), T("Annuler")],
             cancelIndex: 1, destructive: 0) == 0;
 
-    /// <summary>Save a non-UTF-8 file as UTF-8 after lossy substitutions? (ENC-05).</summary>
+    /// <summary>Save a non-UTF-8 file as UTF-8 after lossy substitutions?</summary>
     public static async Task<bool> ConfirmUtf8Async(Window owner, string encodingName)
         => await AskAsync(owner, F("Caractères impossibles à enregistrer en %@", encodingName),
             T("Le texte contient des caractères que cet encodage ne sait pas représenter. Enregistrer en UTF-8 ?"),
             [T("Enregistrer en UTF-8"), T("Annuler")], cancelIndex: 1) == 0;
 
-    /// <summary>The double consent for opening a file with the system's program (REQ-030).</summary>
+    /// <summary>The double consent for opening a file with the system's program.</summary>
     public static async Task<bool> ConfirmSystemOpenAsync(Window owner, string fileName)
         => await AskAsync(owner, T("Ouvrir ce fichier avec le système ?"),
             F("« %@ » peut exécuter des commandes sur ce PC une fois ouvert. ",
@@ -104,7 +104,7 @@ internal static class EditorSheets
             + T("Ne l'ouvrez que si vous connaissez son contenu et faites confiance au serveur."),
             [T("Annuler"), T("Ouvrir")], cancelIndex: 0) == 1;
 
-    /// <summary>The one-time open-with question (REQ-031): Mac's alert, three
+    /// <summary>The one-time open-with question: Mac's alert, three
     /// choices — text editor, default program, or an .exe the user picks.
     /// Null when cancelled.</summary>
     public static async Task<Core.Settings.FileOpenChoice?> AskOpenChoiceAsync(
@@ -129,8 +129,8 @@ internal static class EditorSheets
         };
     }
 
-    /// <summary>Pick a program by file — "Ouvrir avec…" offers it upfront
-    /// (REQ-031), and the first-use question has a button for it.</summary>
+    /// <summary>Pick a program by file — "Ouvrir avec…" offers it upfront,
+    /// and the first-use question has a button for it.</summary>
     public static string? ChooseProgram(Window owner)
     {
         var panel = new OpenFileDialog
@@ -141,7 +141,7 @@ internal static class EditorSheets
                 Environment.SpecialFolder.ProgramFiles),
             CheckFileExists = true,
             Multiselect = false,
-            // A picked shortcut resolves to the program it points to (REQ-031).
+            // A picked shortcut resolves to the program it points to.
             DereferenceLinks = true,
         };
         // The filter only limits what the dialog lists. A typed name or a shortcut's target can
