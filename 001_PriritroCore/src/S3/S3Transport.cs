@@ -1,184 +1,205 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
+using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using Priritro.Core.Localization;
+using Priritro.Core.Net;
 using Priritro.Core.Sftp;
 
 namespace Priritro.Core.S3;
 
-/// <summary>Place du bucket dans l'URL</summary>
-public enum S3Addressing
+/// <summary>Auth-v4 transport for the native connection: a client kept apart because <c>HttpClient</c> cookies and redirects
+/// would break signed requests.</summary>
+public sealed class S3Transport : IDisposable
 {
-    /// <summary>Style virtuel sur les hotes AWS, chemin ailleurs</summary>
-    Auto,
-    /// <summary>Bucket dans le chemin</summary>
-    Path,
-    /// <summary>Sous-domaine du bucket sur le nom de domaine du serveur</summary>
-    VirtualHosted,
+    /// <summary>
+    /// Caps buffered success replies at 16 MiB.
+    /// </summary>
+    public const int MaximumReply = 16 * 1024 * 1024;
+
+    readonly HttpClient _http;
+    readonly SocketsHttpHandler _handler;
+
+    /// <summary>
+    /// Written from the TLS callback on another thread, and reset at the start of each send.
+    /// </summary>
+    volatile bool _certificateRefused;
+
+    public bool CertificateRefused => _certificateRefused;
+
+    /// <summary>An endpoint that does not answer for this long is reported rather than left to rot: the caps are re-read on every
+    /// read, so a transfer that is still moving bytes is never cut, whatever its size.</summary>
+    public static TimeSpan IdleTimeout { get; set; } = TimeSpan.FromSeconds(60);
+
+    public S3Transport(int port, ICertificatePins pins, Func<CertificatePrompt, bool> askCertificate)
+    {
+        // Decompression is off so progress counts match Content-Length. MaxResponseHeadersLength
+        // is in KiB, giving 64 KiB.
+        _handler = new SocketsHttpHandler
+        {
+            AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None,
+            ConnectTimeout = TimeSpan.FromSeconds(15), MaxConnectionsPerServer = 8,
+            PooledConnectionIdleTimeout = TimeSpan.FromSeconds(60), MaxResponseHeadersLength = 64
+        };
+        _handler.SslOptions.RemoteCertificateValidationCallback = (sender, certificate, chain, errors) =>
+        {
+            var host = (sender as SslStream)?.TargetHostName ?? (sender as HttpRequestMessage)?.RequestUri?.IdnHost;
+            // With no host, pins and the prompt are skipped and only the system verdict counts.
+            if (string.IsNullOrEmpty(host))
+                return errors == SslPolicyErrors.None;
+
+            var accepted = CertificateTrust.Validate(certificate, errors, host, port, pins, askCertificate);
+            // Recorded so a refused certificate can be told apart from other connection failures.
+            _certificateRefused = !accepted;
+            return accepted;
+        };
+
+        // There is no total timeout, because the idle timer alone ends stalled requests.
+        _http = new HttpClient(_handler, disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("Priritro");
+    }
+
+    /// <summary>One cancellation serves both the caller's token and <see cref="IdleTimeout"/>, renewed on every read and every
+    /// uploaded block, so an endpoint that goes silent mid-response does not block us indefinitely.</summary>
+    public async Task<Reply> SendAsync(
+        HttpRequestMessage request, int limit = MaximumReply, Stream? download = null,
+        IProgress<(ulong Done, ulong? Total)>? progress = null, CancellationToken token = default)
+    {
+        using var idle = CancellationTokenSource.CreateLinkedTokenSource(token);
+        idle.CancelAfter(IdleTimeout);
+        // Each uploaded block renews the idle timer.
+        if (request.Content is ProgressContent upload)
+            upload.Activity = () => idle.CancelAfter(IdleTimeout);
+
+        _certificateRefused = false;
+        using var response = await Task.Run(
+            () => _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, idle.Token), idle.Token);
+
+        var status = (int)response.StatusCode;
+        // Only 2xx is success. An error reply is never written to the download stream; it falls
+        // through to the buffered path.
+        var success = status is >= 200 and <= 299;
+        await using var body = await response.Content.ReadAsStreamAsync(idle.Token);
+        var buffer = new byte[64 * 1024];
+
+        if (success && download is not null)
+        {
+            ulong done = 0;
+            // A missing or negative Content-Length reports the total as unknown.
+            ulong? total = response.Content.Headers.ContentLength is >= 0 ? (ulong)response.Content.Headers.ContentLength.Value : null;
+            for (int read; (read = await body.ReadAsync(buffer, idle.Token)) > 0;)
+            {
+                idle.CancelAfter(IdleTimeout);
+                await download.WriteAsync(buffer.AsMemory(0, read), idle.Token);
+                done += (ulong)read;
+                progress?.Report((done, total));
+            }
+            // A streamed download returns an empty Body.
+            return new Reply(response.StatusCode, response.Headers, response.Content.Headers, []);
+        }
+
+        // An error body is kept to its first 64 KiB and silently truncated. A success body over
+        // the limit throws. For example, a 100 KiB error keeps 64 KiB, while a 20 MiB success
+        // reply against 16 MiB throws.
+        var max = success ? limit : 64 * 1024;
+        using var memory = new MemoryStream();
+        for (int read; (read = await body.ReadAsync(buffer, idle.Token)) > 0;)
+        {
+            idle.CancelAfter(IdleTimeout);
+            if (memory.Length + read > max)
+            {
+                if (!success)
+                {
+                    // The cast is safe because the remainder is smaller than one read.
+                    memory.Write(buffer, 0, (int)(max - memory.Length));
+                    break;
+                }
+                throw new SftpProtocolException(L.T("réponse du serveur S3 trop volumineuse"));
+            }
+            memory.Write(buffer, 0, read);
+        }
+        return new Reply(response.StatusCode, response.Headers, response.Content.Headers, memory.ToArray());
+    }
+
+    public sealed record Reply(HttpStatusCode Status, HttpResponseHeaders Headers, HttpContentHeaders? ContentHeaders, byte[] Body)
+    {
+        public int StatusCode => (int)Status;
+
+        /// <summary>The first value of a header, searching both the response and the content headers.</summary>
+        public string? Header(string name) => Headers.TryGetValues(name, out var values)
+            ? values.FirstOrDefault()
+            : ContentHeaders is not null && ContentHeaders.TryGetValues(name, out var more) ? more.FirstOrDefault() : null;
+    }
+
+    /// <summary>
+    /// Also disposes the handler, because disposeHandler is true.
+    /// </summary>
+    public void Dispose() => _http.Dispose();
 }
 
-/// <summary>Extremite d'un serveur S3</summary>
-public sealed record S3Endpoint(string Host, int Port, bool Secure, S3Addressing Addressing)
+/// <summary>Uploads a file or a buffer with its known length, without decoding it, and reports the advance.</summary>
+public sealed class ProgressContent : HttpContent
 {
-    public int DefaultPort => Secure ? 443 : 80;
-    public int EffectivePort => Port <= 0 ? DefaultPort : Port;
+    readonly Func<Stream> _open;
+    readonly long _length;
+    readonly IProgress<(ulong Done, ulong? Total)>? _progress;
 
-    /// <summary>Point d'entree global d'AWS</summary>
-    public bool IsGlobalAws => Host.Equals("s3.amazonaws.com", StringComparison.OrdinalIgnoreCase);
+    internal Action? Activity { get; set; }
 
-    public bool IsAws => Host.EndsWith(".amazonaws.com", StringComparison.OrdinalIgnoreCase);
+    public ProgressContent(Func<Stream> open, long length, IProgress<(ulong Done, ulong? Total)>? progress)
+    {
+        _open = open;
+        _length = length;
+        _progress = progress;
+        Headers.ContentLength = length;
+    }
 
     /// <summary>
-    /// The global AWS host is rewritten to the regional host unless the region is us-east-1. The
-    /// region is checked first so an invalid value cannot alter the host name.
+    /// Each opening copies the bytes into a new read-only stream.
     /// </summary>
-    public string HostName(string region) => IsGlobalAws && region != "us-east-1" && S3Options.IsValidRegion(region) ? $"s3.{region}.amazonaws.com" : Host;
+    public static ProgressContent FromBytes(ReadOnlyMemory<byte> data, IProgress<(ulong Done, ulong? Total)>? progress = null)
+        => new(() => new MemoryStream(data.ToArray(), writable: false), data.Length, progress);
 
-    /// <summary>Nom utilisable comme sous-domaine</summary>
-    public static bool IsDnsCompatible(string bucket) => bucket.Length is >= 3 and <= 63
-        && IsLabelChar(bucket[0]) && IsLabelChar(bucket[^1])
-        && bucket.All(c => IsLabelChar(c) || c == '-');
+    public static ProgressContent FromFile(string path, long offset, long length, IProgress<(ulong Done, ulong? Total)>? progress = null)
+        => new(() =>
+        {
+            var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            file.Seek(offset, SeekOrigin.Begin);
+            return file;
+        }, length, progress);
+
+    protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
+    {
+        // The source is reopened on every serialization, so a resent request starts from the
+        // beginning.
+        await using var source = _open();
+        var buffer = new byte[64 * 1024];
+        var remaining = _length;
+        ulong done = 0;
+        while (remaining > 0)
+        {
+            var read = await source.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, remaining)), token);
+            // Content-Length is already declared, so a short source must fail rather than send
+            // fewer bytes. Bytes beyond the length are never read.
+            if (read == 0)
+                throw new IOException(L.T("le fichier a changé pendant l'envoi"));
+            await stream.WriteAsync(buffer.AsMemory(0, read), token);
+            remaining -= read;
+            done += (ulong)read;
+            Activity?.Invoke();
+            _progress?.Report((done, (ulong)_length));
+        }
+    }
+
+    protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
+        => SerializeToStreamAsync(stream, context, CancellationToken.None);
 
     /// <summary>
-    /// A null bucket never uses a virtual host. Auto uses one only on AWS hosts, and only when the
-    /// bucket is DNS compatible.
+    /// A known length lets the request carry Content-Length.
     /// </summary>
-    public bool UsesVirtualHost(string bucket) => bucket != null && Addressing switch
+    protected override bool TryComputeLength(out long length)
     {
-        S3Addressing.Path => false,
-        S3Addressing.VirtualHosted => IsDnsCompatible(bucket),
-        _ => IsAws && IsDnsCompatible(bucket),
-    };
-
-    public S3Target Target(string? bucket, string? key, string region, IReadOnlyList<(string Name, string Value)>? query = null)
-    {
-        query ??= [];
-        var hostHeader = HostName(region);
-        var encodedPath = "/";
-        // With no bucket the path stays "/", which addresses the account.
-        if (bucket != null)
-        {
-            if (UsesVirtualHost(bucket))
-                hostHeader = bucket + '.' + hostHeader;
-            else
-                encodedPath += S3Signer.Encode(bucket, false);
-        }
-        if (key != null)
-            encodedPath += (encodedPath == "/" ? "" : "/") + S3Signer.Encode(key, true);
-        // A colon without brackets means an IPv6 literal, which needs brackets inside a URL
-        // authority.
-        var authorityHost = hostHeader.Contains(':') && !hostHeader.StartsWith('[') ? $"[{hostHeader}]" : hostHeader;
-        // The default port is left out, so the authority used as the signed Host header matches
-        // the one the client sends.
-        var authority = Port > 0 && Port != DefaultPort ? $"{authorityHost}:{Port}" : authorityHost;
-        var url = $"{(Secure ? "https" : "http")}://{authority}{encodedPath}";
-        if (query.Count > 0)
-            url += '?' + S3Signer.CanonicalQuery(query);
-        // Canonicalization is disabled so the path and query reach the wire exactly as encoded and
-        // signed.
-        if (!Uri.TryCreate(url,
-            new UriCreationOptions { DangerousDisablePathAndQueryCanonicalization = true },
-            out var uri) || uri.Scheme is not ("http" or "https"))
-            throw new SftpStatusException(SftpStatus.Failure, L.T("adresse invalide"), key);
-        return new S3Target(uri, authority, encodedPath, query);
+        length = _length;
+        return true;
     }
-
-    /// <summary>Boucles locales et adresses privees pour les serveurs S3 auto-heberges</summary>
-    public static bool IsLocalAddress(string host)
-    {
-        // Brackets, a trailing root dot and letter case are removed, so "[::1]" and "Host.local."
-        // are both recognised.
-        var bare = host.Trim().Trim('[', ']').TrimEnd('.').ToLowerInvariant();
-        if (bare.Length == 0)
-            return false;
-        if (bare == "localhost" || bare.EndsWith(".localhost", StringComparison.Ordinal)
-            || bare.EndsWith(".local", StringComparison.Ordinal))
-            return true;
-        if (!IPAddress.TryParse(bare, out var address))
-            return false;
-        if (IPAddress.IsLoopback(address))
-            return true;
-        if (address.IsIPv4MappedToIPv6)
-            address = address.MapToIPv4();
-        if (address.AddressFamily == AddressFamily.InterNetwork)
-        {
-            var o = address.GetAddressBytes();
-            return o[0] == 10 || (o[0] == 172 && o[1] is >= 16 and <= 31) || (o[0] == 192 && o[1] == 168);
-        }
-        if (address.AddressFamily == AddressFamily.InterNetworkV6)
-        {
-            var o = address.GetAddressBytes();
-            // Unique local fc00::/7 or link local fe80::/10.
-            return (o[0] & 0xFE) == 0xFC || (o[0] == 0xFE && (o[1] & 0xC0) == 0x80);
-        }
-        return false;
-    }
-
-    internal static bool IsLabelChar(char c) => c is (>= 'a' and <= 'z') or (>= '0' and <= '9');
-}
-
-/// <summary>Bucket et cle extraits d'un chemin</summary>
-public readonly record struct S3Path(string Bucket, string Key)
-{
-    public static S3Path Parse(string path)
-    {
-        var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return new S3Path(segments.FirstOrDefault()!,
-            string.Join('/', segments.Skip(1)));
-    }
-
-    public bool IsRoot => Bucket == null;
-    public bool IsBucket => Bucket != null && Key.Length == 0;
-    /// <summary>
-    /// A key "a/b" gives the listing prefix "a/b/". An empty key gives "".
-    /// </summary>
-    public string Prefix => Key.Length == 0 ? "" : Key + '/';
-}
-
-/// <summary>Adresse d'une requete HTTP</summary>
-public sealed record S3Target(Uri Url, string HostHeader, string EncodedPath,
-    IReadOnlyList<(string Name, string Value)> Query);
-
-/// <summary>Identifiants SigV4 ; le secret reste dans un tampon protege.</summary>
-public sealed class S3Credentials : IDisposable
-{
-    public string AccessKey { get; }
-    private readonly Vault.SecretBuffer? _secret;
-    public bool IsAnonymous => AccessKey.Length == 0;
-
-    public S3Credentials(string accessKey, ReadOnlySpan<byte> secretUtf8)
-    {
-        AccessKey = accessKey;
-        // Anonymous credentials hold no buffer, so no secret is copied.
-        _secret = accessKey.Length == 0 ? null : Vault.SecretBuffer.CopyOf(secretUtf8);
-    }
-
-    public static S3Credentials Anonymous() => new("", default);
-
-    /// <summary>
-    /// Chain: HMAC("AWS4"+secret, day), then region, "s3", "aws4_request". Intermediate keys are
-    /// zeroed. The caller owns the returned key and should clear it.
-    /// </summary>
-    internal byte[] SigningKey(string day, string region)
-    {
-        var kSecret = "AWS4"u8;
-        ReadOnlySpan<byte> secret = _secret != null ? _secret.ReadOnlySpan : default;
-        var prefix = new byte[kSecret.Length + secret.Length];
-        try
-        {
-            kSecret.CopyTo(prefix);
-            secret.CopyTo(prefix.AsSpan(kSecret.Length));
-            var kDate = HMACSHA256.HashData(prefix, Encoding.UTF8.GetBytes(day));
-            var kRegion = HMACSHA256.HashData(kDate, Encoding.UTF8.GetBytes(region));
-            var kService = HMACSHA256.HashData(kRegion, "s3"u8);
-            var key = HMACSHA256.HashData(kService, "aws4_request"u8);
-            CryptographicOperations.ZeroMemory(kDate);
-            CryptographicOperations.ZeroMemory(kRegion);
-            CryptographicOperations.ZeroMemory(kService);
-            return key;
-        }
-        finally { CryptographicOperations.ZeroMemory(prefix); }
-    }
-    public void Dispose() => _secret?.Dispose();
 }

@@ -1,703 +1,545 @@
-using Priritro.App.Editor;
-using System.Windows;
-using System.Windows.Automation.Peers;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Input;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
-using Priritro.App.Services;
-using Priritro.App.Sftp;
-using Priritro.App.Terminal;
-using Priritro.App.UI.Split;
-using Priritro.Core.Editor;
-using Priritro.Core.Macros;
-using Priritro.Core.Network;
+using System.Windows.Interop;
+using System.Runtime.CompilerServices;
 using Priritro.Core.Localization;
+using Priritro.Core.Launch;
+using Priritro.Core.Macros;
 using Priritro.Core.Rdp;
+using Priritro.Core.Sync;
+using Priritro.Core.Monitoring;
 using Priritro.Core.Settings;
-using Priritro.Core.Ssh;
 using Priritro.Core.Sessions;
-using Priritro.Core.Sftp;
-using Priritro.Core.Vnc;
+using Priritro.Core.Ssh;
 using Priritro.Core.Team;
+using Priritro.Core.Terminal;
+using Priritro.App.Editor;
+using Priritro.App.Sftp;
+using Priritro.App.Services;
+using Priritro.Core.Vault;
+using Priritro.App.UI.Split;
+using Priritro.App.Terminal;
+using System.Windows;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Microsoft.Win32;
+using Priritro.Core.Tunnels;
 
 namespace Priritro.App.UI;
 
-/// <summary>
-/// The main window: a titlebar, a ribbon, and on the left a side panel with
-/// segments to switch between sessions, macros and the SFTP browser.
-/// </summary>
 public partial class MainWindow : Window
 {
-    [DllImport("user32.dll")]
-    static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
+    public MacroPlayer MacroPlayer { get; } = new();
 
-    [DllImport("user32.dll")]
-    static extern short GetKeyState(int key);
+    private readonly List<EditorTab> _editors = new();
+    /// <summary>Onglets de session de fichiers en cours.</summary>
+    private readonly List<FileSessionTab> _fileTabs = new();
+    private readonly Dictionary<FileSessionTab, IDisposable> _fileLogins = new();
+    /// <summary>Onglets de session graphique (RDP, VNC) : ils s'affichent comme les autres.</summary>
+    private readonly List<IPageTab> _rdpTabs = new();
+    /// <summary>Shortcut → what to run. CanRun decides whether the key is handled here or
+    /// left to the page that is showing (a text box, the graphical console…).</summary>
+    private readonly Dictionary<string, (Action Run, Func<bool>? CanRun)> _shortcutRuns = new();
 
-    const int WM_KEYDOWN = 0x0100;
+    #region Détachement des sessions dans des fenêtres indépendantes
 
-    const int WM_SYSKEYDOWN = 0x0104;
+    /// <summary>Host window for each detached tab. The tab stays in ContentHost, hidden — the
+    /// session (and its connection) keeps running; the window is a pop-out view of it.</summary>
+    private readonly Dictionary<IDetachableTab, DetachedWindow> _detached = new();
 
-    const int WM_MOUSEWHEEL = 0x020A;
-    const int MK_CONTROL = 0x0008;
-    const int VK_SHIFT = 0x10;
-    const int VK_CONTROL = 0x11;
+    #endregion
 
-    const int VK_MENU = 0x12;
+    /// <summary>O(1) index map for TabBar.Places.</summary>
+    private readonly Dictionary<object, int> _tabPlaces = new(ReferenceEqualityComparer.Instance);
+    /// <summary>Trailing-edge debounce for TabsChanged.</summary>
+    private readonly DispatcherTimer _tabsSaveTimer = new(DispatcherPriority.Normal) { Interval = TimeSpan.FromMilliseconds(500) };
 
-    /// <summary>The answers of the save sheets.</summary>
-    const int SheetSave = 0;
+    /// <summary>Identifiants résolus pour le partage d'équipe, mémorisés à l'ouverture :
+    /// la Session du magasin conserve un CredentialId équipe que CredentialOf ne sait pas lire.</summary>
+    private readonly Dictionary<Guid, TeamSelection> _teamCredentials = new();
     /// <summary>
-    /// Any other answer from a save sheet means Cancel.
+    /// Keyed by instance: two equal sessions are tracked apart.
     /// </summary>
-    const int SheetDontSave = 1;
+    private readonly HashSet<Session> _x11Ready = new(ReferenceEqualityComparer.Instance);
 
-    // The title bar, ribbon, status bar, side panel, tab bar and content host are named in
-    // MainWindow.xaml.
+    /// <summary>Favorite sessions.</summary>
+    public FavoriteStore Favorites { get; } = FavoriteStore.ForApp();
 
-    /// <summary>Whether the left panel is showing the SFTP browser.</summary>
-    bool _sideSftp;
+    private readonly SidebarState _sidebarState = SidebarState.ForApp();
 
-    readonly VaultSession _vault;
-    AppSettings _settings = null!;
-    TerminalTab? _selected;
-    FileSessionTab? _selectedFile;
-    bool _closingAfterEditors;
+    /// <summary>Last collected measure per session.</summary>
+    public LastMeasureStore Measures { get; } = LastMeasureStore.ForApp();
 
-    MacroRecorder? _macroRecorder;
-    TerminalTab? _macroRecordingTab;
-    WakeOnLanStore? _wakeOnLan;
-    CommandPaletteSheet? _palette;
-    static bool _plusLaunchDone;
-    IPageTab? _selectedRdp;
-    RdpPasswords? _rdpPasswords;
-    SplitController? _split;
-    SshKeyStore? _keyStore;
-    Action<AppSettings>? _syncSettingsChanged;
-    bool _tabsStateReady;
-    bool _restoreTabsSetting;
-    TeamSidebar? _teamSidebar;
-    TeamFolderView? _teamView;
-    TeamSelection? _teamShown;
-    DispatcherTimer? _teamTimer;
-    DispatcherTimer? _invitationTimer;
-    bool _teamReading;
-    DateTime _teamAskedAt;
-    VncPasswords? _vncPasswords;
+    public TunnelRunner TunnelRunner { get; } = new(TunnelDebugOptions);
 
-    public IReadOnlyList<EditorTab> Editors => _editors;
-    public EditorTab? SelectedEditor => _selectedEditor;
-
-    /// <summary>The editor tab currently showing, when one is selected.</summary>
-    EditorTab? _selectedEditor;
-
+    private double _sideWidth = 290;
     /// <summary>
-    /// Opens files in external programs, created on first use.
+    /// Filled by SharedConnection, keyed by its joined string.
     /// </summary>
-    ExternalOpener? _opener;
+    private readonly Dictionary<string, SessionConnection> _connections = new();
 
-    /// <summary>
-    /// Created on first access, so its Log is hooked up once.
-    /// </summary>
-    internal ExternalOpener Opener => _opener ??= CreateOpener();
+    private readonly List<TerminalTab> _tabs = new();
+    private int _nextNumber = 2;
 
-    /// <summary>Reports from opening in external programs.</summary>
-    public event Action<string>? EditorLog;
-
-    /// <summary>
-    /// The vault settings.
-    /// </summary>
-    public AppSettings CurrentSettings => _vault.Settings;
-
-    ExternalOpener CreateOpener()
+    public MainWindow(VaultSession vault)
     {
-        var opener = new ExternalOpener(this);
-        opener.Log += line => EditorLog?.Invoke(line);
-        return opener;
-    }
+        _vault = vault;
+        _settings = vault.Settings;
+        SshAgentChoice.Apply(_settings.AgentPipePath);
+        vault.SettingsChanged += OnSettingsChanged;
+        Store = new SessionStore(vault.Current);
+        Credentials = new CredentialStore(vault.Current);
+        Tunnels = new TunnelStore(vault.Current);
+        SetUpTunnelLogins();
 
-    /// <summary>
-    /// Hooks up the editor's part of the window: the tab bar's editor
-    /// sections, the SFTP browser asking for a file, the vault keeping the
-    /// open ones in step with a changed editor setting, and Open file in
-    /// editor.
-    /// </summary>
-    void SetUpEditor()
-    {
-        TabBarView.EditorSelectRequested += SelectEditor;
-        TabBarView.EditorCloseRequested += tab => CloseEditorAsync(tab);
-        TabBarView.FillEditorMenu = FillEditorMenu;
+        InitializeComponent();
+        NameLandmarks();
+        TitleBar.Install(this);
+        Sheets.SheetHost.Attach(this);
+        Sheets.CredentialAccess.Attach(vault);
+        Title = $"Priritro – {AppInfo.VersionLabel}";
 
-        SftpPanel.OpenFileRequested = (browser, entry, choice) =>
-            _ = OpenRemoteFileAsync(browser, entry, choice);
+        SetUpRibbon();
+        SetUpEditor();
+        SftpPanel.ShowSessionsRequested = () => ShowSideSftp(false);
+        SetUpSplit();
 
-        // A setting changed: open editors follow.
-        _vault.SettingsChanged += _ => Dispatcher.BeginInvoke(() =>
-        {
-            foreach (var editor in _editors)
-                editor.ApplySettings();
-        });
+        Sessions.Attach(Store, Favorites, _sidebarState);
+        // Queued on the dispatcher because renaming touches the tab controls.
+        Store.Changed += () => Dispatcher.BeginInvoke(RenameOpenTabs);
+        Sessions.OpenRequested += s => Open(s);
+        Sessions.EditRequested += (s, folder) => Edit(s, folder);
+        Home.Attach(Store, Favorites, Measures);
+        Home.OpenRequested += s => Open(s);
+        Home.NewSessionRequested += () => Edit(null, "");
+        Home.LocalTerminalRequested += OpenLocalTerminal;
+        Home.PaletteRequested += ShowCommandPalette;
+        Home.PaletteShortcut = () => ShortcutTable.Combo(ShortcutAction.CommandPalette)?.Display;
+        TabBarView.SelectRequested += Select;
+        TabBarView.CloseRequested += CloseTab;
+        TabBarView.NewTabRequested += OpenLocalTerminal;
+        TabBarView.FillMenu = (menu, tab) => FillTabMenu(menu, tab);
+        Ribbon.MonitoringClicked += () => _selected?.ToggleMonitoring();
+        Home.EditRequested += s => Edit(s, s.Folder);
+        SideSwitch.ModeRequested += ShowSide;
+        Ribbon.MacrosClicked += ToggleMacros;
+        SetUpMacros();
+        SetUpTabs();
+        SetUpFileSessions();
+        SetUpRdp();
+        SetUpTeam();
+        SetUpSync();
+        SetUpShortcuts();
+        SetUpSshKeys();
 
-        AddShortcut(ShortcutAction.OpenFileInEditor,
-            () => _ = OpenLocalFilesInEditorAsync());
+        PreviewKeyDown += OnPreviewKeyDown;
+        // WebView2 sits behind an airspace hole whose Win32 child takes the keyboard directly,
+        // so PreviewKeyDown never fires over a page. IsActive + GetAncestor still gate this
+        // to our own windows, nothing else in the process.
+        ComponentDispatcher.ThreadFilterMessage += OnThreadMessage;
+        // Marshalled to the dispatcher before touching the ribbon. The Func wrapper carries the
+        // assignment expression.
+        TunnelRunner.StatusChanged += (_, _) => Dispatcher.BeginInvoke(new Func<bool>(() => Ribbon.ToolsHighlighted = TunnelRunner.ActiveCount > 0));
 
-        // Only an opener that was actually created is disposed.
-        Closed += (_, _) => _opener?.Dispose();
-    }
-
-    /// <summary>
-    /// Opens a remote file in the editor, or in another program, as the
-    /// double-click policy says. The choice is remembered: asked on first
-    /// opening only.
-    /// </summary>
-    public async Task OpenRemoteFileAsync(SftpBrowser browser, SftpEntry entry, FileOpenChoice? choice)
-    {
-        var remote = SftpPath.Join(browser.Path, entry.Name);
-        var settings = _vault.Settings;
-        var policy = settings.FileOpen;
-
-        // No explicit choice: a remembered rule for the name is used, else the user is asked once.
-        // Cancelling the sheet opens nothing.
-        if (choice == null)
-        {
-            choice = FileOpenRules.ChoiceFor(policy, entry.Name);
-            if (choice == null)
-            {
-                var asked = await EditorSheets.AskOpenChoiceAsync(this, entry.Name);
-                if (asked == null) return;
-                FileOpenRules.Choose(policy, asked);
-                _vault.SaveSettings(settings);
-                choice = asked;
-            }
-        }
-        else
-        {
-            // "app" with no program path asks for one; cancelling opens nothing.
-            if (choice.Kind == "app" && string.IsNullOrEmpty(choice.AppPath))
-            {
-                var path = EditorSheets.ChooseProgram(this);
-                if (path == null) return;
-                choice = FileOpenRules.App(path);
-            }
-            // An explicit choice is remembered too, so later double-clicks follow it.
-            FileOpenRules.Remember(policy, choice, entry.Name);
-            _vault.SaveSettings(settings);
-        }
-
-        EditorLog?.Invoke($"ouvrir {remote} avec {choice.Kind} {choice.AppPath}");
-
-        // Any other kind, or an "app" choice that is not usable, falls through to the editor.
-        switch (choice.Kind)
-        {
-            case "system":
-                await Opener.OpenAsync(browser, remote, entry.Name, ExternalOpener.How.System);
-                return;
-            case "app" when FileOpenRules.IsUsable(choice):
-                await Opener.OpenAsync(browser, remote, entry.Name, ExternalOpener.How.Program, choice.AppPath);
-                return;
-        }
-
-        // Otherwise the editor: a file already in it is brought forward, not
-        // opened a second time.
-        OpenInEditor(
-            entry.Name,
-            remote,
-            browser.SessionTitle,
-            new SftpEditorFile(() => browser.EditorClient, remote),
-            browser,
-            remote,
-            () => Opener.OpenAsync(browser, remote, entry.Name,
-                ExternalOpener.How.OpenWithDialog));
-    }
-
-    /// <summary>
-    /// Opens a file in an editor tab, or focuses the tab already editing it:
-    /// the same remote file, or the same local path, is not opened twice.
-    /// </summary>
-    public EditorTab OpenInEditor(
-        string fileName,
-        string path,
-        string host,
-        IEditorFileIO io,
-        SftpBrowser? browser = null,
-        string? remotePath = null,
-        Func<Task>? external = null,
-        HeldEdit? held = null,
-        string? heldMessage = null)
-    {
-        // Two lookups. The first matches a tab on the same browser with the same path; local paths
-        // compare case-insensitively and remote ones ordinally. A local match also requires no
-        // SessionId, so a restored remote tab is never taken for a local file. The second finds a
-        // restored remote tab that has no browser yet but belongs to this browser's session.
-        var existing = _editors.FirstOrDefault(e =>
-            e.Browser == browser
-            && string.Equals(e.File.Path, path,
-                browser == null ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
-            && (browser != null || !e.SessionId.HasValue))
-            ?? _editors.FirstOrDefault(e =>
-                browser != null
-                && e.Browser == null
-                && e.SessionId == browser.SessionId
-                && string.Equals(e.File.Path, path, StringComparison.Ordinal));
-
-        if (existing != null)
-        {
-            // The restored tab adopts the browser that asked for the file, so later lookups match
-            // it by the first rule.
-            if (browser != null && existing.Browser == null)
-                existing.Browser = browser;
-            SelectEditor(existing);
-            return existing;
-        }
-
-        // Created collapsed so it does not show before SelectEditor hides the other content.
-        var editor = new EditorTab(
-            _nextNumber++,
-            new EditorFile(fileName, path, host, io),
-            () => _settings,
-            browser,
-            remotePath)
-        { OpenExternally = external, Visibility = Visibility.Collapsed };
-        // A restored remote tab keeps the held edit's session id; the second lookup above depends
-        // on it.
-        editor.SessionId = browser?.SessionId ?? held?.SessionId;
-        editor.RefreshShortcutTips();
-        editor.StateChanged += _ => RefreshTabs();
-        editor.SaveAllRequested += () => _ = SaveAllEditorsAsync();
-        editor.ZoomRequested += ZoomEditors;
-
-        _editors.Add(editor);
-        TabBarView.Editors = _editors;
-        ContentHost.Children.Add(editor);
-
-        SelectEditor(editor);
-        // A held edit loads the kept text and message instead of reading the file.
-        if (held != null)
-            editor.LoadHeld(held, heldMessage ?? "");
-        else editor.LoadAsync();
-        return editor;
-    }
-
-    /// <summary>
-    /// Picks local files and opens them as editor tabs (Ctrl+O and the
-    /// editor's own Ctrl+O both land here).
-    /// </summary>
-    public async Task OpenLocalFilesInEditorAsync()
-    {
-        var dialog = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = L.T("Ouvrir dans l'éditeur"),
-            Multiselect = true,
-            CheckFileExists = true
-        };
-
-        if (dialog.ShowDialog(this) != true) return;
-
-        foreach (var file in dialog.FileNames)
-            OpenLocalFileInEditor(file);
-        await Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Opens a local file in an editor tab. Editing is the same as for a
-    /// remote file; saving is direct, and there is nothing to reconnect to.
-    /// </summary>
-    public EditorTab OpenLocalFileInEditor(string file)
-    {
-        // A full path makes relative and absolute forms of the same file match in OpenInEditor. An
-        // empty host marks the file as local.
-        var path = Path.GetFullPath(file);
-        return OpenInEditor(
-            Path.GetFileName(path),
-            path,
-            "",
-            new LocalEditorFile(path));
-    }
-
-    /// <summary>
-    /// Brings an editor tab forward: every other content disappears.
-    /// </summary>
-    public void SelectEditor(EditorTab tab)
-    {
-        // A tab popped from a split (or from the detached window) is shown
-        // where it lives.
-        if (FocusDetached(tab)) return;
-
-        _selected = null;
-        HideFileSessions();
-        HideRdpTabs();
-
-        _selectedEditor = tab;
-        Home.Visibility = Visibility.Collapsed;
-        foreach (var t in _tabs)
-            t.Visibility = Visibility.Collapsed;
-        foreach (var e in _editors.Where(e => !IsDetached(e)))
-            e.Visibility = e == tab ? Visibility.Visible : Visibility.Collapsed;
-
-        TabBarView.SelectedEditor = tab;
         RefreshTabs();
-        // The SFTP side panel is shown again if it was the one open.
-        if (_sideSftp) ShowSide(SideMode.Sftp);
-        tab.FocusEditor();
+        Status.RefreshAgent();
+        // Sessions from a newer version are kept in the store but not listed.
+        if (Store.UnreadableCount > 0)
+            Status.State = L.F("%lld session(s) d'une version plus récente, gardée(s) sans être affichée(s)", Store.UnreadableCount);
     }
 
-    /// <summary>Hides the editor areas (another tab is taking the main area).</summary>
-    void HideEditors()
+    void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        _selectedEditor = null;
-        TabBarView.SelectedEditor = null;
-        foreach (var e in _editors.Where(e => !IsDetached(e)))
-            e.Visibility = Visibility.Collapsed;
+        // With Alt held, Key is System and the real key is in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (EditorOwnsKey(key, Keyboard.Modifiers)) return;
+        var run = ShortcutFor(key, Keyboard.Modifiers);
+        if (run == null) return;
+        // Marked handled so the focused control never sees a key that ran a shortcut.
+        e.Handled = true;
+        run();
     }
 
-    /// <summary>
-    /// Closes an editor tab. A modified one asks first: Save, Don't Save, or
-    /// Cancel keeps the tab open.
-    /// </summary>
-    public async Task<bool> CloseEditorAsync(EditorTab tab, bool force = false)
+    /// <summary>Keys and Ctrl+wheel sent straight to a hosted Win32 child of this window.</summary>
+    void OnThreadMessage(ref MSG msg, ref bool handled)
     {
-        if (!force && tab.IsModified)
+        // Not active means another window has the keyboard, such as a dialog or a detached window.
+        if (handled || !IsActive || msg.hwnd == IntPtr.Zero) return;
+        var own = new WindowInteropHelper(this).Handle;
+        // Messages to this window itself already go through PreviewKeyDown and are skipped so they
+        // don't run twice. Only children whose root is this window get through.
+        if (msg.hwnd == own || GetAncestor(msg.hwnd, 2 /* GA_ROOT */) != own) return;
+
+        if (msg.message == WM_MOUSEWHEEL && (msg.wParam.ToInt64() & MK_CONTROL) != 0 && _selected is { } tab)
         {
-            if (_selectedEditor != tab) SelectEditor(tab);
-            // The tab's own window owns the sheet, so a detached tab gets it there.
-            var sheetOwner = Window.GetWindow(tab) ?? this;
-            var choice = await EditorSheets.SaveChangesAsync(sheetOwner, tab.File.FileName);
-            // Any answer other than Save or Don't Save counts as Cancel and keeps the tab open.
-            if (choice != SheetSave && choice != SheetDontSave)
-            {
-                tab.FocusEditor();
-                return false;
-            }
-            // A failed save keeps the tab open with its edits.
-            if (choice == SheetSave && !await tab.SaveAsync())
-                return false;
+            // The wheel delta is the signed high word of wParam. The cast to short keeps its sign,
+            // so 0xFF880008 gives -120, which zooms out.
+            var delta = (short)(msg.wParam.ToInt64() >> 16);
+            tab.Zoom(delta > 0 ? 1 : -1);
+            handled = true;
+            return;
         }
 
-        // The tab may already have been removed while the sheet was open; that still counts as
-        // closed.
-        if (_editors.IndexOf(tab) < 0) return true;
+        if (msg.message is not (WM_KEYDOWN or WM_SYSKEYDOWN)) return;
+        var virtualKey = msg.wParam.ToInt32();
+        var modifiers = ModifierKeys.None;
+        // The high bit of GetKeyState means the key was down when this message was queued.
+        if ((GetKeyState(VK_CONTROL) & 0x8000) != 0) modifiers |= ModifierKeys.Control;
+        if ((GetKeyState(VK_SHIFT) & 0x8000) != 0) modifiers |= ModifierKeys.Shift;
+        if ((GetKeyState(VK_MENU) & 0x8000) != 0) modifiers |= ModifierKeys.Alt;
+        // plain keys and Shift+key belong to the page being typed into
+        if (modifiers is ModifierKeys.None or ModifierKeys.Shift) return;
+        var run = ShortcutFor(KeyInterop.KeyFromVirtualKey(virtualKey), modifiers);
+        if (run == null) return;
+        handled = true;
+        // Run after the message filter returns, not from inside the hook.
+        Dispatcher.BeginInvoke(run);
+    }
 
-        // The mixed tab order is taken before removal, so the neighbour of the closed tab can
-        // still be found.
-        var mixed = TabOrder(false, true);
-        _editors.Remove(tab);
-        ForgetDetached(tab);
-        ContentHost.Children.Remove(tab);
-        TabBarView.Editors = _editors.ToArray();
+    public void ToggleSidebar()
+    {
+        var hide = SidePanel.Visibility == Visibility.Visible;
+        // Save the width before collapsing so reopening restores it.
+        if (hide) _sideWidth = SideColumn.ActualWidth;
+        SidePanel.Visibility = SideSplitter.Visibility = hide ? Visibility.Collapsed : Visibility.Visible;
+        // MinWidth must drop to 0 or the column could not shrink to a width of 0.
+        SideColumn.MinWidth = hide ? 0 : 230;
+        SideColumn.Width = new GridLength(hide ? 0 : _sideWidth);
+    }
 
-        if (_selectedEditor == tab)
+    /// <summary>Fenêtre des identifiants.</summary>
+    void OpenCredentials() => new CredentialsWindow(this, Credentials).ShowDialog();
+
+    /// <summary>Lance depuis la quick-connect bar : utilisateur@hôte[:port] → vraie session.</summary>
+    public void QuickConnectTo(string text)
+    {
+        // Text that cannot be parsed opens nothing.
+        var session = QuickConnect.Parse(text, _settings.DefaultUsername, _settings.DefaultAgentForwarding);
+        if (session != null)
+            Open(session, persist: false);
+    }
+
+    /// <param name="persist">a saved session is marked as used; quick connect and the
+    /// SSH fallback of a Mosh session are not.</param>
+    public TerminalTab? Open(Session session, bool persist = true)
+    {
+        // Graphical, browser and file sessions open as their own pages, so no terminal tab is
+        // returned.
+        if (session.Type == SessionType.Rdp)
         {
-            _selectedEditor = null;
-            TabBarView.SelectedEditor = null;
-            SelectAny(TabReorder.NeighbourAfterClose(mixed, tab));
+            OpenRdp(session, persist);
+            return null;
         }
-        else
+        if (session.Type == SessionType.Vnc)
         {
-            RefreshTabs();
+            OpenVnc(session, persist);
+            return null;
         }
-        return true;
-    }
-
-    void CloseSelectedEditor()
-    {
-        if (_selectedEditor != null)
-            _ = CloseEditorAsync(_selectedEditor);
-        else if (_selectedFile != null)
-            CloseFileSession(_selectedFile);
-    }
-
-    /// <summary>
-    /// Saves every modified editor (Ctrl+Shift+S).
-    /// </summary>
-    public async Task SaveAllEditorsAsync()
-    {
-        // A snapshot of the modified tabs, saved one after another.
-        foreach (var editor in _editors.Where(e => e.IsModified).ToList())
-            await editor.SaveAsync();
-    }
-
-    /// <summary>
-    /// Ctrl+MouseWheel in the editor (delta 0 resets the default size). Goes
-    /// through settings so every editor tab follows.
-    /// </summary>
-    void ZoomEditors(int delta)
-    {
-        var settings = _vault.Settings;
-
-        // Delta 0 resets to 13; otherwise the size is clamped to 8..40. For example, 39 + 2 gives
-        // 40, and at 40 another +1 also gives 40, so nothing is saved.
-        var target = delta == 0 ? 13
-            : Math.Clamp(settings.Editor.FontSize + delta, EditorOptions.MinFontSize, EditorOptions.MaxFontSize);
-        if (Math.Abs(target - settings.Editor.FontSize) < 0.01) return;
-        settings.Editor.FontSize = target;
-        // Saving raises SettingsChanged, which makes every open editor apply the new size.
-        _vault.SaveSettings(settings);
-    }
-
-    /// <summary>
-    /// The editor tab's right-click menu: save, find, close.
-    /// </summary>
-    void FillEditorMenu(ContextMenu menu, EditorTab tab)
-    {
-        // The menu is refilled on every opening, so entries reflect the tab's current state.
-        menu.Items.Clear();
-        var ready = tab.State == EditorTab.LoadState.Ready;
-
-        void MenuItem(string header, Action action, bool enabled, string shortcut = "")
+        if (session.Type == SessionType.Browser)
         {
-            var item = new System.Windows.Controls.MenuItem
-            {
-                Header = header,
-                IsEnabled = enabled,
-                InputGestureText = shortcut
-            };
-            item.Click += (_, _) => action();
-            menu.Items.Add(item);
+            OpenBrowser(session, persist);
+            return null;
         }
 
-        MenuItem(L.T("Enregistrer"), () => _ = tab.SaveAsync(),
-            tab.IsModified && !tab.IsSaving,
-            ShortcutKeys.Text(ShortcutTable, ShortcutAction.Save));
-        MenuItem(L.T("Tout enregistrer"), () => _ = SaveAllEditorsAsync(),
-            _editors.Any(e => e.IsModified),
-            ShortcutKeys.Text(ShortcutTable, ShortcutAction.SaveAll));
-        // Reloading is disabled while a save is running.
-        MenuItem(L.T("Recharger depuis le serveur"), () => _ = tab.LoadAsync(),
-            !tab.IsSaving);
-
-        menu.Items.Add(new Separator());
-        MenuItem(L.T("Rechercher…"), () =>
+        if (session.Type == SessionType.Mosh)
         {
-            tab.TextEditor.SearchPanel.Open();
-            tab.TextEditor.Focus();
-        }, ready, ShortcutKeys.Text(ShortcutTable, ShortcutAction.FindInEditor));
-        MenuItem(L.T("Aller à la ligne…"), tab.GoToLine, ready, "Ctrl+G");
-
-        menu.Items.Add(new Separator());
-        DetachTabMenu(tab, (header, action, enabled) => MenuItem(header, action, enabled));
-
-        menu.Items.Add(new Separator());
-        MenuItem(L.T("Fermer"), () => _ = CloseEditorAsync(tab), true);
-        MenuItem(L.T("Fermer les autres onglets"), () => _ = CloseOtherTabsAsync(tab), HasOtherTabs(tab));
-    }
-
-    /// <summary>
-    /// True when an editor tab owns the key right now: it has the focus and
-    /// the shortcut is an editor one. The window-wide handler leaves such
-    /// keys to the editor instead of also acting on them.
-    /// </summary>
-    bool EditorOwnsKey(Key key, ModifierKeys modifiers)
-    {
-        var editor = _selectedEditor;
-        return editor != null
-            && editor.TextEditor.TextArea.IsKeyboardFocusWithin
-            && EditorTab.OwnsShortcut(ShortcutTable, key, modifiers);
-    }
-
-    /// <summary>
-    /// Closing with modified editors: ask once, save them all, then close.
-    /// The window stays open while saving (a failed save keeps it usable).
-    /// </summary>
-    bool HoldClosingForUnsavedEditors(System.ComponentModel.CancelEventArgs e)
-    {
-        // A lock, or a close already confirmed, goes through unasked.
-        if (ClosingForLock || _closingAfterEditors) return false;
-
-        var unsaved = _editors.Where(t => t.IsModified).ToList();
-        if (unsaved.Count == 0) return false;
-
-        // Closing cannot await, so this close is cancelled and the question runs later. Close is
-        // called again with _closingAfterEditors set, so this check lets it through.
-        e.Cancel = true;
-        _ = Dispatcher.BeginInvoke(async () =>
-        {
-            var answer = await EditorSheets.QuitWithUnsavedAsync(
-                this, [.. unsaved.Select(t => t.File.FileName)]);
-            if (answer == SheetSave)
-            {
-                var all = true;
-                foreach (var tab in unsaved)
-                    if (!await tab.SaveAsync()) all = false;
-                // A failed save keeps the window open, so the user decides.
-                if (!all) return;
-            }
-            else if (answer != SheetDontSave)
-            {
-                return;
-            }
-            // Reached after all saves succeed or after Don't Save. Any other answer leaves the
-            // window open.
-            _closingAfterEditors = true;
-            Close();
-        });
-        return true;
-    }
-
-    /// <summary>
-    /// The user is locking: editors with unsaved edits are asked about first
-    /// (Save / Discard / Cancel), the way closing the window asks. Nothing is
-    /// lost by a lock - a file with unsaved edits is kept in memory while the
-    /// vault is locked and the choice is offered again when it is unlocked -
-    /// but an edit that was never saved is easy to forget, so the lock pauses
-    /// to ask once. Cancel keeps the session unlocked.
-    /// </summary>
-    bool _lockAsking;
-
-    async Task LockFromUserAsync()
-    {
-        // _lockAsking stops a second lock request from opening another sheet while the first is
-        // open.
-        if (_lockAsking || !_vault.IsUnlocked) return;
-
-        var unsaved = _editors.Where(t => t.IsModified).ToList();
-        if (unsaved.Count > 0)
-        {
-            _lockAsking = true;
-            try
-            {
-                if (!await ConfirmEditorsBeforeLockAsync(unsaved))
-                    return;
-            }
-            finally
-            {
-                _lockAsking = false;
-            }
+            if (!Dialog.Confirm(this, SessionTypeInfo.Label(SessionType.Mosh),
+                    L.T("Mosh n'est pas encore disponible sous Windows. Voulez-vous ouvrir cette session en SSH ?"),
+                    L.F("Ouvrir en %@", "SSH"), destructive: false))
+                return null;
+            // Work on a clone so the saved session keeps its Mosh type. Passing false keeps the
+            // fallback from marking it used.
+            var asSsh = session.Clone();
+            asSsh.Type = SessionType.Ssh;
+            return Open(asSsh, false);
         }
 
-        // A close, or a lock, may have come while the sheet was open.
-        if (ClosingForLock || !_vault.IsUnlocked) return;
-
-        _vault.Lock(VaultSession.LockReason.User);
-    }
-
-    /// <summary>
-    /// Saves or discards unsaved edits before a user lock. False means the
-    /// user cancelled, or an edit could not be saved (its tab is shown).
-    /// </summary>
-    async Task<bool> ConfirmEditorsBeforeLockAsync(IReadOnlyList<EditorTab> unsaved)
-    {
-        int answer;
-        // A single file is shown and gets the one-file sheet; several get one sheet listing their
-        // names.
-        if (unsaved.Count == 1)
+        if (!SessionTypeInfo.IsAvailableOnWindows(session.Type))
         {
-            if (_selectedEditor != unsaved[0])
-                SelectEditor(unsaved[0]);
-            answer = await EditorSheets.SaveChangesAsync(this, unsaved[0].File.FileName);
-        }
-        else
-        {
-            answer = await EditorSheets.SaveAllBeforeLockAsync(
-                this, [.. unsaved.Select(t => t.File.FileName)]);
+            Dialog.Confirm(this, SessionTypeInfo.Label(session.Type),
+                L.F("Les sessions %@ ne s'ouvrent pas encore sous Windows.", SessionTypeInfo.Label(session.Type)),
+                L.T("OK"), destructive: false);
+            return null;
         }
 
-        if (answer == SheetDontSave)
-            return true;
+        // When this returns true, nothing below runs and no tab is returned.
+        if (DeferForX11(session, persist)) return null;
 
-        if (answer != SheetSave)
+        // Only sessions still in the store are marked used; a quick-connect session never is.
+        if (persist && Store.Get(session.Id) != null) Store.MarkUsed(session.Id);
+        // Clone so that filling in the username does not change the stored session.
+        var effective = session.Clone();
+        var credential = CredentialOf(session.CredentialId);
+        // The session's own username wins; the credential only fills an empty one.
+        if (credential != null && effective.Username.Length == 0) effective.Username = credential.Username;
+
+        if (effective.Type is SessionType.S3 or SessionType.Ftp)
         {
-            _selectedEditor?.FocusEditor();
-            return false;
+            OpenFileSession(effective, credential);
+            return null;
         }
 
-        // Save: each, best effort - a file that cannot be saved is shown
-        // (and the lock is cancelled) instead of losing its edits.
-        EditorTab? failed = null;
-        // Every tab is still saved after a failure; only the first failed tab is kept, to be
-        // shown.
-        foreach (var tab in unsaved)
+        if (effective.Type == SessionType.Shell)
+            return AddTab(effective.TabTitle, effective, SshLaunch.LocalShell, null);
+
+        if (effective.Type is SessionType.Telnet or SessionType.Serial)
+            return OpenDirect(effective, credential);
+
+        // SSH: the shell and the SFTP browser share one connection.
+        var ssh = SharedConnection(effective, credential);
+        var tab = AddTab(effective.TabTitle, effective,
+            () => Spec(effective, null, RootPassword(effective)),
+            () => credential != null ? AskPassExpectation.PasswordThenMore : AskPassExpectation.AuthenticationOnly,
+            ssh);
+        // ssh.exe asks in the terminal, here or once the tab falls back to it: the tab types the
+        // stored password at its first prompt.
+        tab.LoginPassword = RootPassword(effective);
+        // The browser uses the same connection as the shell, or null when SharedConnection fell
+        // back.
+        tab.Sftp = new SftpBrowser(effective, () => credential != null ? AskPassExpectation.DataTransfer : AskPassExpectation.None, ssh,
+            RootPassword(effective))
         {
-            if (!await tab.SaveAsync() && failed == null)
-                failed = tab;
-        }
-        if (failed == null) return true;
-        // Showing the failed tab is skipped when the window is closing for a lock or the vault is
-        // no longer unlocked.
-        if (!ClosingForLock && _vault.IsUnlocked)
-            SelectEditor(failed);
-        return false;
-    }
+            FollowTerminal = _settings.FollowShellDirectory
+        };
+        tab.Sftp.FollowTerminalChanged += tab.FollowTerminalToggled;
+        if (!_settings.AutoOpenSftp) return tab;
 
-    /// <summary>
-    /// The work on screen to keep while the session is locked: every editor
-    /// with unsaved changes.
-    /// </summary>
-    public IReadOnlyList<HeldEdit> CollectHeldEdits()
-    {
-        var held = new List<HeldEdit>();
-        // OfType drops null results, so tabs with nothing to hold are skipped.
-        held.AddRange(_editors.Select(e => e.Hold()).OfType<HeldEdit>());
-
-        return held;
-    }
-
-    /// <summary>Reopens the files kept when the session was unlocked.</summary>
-    public void RestoreHeldEdits(IReadOnlyList<HeldEdit> held)
-    {
-        EditorTab? first = null;
-        foreach (var edit in held)
+        // This is a one-shot timer, stopped on its first tick, 3 seconds after the tab opens.
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        timer.Tick += (_, _) =>
         {
-            var tab = edit.IsRemote
-                ? RestoreHeldRemote(edit)
-                : OpenInEditor(edit.FileName, edit.Path, "",
-                    new LocalEditorFile(edit.Path),
-                    held: edit,
-                    heldMessage: HeldMessage(edit));
-            // Each OpenInEditor selects its own tab; the first kept file is selected again at the
-            // end. An empty list selects nothing.
-            first ??= tab;
-        }
-        if (first != null) SelectEditor(first);
-        if (held.Count > 0)
-            EditorLog?.Invoke($"fichiers gardés rouverts : {held.Count}");
-    }
-
-    /// <summary>
-    /// A remote file kept unsaved while the vault was locked, reopened with
-    /// its edits. Saving waits for a browser on the same session.
-    /// </summary>
-    EditorTab RestoreHeldRemote(HeldEdit edit)
-    {
-        EditorTab? tab = null;
-        // The resolver runs only when the file is used, after OpenInEditor has returned, so tab is
-        // normally set by then. The null check covers a call made earlier. The first browser found
-        // is attached to the tab.
-        var file = new LateBoundRemoteFile(async token =>
-        {
-            // A remote held edit is expected to carry a session id; a null one throws here and
-            // below.
-            var browser = await ResolveBrowserAsync(edit.SessionId!.Value, token);
-            if (browser != null && tab != null && tab.Browser == null)
-                tab.Browser = browser;
-            return browser?.EditorClient;
-        },
-        edit.RemotePath,
-        L.F("Ouvrez d'abord la session « %@ » pour enregistrer ce fichier.", edit.Host));
-
-        tab = OpenInEditor(edit.FileName, edit.RemotePath, edit.Host, file,
-            remotePath: edit.RemotePath,
-            held: edit,
-            heldMessage: HeldMessage(edit, sessionOpen: BrowsersOf(edit.SessionId!.Value).Any()));
+            timer.Stop();
+            // Only for a session still shown in its tab: once the user has moved to Home, the
+            // editor or another page, the sidebar must not jump to the file list.
+            if (_selected?.Session != effective || ReferenceEquals(_selected, _selectedEditor) || ReferenceEquals(_selected, _selectedFile) || _rdpTabs.Any(r => ReferenceEquals(r, _selected))
+                || SideMode == SideMode.Macros) return;
+            ShowSide(credential != null ? SideMode.Sftp : SideMode.Sessions);
+        };
+        timer.Start();
         return tab;
     }
 
-    static string HeldMessage(HeldEdit edit, bool? sessionOpen = null)
-    {
-        // Local edits (sessionOpen null) and remote ones whose session is open get the plain
-        // message.
-        if (!edit.IsRemote || sessionOpen != false)
-            return L.T("Le coffre a été verrouillé : vos modifications ont été gardées en mémoire, mais pas enregistrées. Enregistrez-les (Ctrl+S), ou fermez l'onglet pour choisir.");
+    public SideMode SideMode => SideSwitch.Mode;
 
-        return L.F("Le coffre a été verrouillé : vos modifications ont été gardées en mémoire, mais pas enregistrées. Rouvrez la session « %@ », puis enregistrez-les (Ctrl+S).", edit.Host);
+    /// <summary>Sessions area or SFTP area of the sidebar.</summary>
+    void ShowSideSftp(bool sftp) => ShowSide(sftp ? SideMode.Sftp : SideMode.Sessions);
+
+    /// <summary>Browser of the file area the current page gets: a selected terminal gives its
+    /// own while it runs; otherwise the editor's, then the file session's.</summary>
+    SftpBrowser? FilesBrowser => _selected != null ? (_selected.IsRunning ? _selected.Sftp : null) : _selectedEditor?.Browser ?? _selectedFile?.Browser;
+
+    void RefreshSideSwitch()
+    {
+        var has = FilesBrowser != null;
+        SideSwitch.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+        // If there is a browser, restore SFTP when it was wanted and is not showing. If there is
+        // none, leave SFTP mode; ShowSide then falls back to Sessions.
+        if (has ? _sideSftp && SideSwitch.Mode != SideMode.Sftp : SideSwitch.Mode == SideMode.Sftp)
+            ShowSide(SideMode.Sftp);
     }
 
-    /// <summary>The live browsers of a session (terminals and file sessions).</summary>
-    IEnumerable<SftpBrowser> BrowsersOf(Guid sessionId) =>
-        _tabs.Select(t => t.Sftp)
-            .Concat(_fileTabs.Select(f => f.Browser))
-            .OfType<SftpBrowser>()
-            .Where(b => b.SessionId == sessionId);
+    public void ShowSide(SideMode mode)
+    {
+        // The wish for the SFTP area is stored before the fallback below. A page without a browser
+        // shows Sessions, and the SFTP area comes back once a browser exists again.
+        _sideSftp = mode == SideMode.Sftp;
+        // Without a browser for the current page, show Sessions instead.
+        if (mode == SideMode.Sftp && FilesBrowser == null) mode = SideMode.Sessions;
+        SideSwitch.Mode = mode;
+        Sessions.Visibility = mode == SideMode.Sessions ? Visibility.Visible : Visibility.Collapsed;
+        MacrosPanel.Visibility = mode == SideMode.Macros ? Visibility.Visible : Visibility.Collapsed;
+        SftpPanel.Visibility = mode == SideMode.Sftp ? Visibility.Visible : Visibility.Collapsed;
+        Ribbon.MacrosOn = mode == SideMode.Macros;
+        // Re-show when switching tabs too: the panel is shared and would otherwise keep the
+        // previous terminal's files.
+        if (mode != SideMode.Sftp) return;
+        var browser = FilesBrowser;
+        SftpPanel.Show(browser);
+        // Connect on demand when the area is shown. The task is not awaited.
+        if (browser is { Status: SftpBrowser.State.Idle }) _ = browser.ConnectAsync();
+    }
+
+    public void ToggleMacros() => ShowSide(SideSwitch.Mode == SideMode.Macros ? SideMode.Sessions : SideMode.Macros);
+
+    /// <summary>Connected session file browser.</summary>
+    public SftpPanel SftpView => SftpPanel;
+
+    public void ShowSftp() => ShowSideSftp(true);
+
+    public void OpenLocalTerminal() => AddTab(L.T("Terminal local"), null, SshLaunch.LocalShell, null);
+
+    /// <summary>The connection shared between the shell and the SFTP browser. A failure to
+    /// build it falls back to independent connections.</summary>
+    private SessionConnection? SharedConnection(Session session, Credential? credential)
+    {
+        var options = session.Ssh;
+        var key = string.Join('\u001f', session.Id, session.Host.Trim(), session.Port, session.Username,
+            options.PrivateKeyPath, options.JumpHost, options.ExtraArguments,
+            options.AgentForwarding, options.Compression, options.KeepAliveSeconds, options.RemoteCommand,
+            credential?.Id, options.X11Forwarding);
+        // A cached connection is handed out as is, so later tabs of the same key share it.
+        if (_connections.TryGetValue(key, out var existing)) return existing;
+        try
+        {
+            // The password is read only when the connection asks for it.
+            var connection = SessionConnection.For(session,
+                () => credential != null ? PasswordOf(credential.Id) : null,
+                new SshPrompts(this, session.TabTitle));
+            // the shell forwards ssh.exe's X11Forwarding; SFTP, tunnels and the file manager get a
+            // lazy on-demand environment that starts VcXsrv only if a program is actually run
+            if (session.Ssh.X11Forwarding)
+                connection.X11 = X11OnDemandFor(session).EnvironmentAsync;
+            _connections[key] = connection;
+            return connection;
+        }
+        catch (Exception e) when (e is SshFallbackException or SshConnectException)
+        {
+            TabLog?.Invoke($"ssh.exe : {e.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The ssh.exe command of an SSH tab, when the built-in connection can't be used: the session's
+    /// options as ssh arguments, the legacy algorithms kept for the host (<paramref name="legacy"/>
+    /// null: the default store) and, with a stored password, the password asked first.
+    /// </summary>
+    static LaunchSpec Spec(Session session, LegacyAlgorithmStore? legacy, Func<SecretBuffer?>? password)
+    {
+        var options = session.Ssh;
+        List<string> arguments = [.. SshAgentChoice.IdentityAgentArguments];
+        if (password != null) arguments.AddRange(["-o", "PreferredAuthentications=password,keyboard-interactive"]);
+        if (session.Port is > 0 and not 22) arguments.AddRange(["-p", session.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        if (session.Username.Trim().Length > 0) arguments.AddRange(["-l", session.Username.Trim()]);
+        if (options.PrivateKeyPath.Length > 0) arguments.AddRange(["-i", SshLaunch.ExpandHome(options.PrivateKeyPath)]);
+        if (options.JumpHost.Length > 0) arguments.AddRange(["-J", options.JumpHost]);
+        if (options.AgentForwarding) arguments.Add("-A");
+        if (options.X11Forwarding) arguments.Add("-X");
+        if (options.Compression) arguments.Add("-C");
+        if (KeepAlivePolicy.OptionSeconds(options.KeepAliveSeconds) is { } seconds)
+            arguments.AddRange(["-o", "ServerAliveInterval=" + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        arguments.AddRange(SshLaunch.SplitArguments(options.ExtraArguments));
+        arguments.AddRange(SshLaunch.LegacyOptions(session, legacy));
+        arguments.AddRange(["-t", "--", session.Host.Trim()]);
+        if (options.RemoteCommand.Trim().Length > 0) arguments.Add(options.RemoteCommand);
+        var environment = SshLaunch.BaseEnvironment();
+        if (options.X11Forwarding) X11Support.Environment()?.AddTo(environment);
+        return new LaunchSpec(SshLaunch.SshExe, arguments, environment);
+    }
+
+    /// <summary>The password of the session's own credential (team or personal), read when asked; null without one.</summary>
+    Func<SecretBuffer?>? RootPassword(Session session)
+        => CredentialOf(session.CredentialId) is { } credential ? () => PasswordOf(credential.Id) : null;
+
+    /// <summary>Builds a terminal tab, adds it to the page and selects it.</summary>
+    TerminalTab AddTab(string title, Session? session, Func<LaunchSpec> spec, Func<AskPassExpectation>? policy = null,
+                       SessionConnection? ssh = null, Func<ISessionTerminal>? terminalFactory = null)
+    {
+        TerminalTab? tab = null;
+        // Numbers only ever increase, so a closed tab's number is not reused.
+        tab = new TerminalTab(_nextNumber++, title, session, spec, policy, () => _settings, ssh, Terminal.TerminalHistory.For(_vault), terminalFactory);
+        tab.CloseRequested += CloseTab;
+        tab.RunningChanged += _ => RefreshTabs();
+        tab.LegacyAlgorithmsChanged += _ => RefreshTabs();
+        tab.MonitoringChanged += t => { if (t == _selected) RefreshRibbonState(); };
+        tab.Log += line => TabLog?.Invoke($"onglet {tab.Number} : {line}");
+        tab.HostKeyChanged += OnHostKeyChanged;
+        tab.MonitorChanged += t => RecordMeasure(t);
+        // The split view learns of the tab before Select refreshes it.
+        _split?.TabAdded(tab!);
+        AttachMacros(tab);
+        _tabs.Add(tab);
+        ContentHost.Children.Add(tab);
+        Select(tab);
+        return tab;
+    }
+
+    /// <summary>Stores the tab's latest measure for a saved session. force skips the
+    /// 60-second throttle (used when the tab closes).</summary>
+    void RecordMeasure(TerminalTab tab, bool force = false)
+    {
+        // Only a saved session with collected stats is recorded.
+        if (tab.Session is not { } s || tab.Monitor?.Stats is not { } stats || Store.Get(s.Id) == null) return;
+        Measures.Record(stats, s.Id, minimumInterval: force ? TimeSpan.Zero : TimeSpan.FromSeconds(60));
+    }
+
+    /// <summary>
+    /// The content shows a single page: a terminal or Home. The other terminals stay
+    /// alive in the TabBar.
+    /// </summary>
+    public void Select(TerminalTab? tab)
+    {
+        if (tab != null && FocusDetached(tab)) return;   // its window already on top — keep this workspace still
+
+        HideEditors();
+        HideFileSessions();
+        HideRdpTabs();
+        HideTeamFolder();
+        _selected = tab;
+        Home.Visibility = tab == null ? Visibility.Visible : Visibility.Collapsed;
+        // hidden terminals stay connected; Home only shows when no terminal is selected
+        foreach (var t in _tabs.Where(t => !IsDetached(t)))
+            t.Visibility = t == tab || SplitShows(t, tab) ? Visibility.Visible : Visibility.Hidden;
+        RefreshTabs();
+        _split?.Refresh();
+        if (_sideSftp) ShowSideSftp(true);   // the sidebar belongs to the selected session
+        if (tab != null)
+            Dispatcher.BeginInvoke(() => tab.Terminal.Focus(), DispatcherPriority.Input);
+    }
+
+    /// <summary>Moves through the attached terminals and Home, wrapping around.</summary>
+    void SelectRelative(int step)
+    {
+        var all = _tabs.Where(t => !IsDetached(t)).ToList();
+        if (all.Count == 0) return;
+        // A selected tab that is not in the attached list also gets -1 from IndexOf, so it moves
+        // as if Home were showing.
+        var i = _selected == null ? -1 : all.IndexOf(_selected);
+        // Home is the extra slot at position Count, and Home shows up here as -1, which is the
+        // same as Count modulo Count+1. The double modulo keeps a negative sum positive. With 3
+        // tabs, going back from index 0 gives (-1 % 4 + 4) % 4 = 3, which is Home. Going back from
+        // Home gives (-2 % 4 + 4) % 4 = 2, the last tab.
+        var n = ((i + step) % (all.Count + 1) + all.Count + 1) % (all.Count + 1);
+        Select(n == all.Count ? null : all[n]);
+    }
+
+    public void CloseTab(TerminalTab tab)
+    {
+        // A lock closes tabs without asking.
+        if (tab.IsRunning && !ClosingForLock && _settings.ConfirmOnCloseTab &&
+            !Dialog.Confirm(this, L.F("Fermer « %@ » ?", tab.Title),
+                L.T("La session est toujours active et sera interrompue."), L.T("Fermer"), destructive: false))
+            return;
+        // The order is taken while the closing tab is still in it, so its neighbour can be found.
+        var order = TabOrder(false, true);
+        // Forced before Shutdown, while the monitor still holds the last stats.
+        RecordMeasure(tab, force: true);
+        _split?.TabClosing(tab);
+        ForgetDetached(tab);
+        tab.Shutdown();
+        // The SFTP browser is disposed without awaiting.
+        tab.Sftp?.DisposeAsync();
+        _tabs.Remove(tab);
+        ContentHost.Children.Remove(tab);
+        if (_selected == tab) SelectAny(TabReorder.NeighbourAfterClose(order, tab));
+        else RefreshTabs();
+    }
+
+    /// <summary>Open tabs follow the sessions they reference instead of displaying a stale title:
+    /// terminals, RDP/VNC pages and file sessions.</summary>
+    private void RenameOpenTabs()
+    {
+        var renamed = false;
+        foreach (var tab in _tabs)
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+        foreach (var tab in _rdpTabs)
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+        foreach (var tab in _fileTabs)
+            if (RenamedTabTitle(tab.Session, tab.Title) is { } title) { tab.Title = title; renamed = true; }
+        if (renamed) RefreshTabs();
+    }
 }

@@ -1,505 +1,441 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Priritro.App.Editor;
-using Priritro.Core.Editor;
-using Priritro.Core.Localization;
+using System.Windows.Threading;
+using Priritro.App;
+using Priritro.App.Services;
+using Priritro.App.Terminal;
 using Priritro.Core.Settings;
+using Priritro.Core.Ssh;
+using Priritro.Core.Terminal;
+using Priritro.Core.Localization;
 
 namespace Priritro.App.UI;
 
-public partial class SettingsWindow
+/// <summary>
+/// Settings window, one page per tab: General, Terminal, SSH, Editor,
+/// Shortcuts, Synchronization and Credits.
+/// </summary>
+public partial class SettingsWindow : Window
 {
-    void BuildEditor()
+    private readonly Dictionary<string, ToggleButton> _components = [];
+    private readonly DispatcherTimer _saveTimer
+        = new() { Interval = TimeSpan.FromMilliseconds(400) };
+    private readonly Dictionary<Section, RadioButton> _tabs = [];
+    private StackPanel _page = new();
+    private static string NotAvailable => L.T("Pas encore disponible dans la version Windows.");
+    private readonly Dictionary<Section, string> _labels = [];
+
+    public SettingsWindow(Window owner, VaultSession vault)
     {
-        // Every call starts an empty page, so each BuildForm re-creates all controls from the
-        // current settings.
-        NewFormPage();
-        var options = _settings.Editor;
-        var open = _settings.FileOpen;
+        Owner = owner;
+        _vault = vault;
+        _settings = vault.Settings;
+        InitializeComponent();
+        TitleBar.Install(this);
+        Title = L.T("Réglages");
 
-        // How a file from the SFTP browser is opened.
-        var behavior = Group(L.T("Ouverture des fichiers du navigateur SFTP"));
-        // Whether the default is an external application with a known path.
-        var defaultMatches = open.DefaultChoice.Kind == "app"
-                             && !string.IsNullOrEmpty(open.DefaultChoice.AppPath);
-        // With a known application path, the third entry shows that application's name; otherwise
-        // it shows a generic "another application" label.
-        var templateLabel = defaultMatches
-            ? FileOpenRules.Label(open.DefaultChoice)
-            : L.T("Une autre application…");
-        // The picker selects "app" whenever the default is an application with a path. Otherwise
-        // the stored kind is used as the selected key.
-        behavior.Add(Row(L.T("Ouvrir par défaut avec"), Picker(
-            "OpenWithBox", defaultMatches ? "app" : open.DefaultChoice.Kind,
-            choice =>
-            {
-                // Re-selecting "app" keeps the current application when it has a path. Otherwise
-                // the choice is built from whatever path the current choice holds.
-                open.DefaultChoice = choice switch
-                {
-                    "builtIn" => FileOpenRules.BuiltIn,
-                    "system" => FileOpenRules.SystemDefault,
-                    "app" => defaultMatches
-                        ? open.DefaultChoice.Clone()
-                        : FileOpenRules.App(open.DefaultChoice.AppPath),
-                    _ => null!,
-                };
-                // Once set, the caption below switches from "will ask on first open" to the
-                // explanation of per-type rules.
-                open.HasChosen = true;
-                Changed();
-                // Labels, the change button and the caption are computed once per build, so the
-                // whole page is rebuilt to reflect the new choice.
-                BuildForm();
-            },
-            (L.T("Éditeur d'Priritro"), "builtIn"),
-            (L.T("Application par défaut du système"), "system"),
-            (templateLabel, "app"))));
-        // Changing the application is offered only when the default already is one with a known
-        // path.
-        if (defaultMatches)
+        _saveTimer.Tick += (_, _) => Flush();
+
+        AddTab(Section.General, L.T("Général"), "gearshape.fill", "Sys.GrayBrush");
+        AddTab(Section.Terminal, L.T("Terminal"), "apple.terminal.fill", "Sys.GrayBrush");
+        AddTab(Section.Ssh, "SSH", "key.fill", "Sys.GreenBrush");
+        AddTab(Section.Editor, L.T("Éditeur"), "doc.text", "Sys.CyanBrush");
+        AddTab(Section.Shortcuts, L.T("Raccourcis"), "keyboard", "Sys.PurpleBrush");
+        AddTab(Section.Sync, L.T("Synchronisation"), "arrow.triangle.2.circlepath", "Sys.OrangeBrush");
+        AddTab(Section.Credits, L.T("Crédits"), "info.circle", "Sys.BlueBrush");
+
+        VersionText.Text = $"Priritro {AppInfo.VersionLabel}";
+
+        // Ctrl+Tab / Ctrl+Shift+Tab switch tabs, wherever the keyboard focus is.
+        PreviewKeyDown += (_, e) =>
         {
-            var change = new Button { Content = L.T("Changer d'application…") };
-            change.Style = (Style)FindResource("Link");
-            change.HorizontalAlignment = HorizontalAlignment.Left;
-            change.Name = "ChangeAppButton";
-            change.Click += async (_, _) =>
+            if (e.Key != Key.Tab || !Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
             {
-                var path = EditorSheets.ChooseProgram(this);
-                // Null means the program chooser was cancelled; the current choice is kept.
-                if (path is null) return;
-                open.DefaultChoice = FileOpenRules.App(path);
-                open.HasChosen = true;
-                Changed();
-                BuildForm();
-            };
-            behavior.Add(change);
-        }
-        behavior.Add(EditorCaption(open.HasChosen
-            ? L.T("Choix utilisé pour tous les fichiers. Clic droit › Ouvrir avec… sur un fichier le retient pour ce type de fichier (tableau ci-dessous).")
-            : L.T("Pas encore choisi : Priritro posera la question une seule fois, à la première ouverture d'un fichier.")));
-        behavior.Add(AssociationTable(open, BuildForm));
-        behavior.Add(EditorCaption(L.T("Avec une autre application, le fichier est renvoyé sur le serveur à chaque enregistrement.")));
-
-        // Appearance, opened by the live preview.
-        var appearance = Group(L.T("Apparence"));
-        // The preview reads font, size and syntax colouring once when it is built. Appearance
-        // changes therefore call BuildForm to refresh it.
-        appearance.Add(BuildEditorPreview(options));
-
-        appearance.Add(Row(L.T("Thème"), Picker(
-            "EditorThemeBox", options.Theme,
-            choice =>
-            {
-                options.Theme = choice;
-                Changed();
-                BuildForm();
-            },
-            EditorOptions.Themes.Select(theme => (EditorThemes.Label(theme), theme)).ToArray())));
-        appearance.Add(Row(L.T("Police"), FontPicker("EditorFontBox", options.FontName, name =>
-        {
-            options.FontName = name;
-            Changed();
-            BuildForm();
-        })));
-        // The font size steps between 8 and 40 pt.
-        appearance.Add(Stepper(() => options.FontSize + " pt",
-            () => options.FontSize,
-            value =>
-            {
-                options.FontSize = value;
-                Changed();
-                BuildForm();
-            }, EditorOptions.MinFontSize, EditorOptions.MaxFontSize, "EditorFontSize"));
-        appearance.Add(ToggleRow(L.T("Numéros de ligne"), options.LineNumbers,
-            v => { options.LineNumbers = v; Changed(); BuildForm(); }, name: "EditorLineNumbers"));
-        appearance.Add(ToggleRow(L.T("Surligner la ligne du curseur"), options.HighlightCurrentLine,
-            v => { options.HighlightCurrentLine = v; Changed(); BuildForm(); }, name: "EditorCurrentLine"));
-        appearance.Add(ToggleRow(L.T("Coloration syntaxique"), options.SyntaxHighlighting,
-            v => { options.SyntaxHighlighting = v; Changed(); BuildForm(); }, name: "EditorSyntax"));
-
-        // Editing behaviour.
-        var editing = Group(L.T("Édition"));
-        // Picker keys are tab widths written with the invariant culture and parsed back the same
-        // way, so "4" round-trips whatever the user's locale.
-        editing.Add(Row(L.T("Largeur d'une tabulation"), Picker(
-            "TabWidthBox", options.TabWidth.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            choice =>
-            {
-                options.TabWidth = int.Parse(choice, System.Globalization.CultureInfo.InvariantCulture);
-                // Editing options are not shown in the preview, so they save without rebuilding
-                // the page.
-                Changed();
-            },
-            EditorOptions.TabWidths
-                .Select(width => (L.F("%lld espaces", width), width.ToString(System.Globalization.CultureInfo.InvariantCulture)))
-                .ToArray())));
-        // Editing and on-save toggles only record the change; the page is not rebuilt.
-        editing.Add(ToggleRow(L.T("La touche Tab insère des espaces"), options.InsertSpaces,
-            v => { options.InsertSpaces = v; Changed(); }, name: "EditorInsertSpaces"));
-        editing.Add(ToggleRow(L.T("Indentation automatique à la ligne suivante"), options.AutoIndent,
-            v => { options.AutoIndent = v; Changed(); }, name: "EditorAutoIndent"));
-        editing.Add(ToggleRow(L.T("Retour à la ligne automatique"), options.WordWrap,
-            v => { options.WordWrap = v; Changed(); }, name: "EditorWordWrap"));
-        editing.Add(EditorCaption(L.T("Raccourcis : Ctrl+S enregistre, Ctrl+F cherche, Ctrl+H remplace, " +
-                                      "Ctrl+G va à une ligne, Ctrl+/ commente, Ctrl+] et Ctrl+[ indentent, " +
-                                      "Ctrl+= et Ctrl+− changent la taille.")));
-
-        var onSave = Group(L.T("À l'enregistrement"));
-        onSave.Add(ToggleRow(L.T("Supprimer les espaces en fin de ligne"), options.TrimTrailingWhitespaceOnSave,
-            v => { options.TrimTrailingWhitespaceOnSave = v; Changed(); }, name: "EditorTrim"));
-        onSave.Add(ToggleRow(L.T("Terminer le fichier par un retour à la ligne"), options.EnsureFinalNewlineOnSave,
-            v => { options.EnsureFinalNewlineOnSave = v; Changed(); }, name: "EditorFinalNewline"));
-        onSave.Add(EditorCaption(L.T("L'encodage et le type de fin de ligne (LF ou CRLF) du fichier sont conservés. ") +
-                                 L.T("Si le fichier a changé sur le serveur depuis son ouverture, Priritro demande " +
-                                     "avant d'écraser.")));
-    }
-
-    /// <summary>A wrapping secondary caption at the caption size.</summary>
-    TextBlock EditorCaption(string text) => new()
-    {
-        Text = text,
-        Style = (Style)FindResource("Secondary"),
-        FontSize = Typo.Caption,
-        Margin = new Thickness(0, 1, 0, 1),
-        TextWrapping = TextWrapping.Wrap,
-    };
-
-    /// <summary>A wrapping secondary caption at the callout size.</summary>
-    TextBlock Caption(string text) => new()
-    {
-        Text = text, Style = (Style)FindResource("Secondary"),
-        FontSize = Typo.Callout,
-        Margin = new Thickness(0, 2, 0, 2), TextWrapping = TextWrapping.Wrap,
-    };
-
-    /// <summary>
-    /// The per-extension associations editor: a header with an "Ajouter" button,
-    /// then one row per rule with its picker and a remove button.
-    /// </summary>
-    StackPanel AssociationTable(FileOpenPolicy open, Action rebuild)
-    {
-        var panel = new StackPanel { Name = "AssociationTable" };
-        var header = new DockPanel { Margin = new Thickness(0, -3, 0, 2) };
-        var add = new Button();
-        add.Style = (Style)FindResource("Session.IconButton");
-        add.Name = "AddAssociationButton";
-        add.Padding = new Thickness(4, 2, 1.5, 2);
-        var plus = new SfSymbol
-        {
-            Symbol = "plus", Width = 11, Height = 11,
-            Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center,
-        };
-        plus.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "SecondaryTextBrush");
-        add.Content = new StackPanel
-        {
-            Orientation = Orientation.Horizontal, Margin = new Thickness(4, 2, 0, 2),
-            Children =
-            {
-                plus,
-                new TextBlock { Text = L.T("Ajouter"), Foreground = AppTheme.Brush("SecondaryTextBrush") },
-            },
-        };
-        AutomationProperties.SetName(add, L.T("Ajouter"));
-        // Adds a rule for a typed extension (leading dot and case ignored), starting
-        // from the default choice, or the built-in editor when that is not usable.
-        add.Click += async (_, _) =>
-        {
-            var raw = await EditorSheets.PromptAsync(this,
-                L.T("Nouvelle association"),
-                L.T("Extension du type de fichier (ex. conf, log, yml) :"));
-            if (raw is null) return;
-            // Dots and spaces are stripped from both ends and the text is lower-cased, so " .YML "
-            // becomes "yml" and the rule key "ext:yml".
-            var kind = raw.Trim('.', ' ').ToLowerInvariant();
-            // Empty input, more than 32 characters, control characters, '/', ':' or '\' reject the
-            // entry silently, with no rule and no message.
-            if (kind.Length == 0 || kind.Length > 32
-                || kind.Any(c => char.IsControl(c) || c is '/' or ':' or '\\')) return;
-            var key = "ext:" + kind;
-            // Never overwrites an existing rule.
-            if (!open.Rules.ContainsKey(key))
-            {
-                // A new rule starts from the default choice only when that choice is usable;
-                // otherwise it falls back to the built-in editor.
-                open.Rules[key] = FileOpenRules.IsUsable(open.DefaultChoice)
-                    ? open.DefaultChoice.Clone()
-                    : FileOpenRules.BuiltIn;
+                return;
             }
-            // The page is rebuilt even when the extension already had a rule, which leaves it
-            // unchanged.
-            Changed();
-            rebuild();
+
+            // Focus stays where it is, so Ctrl+Tab works from inside a page's fields.
+            Step(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? -1 : +1, focus: false);
+            e.Handled = true;
         };
-        DockPanel.SetDock(add, Dock.Right);
-        header.Children.Add(add);
-        header.Children.Add(new TextBlock
+        // Up and Down move between tabs in the tab list.
+        Tabs.PreviewKeyDown += (_, e) =>
         {
-            Text = L.T("Associations de fichiers"), FontWeight = FontWeights.SemiBold,
+            // Only plain Up and Down are taken; with any modifier the key goes on to the focused
+            // control.
+            if (e.Key is not (Key.Down or Key.Up)
+                || Keyboard.Modifiers != ModifierKeys.None)
+            {
+                return;
+            }
+
+            Step(e.Key == Key.Down ? +1 : -1, focus: true);
+            e.Handled = true;
+        };
+        KeyDown += (_, e) =>
+        {
+            // An Escape already handled by a child control does not close the window.
+            if (e.Key == Key.Escape && !e.Handled)
+            {
+                Close();
+            }
+        };
+
+        SetUpSync(owner);
+        // The window reopens on the tab that was shown last.
+        Show(_lastSection);
+    }
+
+    /// <summary>
+    /// Restarting the timer on every edit means a save happens only after 400 ms with no further
+    /// edits.
+    /// </summary>
+    private void Changed()
+    {
+        _saveTimer.Stop();
+        _saveTimer.Start();
+    }
+
+    /// <summary>Writes the pending changes.</summary>
+    private void Flush()
+    {
+        _saveTimer.Stop();
+        // While the vault is locked nothing is written, and since the timer was already stopped,
+        // the pending changes are not retried.
+        if (!_vault.IsUnlocked)
+        {
+            return;
+        }
+
+        // PinnedTools is taken from the vault's own settings so this save writes that value rather
+        // than the one this window holds.
+        _settings.PinnedTools = _vault.Settings.PinnedTools;
+        _vault.SaveSettings(_settings);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // A running timer means an edit has not been saved yet; without it there is nothing to
+        // write on close.
+        if (_saveTimer.IsEnabled)
+        {
+            Flush();
+        }
+
+        TearDownSync();
+        base.OnClosed(e);
+    }
+
+    private void AddTab(Section section, string label, string symbol, string tintKey)
+    {
+        // Each tab has a coloured tile.
+        var tile = new Border
+        {
+            Width = 20, Height = 20, CornerRadius = new CornerRadius(5),
             VerticalAlignment = VerticalAlignment.Center,
-        });
-        panel.Children.Add(header);
-        // With no rules there is no column header. Only the hint is shown, and the table stops
-        // here.
-        if (open.Rules.Count == 0)
-        {
-            panel.Children.Add(EditorCaption(L.T("Aucune pour l'instant : elles apparaissent ici quand " +
-                                                 "vous choisissez « Ouvrir avec… » sur un fichier.")));
-            return panel;
-        }
-        var tableHeader = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-        tableHeader.Children.Add(new TextBlock
-        {
-            Text = L.T("Type de fichier"), Width = 120, FontSize = Typo.Subheadline,
-            Foreground = AppTheme.Brush("SecondaryTextBrush"),
-        });
-        tableHeader.Children.Add(new TextBlock
-        {
-            Text = L.T("Ouvrir avec"), FontSize = Typo.Subheadline,
-            Foreground = AppTheme.Brush("SecondaryTextBrush"),
-        });
-        panel.Children.Add(tableHeader);
-        // An ordinal sort on the displayed key gives the same order whatever the user's culture.
-        foreach (var (key, value) in open.Rules
-                     .OrderBy(r => FileOpenRules.DisplayKey(r.Key), StringComparer.Ordinal)
-                     .ToList())
-        {
-            var inset = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-            var remove = new Button();
-            remove.Style = (Style)FindResource("Session.IconButton");
-            remove.Width = 22; remove.Height = 22;
-            remove.ToolTip = L.T("Supprimer l'association : Priritro redemandera à la prochaine ouverture");
-            var trash = new SfSymbol { Symbol = "trash", Width = 11, Height = 12, Stretch = Stretch.Fill };
-            trash.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Sys.RedBrush");
-            remove.Content = trash;
-            AutomationProperties.SetName(remove, L.T("Supprimer l'association : Priritro redemandera à la prochaine ouverture"));
-            remove.Click += (_, _) =>
+            Child = new SfSymbol
             {
-                // Removing the rule means the file type is asked about again on the next open.
-                open.Rules.Remove(key);
-                Changed();
-                rebuild();
-            };
-            DockPanel.SetDock(remove, Dock.Right);
-            inset.Children.Add(remove);
-            inset.Children.Add(new TextBlock
-            {
-                Text = FileOpenRules.DisplayKey(key),
-                FontFamily = (FontFamily)FindResource("MonoFont"), Width = 120,
+                Symbol = symbol, Width = 12, Height = 12,
+                Fill = Brushes.White,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
-            });
-                var usable = FileOpenRules.IsUsable(value);
-                var label = FileOpenRules.Label(value);
-                var selected = value.Kind == "app" ? "app" : value.Kind;
-                var items = new List<(string Label, string Key)>
-                {
-                    (L.T("Éditeur d'Priritro"), "builtIn"),
-                    (L.T("Application par défaut du système"), "system"),
-                };
-                // The "app" entry is offered only when the rule already names an application. It
-                // is marked as not found when that application is no longer usable. "Autre
-                // programme…" is always offered.
-                if (value.Kind == "app")
-                    items.Add((usable
-                        ? label
-                        : L.F("%@ (introuvable)", label), "app"));
-                items.Add((L.T("Autre programme…"), "other"));
-                // WPF element names cannot contain ':' or '.', so "ext:tar.gz" becomes
-                // "Association_ext_tar_gz".
-                var row = Picker($"Association_{key.Replace(':', '_').Replace('.', '_')}", selected, choice =>
-                {
-                    // Choosing "app" keeps the current rule. A cancelled program chooser under
-                    // "other" also leaves the rule as it was.
-                    switch (choice)
-                    {
-                        case "builtIn":
-                            open.Rules[key] = FileOpenRules.BuiltIn;
-                            break;
-                        case "system":
-                            open.Rules[key] = FileOpenRules.SystemDefault;
-                            break;
-                        case "other":
-                            var path = EditorSheets.ChooseProgram(this);
-                            if (path is not null) open.Rules[key] = FileOpenRules.App(path);
-                            break;
-                    }
-                    rebuild();
-                }, items.ToArray());
-                // An application that can no longer be found is shown in red.
-                if (!usable)
-                    row.Foreground = AppTheme.Brush("Sys.RedBrush");
-                row.HorizontalAlignment = HorizontalAlignment.Left;
-                inset.Children.Add(row);
-            panel.Children.Add(inset);
-        }
-        return panel;
+            },
+        };
+        tile.SetResourceReference(Border.BackgroundProperty, tintKey);
+
+        var content = new StackPanel { Orientation = Orientation.Horizontal };
+        content.Children.Add(tile);
+        content.Children.Add(new TextBlock
+        {
+            Text = label,
+            Margin = new Thickness(9, 0, 0, 1),
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        });
+
+        var button = new RadioButton
+        {
+            Style = (Style)FindResource("SettingsNav"),
+            Content = content,
+            GroupName = "SettingsTabs",
+            Name = $"{section}Tab",
+        };
+        AutomationProperties.SetName(button, label);
+        // Ignored while Show is checking the buttons itself, so a tab switch builds its page once.
+        button.Checked += (_, _) => { if (!_switching) Show(section); };
+        _tabs[section] = button;
+        _labels[section] = label;
+        Tabs.Children.Add(button);
     }
 
-    /// <summary>
-    /// A live preview of the editor settings on a short nginx configuration sample,
-    /// repainted when the theme changes.
-    /// </summary>
-    Border BuildEditorPreview(EditorOptions options)
+    /// <summary>Moves the selection by one tab, wrapping around.</summary>
+    private void Step(int delta, bool focus)
     {
-        var sample = L.T("# Exemple de configuration\nserver {\n    listen 443 ssl;\n    server_name exemple.fr;\n    location / { proxy_pass http://127.0.0.1:8080; }\n}");
-        var text = new TextBlock
+        var all = _tabs.Keys.ToList();
+        // C#'s % keeps the sign of the left operand, so adding the count and taking % again keeps
+        // the index in range: with 7 tabs, index 0 and delta -1 give (-1 % 7 + 7) % 7 = 6, the
+        // last tab.
+        var target = all[((all.IndexOf(Current) + delta) % all.Count + all.Count) % all.Count];
+        Show(target);
+        if (focus)
         {
-            FontFamily = MonospaceFonts.Family(MonospaceFonts.Resolve(options.FontName)),
-            FontSize = options.FontSize,
-            TextWrapping = TextWrapping.NoWrap,
-            Name = "EditorPreviewText",
-        };
-        var stroke = new Border
-        {
-            Child = text,
-            CornerRadius = new CornerRadius(6),
-            Padding = new Thickness(12.5, 5, 8, 8),
-            BorderThickness = new Thickness(1),
-        };
-        var border = new Border
-        {
-            Child = stroke, Height = 138,
-            CornerRadius = new CornerRadius(6), ClipToBounds = true,
-            Margin = new Thickness(0, -0.5, 0, 1),
-        };
-        // Token kind per character of the sample, when syntax colouring is on.
-        var kinds = new TokenKind?[sample.Length];
-        if (options.SyntaxHighlighting)
-        {
-            // Each token marks the characters from Start up to Start + Length - 1.
-            foreach (var token in SyntaxHighlighter.Tokens(sample, EditorSyntax.Language("nginx")))
-                for (var i = token.Start; i < token.Start + token.Length; i++)
-                    kinds[i] = token.Kind;
+            _tabs[target].Focus();
         }
-        // The token kinds are computed once and reused on every repaint; only the colours
-        // depend on the theme.
-        var preview = new EditorPreview(options, text, sample, kinds, border, stroke);
-        preview.Refresh();
-        // A theme change repaints the preview.
-        AppTheme.Follow(border, preview.Refresh);
-        return border;
     }
 
-    // --- Shortcut recorder ---------------------------------------------
-
-    /// <summary>
-    /// The action currently being re-assigned, or null when none is recording.
-    /// </summary>
-    public Priritro.Core.Settings.ShortcutAction? RecordingShortcut => _recording;
-
-    /// <summary>
-    /// The message shown on the shortcut page about the last change, or null.
-    /// </summary>
-    public string? ShortcutMessage => _shortcutMessage;
-
-    /// <summary>
-    /// The shortcuts page: one group per section of assignable actions, the
-    /// editor's fixed keys, then the last message, help and the reset button.
-    /// </summary>
-    void BuildShortcuts()
+    /// <summary>Shows the page of the selected tab.</summary>
+    public void Show(Section section)
     {
-        // BuildShortcuts runs on every rebuild of the page. The flag subscribes the handlers only
-        // once, so one key press is not handled several times.
-        if (!_shortcutKeysHooked)
+        Current = section;
+        _lastSection = section;
+        // Leaving the Shortcuts page drops any shortcut being recorded.
+        if (section != Section.Shortcuts)
         {
-            // The recorder listens to the dialog's own keyboard input.
-            _shortcutKeysHooked = true;
-            PreviewKeyDown += OnShortcutKey;
-            // Leaving the window ends any recording in progress, so no shortcut is left
-            // half-assigned.
-            Deactivated += (_, _) => StopRecording();
-        }
-
-        NewFormPage();
-        var shortcuts = _settings.Shortcuts;
-        // A group is created for every section, even one with no assignable actions.
-        foreach (var section in ShortcutAction.Sections)
-        {
-            var card = Group(Priritro.Core.Localization.L.T(section));
-            foreach (var action in ShortcutAction.All.Where(a => a.Section == section))
-                card.Add(ShortcutRow(shortcuts, action));
-        }
-
-        // The editor's own keystrokes, which cannot be reassigned.
-        var shift = Priritro.Core.Localization.L.T("Maj");
-
-        var editor = Group(Priritro.Core.Localization.L.T("Dans l'éditeur (fixes)"));
-        foreach (var (combo, caption) in new (string Combo, string Label)[]
-        {
-            ("Ctrl+Z  Ctrl+Y", Priritro.Core.Localization.L.T("Annuler, rétablir")),
-            ("Ctrl+/", Priritro.Core.Localization.L.T("Commenter ou décommenter les lignes")),
-            ("Ctrl+]  Ctrl+[", Priritro.Core.Localization.L.T("Indenter, désindenter")),
-            ("Ctrl+G", Priritro.Core.Localization.L.T("Aller à la ligne…")),
-            ("F3  " + shift + "+F3", Priritro.Core.Localization.L.T("Occurrence suivante, précédente")),
-            ("Ctrl+F3", Priritro.Core.Localization.L.T("Chercher la sélection")),
-            ("Alt+↑  Alt+↓", Priritro.Core.Localization.L.T("Déplacer la ligne")),
-            (shift + "+Alt+↑  " + shift + "+Alt+↓", Priritro.Core.Localization.L.T("Dupliquer la ligne")),
-            ("Ctrl+" + shift + "+K", Priritro.Core.Localization.L.T("Supprimer la ligne")),
-            ("Ctrl+" + Priritro.Core.Localization.L.T("Entrée"), Priritro.Core.Localization.L.T("Insérer une ligne dessous")),
-        })
-        {
-            var span = new DockPanel();
-            span.Children.Add(new TextBlock
-            {
-                Text = combo, FontFamily = (FontFamily)FindResource("MonoFont"),
-                FontSize = Typo.MonoCallout, Width = 190, VerticalAlignment = VerticalAlignment.Center,
-            });
-            span.Children.Add(new TextBlock
-            {
-                Text = caption, Foreground = AppTheme.Brush("SecondaryTextBrush"),
-                VerticalAlignment = VerticalAlignment.Center,
-            });
-            editor.Add(span);
-        }
-
-        // The page's footer: the message of the last change, help and the reset.
-        var footer = Group(null);
-        // The warning banner appears only while a message from the last change is pending.
-        if (_shortcutMessage is { } message)
-        {
-            var banner = new DockPanel { Name = "ShortcutMessage" };
-            var warning = new SfSymbol
-            {
-                Symbol = "exclamationmark.triangle.fill", Width = 13, Height = 12,
-                Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center,
-            };
-            warning.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Sys.OrangeBrush");
-            DockPanel.SetDock(warning, Dock.Left);
-            banner.Children.Add(warning);
-            banner.Children.Add(new TextBlock
-            {
-                Text = message, FontSize = Typo.Callout,
-                Foreground = AppTheme.Brush("Sys.OrangeBrush"),
-                TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
-            });
-            footer.Add(banner);
-        }
-
-        var help = new StackPanel();
-        help.Children.Add(EditorCaption(Priritro.Core.Localization.L.T("Cliquez sur un raccourci, puis tapez la nouvelle combinaison (avec Ctrl et Maj). Échap annule.")));
-        help.Children.Add(EditorCaption(Priritro.Core.Localization.L.T("Dans le terminal, Ctrl+lettre et Alt+lettre restent au shell : " +
-                                        "les raccourcis de l'app utilisent Ctrl et Maj ensemble, comme dans Windows Terminal.")));
-        footer.Add(help);
-
-        var reset = new Button { Content = Priritro.Core.Localization.L.T("Tout réinitialiser"), Style = (Style)FindResource("SettingsButton"), Name = "ResetShortcutsButton", HorizontalAlignment = HorizontalAlignment.Left };
-        reset.Foreground = AppTheme.Brush("DangerBrush");
-        // Reset is disabled while every shortcut is already at its default.
-        reset.IsEnabled = !shortcuts.IsDefault;
-        reset.Click += (_, _) =>
-        {
-            // The message and the recorder are cleared before the page is rebuilt, so the reset
-            // page shows no stale banner and no active recording.
-            _settings.Shortcuts.ResetAll();
-            _shortcutMessage = null;
             _recording = null;
-            ShortcutsChanged();
+        }
+
+        // Each page build gets a new number, which lets handlers left over from an earlier build
+        // tell that their controls are stale.
+        _generation++;
+        // Setting IsChecked below raises Checked on each tab; the flag stops that handler from
+        // calling Show again while this call is still updating the buttons.
+        _switching = true;
+        foreach (var (tabSection, tab) in _tabs)
+        {
+            tab.IsChecked = tabSection == section;
+        }
+        PageTitle.Text = _labels[section];
+        // The Credits page takes the tab box background, the others the
+        // content background.
+        PageFrame.SetResourceReference(Panel.BackgroundProperty, section == Section.Credits
+            ? "Settings.TabBox"
+            : "Settings.Content");
+        _switching = false;
+        switch (section)
+        {
+            case Section.Ssh: BuildSsh(); break;
+            case Section.Terminal: BuildTerminal(); break;
+            case Section.Editor: BuildEditor(); break;
+            case Section.Shortcuts: BuildShortcuts(); break;
+            case Section.General: BuildGeneral(); break;
+            case Section.Sync: BuildSync(); break;
+            case Section.Credits: BuildCredits(); break;
+        }
+    }
+
+    // ----- Tabs -----
+
+    private void BuildSsh()
+    {
+        NewFormPage();
+
+        var agent = Group(L.T("Clés et agent"));
+        var socket = Picker("AgentBox", _settings.AgentSocket, v => _settings.AgentSocket = v,
+        [
+            (L.T("Agent de Windows"), "system"),
+            (L.T("Canal personnalisé"), "custom"),
+        ]);
+        agent.Add(Row(LabelWithInfo(
+            L.T("Agent SSH"),
+            L.T("Bitwarden et 1Password se branchent sur le canal de l'agent de Windows : « Agent de Windows » les couvre aussi. Si ~/.ssh/config a une ligne IdentityAgent, Priritro la suit."),
+            "AgentInfo"), socket));
+        // Read once per build: the pipe path field and the footer appear only when the page is
+        // built with the custom choice.
+        bool isCustom = _settings.AgentSocket == "custom";
+        // The custom pipe box and its warning, checked by the agent page's pipe field below.
+        TextBox? pipePath = null;
+        TextBlock? pipeWarning = null;
+        if (isCustom)
+        {
+            var path = FormField("AgentPipeBox", _settings.CustomAgentSocketPath);
+            var warning = new TextBlock
+            {
+                Foreground = AppTheme.Brush("WarningBrush"),
+                FontSize = Typo.Callout,
+                Margin = new Thickness(0, 4, 0, 0),
+            };
+            (pipePath, pipeWarning) = (path, warning);
+            var pipeRows = new StackPanel();
+            pipeRows.Children.Add(Row(L.T("Chemin du canal"), WithPlaceholder(path, @"\\.\pipe\…")));
+            pipeRows.Children.Add(warning);
+            agent.Add(pipeRows);
+        }
+        agent.Add(ToggleRow(
+            L.T("Transférer l'agent aux nouvelles sessions"),
+            _settings.DefaultAgentForwarding,
+            v => _settings.DefaultAgentForwarding = v,
+            name: "ForwardAgentSwitch"));
+        if (isCustom)
+        {
+            Footer(L.T("Cet agent est utilisé pour toutes les connexions, y compris quand l'agent est transféré."));
+        }
+
+        var status = Group(L.T("État de l'agent"));
+        var agentValue = Value("");
+        var pipeValue = Value("");
+        var agentLine = status.Add(Row("Agent", agentValue));
+        var pipeLabel = Label(L.T("Canal"));
+        pipeLabel.FontSize = Typo.Subheadline;
+        var pipeLine = status.Add(Row(pipeLabel, pipeValue));
+        // The agent and pipe rows stay hidden until the first check fills them in.
+        agentLine.Visibility = pipeLine.Visibility = Visibility.Collapsed;
+        var summary = new TextBlock
+        {
+            Foreground = AppTheme.Brush("Mac.SheetSecondary"),
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(8, 0, 0, 0),
         };
-        footer.Add(reset);
+        var test = PushButton(L.T("Tester l'agent"), "TestAgentButton");
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        buttons.Children.Add(test);
+        buttons.Children.Add(summary);
+
+        var details = new StackPanel { Visibility = Visibility.Collapsed };
+        var fingerprints = new TextBox
+        {
+            Style = (Style)FindResource("PlainTextBox"),
+            IsReadOnly = true,
+            FontFamily = (FontFamily)FindResource("MonoFont"),
+            FontSize = Typo.MonoSmall,
+            Foreground = AppTheme.Brush("Mac.SheetLabel"),
+            Background = Brushes.Transparent,
+            TextWrapping = TextWrapping.Wrap,
+            Padding = new Thickness(0),
+            BorderThickness = new Thickness(0),
+            Name = "FingerprintsBox",
+        };
+        var explanation = new TextBlock
+        {
+            FontSize = Typo.Callout,
+            Margin = new Thickness(0, 8, 0, 0),
+        };
+        details.Children.Add(fingerprints);
+        details.Children.Add(explanation);
+
+        status.Add(buttons);
+        var detailsLine = status.Add(details);
+        detailsLine.Visibility = Visibility.Collapsed;
+
+        // The agent page probes the agent this page shows and fills these rows; the build number
+        // it keeps lets a late probe drop its result once the page has been rebuilt.
+        var page = new AgentPage(this, test, isCustom, _generation, summary, agentValue, pipeValue,
+            agentLine, pipeLine, fingerprints, explanation, details, detailsLine);
+        test.Click += page.Test;
+        if (pipePath is not null && pipeWarning is not null)
+        {
+            var pipeField = new AgentPipeField(page, pipePath, pipeWarning);
+            pipePath.TextChanged += pipeField.PathChanged;
+            pipeField.Validate();
+        }
+        // The status is checked once as soon as the page is built.
+        page.Probe();
+    }
+
+    private void BuildTerminal()
+    {
+        NewFormPage();
+        var appearance = Group(L.T("Apparence"));
+        // The picker gets the Id of the theme Find returns, not the stored string.
+        var theme = Picker("ThemeBox", TerminalThemes.Find(_settings.Theme).Id,
+            v => _settings.Theme = v,
+            TerminalThemes.All.Select(t => (L.T(t.FrenchName), t.Id)).ToArray());
+        appearance.Add(Row(L.T("Thème"), theme));
+        // Font and size in points.
+        appearance.Add(Row(L.T("Police"), FontPicker("FontBox", _settings.FontName, v => _settings.FontName = v)));
+        // The size moves between 8 and 32; the label casts it to int, so any fraction is dropped
+        // from the text.
+        appearance.Add(Stepper(
+            () => L.F("Taille : %lld pt", (int)_settings.FontSize),
+            () => _settings.FontSize, v => _settings.FontSize = v,
+            AppSettings.MinFontSize, AppSettings.MaxFontSize, name: "FontSize"));
+
+        var copyPaste = Group(L.T("Copier / coller"));
+        copyPaste.Add(ToggleRow(
+            L.T("Envoyer Ctrl+C et Ctrl+V au serveur"),
+            _settings.SendCtrlCVToServer,
+            v => _settings.SendCtrlCVToServer = v,
+            L.T("Sinon, Ctrl+C copie la sélection (sans sélection, il interrompt le programme) et Ctrl+V colle. Ctrl+Maj+C et Ctrl+Maj+V copient et collent toujours."),
+            true, "SendCtrlCVSwitch"));
+        copyPaste.Add(ToggleRow(
+            L.T("Copier à la sélection"),
+            _settings.CopyOnSelect,
+            v => _settings.CopyOnSelect = v,
+            L.T("Le texte sélectionné à la souris est copié aussitôt."),
+            true, "CopyOnSelectSwitch"));
+        copyPaste.Add(Row(L.T("Clic droit"), Picker("RightClickBox",
+            _settings.TerminalRightClick, v => _settings.TerminalRightClick = v,
+            [
+                (L.T("Copier ou coller"), "copyPaste"),
+                (L.T("Menu"), "menu"),
+                (L.T("Coller"), "paste"),
+            ])));
+        copyPaste.Add(ToggleRow(
+            L.T("Coller avec le clic du milieu"),
+            _settings.MiddleClickPaste,
+            v => _settings.MiddleClickPaste = v,
+            name: "MiddleClickSwitch"));
+        copyPaste.Add(ToggleRow(
+            L.T("Confirmer le collage de plusieurs lignes"),
+            _settings.ConfirmMultilinePaste,
+            v => _settings.ConfirmMultilinePaste = v,
+            L.T("Sauf si le programme demande le collage encadré : les lignes arrivent alors d'un bloc, sans être exécutées."),
+            true, "ConfirmPasteSwitch"));
+        Footer(L.T("« Copier ou coller » : le clic droit copie la sélection s'il y en a une, sinon il colle, comme dans le Terminal Windows."));
+
+        var suggestions = Group(L.T("Suggestions"));
+        if (TerminalAutocomplete.SwitchedOffOnWindows)
+        {
+            // Switched off for now: the control is shown but cannot be turned on.
+            var autocomplete = ToggleRow(
+                L.T("Suggérer la suite de la commande (désactivé pour le moment)"),
+                false, _ => { }, name: "AutocompleteSwitch");
+            autocomplete.IsEnabled = false;
+            suggestions.Add(autocomplete);
+        }
+        else
+        {
+            suggestions.Add(ToggleRow(
+                L.T("Suggérer la suite de la commande"),
+                _settings.AutocompleteEnabled,
+                v => _settings.AutocompleteEnabled = v,
+                name: "AutocompleteSwitch"));
+        }
+        suggestions.Add(ToggleRow(
+            L.T("Mémoriser les commandes tapées"),
+            _settings.RememberCommands,
+            v => _settings.RememberCommands = v,
+            name: "RememberSwitch"));
+        var history = TerminalHistory.For(_vault);
+        // With no history for this vault the count reads 0 and the clear button is disabled.
+        int historyCount = history?.Count ?? 0;
+        var countLabel = Value(L.F("%lld commande%@", historyCount, AppInfo.PluralS(historyCount)));
+        countLabel.Name = "HistoryCount";
+        suggestions.Add(Row(L.T("Historique"), countLabel));
+        var clear = PushButton(L.T("Effacer l'historique…"), "ClearHistoryButton");
+        clear.IsEnabled = historyCount > 0;
+        clear.Click += (_, _) =>
+        {
+            // Clearing needs both a history and the user's confirmation; otherwise nothing
+            // changes.
+            if (history is null || !Dialog.Confirm(this,
+                    L.T("Effacer l'historique des commandes ?"),
+                    L.T("Les suggestions repartiront de zéro. Cela ne touche pas à l'historique de vos shells."),
+                    L.T("Effacer"), destructive: true))
+            {
+                return;
+            }
+
+            history.Clear();
+            TerminalHistory.Flush();
+            // Rebuilding the page refreshes the count and disables the button now that the history
+            // is empty.
+            Show(Section.Terminal);
+        };
+        suggestions.Add(clear);
+        Footer(L.T("→ accepte, Alt+→ prend un mot, Échap cache. Les commandes contenant un mot de passe ou un jeton, ou commençant par une espace, ne sont jamais mémorisées."));
     }
 }
