@@ -9,7 +9,7 @@ public class VncPageIntegrityTests
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(folder.FullName, "Priritro.sln"))) folder = folder.Parent!;
-        return Path.Combine(folder.FullName, "003_PriritroApp", "vnc");
+        return Path.Combine(folder.FullName, "PriritroApp", "vnc");
     }
 
     [Fact]
