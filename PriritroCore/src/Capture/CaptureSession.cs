@@ -237,13 +237,7 @@ public sealed class CaptureSession : IDisposable
         {
             // Stops the helper, waits up to 90 seconds for it, then removes its files.
             TryCreate(stopFile);
-            if (process is not null)
-            {
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                try { await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false); } catch (Exception) { }
-                try { process.Dispose(); } catch (Exception) { }
-            }
-            DeleteCaptureFiles(directory, stopFile);
+            await WaitThenDeleteAsync(process, directory, stopFile).ConfigureAwait(false);
             return;
         }
         Raise();
@@ -558,20 +552,22 @@ public sealed class CaptureSession : IDisposable
             return;
         // Runs in the background so the window can close. It waits up to 90 seconds for the
         // helper, then disposes it and deletes the files, even on timeout.
-        _ = Task.Run(async () =>
+        _ = Task.Run(() => WaitThenDeleteAsync(process, directory, stopFile));
+    }
+
+    private static async Task WaitThenDeleteAsync(ICaptureProcess? process, string? directory, string? stopFile)
+    {
+        try
         {
-            try
+            if (process is not null)
             {
-                if (process is not null)
-                {
-                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                    try { await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false); } catch (OperationCanceledException) { }
-                    process.Dispose();
-                }
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+                try { await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false); } catch (OperationCanceledException) { }
+                process.Dispose();
             }
-            catch (Exception) { }
-            DeleteCaptureFiles(directory, stopFile);
-        });
+        }
+        catch (Exception) { }
+        DeleteCaptureFiles(directory, stopFile);
     }
 
     public void Dispose()
