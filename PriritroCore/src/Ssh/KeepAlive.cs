@@ -51,10 +51,6 @@ public static class KeepAlivePolicy
     {
         // A zero or negative configured threshold falls back to 3 missed probes.
         int maxMissed = configuredMaxMissed > 0 ? configuredMaxMissed : DefaultMaxMissed;
-        if (configuredMaxMissed <= 0 && configuredInterval > TimeSpan.Zero)
-        {
-            return new KeepAliveSettings(configuredInterval, maxMissed);
-        }
         // A positive adaptive interval wins over the profile value, even when that value is 0
         // (disabled) or the unset sentinel.
         if (configuredInterval > TimeSpan.Zero)
