@@ -527,9 +527,7 @@ public partial class SettingsWindow : Window
             set(Math.Max(min, Math.Min(max, get() + delta))); Changed();
             // After a keyboard change, the label and both buttons are refreshed from get(), which
             // returns the clamped value.
-            text.Text = label();
-            minus.IsEnabled = get() > min;
-            plus.IsEnabled = get() < max;
+            refresh();
             e.Handled = true;
         };
         AutomationProperties.SetName(row, text.Text);
