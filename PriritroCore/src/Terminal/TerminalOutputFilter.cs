@@ -36,6 +36,8 @@ public sealed class TerminalOutputFilter
     /// </summary>
     private static readonly string[] OscTargets = { "1337;File", "1337;MultipartFile", "52;" };
 
+    private static readonly char[] Introducers = { Esc, '\x90', '\x98', '\x9d', '\x9e', '\x9f' };
+
     private Mode _mode;
     private readonly StringBuilder _held = new();
     private Kind _kind;
@@ -50,15 +52,22 @@ public sealed class TerminalOutputFilter
         {
             if (_mode == Mode.Ground)
             {
-                // Everything between two ESC characters is emitted unchanged,
-                // so output cost is linear in input length.
-                var esc = input.IndexOf(Esc, i);
+                // Everything between two ESC characters or raw C1 introducers is emitted
+                // unchanged, so output cost is linear in input length.
+                var esc = input.IndexOfAny(Introducers, i);
                 if (esc < 0)
                 {
                     output.Append(input, i, input.Length - i);
                     break;
                 }
                 output.Append(input, i, esc - i);
+                if (input[esc] != Esc)
+                {
+                    // Step's Ground case opens the string a raw C1 introducer starts.
+                    Step(input[esc], output);
+                    i = esc + 1;
+                    continue;
+                }
                 // The ESC is not written yet; the Esc case emits it with the next character once
                 // that character shows what the sequence is, even if it arrives in the next call.
                 _mode = Mode.Esc;
@@ -88,6 +97,26 @@ public sealed class TerminalOutputFilter
                 {
                     _mode = Mode.Esc;
                     break;
+                }
+                // A raw C1 introducer opens the same string as ESC and its 7-bit final (0x9D as
+                // ESC ]), and is passed on as it came.
+                switch (c)
+                {
+                    case '\x90':
+                        Begin(Kind.Dcs, c);
+                        return;
+                    case '\x9f':
+                        Begin(Kind.Apc, c);
+                        return;
+                    case '\x9d':
+                        Begin(Kind.Osc, c);
+                        return;
+                    case '\x98':
+                    case '\x9e':
+                        output.Append(c);
+                        _mode = Mode.String;
+                        _kind = Kind.Sos;
+                        return;
                 }
                 output.Append(c);
                 break;
@@ -264,8 +293,11 @@ public sealed class TerminalOutputFilter
     // passed, because the answer can still be Drop at the last byte.
     private void Begin(Kind kind, char introducer)
     {
-        // ESC and the introducer are kept so Flush can emit the sequence exactly as received.
-        _held.Clear().Append(Esc).Append(introducer);
+        // ESC and the introducer, or a raw C1 introducer alone, are kept so Flush can emit the
+        // sequence exactly as received.
+        _held.Clear();
+        if (introducer < '\x80') _held.Append(Esc);
+        _held.Append(introducer);
         _kind = kind;
         _mode = Mode.Header;
     }
@@ -309,9 +341,10 @@ public sealed class TerminalOutputFilter
         }
 
         _held.Append(c);
-        // Classify sees only the body after ESC and the introducer, and rereads it whole after
-        // every added character.
-        switch (Classify(_kind, _held.ToString(2, _held.Length - 2)))
+        // Classify sees only the body after ESC and the introducer (or the raw C1 introducer),
+        // and rereads it whole after every added character.
+        var opening = _held[0] == Esc ? 2 : 1;
+        switch (Classify(_kind, _held.ToString(opening, _held.Length - opening)))
         {
             case Verdict.Drop:
                 _held.Clear();
@@ -323,8 +356,8 @@ public sealed class TerminalOutputFilter
                 break;
             case Verdict.Undecided:
                 // The held text counts ESC and the introducer, so a body still undecided at 31
-                // characters is dropped. The longest target needs 2 + 8 zeros + 18 = 28, within
-                // the limit.
+                // characters (32 after a raw C1 introducer) is dropped. The longest target needs
+                // 2 + 8 zeros + 18 = 28, within the limit.
                 if (_held.Length > HeaderLimit)
                 {
                     _held.Clear();

@@ -38,6 +38,16 @@ public class TerminalTextTests
     }
 
     [Fact]
+    public void OutputFilterDropsClipboardWritesOpenedWithEitherIntroducer()
+    {
+        var filter = new TerminalOutputFilter();
+
+        Assert.Equal("ab", filter.Filter("a\u001b]52;c;aGk=\u0007b"));
+        Assert.Equal("ab", filter.Filter("a\u009d52;c;aGk=\u009cb"));
+        Assert.Equal("a\u009d0;title\u0007b", filter.Filter("a\u009d0;title\u0007b"));
+    }
+
+    [Fact]
     public void AnswersOnlyTheSessionsOwnPasswordPrompt()
     {
         var session = new Session { Host = " Web.example ", Username = "ann" };
