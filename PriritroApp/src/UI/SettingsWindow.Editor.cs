@@ -40,14 +40,20 @@ public partial class SettingsWindow
             choice =>
             {
                 // Re-selecting "app" keeps the current application when it has a path. Otherwise
-                // the choice is built from whatever path the current choice holds.
+                // the program chooser asks for one; cancelling it keeps the current choice.
+                var path = open.DefaultChoice.AppPath;
+                if (choice == "app" && !defaultMatches && (path = EditorSheets.ChooseProgram(this)) is null)
+                {
+                    BuildForm();
+                    return;
+                }
                 open.DefaultChoice = choice switch
                 {
                     "builtIn" => FileOpenRules.BuiltIn,
                     "system" => FileOpenRules.SystemDefault,
                     "app" => defaultMatches
                         ? open.DefaultChoice.Clone()
-                        : FileOpenRules.App(open.DefaultChoice.AppPath),
+                        : FileOpenRules.App(path),
                     _ => null!,
                 };
                 // Once set, the caption below switches from "will ask on first open" to the
@@ -329,6 +335,7 @@ public partial class SettingsWindow
                             if (path is not null) open.Rules[key] = FileOpenRules.App(path);
                             break;
                     }
+                    Changed();
                     rebuild();
                 }, items.ToArray());
                 // An application that can no longer be found is shown in red.
