@@ -41,7 +41,7 @@ public partial class SettingsWindow
             {
                 // Re-selecting "app" keeps the current application when it has a path. Otherwise
                 // the program chooser asks for one; cancelling it keeps the current choice.
-                var path = open.DefaultChoice.AppPath;
+                string? path = null;
                 if (choice == "app" && !defaultMatches && (path = EditorSheets.ChooseProgram(this)) is null)
                 {
                     BuildForm();
@@ -53,7 +53,7 @@ public partial class SettingsWindow
                     "system" => FileOpenRules.SystemDefault,
                     "app" => defaultMatches
                         ? open.DefaultChoice.Clone()
-                        : FileOpenRules.App(path),
+                        : FileOpenRules.App(path!),
                     _ => null!,
                 };
                 // Once set, the caption below switches from "will ask on first open" to the
